@@ -1,0 +1,10 @@
+using RoR2;
+using UnityEngine;
+using UnityEngine.AddressableAssets;
+namespace Tweaks.Items.Equipment {
+internal static class VanillaEquipmentSaw{internal static void Init()=>RoR2Application.onLoad+=Load;
+/// <summary>
+/// The Sawmerang prefab is passed in. Nothing happens when Create returns null.
+/// </summary>
+private static void Load(){var c=VanillaEquipmentDefaults.Create("Saw");if(c==null)return;var v=new EquipmentNativeConfig(c.Values,c.Id);v.Prefab(LegacyResourcesAPI.Load<GameObject>("Prefabs/Projectiles/Sawmerang"));VanillaEquipmentDefaults.PreserveText(c,v);}}
+}
