@@ -4,7 +4,7 @@ using System.Reflection;
 using BepInEx.Configuration;
 using R2API;
 using RoR2;
-using Tweaks.Config;
+using Config;
 using UnityEngine;
 using UnityEngine.Networking;
 using RaldaLio;

@@ -7,7 +7,7 @@ using HarmonyLib;
 using R2API;
 using RoR2;
 using RaldaLio;
-using Tweaks.Config;
+using Config;
 using Tweaks.Stages;
 using UnityEngine;
 using UnityEngine.Networking;

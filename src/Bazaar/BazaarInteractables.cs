@@ -1,6 +1,6 @@
 using BepInEx.Configuration;
 using RoR2;
-using Tweaks.Config;
+using Config;
 using UnityEngine;
 using UnityEngine.Networking;
 

@@ -9,7 +9,7 @@ using RaldaLio;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.Networking;
-using Tweaks.Config;
+using Config;
 using Tweaks.DebugStuff;
 using Tweaks.Stages;
 

@@ -4,7 +4,7 @@ using RoR2;
 using System;
 using System.Collections.Generic;
 using RaldaLio;
-using Tweaks.Config;
+using Config;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.Networking;

@@ -9,7 +9,7 @@ using EntityStates;
 using HarmonyLib;
 using RoR2;
 using RaldaLio;
-using Tweaks.Config;
+using Config;
 using UnityEngine;
 using UnityEngine.Networking;
 using UnityEngine.SceneManagement;

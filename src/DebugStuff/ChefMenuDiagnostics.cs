@@ -5,7 +5,7 @@ using HarmonyLib;
 using RoR2;
 using RaldaLio;
 using Tweaks.Bazaar;
-using Tweaks.Interactables.WanderingChef;
+using static Tweaks.Interactables.WanderingChef;
 using UnityEngine.Events;
 using UnityEngine.Networking;
 

@@ -5,7 +5,7 @@ using HarmonyLib;
 using RoR2;
 using RoR2.Skills;
 using UnityEngine;
-using Tweaks.Config;
+using Config;
 
 namespace Tweaks.DebugStuff {
     /// <summary>

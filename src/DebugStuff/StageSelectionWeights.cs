@@ -6,7 +6,7 @@ using HarmonyLib;
 using RoR2;
 using UnityEngine;
 using UnityEngine.Networking;
-using Tweaks.Config;
+using Config;
 using ReflectionTools = RaldaLio.ReflectionTools;
 
 namespace Tweaks.DebugStuff {

@@ -5,7 +5,7 @@ using System.Text;
 using BepInEx.Configuration;
 using RoR2;
 using UnityEngine.Networking;
-using Tweaks.Config;
+using Config;
 
 namespace Tweaks.DebugStuff {
     /// <summary>

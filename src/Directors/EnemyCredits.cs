@@ -2,7 +2,7 @@ using System.Reflection;
 using BepInEx.Configuration;
 using HarmonyLib;
 using RoR2;
-using Tweaks.Config;
+using Config;
 
 namespace Tweaks.Directors
 {

@@ -7,7 +7,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using Tweaks.Config;
+using Config;
 using Tweaks.ModCompatibility.Stages;
 using Tweaks.Stages;
 using UnityEngine;

@@ -7,7 +7,7 @@ using MonoMod.RuntimeDetour;
 using RoR2;
 using System;
 using System.Linq;
-using Tweaks.Config;
+using Config;
 using UnityEngine;
 using UnityEngine.Networking;
 using Object = UnityEngine.Object;

@@ -7,7 +7,7 @@ using MonoMod.RuntimeDetour;
 using RoR2;
 using System.Collections.Generic;
 using System.Linq;
-using Tweaks.Config;
+using Config;
 
 /// <summary>
 /// Makes teleporter bosses that appeared on earlier stages less likely by raising every other

@@ -4,7 +4,7 @@ using System.Text;
 using BepInEx.Configuration;
 using RoR2;
 using UnityEngine;
-using Tweaks.Config;
+using Config;
 
 namespace Tweaks.Enemies
 {

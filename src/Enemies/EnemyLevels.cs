@@ -8,7 +8,7 @@ using MonoMod.RuntimeDetour;
 using RoR2;
 using UnityEngine;
 using UnityEngine.Networking;
-using Tweaks.Config;
+using Config;
 
 namespace Tweaks.Enemies
 {

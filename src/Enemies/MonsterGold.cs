@@ -3,7 +3,7 @@ using HarmonyLib;
 using RoR2;
 using UnityEngine;
 using UnityEngine.Networking;
-using Tweaks.Config;
+using Config;
 using Tweaks.Directors;
 
 namespace Tweaks.Enemies

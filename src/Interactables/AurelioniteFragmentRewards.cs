@@ -6,10 +6,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Reflection.Emit;
-using Tweaks.Config;
+using Config;
 using Tweaks.Stages;
 using RaldaLio;
-using static RaldaLio.CecilTools;
 
 namespace Tweaks.Interactables;
 

@@ -1,6 +1,6 @@
 using BepInEx.Configuration;
 using HarmonyLib;
-using Tweaks.Config;
+using Config;
 using System;
 using RoR2;
 using System.Linq;

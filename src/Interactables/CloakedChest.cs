@@ -2,7 +2,7 @@ using BepInEx.Configuration;
 using HarmonyLib;
 using RoR2;
 using System;
-using Tweaks.Config;
+using Config;
 using UnityEngine;
 using UnityEngine.Networking;
 

@@ -3,7 +3,7 @@ using HarmonyLib;
 using RoR2;
 using System.Reflection;
 using System.Runtime.CompilerServices;
-using Tweaks.Config;
+using Config;
 using Tweaks.Stages;
 using UnityEngine;
 using UnityEngine.Networking;

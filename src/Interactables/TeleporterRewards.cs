@@ -5,7 +5,7 @@ using System.Reflection;
 using BepInEx.Configuration;
 using HarmonyLib;
 using R2API;
-using Tweaks.Config;
+using Config;
 using Tweaks.Stages;
 using UnityEngine;
 using UnityEngine.Networking;

@@ -8,8 +8,8 @@ using UnityEngine.Events;
 using UnityEngine.Networking;
 using UnityEngine.SceneManagement;
 using RaldaLio;
-using Config  = Tweaks.Config.ConfigManager;
 namespace Tweaks.Interactables {
+    using Config = global::Config.ConfigManager;
     internal static class VoidSeedLimit {
         private static ConfigEntry<bool> enabled;
         private static ConfigEntry<int> baseLimit, perLoop, itemsPerSeed, maximum;

@@ -8,11 +8,11 @@ using R2API;
 using RoR2;
 using RoR2.CharacterSpeech;
 using RaldaLio;
-using Tweaks.Config;
+using Config;
 using Tweaks.Stages;
 using UnityEngine;
 using UnityEngine.Networking;
-using static Tweaks.Config.ConfigManager;
+using static global::Config.ConfigManager;
 
 namespace Tweaks.Interactables
 {

@@ -6,8 +6,8 @@ using BepInEx.Configuration;
 using HarmonyLib;
 using RoR2;
 using RoR2.Skills;
-using Tweaks.Config;
-using static Tweaks.RaldaLio;
+using Config;
+using RaldaLio;
 namespace Tweaks.ModCompatibility;
 /// <summary>
 /// Adds extra text and proc coefficients to LookingGlass skill tooltips by patching its

@@ -2,8 +2,8 @@ using System;
 using System.Collections;
 using System.Reflection;
 using BepInEx.Bootstrap; using BepInEx.Configuration; using HarmonyLib; using RoR2;
-using Tweaks.Config; using UnityEngine;
-using static Tweaks.RaldaLio;
+using Config; using UnityEngine;
+using RaldaLio;
 namespace Tweaks.ModCompatibility;
 /// <summary>
 /// Limits QoL Chests highlights to a range around the local body and can hide them while blind.

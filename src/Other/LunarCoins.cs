@@ -7,7 +7,7 @@ using MonoMod.Cil;
 using MonoMod.RuntimeDetour;
 using Mono.Cecil.Cil;
 using RoR2;
-using Tweaks.Config;
+using Config;
 using UnityEngine.Networking;
 using UnityEngine;
 using RaldaLio;

@@ -8,7 +8,7 @@ using BepInEx.Configuration;
 using HarmonyLib;
 using R2API;
 using RoR2;
-using Tweaks.Config;
+using Config;
 using UnityEngine;
 using UnityEngine.Networking;
 using RaldaLio;

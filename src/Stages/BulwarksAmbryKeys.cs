@@ -4,7 +4,7 @@ using BepInEx.Configuration;
 using HarmonyLib;
 using RoR2;
 using UnityEngine;
-using Tweaks.Config;
+using Config;
 namespace Tweaks.Stages;
 
 internal static class BulwarksAmbryKeys

@@ -1,5 +1,5 @@
 using UnityEngine;
-using Tweaks.Config;
+using Config;
 namespace Tweaks.Stages;
 internal static class CloakedChestSpawnHelper
 {

@@ -4,7 +4,7 @@ using System.Globalization;
 using System.Linq;
 using BepInEx.Configuration;
 using RoR2;
-using Tweaks.Config;
+using Config;
 using UnityEngine;
 using UnityEngine.Networking;
 

@@ -3,7 +3,7 @@ using RoR2;
 using System.Collections.Generic;
 using System.Linq;
 using BepInEx.Configuration;
-using Tweaks.Config;
+using Config;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.Networking;

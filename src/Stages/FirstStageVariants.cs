@@ -3,7 +3,7 @@ using HarmonyLib;
 using RoR2;
 using System;
 using System.Collections.Generic;
-using Tweaks.Config;
+using Config;
 using UnityEngine.Networking;
 
 namespace Tweaks.Stages;

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using RoR2;
-using Tweaks.Config;
+using Config;
 using Tweaks.DebugStuff;
 using UnityEngine;
 using UnityEngine.Networking;

@@ -9,7 +9,7 @@ using EntityStates.Missions.Goldshores;
 using EntityStates.Missions.MiniGeodeTracker;
 using HarmonyLib;
 using RoR2;
-using Tweaks.Config;
+using Config;
 using UnityEngine;
 using UnityEngine.Networking;
 

@@ -1,6 +1,7 @@
+using RoR2;
 using BepInEx.Configuration;
 using UnityEngine;
-using Tweaks.Config;
+using Config;
 namespace Tweaks.Stages;
 internal static class AurelioniteFragmentSpawnHelper
 {

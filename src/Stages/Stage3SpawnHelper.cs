@@ -4,7 +4,7 @@ using System.Linq;
 using System.Reflection;
 using BepInEx.Configuration;
 using RoR2;
-using Tweaks.Config;
+using Config;
 using UnityEngine;
 
 namespace Tweaks.Stages

@@ -17,7 +17,7 @@ using System.Reflection;
 using System.Reflection.Emit;
 using System.Runtime.CompilerServices;
 using System.Text;
-using Tweaks.Config;
+using Config;
 using Tweaks.ModCompatibility;
 using UnityEngine;
 using UnityEngine.AddressableAssets;

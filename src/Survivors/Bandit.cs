@@ -10,7 +10,7 @@ using System.Reflection.Emit;
 using System.Runtime.CompilerServices;
 using System.Text;
 using RaldaLio;
-using Tweaks.Config;
+using Config;
 using Tweaks.ModCompatibility;
 using UnityEngine;
 using UnityEngine.AddressableAssets;

@@ -9,7 +9,7 @@ using HarmonyLib;
 using HG;
 using Mono.Cecil;
 using MonoMod.Cil;
-using Tweaks.Config;
+using Config;
 using R2API;
 using RoR2;
 using RoR2.Projectile;

@@ -92,7 +92,7 @@ internal static class Loader
     private sealed class Payment { internal int Cost; }
 
     private static System.Type State(string name) => typeof(EntityState).Assembly.GetType("EntityStates.Loader." + name);
-    private static CharacterBody Body(EntityState state) => state && state.outer ? state.outer.GetComponent<CharacterBody>() : null;
+    private static CharacterBody Body(EntityState state) => state != null && state.outer ? state.outer.GetComponent<CharacterBody>() : null;
     private static bool IsLoader(CharacterBody body) => body && prefabBody && body.bodyIndex == prefabBody.bodyIndex;
     private static object Sample(string name) => EntityStateCatalog.InstantiateState(State(name));
     /// <summary>

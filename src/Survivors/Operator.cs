@@ -13,7 +13,7 @@ using R2API;
 using RoR2;
 using RoR2.Projectile;
 using RoR2.Skills;
-using Tweaks.Config;
+using Config;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 using EntityStates.DroneTech;

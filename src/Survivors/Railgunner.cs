@@ -151,7 +151,7 @@ namespace Tweaks.Survivors
                 {
                     if (!switches[Names[activation == "Scope.ActiveScopeHeavy" ? 1 : activation == "Scope.ActiveScopeLight" ? 2 : activation == "Backpack.ChargedSuper" ? 5 : 6]].Value) continue;
                     // The state is instantiated only to read its primaryOverride definition.
-                    SkillDef def = Read(EntityStatesCatalog.InstantiateState(State(activation)), "primaryOverride") as SkillDef;
+                    SkillDef def = Read(EntityStateCatalog.InstantiateState(State(activation)), "primaryOverride") as SkillDef;
                     if (def) defs.Add(def);
                 }
                 for (int i = 0; i < Names.Length; i++)
@@ -241,7 +241,7 @@ namespace Tweaks.Survivors
             if (i is 1 or 2) p.Magazine = ConfigManager.Bind(skill.Section, "Backup Mag Stacking", i == 2 ? "Damage Multiplier:25" : "Extra Shot", "Effect of Backup Magazine. Use Extra Shot, Extra Damage:<base damage%>, Damage Multiplier:<damage%>, or None. Extra Shot grants an extra shot before reloading for M99, or one extra shot per second for HH44. Extra Damage adds base damage per magazine. Damage Multiplier adds the specified percentage of the configured shot damage per magazine (25 means +25%, +50%, +75% with 1, 2, 3 magazines). Vanilla: Extra Shot for M99; None for HH44.");
             if (i is 1)
             {
-                float original = Number(EntityStatesCatalog.InstantiateState(State("Reload.Boosted")), "bonusDamageCoefficient", 5) * 100;
+                float original = Number(EntityStateCatalog.InstantiateState(State("Reload.Boosted")), "bonusDamageCoefficient", 5) * 100;
                 p.PerfectBonus = Float(skill.Section, "Perfect Reload Damage Bonus (%)", 500, original, "Base damage added to shots after a perfect active reload."); p.AllPerfect = Bool(skill.Section, "Perfect Reload Applies To All Shots", true, false, "Keep the perfect reload bonus for every M99 shot before the next reload.");
             }
             if (i is 3 or 4)
@@ -263,9 +263,9 @@ namespace Tweaks.Survivors
             if (i >= 5)
             {
                 float previousWeakness = (Number(skill.Sample, "critDamageMultiplier", 1) - 1) * 100; p.WeakBonus = Float(skill.Section, "Weakpoint Bonus Damage (%)", i == 5 ? 250 : 150, previousWeakness, "Extra shot damage dealt when hitting a weakpoint.");
-                float charge = Number(EntityStatesCatalog.InstantiateState(State("Backpack." + (i == 5 ? "ChargingSuper" : "ChargingCryo"))), "baseDuration", 2);
+                float charge = Number(EntityStateCatalog.InstantiateState(State("Backpack." + (i == 5 ? "ChargingSuper" : "ChargingCryo"))), "baseDuration", 2);
                 p.Charge = Float(skill.Section, "Charge Time", 2, charge, "Seconds needed to charge before attack speed is applied.");
-                object recoolState = EntityStatesCatalog.InstantiateState(State(i == 5 ? "Backpack.Offline" : "Backpack.UseCryo"));
+                object recoolState = EntityStateCatalog.InstantiateState(State(i == 5 ? "Backpack.Offline" : "Backpack.UseCryo"));
                 float cooldown = Number(recoolState, i == 5 ? "baseDuration" : "duration", 0);
                 p.Disable = Float(skill.Section, "Disable Duration", i == 5 ? 5 : 0, cooldown, "Seconds weapons are disabled after firing, before attack speed is applied.");
                 if (i == 6) p.Execute = Bool(skill.Section, "Execute With Shot", true, false, "Execute a freezable enemy if the shot lowers it below the frozen execution threshold.");

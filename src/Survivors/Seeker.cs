@@ -13,11 +13,11 @@ using System.Reflection;
 using System.Reflection.Emit;
 using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
-using Tweaks.Config;
+using Config;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.Networking;
-using static Tweaks.RaldaLio;
+using RaldaLio;
 
 namespace Tweaks.Survivors;
 

@@ -6,7 +6,6 @@ using Tweaks.Items.Uncommon;
 using UnityEngine;
 using UnityEngine.Networking;
 using RaldaLio;
-using static RaldaLio.CecilTools;
 
 namespace Tweaks.Items.Boss
 {

@@ -7,7 +7,7 @@ using EntityStates;
 using HarmonyLib;
 using RoR2;
 using RaldaLio;
-using Tweaks.Config;
+using Config;
 using UnityEngine;
 
 namespace Tweaks.Items.Common

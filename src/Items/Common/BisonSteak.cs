@@ -2,7 +2,7 @@ using System;
 using BepInEx.Configuration;
 using HarmonyLib;
 using RoR2;
-using Tweaks.Config;
+using Config;
 
 namespace Tweaks.Items.Common
 {

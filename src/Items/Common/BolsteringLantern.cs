@@ -6,7 +6,7 @@ using BepInEx.Configuration;
 using HarmonyLib;
 using RoR2;
 using RaldaLio;
-using Tweaks.Config;
+using Config;
 using UnityEngine;
 
 namespace Tweaks.Items.Common

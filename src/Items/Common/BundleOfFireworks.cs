@@ -7,7 +7,7 @@ using HarmonyLib;
 using R2API;
 using RoR2;
 using RoR2.Projectile;
-using Tweaks.Config;
+using Config;
 using UnityEngine;
 
 namespace Tweaks.Items.Common

@@ -4,7 +4,7 @@ using BepInEx.Configuration;
 using HarmonyLib;
 using RoR2;
 using RoR2.Items;
-using Tweaks.Config;
+using Config;
 using UnityEngine;
 
 namespace Tweaks.Items.Common

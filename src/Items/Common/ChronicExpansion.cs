@@ -1,7 +1,7 @@
 using BepInEx.Configuration;
 using HarmonyLib;
 using RoR2;
-using Tweaks.Config;
+using Config;
 using UnityEngine;
 
 namespace Tweaks.Items.Common

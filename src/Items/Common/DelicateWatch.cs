@@ -6,7 +6,7 @@ using R2API;
 
 using RoR2;
 
-using Tweaks.Config;
+using Config;
 using Tweaks.ModCompatibility;
 
 using static Tweaks.Items.Common.CommonItemSupport;

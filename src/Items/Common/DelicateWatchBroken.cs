@@ -2,7 +2,7 @@ using BepInEx.Configuration;
 
 using RoR2;
 
-using Tweaks.Config;
+using Config;
 
 using static Tweaks.Items.Common.CommonItemSupport;
 

@@ -5,7 +5,7 @@ using System.Reflection.Emit;
 using BepInEx.Configuration;
 using HarmonyLib;
 using RoR2;
-using Tweaks.Config;
+using Config;
 using UnityEngine;
 using r = RaldaLio.ReflectionTools;
 namespace Tweaks.Items.Common;

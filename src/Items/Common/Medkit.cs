@@ -1,5 +1,5 @@
 using BepInEx.Configuration;
-using Tweaks.Config;
+using Config;
 namespace Tweaks.Items.Common;
 internal static class Medkit {
  static VanillaCommonConfig settings;

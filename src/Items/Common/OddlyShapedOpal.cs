@@ -4,7 +4,7 @@ using RoR2;
 using System;
 using System.Collections.Generic;
 using System.Reflection.Emit;
-using Tweaks.Config;
+using Config;
 using r = RaldaLio.ReflectionTools;
 namespace Tweaks.Items.Common;
 internal static class OddlyShapedOpal {

@@ -1,6 +1,6 @@
 using BepInEx.Configuration;
 using RoR2;
-using Tweaks.Config;
+using Config;
 namespace Tweaks.Items.Common;
 internal static class PowerElixir {
  static ConfigEntry<bool> enabled;

@@ -1,6 +1,6 @@
 using BepInEx.Configuration;
 using RoR2;
-using Tweaks.Config;
+using Config;
 using UnityEngine;
 namespace Tweaks.Items.Common;
 internal static class PowerElixirConsumed {

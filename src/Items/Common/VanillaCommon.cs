@@ -6,7 +6,7 @@ using System.Reflection.Emit;
 using BepInEx.Configuration;
 using HarmonyLib;
 using RoR2;
-using Tweaks.Config;
+using Config;
 using static RaldaLio.ReflectionTools;
 
 namespace Tweaks.Items.Common {

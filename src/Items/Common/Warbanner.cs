@@ -47,10 +47,10 @@ namespace Tweaks.Items.Common {
       wardLife=CommonItemSupport.Num(section,"Banner Lifetime",-1f,"Seconds before the banner disappears. -1 lasts for the stage.",-1,100000);
       maximumBanners=CommonItemSupport.Int(section,"Maximum Banners Per Player",3,"Maximum active banners per player, shared with their inheriting minions. Placing another removes the oldest. 0 disables the limit. Vanilla: unlimited.",0,10000);
       interval=CommonItemSupport.Num(section,"Buff Refresh Interval",0.2f,"Seconds between buff refreshes.",0.02f,100000);
-      inherit=Tweaks.Config.ConfigManager.BindBool(section,"Turrets Can Inherit",true,"Remove the turret blacklist so Engineer turrets and other inheriting minions, including compatible proliferation offshoots, can hold Warbanner.",false);
-      holdouts=Tweaks.Config.ConfigManager.BindBool(section,"Allow All Holdout Zones",true,"Raise banners when any enabled holdout begins, including modded zones built on HoldoutZoneController and enabled Captain beacon zones.",false);
-      bosses=Tweaks.Config.ConfigManager.BindBool(section,"Place On End Boss Spawn",true,"Raise banners when a final-boss encounter first spawns its boss. Repeated phases do not duplicate this trigger.",false);
-      onLevel=Tweaks.Config.ConfigManager.BindBool(section,"Place On Level Up",true,"Raise a banner on level up. Vanilla: true.",false);
+      inherit=global::Config.ConfigManager.BindBool(section,"Turrets Can Inherit",true,"Remove the turret blacklist so Engineer turrets and other inheriting minions, including compatible proliferation offshoots, can hold Warbanner.",false);
+      holdouts=global::Config.ConfigManager.BindBool(section,"Allow All Holdout Zones",true,"Raise banners when any enabled holdout begins, including modded zones built on HoldoutZoneController and enabled Captain beacon zones.",false);
+      bosses=global::Config.ConfigManager.BindBool(section,"Place On End Boss Spawn",true,"Raise banners when a final-boss encounter first spawns its boss. Repeated phases do not duplicate this trigger.",false);
+      onLevel=global::Config.ConfigManager.BindBool(section,"Place On Level Up",true,"Raise a banner on level up. Vanilla: true.",false);
       // Cooldown reduction is capped at 99.9% so cooldownScale stays above zero (1 - 0.999 =
       // 0.001).
       foreach(var label in new[]{"Maximum Health Buff (%)","Maximum Shield Buff (%)","Flat Health Buff","Flat Shield Buff","Flat Damage Buff","Flat Movement Speed Buff","Flat Attack Speed Buff","Regeneration Buff (%)","Critical Damage Buff (%)","Jump Power Buff (%)","Acceleration Buff (%)","Vision Range Buff (%)","Sprint Speed Buff (%)","Skill Cooldown Reduction (%)","Flat Skill Cooldown Reduction"}) stats[label]=CommonItemSupport.Num(section,label,0f,"Additional stat bonus while the banner buff is active. Vanilla: 0.",0,label=="Skill Cooldown Reduction (%)"?99.9f:100000f);
@@ -87,7 +87,7 @@ namespace Tweaks.Items.Common {
       };
       CommonItemSupport.Text("ITEM_WARDONLEVEL_DESC",Description);
     }
-    static float Value(string key){return Tweaks.Config.ConfigManager.Get(stats[key]);}
+    static float Value(string key){return global::Config.ConfigManager.Get(stats[key]);}
     static void BeforeClone(Inventory __instance,object[] __args){
       if(!Active || __args == null || __args.Length == 0) return; var owner=__instance.GetComponent<CharacterMaster>();
       // Without a master or body prefab, the inventory object's own name is matched instead.
@@ -111,11 +111,11 @@ namespace Tweaks.Items.Common {
       // other item is allowed.
       if(original==null) original=ReflectionTools.Field(typeof(Inventory),"defaultItemCopyFilterDelegate")?.GetValue(null) as Func<ItemIndex,bool>;
       // The inherit setting is read when the copy happens, not when the filter is built.
-      var fallback=original; return index=>index==RoR2Content.Items.WardOnLevel.itemIndex?Tweaks.Config.ConfigManager.Get(inherit):fallback==null || fallback(index);
+      var fallback=original; return index=>index==RoR2Content.Items.WardOnLevel.itemIndex?global::Config.ConfigManager.Get(inherit):fallback==null || fallback(index);
     }
-    static bool BeforeLevel(){return !Active || Tweaks.Config.ConfigManager.Get(onLevel);}
-    static float Move(float native){return Active?Tweaks.Config.ConfigManager.Get(move)/100f:native;}
-    static float Attack(float native){return Active?Tweaks.Config.ConfigManager.Get(attack)/100f:native;}
+    static bool BeforeLevel(){return !Active || global::Config.ConfigManager.Get(onLevel);}
+    static float Move(float native){return Active?global::Config.ConfigManager.Get(move)/100f:native;}
+    static float Attack(float native){return Active?global::Config.ConfigManager.Get(attack)/100f:native;}
     static System.Collections.Generic.IEnumerable<CodeInstruction> StatsIL(System.Collections.Generic.IEnumerable<CodeInstruction> code){
       var instructions=new List<CodeInstruction>(code); int patched=0;
       for(int i=0;i<instructions.Count;i++){
@@ -144,7 +144,7 @@ namespace Tweaks.Items.Common {
     /// places nothing and ZoneUpdate raises the banners instead. Without this, banners would be
     /// placed twice.
     /// </summary>
-    static int HoldoutSpawnCount(Inventory inventory,ItemDef item){int count=SpawnCount(inventory,item);return Active&&Tweaks.Config.ConfigManager.Get(holdouts)?0:count;}
+    static int HoldoutSpawnCount(Inventory inventory,ItemDef item){int count=SpawnCount(inventory,item);return Active&&global::Config.ConfigManager.Get(holdouts)?0:count;}
     static GameObject InstantiateBanner(GameObject original,Vector3 position,Quaternion rotation){
       var owner=spawnOwner; var instance=UnityEngine.Object.Instantiate(original,position,rotation);
       // The owner is consumed only by a WarbannerWard instance. Other Instantiate calls in the
@@ -161,7 +161,7 @@ namespace Tweaks.Items.Common {
       // Destroyed banners are dropped first so they do not count against the cap.
       banners.RemoveAll(go=>!go);
       banners.Add(banner);
-      int maximum=Tweaks.Config.ConfigManager.Get(maximumBanners);
+      int maximum=global::Config.ConfigManager.Get(maximumBanners);
       // A maximum of 0 means no limit. New banners are appended, so index 0 is always the oldest.
       while(maximum>0 && banners.Count>maximum){
         var oldest=banners[0]; banners.RemoveAt(0);
@@ -205,14 +205,14 @@ namespace Tweaks.Items.Common {
       if(!local){local=__instance.gameObject.AddComponent<WardSettings>();local.Stacks=Math.Max(1,Mathf.RoundToInt((__instance.radius-8f)/8f));}
       // The duration is never shorter than the refresh interval, so the buff cannot lapse between
       // refreshes while the body stands inside.
-      __instance.buffDuration=Mathf.Max(Tweaks.Config.ConfigManager.Get(interval),CommonItemSupport.Linear(local.Stacks,Tweaks.Config.ConfigManager.Get(duration),Tweaks.Config.ConfigManager.Get(durationStack)));
-      __instance.interval=Tweaks.Config.ConfigManager.Get(interval);
+      __instance.buffDuration=Mathf.Max(global::Config.ConfigManager.Get(interval),CommonItemSupport.Linear(local.Stacks,global::Config.ConfigManager.Get(duration),global::Config.ConfigManager.Get(durationStack)));
+      __instance.interval=global::Config.ConfigManager.Get(interval);
       // Turning off the permanent buff lets it expire after buffDuration, which is what makes it
       // linger after leaving.
       if(permanentBuff!=null) permanentBuff.SetValue(__instance,false);
-      __instance.Networkradius=CommonItemSupport.Linear(local.Stacks,Tweaks.Config.ConfigManager.Get(radius),Tweaks.Config.ConfigManager.Get(radiusStack));
+      __instance.Networkradius=CommonItemSupport.Linear(local.Stacks,global::Config.ConfigManager.Get(radius),global::Config.ConfigManager.Get(radiusStack));
       // -1 gives no expiry. Any other value is clamped to zero or more.
-      __instance.expires=Tweaks.Config.ConfigManager.Get(wardLife)>=0;__instance.expireDuration=Mathf.Max(0,Tweaks.Config.ConfigManager.Get(wardLife));
+      __instance.expires=global::Config.ConfigManager.Get(wardLife)>=0;__instance.expireDuration=Mathf.Max(0,global::Config.ConfigManager.Get(wardLife));
     }
     static bool FullyCharged(HoldoutZoneController zone){
       // If isFullyCharged is missing, charge is compared with maxCharge instead, and with 1 if
@@ -222,7 +222,7 @@ namespace Tweaks.Items.Common {
       return zone.charge>=maximum;
     }
     static void ZoneUpdate(HoldoutZoneController __instance){
-      if(!Active || !Tweaks.Config.ConfigManager.Get(holdouts) || !NetworkServer.active || !__instance.enabled) return;
+      if(!Active || !global::Config.ConfigManager.Get(holdouts) || !NetworkServer.active || !__instance.enabled) return;
       if(FullyCharged(__instance)) return;
       // Each zone raises banners only once, on its first enabled update before it is fully
       // charged. The weak table lets destroyed zones drop their entries.
@@ -231,7 +231,7 @@ namespace Tweaks.Items.Common {
     }
     static void BossStarted(CharacterBody body){
       // Only non-player bodies can start an encounter.
-      if(!Active || !Tweaks.Config.ConfigManager.Get(bosses) || !NetworkServer.active || !body || !body.teamComponent || body.teamComponent.teamIndex==TeamIndex.Player) return;
+      if(!Active || !global::Config.ConfigManager.Get(bosses) || !NetworkServer.active || !body || !body.teamComponent || body.teamComponent.teamIndex==TeamIndex.Player) return;
       var name=body.gameObject.name;
       // Several body names map to one key, so later phases of the same boss do not trigger again.
       string boss=name.StartsWith("Brother")?"Mithrix":name.Contains("VoidRaidCrab")?"Voidling":name.StartsWith("FalseSonBoss")?"FalseSon":name.StartsWith("ProvBody") || name.StartsWith("ProvDesperationBody") || name.StartsWith("ProvFinalBody")?"Providence":name.StartsWith("SolusWing")?"SolusWing":name.StartsWith("SolusHeart")?"SolusHeart":name.StartsWith("ScavLunar")?"TwistedScavenger":name.StartsWith("ReaperBoss")?"AnimaHarvester":null;
@@ -249,7 +249,7 @@ namespace Tweaks.Items.Common {
         ward.GetComponent<TeamFilter>().teamIndex=body.teamComponent.teamIndex;
         // The real stack count is stored here so WardUpdate does not estimate it from the radius.
         ward.AddComponent<WardSettings>().Stacks=stacks;
-        ward.GetComponent<BuffWard>().Networkradius=CommonItemSupport.Linear(stacks,Tweaks.Config.ConfigManager.Get(radius),Tweaks.Config.ConfigManager.Get(radiusStack));
+        ward.GetComponent<BuffWard>().Networkradius=CommonItemSupport.Linear(stacks,global::Config.ConfigManager.Get(radius),global::Config.ConfigManager.Get(radiusStack));
         // The banner is tracked before it is spawned, so the cap can remove older banners in the
         // same step.
         TrackBanner(body.master,ward); NetworkServer.Spawn(ward);
@@ -264,11 +264,11 @@ namespace Tweaks.Items.Common {
     }
     static void Stats(CharacterBody b){
       if(!Active || !b.HasBuff(RoR2Content.Buffs.Warbanner)) return;
-      CommonItemSupport.Set(b,"damage",b.damage*(1+Tweaks.Config.ConfigManager.Get(damage)/100)+Value("Flat Damage Buff"));
-      CommonItemSupport.Set(b,"armor",b.armor+Tweaks.Config.ConfigManager.Get(armour));
-      CommonItemSupport.Set(b,"crit",b.crit+Tweaks.Config.ConfigManager.Get(crit));
+      CommonItemSupport.Set(b,"damage",b.damage*(1+global::Config.ConfigManager.Get(damage)/100)+Value("Flat Damage Buff"));
+      CommonItemSupport.Set(b,"armor",b.armor+global::Config.ConfigManager.Get(armour));
+      CommonItemSupport.Set(b,"crit",b.crit+global::Config.ConfigManager.Get(crit));
       // No regeneration is added while healing is disabled.
-      if(!b.HasBuff(RoR2Content.Buffs.HealingDisabled)) CommonItemSupport.Set(b,"regen",b.regen*(1+Value("Regeneration Buff (%)")/100)+Tweaks.Config.ConfigManager.Get(regen));
+      if(!b.HasBuff(RoR2Content.Buffs.HealingDisabled)) CommonItemSupport.Set(b,"regen",b.regen*(1+Value("Regeneration Buff (%)")/100)+global::Config.ConfigManager.Get(regen));
       CommonItemSupport.Set(b,"moveSpeed",b.moveSpeed+Value("Flat Movement Speed Buff"));
       CommonItemSupport.Set(b,"attackSpeed",b.attackSpeed+Value("Flat Attack Speed Buff"));
       CommonItemSupport.Set(b,"jumpPower",b.jumpPower*(1+Value("Jump Power Buff (%)")/100));
@@ -278,9 +278,9 @@ namespace Tweaks.Items.Common {
       // This runs after the flat movement bonus, so the sprint percentage scales that bonus too.
       if(b.isSprinting) CommonItemSupport.Set(b,"moveSpeed",b.moveSpeed*(1+Value("Sprint Speed Buff (%)")/100));
       // The jump count is only written when extra jumps are configured.
-      if(Tweaks.Config.ConfigManager.Get(jumps)!=0) ReflectionTools.Property(typeof(CharacterBody),"maxJumpCount").SetValue(b,b.maxJumpCount+Tweaks.Config.ConfigManager.Get(jumps),null);
-      if(b.skillLocator) foreach(GenericSkill skill in b.skillLocator.allSkills){if(!skill)continue;skill.cooldownScale*=1-Value("Skill Cooldown Reduction (%)")/100;skill.flatCooldownReduction+=Value("Flat Skill Cooldown Reduction");skill.bonusStockFromBody+=Tweaks.Config.ConfigManager.Get(stocks);}
+      if(global::Config.ConfigManager.Get(jumps)!=0) ReflectionTools.Property(typeof(CharacterBody),"maxJumpCount").SetValue(b,b.maxJumpCount+global::Config.ConfigManager.Get(jumps),null);
+      if(b.skillLocator) foreach(GenericSkill skill in b.skillLocator.allSkills){if(!skill)continue;skill.cooldownScale*=1-Value("Skill Cooldown Reduction (%)")/100;skill.flatCooldownReduction+=Value("Flat Skill Cooldown Reduction");skill.bonusStockFromBody+=global::Config.ConfigManager.Get(stocks);}
     }
-    static string Description(){return "On level up"+(Tweaks.Config.ConfigManager.Get(holdouts)?", when a holdout starts":" or starting a Teleporter event")+(Tweaks.Config.ConfigManager.Get(bosses)?", or when a final boss spawns":"")+", raise a banner within <style=cIsUtility>"+Tweaks.Config.ConfigManager.Get(radius)+"m</style> <style=cStack>(+"+Tweaks.Config.ConfigManager.Get(radiusStack)+"m per stack)</style>. Grants <style=cIsUtility>"+Tweaks.Config.ConfigManager.Get(move)+"% movement speed</style>, <style=cIsDamage>"+Tweaks.Config.ConfigManager.Get(attack)+"% attack speed</style>, <style=cIsDamage>"+Tweaks.Config.ConfigManager.Get(damage)+"% damage</style>, <style=cIsHealing>"+Tweaks.Config.ConfigManager.Get(regen)+" health regeneration</style>, <style=cIsHealing>"+Tweaks.Config.ConfigManager.Get(armour)+" armour</style> and <style=cIsDamage>"+Tweaks.Config.ConfigManager.Get(crit)+"% critical chance</style>. Buffs linger for <style=cIsUtility>"+Tweaks.Config.ConfigManager.Get(duration)+" seconds</style> after leaving."+(Tweaks.Config.ConfigManager.Get(maximumBanners)>0?" Maximum <style=cIsUtility>"+Tweaks.Config.ConfigManager.Get(maximumBanners)+"</style> banners per player. New banners replace the oldest.":"");}
+    static string Description(){return "On level up"+(global::Config.ConfigManager.Get(holdouts)?", when a holdout starts":" or starting a Teleporter event")+(global::Config.ConfigManager.Get(bosses)?", or when a final boss spawns":"")+", raise a banner within <style=cIsUtility>"+global::Config.ConfigManager.Get(radius)+"m</style> <style=cStack>(+"+global::Config.ConfigManager.Get(radiusStack)+"m per stack)</style>. Grants <style=cIsUtility>"+global::Config.ConfigManager.Get(move)+"% movement speed</style>, <style=cIsDamage>"+global::Config.ConfigManager.Get(attack)+"% attack speed</style>, <style=cIsDamage>"+global::Config.ConfigManager.Get(damage)+"% damage</style>, <style=cIsHealing>"+global::Config.ConfigManager.Get(regen)+" health regeneration</style>, <style=cIsHealing>"+global::Config.ConfigManager.Get(armour)+" armour</style> and <style=cIsDamage>"+global::Config.ConfigManager.Get(crit)+"% critical chance</style>. Buffs linger for <style=cIsUtility>"+global::Config.ConfigManager.Get(duration)+" seconds</style> after leaving."+(global::Config.ConfigManager.Get(maximumBanners)>0?" Maximum <style=cIsUtility>"+global::Config.ConfigManager.Get(maximumBanners)+"</style> banners per player. New banners replace the oldest.":"");}
   }
 }

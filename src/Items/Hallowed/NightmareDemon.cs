@@ -1,6 +1,5 @@
 using RoR2;
 using RoR2.Projectile;
-using Tweaks.Common;
 using Tweaks.Items.Uncommon;
 using UnityEngine;
 using UnityEngine.Networking;

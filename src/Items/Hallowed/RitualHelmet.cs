@@ -1,7 +1,6 @@
 using HarmonyLib;
 using RoR2;
 using RoR2.Projectile;
-using Tweaks.Common;
 using Tweaks.Items.Common;
 using Tweaks.Items.Uncommon;
 using UnityEngine;

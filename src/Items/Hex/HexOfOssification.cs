@@ -16,7 +16,7 @@ internal static class HexOfOssification
         c.Values.Literal("RoR2.GlobalEventManager", "ProcBarrierEnemiesOnKill", 15f,
             () => c.Values.F("Radius") - c.Values.F("Radius Per Stack"));
         c.Values.Literal("RoR2.GlobalEventManager", "ProcBarrierEnemiesOnKill", 15f,
-            () => c.Values.F("Radius Per Stack"), stack: 1);
+            () => c.Values.F("Radius Per Stack"), occurrence: 1);
         // Native fractions shown as percentages: 0.01 appears as 1%.
         c.Literal("RoR2.GlobalEventManager", "ProcBarrierEnemiesOnKill", 1f, "Victim Health Granted Per Stack (%)", 100f);
         c.Literal("RoR2.GlobalEventManager", "ProcBarrierEnemiesOnKill", .01f, "Minimum Target Health Granted Per Stack (%)", 100f);

@@ -14,7 +14,7 @@ namespace Tweaks.Items.Legendary { internal static class HardlightAfterburner { 
  /// The high order makes this edit run after other edits to the same literal.
  /// </summary>
  private static void Configure(LegendaryConfig c)
- { UncommonConfig f = c.Values; c.Number("Utility Cooldown Reduction (%)", 100 / 3F, "Utility cooldown reduction.", 1); f.Literal(Body, "RecalculateStats", 0.6666667F, () => 1 - f.F("Utility Cooldown Reduction (%)") / 100, order: int.MaxValue); c.Pair("Extra Utility Stocks", 2, 2, "Extra utility skill stocks.", 1); afterburner = c;
+ { UncommonConfig f = c.Values; c.Number("Utility Cooldown Reduction (%)", 100 / 3F, "Utility cooldown reduction.", 1); f.Literal(Body, "RecalculateStats", 0.6666667F, () => 1 - f.F("Utility Cooldown Reduction (%)") / 100, window: int.MaxValue); c.Pair("Extra Utility Stocks", 2, 2, "Extra utility skill stocks.", 1); afterburner = c;
  if (f.Enabled.Value) UncommonItemSupport.Harmony.Patch(ReflectionTools.Method(typeof(CharacterBody), nameof(CharacterBody.RecalculateStats)), transpiler: new HarmonyMethod(typeof(HardlightAfterburner), nameof(AfterburnerIL)));
  }
  /// <summary>

@@ -120,7 +120,7 @@ namespace Tweaks.Items.Legendary
         /// enabled.
         /// </summary>
         internal void StaticField(string declaring, string fieldName,
-            string[] readers)
+            params string[] readers)
         {
             Type type = typeof(CharacterBody).Assembly.GetType(declaring);
             FieldInfo field = type == null ? null :
@@ -151,7 +151,7 @@ namespace Tweaks.Items.Legendary
         /// the native value.
         /// </summary>
         internal void InstanceField(string declaring, string fieldName,
-            float native, string[] readers)
+            float native, params string[] readers)
         {
             Type type = typeof(CharacterBody).Assembly.GetType(declaring);
             FieldInfo field = type == null ? null :

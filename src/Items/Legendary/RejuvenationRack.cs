@@ -24,7 +24,7 @@ namespace Tweaks.Items.Legendary
             // checks Active on every call, so turning the item off later restores the vanilla
             // count.
             if (enabled) UncommonItemSupport.Harmony.Patch(Method(typeof(RoR2.HealthComponent), "Heal", new System.Type[] { typeof(float), typeof(RoR2.ProcChainMask), typeof(bool) }), null, null,
-                new HarmonyMethod(typeof(RejuvenationRack), nameof(RackIL)), null, null);
+                new HarmonyMethod(typeof(RejuvenationRack), nameof(RackIL)), null);
             rack = c;
         }
 

@@ -10,7 +10,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
-using Tweaks.Config;
+using Config;
 using Tweaks.Survivors;
 using Tweaks.ModCompatibility;
 using RoR2;

@@ -21,7 +21,6 @@ using System.Reflection.Emit;
 using System.Runtime.CompilerServices;
 using System.Text;
 using Tweaks;
-using Tweaks.Buffs;
 using Tweaks.ModCompatibility;
 using UnityEngine;
 using UnityEngine.Networking;

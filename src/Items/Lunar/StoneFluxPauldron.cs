@@ -1,6 +1,6 @@
 namespace Tweaks.Items.Lunar;
-using BepInEx.Configuration; using RaldaLio; using Tweaks.Config;
-using Tweaks.Survivors; using Config = Tweaks.Config.ConfigManager; using HarmonyLib; using RoR2;
+using BepInEx.Configuration; using RaldaLio; using Config;
+using Tweaks.Survivors; using Config = global::Config.ConfigManager; using HarmonyLib; using RoR2;
 using OpCodes = System.Reflection.Emit.OpCodes; using System; using System.Collections.Generic;
 using System.Linq; using UnityEngine;
 /// <summary>

@@ -10,7 +10,7 @@ using System.Reflection;
 using System.Reflection.Emit;
 using System.Runtime.CompilerServices;
 using RaldaLio;
-using Tweaks.Config;
+using Config;
 using Tweaks.Items.Common;
 using UnityEngine;
 using UnityEngine.Networking;

@@ -3,7 +3,7 @@ using HarmonyLib;
 using RoR2;
 using System;
 using System.Linq;
-using Tweaks.Config;
+using Config;
 using UnityEngine;
 using UnityEngine.Networking;
 using Tweaks.ModCompatibility;

@@ -7,7 +7,7 @@ using System.Runtime.CompilerServices;
 using BepInEx.Configuration;
 using HarmonyLib;
 using RoR2;
-using Tweaks.Config;
+using Config;
 using Tweaks.Items.Common;
 using Tweaks.ModCompatibility;
 using UnityEngine;

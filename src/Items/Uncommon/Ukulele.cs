@@ -6,7 +6,7 @@ using HarmonyLib;
 using RoR2;
 using RoR2.Orbs;
 using R2API;
-using Tweaks.Config;
+using Config;
 using Tweaks.Items.Common;
 using Tweaks.ModCompatibility;
 using UnityEngine;

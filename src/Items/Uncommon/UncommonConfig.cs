@@ -9,7 +9,7 @@ using MonoMod.Cil;
 using MonoMod.RuntimeDetour;
 using R2API;
 using RoR2;
-using Tweaks.Config;
+using Config;
 using Tweaks.Items.Common;
 using Tweaks.ModCompatibility;
 using UnityEngine;

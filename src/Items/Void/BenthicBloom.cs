@@ -6,7 +6,7 @@ using RoR2;
 using RoR2.Orbs;
 using UnityEngine;
 using UnityEngine.Networking;
-using Tweaks.Config;
+using Config;
 using Tweaks.ModCompatibility;
 using Tweaks.Items.Common;
 using Tweaks.Items.Lunar;

@@ -8,7 +8,7 @@ using Mono.Cecil.Cil;
 using MonoMod.Cil;
 using R2API;
 using RoR2;
-using Tweaks.Config;
+using Config;
 using EntityStates.Huntress.HuntressWeapon;
 using UnityEngine;
 using UnityEngine.Networking;

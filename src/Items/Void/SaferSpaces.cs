@@ -9,7 +9,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using RaldaLio;
-using Tweaks.ItemVisibility;
 using Tweaks.Items.Uncommon;
 using Tweaks.ModCompatibility;
 using UnityEngine;

@@ -9,7 +9,6 @@ using RoR2.Orbs;
 using RoR2.Projectile;
 using RoR2.UI;
 using RaldaLio;
-using Tweaks.ItemVisibility;
 using Tweaks.Items.Uncommon;
 using UnityEngine;
 using UnityEngine.Networking;

@@ -8,7 +8,6 @@ using RoR2.Orbs;
 using RoR2.Projectile;
 using RoR2.UI;
 using RaldaLio;
-using Tweaks.ItemVisibility;
 using UnityEngine;
 using UnityEngine.Networking;
 using UnityEngine.ResourceManagement.AsyncOperations;

@@ -6,7 +6,8 @@ using Tweaks.Stages;
 using UnityEngine;
 using UnityEngine.Networking;
 using UnityEngine.SceneManagement;
-using static Tweaks.RaldaLio;
+using RaldaLio;
+using Config;
 using StageFeatureSpawnHelper = Tweaks.Stages.StageFeatureSpawnHelper;
 
 namespace Tweaks.ModCompatibility.Stages;

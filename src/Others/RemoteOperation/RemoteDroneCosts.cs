@@ -7,7 +7,7 @@ using RoR2;
 using RoR2.UI;
 using UnityEngine;
 using UnityEngine.Networking;
-using Tweaks.Config;
+using Config;
 using RaldaLio;
 
 namespace Tweaks.Others.RemoteOperation

@@ -9,7 +9,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using Tweaks.Config;
+using Config;
 using UnityEngine;
 
 namespace Tweaks.Others.RemoteOperation
@@ -244,7 +244,7 @@ namespace Tweaks.Others.RemoteOperation
             RemoteTC280Drone.Refresh();
         }
 
-        internal static SkillDef MakeSkill(string name, string title, string description, Type state, string machine, float cooldown, Sprite icon, bool beginsOnEnd = false, SkillDef customDefinition = null, bool useStockConfig = true)
+        internal static SkillDef MakeSkill(string name, string title, string description, Type state, string machine, float cooldown, Sprite icon = null, bool beginsOnEnd = false, SkillDef customDefinition = null, bool useStockConfig = true)
         {
             // The flamethrower alone gets a plain SkillDef, so it has no lockout and spends
             // charges by stockToConsume. A customDefinition is used as given and keeps its own
@@ -455,7 +455,7 @@ namespace Tweaks.Others.RemoteOperation
         internal static bool IsHealing(CharacterBody body) => body && body.isRemoteOp && HealingBody && body.bodyIndex == HealingBody.GetComponent<CharacterBody>().bodyIndex;
         internal static bool IsJunk(CharacterBody body) => body && body.isRemoteOp && JunkBody && body.bodyIndex == JunkBody.GetComponent<CharacterBody>().bodyIndex;
 
-        internal static Sprite VanillaIcon(string bodyName, string slotName, Sprite fallback, int variant = 0)
+        internal static Sprite VanillaIcon(string bodyName, string slotName, Sprite fallback = null, int variant = 0)
         {
             GameObject prefab = BodyCatalog.FindBodyPrefab(bodyName);
             SkillLocator locator = prefab ? prefab.GetComponent<SkillLocator>() : null;

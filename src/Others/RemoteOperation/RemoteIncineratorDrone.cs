@@ -12,7 +12,7 @@ using UnityEngine;
 using UnityEngine.Networking;
 using UnityEngine.UI;
 using RoR2.Skills;
-using Tweaks.Config;
+using Config;
 using Tweaks.ModCompatibility;
 
 namespace Tweaks.Others.RemoteOperation

@@ -10,7 +10,7 @@ using RoR2;
 using RoR2.CharacterAI;
 using RoR2.Projectile;
 using RoR2.Skills;
-using Tweaks.Config;
+using Config;
 using UnityEngine;
 using UnityEngine.Networking;
 using Tweaks.ModCompatibility;

@@ -5,7 +5,7 @@ using RoR2;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 using Transform = UnityEngine.Transform;
-using Tweaks.Config;
+using Config;
 
 namespace Tweaks.Stages.Stage1
 {

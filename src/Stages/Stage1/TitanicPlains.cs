@@ -3,7 +3,7 @@ using EntityStates;
 using HarmonyLib;
 using RoR2;
 using RoR2.Mecanim;
-using Tweaks.Config;
+using Config;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.Networking;

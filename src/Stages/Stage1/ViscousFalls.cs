@@ -4,7 +4,7 @@ using HarmonyLib;
 using R2API;
 using RoR2;
 using RoR2.Mecanim;
-using Tweaks.Config;
+using Config;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.Networking;

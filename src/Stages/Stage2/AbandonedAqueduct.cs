@@ -4,7 +4,7 @@ using System.Reflection;
 using BepInEx.Configuration;
 using HarmonyLib;
 using RaldaLio;
-using Tweaks.Config;
+using Config;
 using UnityEngine;
 using UnityEngine.Networking;
 using RoR2;

@@ -1,5 +1,5 @@
 using BepInEx.Configuration;
-using Tweaks.Config;
+using Config;
 using UnityEngine;
 using RoR2;
 

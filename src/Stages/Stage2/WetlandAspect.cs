@@ -9,7 +9,7 @@ using System.Collections.Generic;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using RaldaLio;
-using Tweaks.Config;
+using Config;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.Networking;

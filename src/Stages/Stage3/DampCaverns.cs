@@ -4,7 +4,7 @@ using RoR2;
 using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
-using Tweaks.Config;
+using Config;
 using Tweaks.DebugStuff;
 using UnityEngine;
 using UnityEngine.Networking;

@@ -10,10 +10,10 @@ using System.Reflection;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.AddressableAssets;
-using Tweaks.Config;
+using Config;
 using Tweaks.ModCompatibility;
 using Tweaks.ModCompatibility.Stages;
-using static Tweaks.RaldaLio;
+using RaldaLio;
 
 namespace Tweaks.Stages.Stage3
 {

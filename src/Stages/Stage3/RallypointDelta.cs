@@ -8,9 +8,9 @@ using UnityEngine;
 using UnityEngine.Networking;
 using UnityEngine.SceneManagement;
 using EntityStates.TimedChest;
-using Tweaks.Config;
+using Config;
 using Tweaks.ModCompatibility.Stages;
-using static Tweaks.RaldaLio;
+using RaldaLio;
 
 namespace Tweaks.Stages.Stage3
 {

@@ -5,7 +5,7 @@ using System;
 using System.Collections.Generic;
 using RaldaLio;
 using Tweaks.DebugStuff;
-using Tweaks.Config;
+using Config;
 using UnityEngine;
 using UnityEngine.Networking;
 using UnityEngine.SceneManagement;

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using RoR2;
 using UnityEngine;
 using UnityEngine.SceneManagement;
-using Tweaks.Config;
+using Config;
 using Tweaks.Stages;
 using Tweaks.Stages.Stage3;
 

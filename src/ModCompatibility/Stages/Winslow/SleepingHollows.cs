@@ -5,7 +5,7 @@ using HarmonyLib;
 using RoR2;
 using UnityEngine;
 using UnityEngine.Networking;
-using Tweaks.Config;
+using Config;
 
 /// <summary>
 /// Adds newt altars to Sleeping Hollows and Stagnant Pipeworks, and optionally lets

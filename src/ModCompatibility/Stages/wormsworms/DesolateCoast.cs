@@ -1,7 +1,7 @@
 using Tweaks.ModCompatibility.Stages;
 using Tweaks.Stages;
 using UnityEngine;
-using static Tweaks.RaldaLio;
+using Config;
 using ModdedStageFeatures = Tweaks.ModCompatibility.Stages.ModdedStageFeatures;
 
 namespace Tweaks.ModCompatibility.Stages.wormsworms;

@@ -3,7 +3,7 @@ using RoR2;
 using System;
 using UnityEngine;
 using UnityEngine.SceneManagement;
-using Tweaks.Config;
+using Config;
 using Tweaks.Stages;
 using Tweaks.Stages.Stage2;
 

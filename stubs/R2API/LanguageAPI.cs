@@ -1,0 +1,30 @@
+// Stand-in for R2API's LanguageAPI: added texts are what RoR2.Language.GetLocalizedStringByToken returns.
+using System.Collections.Generic;
+using HarmonyLib;
+using RoR2;
+
+namespace R2API
+{
+    public static class LanguageAPI
+    {
+        private static readonly Dictionary<string, string> texts = new Dictionary<string, string>();
+        private static bool hooked;
+
+        public static void Add(string key, string value)
+        {
+            texts[key] = value;
+            if (hooked) return;
+            hooked = true;
+            // Last, so that other prefixes on the lookup come first, as they do before R2API's strings in the game.
+            new Harmony("com.bepis.r2api.language").Patch(AccessTools.Method(typeof(Language), "GetLocalizedStringByToken"),
+                prefix: new HarmonyMethod(typeof(LanguageAPI), nameof(GetLocalizedStringByToken)) { priority = Priority.Last });
+        }
+
+        private static bool GetLocalizedStringByToken(string __0, ref string __result)
+        {
+            if (__0 == null || !texts.TryGetValue(__0, out var text)) return true;
+            __result = text;
+            return false;
+        }
+    }
+}

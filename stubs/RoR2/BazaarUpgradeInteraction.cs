@@ -1,0 +1,9 @@
+// Stand-in for the game's RoR2.BazaarUpgradeInteraction: plain values, no game rules.
+using UnityEngine.Networking;
+
+namespace RoR2
+{
+    public class BazaarUpgradeInteraction : NetworkBehaviour
+    {
+    }
+}

@@ -1,0 +1,31 @@
+// Stand-in for the game's RoR2.DLC3Content: static content holders, left empty until content is registered.
+using RoR2.ExpansionManagement;
+
+namespace RoR2
+{
+    public static class DLC3Content
+    {
+        public static ExpansionDef DLC3;
+
+        public static class BodyPrefabs
+        {
+            public static CharacterBody JunkCubePrefab;
+        }
+
+        public static class Buffs
+        {
+            public static BuffDef CritChanceAndDamage;
+            public static BuffDef Jailed;
+            public static BuffDef PowerCubeBuff;
+            public static BuffDef SpeedOnPickup;
+            public static BuffDef UltimateMealBoost;
+            public static BuffDef VultureRoot;
+        }
+
+        public static class Items
+        {
+            public static ItemDef DroneUpgradeHidden;
+            public static ItemDef Junk;
+        }
+    }
+}

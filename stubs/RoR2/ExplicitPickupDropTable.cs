@@ -1,0 +1,7 @@
+// Stand-in for the game's RoR2.ExplicitPickupDropTable: plain values, no game rules.
+namespace RoR2
+{
+    public class ExplicitPickupDropTable : PickupDropTable
+    {
+    }
+}

@@ -1,0 +1,10 @@
+// Stand-in for the game's RoR2.Items.VileCenserProjectileController: plain values, no game rules.
+using UnityEngine;
+
+namespace RoR2.Items
+{
+    public class VileCenserProjectileController : MonoBehaviour
+    {
+
+    }
+}

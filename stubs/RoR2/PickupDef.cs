@@ -1,0 +1,27 @@
+// Stand-in for the game's RoR2.PickupDef: plain values, no game rules.
+using UnityEngine;
+
+namespace RoR2
+{
+    public class PickupDef
+    {
+        public struct GrantContext
+        {
+            public CharacterBody body;
+            public GenericPickupController controller;
+            public bool shouldDestroy;
+            public bool shouldNotify;
+        }
+
+        public PickupIndex pickupIndex = PickupIndex.none;
+        public string internalName;
+        public ItemIndex itemIndex = ItemIndex.None;
+        public EquipmentIndex equipmentIndex = EquipmentIndex.None;
+        public ItemTier itemTier = ItemTier.NoTier;
+        public uint coinValue;
+        public Color baseColor;
+        public Color darkColor;
+        public GameObject dropletDisplayPrefab;
+        public Sprite iconSprite;
+    }
+}

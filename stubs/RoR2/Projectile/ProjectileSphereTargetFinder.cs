@@ -1,0 +1,9 @@
+// Stand-in for the game's RoR2.Projectile.ProjectileSphereTargetFinder: plain values, no game rules.
+using UnityEngine;
+
+namespace RoR2.Projectile
+{
+    public class ProjectileSphereTargetFinder : MonoBehaviour
+    {
+    }
+}

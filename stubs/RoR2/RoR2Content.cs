@@ -1,0 +1,26 @@
+// Stand-in for the game's RoR2.RoR2Content: static content holders, left null (no game content).
+namespace RoR2
+{
+    public class RoR2Content
+    {
+        public static class Artifacts
+        {
+            public static ArtifactDef Command, swarmsArtifactDef;
+        }
+
+        public static class Buffs
+        {
+            public static BuffDef AffixLunar, ArmorBoost, AttackSpeedOnCrit, BanditSkull, Bleeding, ClayGoo, Cloak, CloakSpeed, DeathMark, ElementalRingsReady, Energized, Entangle, FullCrit, HealingDisabled, HiddenInvincibility, Immune, LaserTurbineKillCharge, LunarDetonationCharge, LunarSecondaryRoot, Nullified, PermanentCurse, Pulverized, Slow50, Slow60, Slow80, SmallArmorBoost, TeamWarCry, WarCryBuff, Warbanner, Weak;
+        }
+
+        public static class Equipment
+        {
+            public static EquipmentDef BFG, DroneBackup, Recycle, Scanner;
+        }
+
+        public static class Items
+        {
+            public static ItemDef BarrierOnKill, Bear, BleedOnHit, BleedOnHitAndExplode, BoostAttackSpeed, BoostDamage, BoostHp, CaptainDefenseMatrix, Clover, Crowbar, ExtraLife, ExtraLifeConsumed, Firework, FlatHealth, Ghost, GoldOnHit, HeadHunter, HealWhileSafe, HealthDecay, LunarBadLuck, LunarPrimaryReplacement, LunarSecondaryReplacement, LunarSpecialReplacement, LunarUtilityReplacement, Medkit, MonstersOnShrineUse, NovaOnHeal, Pearl, ScrapGreen, ScrapRed, ScrapWhite, ScrapYellow, SecondarySkillMagazine, Seed, ShieldOnly, ShinyPearl, StickyBomb, StunChanceOnHit, TPHealingNova, TeamSizeDamageBonus, Tooth, WardOnLevel;
+        }
+    }
+}

@@ -1,0 +1,7 @@
+// Stand-in for Unity's UnityEngine.Animation (legacy animation component): plain values.
+namespace UnityEngine
+{
+    public sealed class Animation : Behaviour
+    {
+    }
+}

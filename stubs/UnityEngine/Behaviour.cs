@@ -1,0 +1,9 @@
+// Stand-in for Unity's UnityEngine.Behaviour: a component that can be switched off.
+namespace UnityEngine
+{
+    public class Behaviour : Component
+    {
+        public bool enabled { get; set; } = true;
+        public bool isActiveAndEnabled => enabled && gameObject != null && gameObject.activeInHierarchy;
+    }
+}

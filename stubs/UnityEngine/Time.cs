@@ -1,0 +1,19 @@
+// Stand-in for Unity's UnityEngine.Time: the clocks read a Stopwatch started with the process.
+using System.Diagnostics;
+
+namespace UnityEngine
+{
+    public static class Time
+    {
+        private static readonly Stopwatch clock = Stopwatch.StartNew();
+
+        public static float time => (float)clock.Elapsed.TotalSeconds;
+        public static float unscaledTime => time;
+        public static float realtimeSinceStartup => time;
+        public static float fixedTime => time;
+        // Plain values; the game's part may set them as it runs frames.
+        public static float deltaTime { get; set; } = 1f / 60f;
+        public static float fixedDeltaTime { get; set; } = 1f / 60f;
+        public static int frameCount { get; set; }
+    }
+}

@@ -1,0 +1,41 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+// The plug-in's static state lives for the whole process, so it is started once, through the
+// start's own GameHost, and a test that needs a fresh start runs the start as a child process.
+internal static class Game
+{
+    public static readonly string Folder = NewFolder();
+    static readonly Lazy<bool> started = new Lazy<bool>(() =>
+    {
+        GameHost.Start(Folder);
+        while (GameHost.Frame <= GameHost.LoadFrame) GameHost.NextFrame();
+        return true;
+    });
+
+    public static void Start() => _ = started.Value;
+
+    public static string NewFolder() => Path.Combine(Path.GetTempPath(), "vanillatweaks-" + Guid.NewGuid().ToString("N"));
+
+    public static string SettingsPath(string module = null) =>
+        Path.Combine(Folder, RaldaLio.VanillaTweaksPlugin.PluginGUID + (module == null ? "" : "." + module) + ".cfg");
+
+    public static bool Logged(string text) => GameHost.Log.Any(line => line.Contains(text));
+
+    // Runs the start (example) in its own process and returns what it printed.
+    public static string Run(params string[] args)
+    {
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
+        start.ArgumentList.Add(typeof(GameHost).Assembly.Location);
+        foreach (var arg in args) start.ArgumentList.Add(arg);
+        using var process = Process.Start(start);
+        var output = process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+        return output;
+    }
+}
