@@ -17,10 +17,14 @@ public static class GameHost
     public static RaldaLio.VanillaTweaksPlugin Plugin { get; private set; }
     public static int Frame { get; private set; }
     public static readonly List<string> Log = new List<string>();
+    static RoR2Application application;
 
     public static void Start(string configFolder)
     {
         Directory.CreateDirectory(configFolder);
+        new GameObject("GlobalEventManager").AddComponent<GlobalEventManager>();
+        application = new GameObject("RoR2Application").AddComponent<RoR2Application>();
+        Call(application, "Awake");
         Paths.ConfigPath = configFolder;
         // The R2API plug-ins that it depends on are loaded before it.
         foreach (var dependency in typeof(RaldaLio.VanillaTweaksPlugin).GetCustomAttributes<BepInDependency>())
@@ -32,8 +36,8 @@ public static class GameHost
         Plugin = owner.AddComponent<RaldaLio.VanillaTweaksPlugin>();
         Chainloader.PluginInfos[RaldaLio.VanillaTweaksPlugin.PluginGUID] = Plugin.Info;
         foreach (var source in BepInEx.Logging.Logger.Sources) source.LogEvent += (_, line) => Log.Add(line.ToString());
-        Call("Awake");
-        Call("Start");
+        Call(Plugin, "Awake");
+        Call(Plugin, "Start");
     }
 
     public static void Host(int port) => Network(port).StartHost();
@@ -42,11 +46,11 @@ public static class GameHost
 
     public static void NextFrame()
     {
-        Frame++;
-        Call("Update");
+        Time.frameCount = ++Frame;
+        Call(Plugin, "Update");
         if (Frame == LoadFrame) RaiseOnLoad();
-        RoR2Application.onUpdate?.Invoke();
-        RoR2Application.onFixedUpdate?.Invoke();
+        Call(application, "Update");
+        Call(application, "FixedUpdate");
         NetworkServer.Update();
         NetworkClient.UpdateClients();
     }
@@ -68,6 +72,6 @@ public static class GameHost
             catch (Exception e) { Console.WriteLine("[Game] onLoad handler " + handler.Method.DeclaringType + "." + handler.Method.Name + " failed: " + (e.InnerException ?? e).Message); }
     }
 
-    static void Call(string method) =>
-        typeof(RaldaLio.VanillaTweaksPlugin).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Plugin, null);
+    static void Call(object target, string method) =>
+        target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(target, null);
 }

@@ -201,7 +201,7 @@ namespace Tweaks.Bazaar
             }
         }
         internal static void CommentOnUnlock() { if (CanSpeak) Speak(unlockLines); }
-        internal static void CommentOnLunarPurchase(int? purchasesUntilRerollsStop)
+        internal static void CommentOnLunarPurchase(int? purchasesUntilRerollsStop = null)
         {
             if (!NetworkServer.active || !BazaarSpawnHelper.InBazaar()) return;
             bool speaking = CanSpeak;

@@ -790,9 +790,9 @@ namespace Config
 
         internal static ConfigEntry<bool> BindBool(
             string section, string key, bool defaultValue, string description,
-            bool clientSide = false)
+            bool clientSide = false, bool synced = true)
         {
-            return Bind(section, key, defaultValue, description, clientSide);
+            return Bind(section, key, defaultValue, description, clientSide || !synced);
         }
 
         internal static ConfigEntry<T> Register<T>(ConfigEntry<T> entry, bool clientSide = false)

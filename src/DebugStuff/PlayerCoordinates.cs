@@ -49,8 +49,7 @@ namespace Tweaks.DebugStuff
                 "Debug - Player Coordinates",
                 "Log Coordinates Shortcut",
                 new KeyboardShortcut(KeyCode.F8),
-                "Shortcut used to print your current coordinates to the log.",
-                synced: true);
+                "Shortcut used to print your current coordinates to the log.");
 
             precision = ConfigManager.Bind(
                 "Debug - Player Coordinates",
@@ -58,8 +57,7 @@ namespace Tweaks.DebugStuff
                 2,
                 new ConfigDescription(
                     "Number of decimal places shown and logged.",
-                    new AcceptableValueRange<int>(0, 6)),
-                synced: true);
+                    new AcceptableValueRange<int>(0, 6)));
 
             overlayX = ConfigManager.Bind(
                 "Debug - Player Coordinates",
@@ -67,8 +65,7 @@ namespace Tweaks.DebugStuff
                 16f,
                 new ConfigDescription(
                     "Distance from the left edge of the screen in pixels.",
-                    new AcceptableValueRange<float>(0f, 10000f)),
-                synced: true);
+                    new AcceptableValueRange<float>(0f, 10000f)));
 
             overlayY = ConfigManager.Bind(
                 "Debug - Player Coordinates",
@@ -76,8 +73,7 @@ namespace Tweaks.DebugStuff
                 16f,
                 new ConfigDescription(
                     "Distance from the top edge of the screen in pixels.",
-                    new AcceptableValueRange<float>(0f, 10000f)),
-                synced: true);
+                    new AcceptableValueRange<float>(0f, 10000f)));
 
             // Unity's null check also treats a destroyed overlay as missing, so a new host is made
             // in that case.

@@ -222,7 +222,7 @@ namespace Tweaks.DebugStuff
                 }
                 if (!Config.ConfigManager.DebugOptionsEnabled)
                     return;
-                if (!Config.ConfigManager.Get(enabled) || !Config.ConfigManager.Get(shortcut).IsDown() ||
+                if (!Config.ConfigManager.Get(RemoteOperationDrone.enabled) || !Config.ConfigManager.Get(shortcut).IsDown() ||
                     !NetworkServer.active || Run.instance == null || NetworkUser.readOnlyInstancesList.Count != 1) return;
                 LocalUser user = LocalUserManager.GetFirstLocalUser();
                 CharacterBody body = user?.cachedBody;

@@ -74,7 +74,7 @@ namespace Tweaks.Interactables
                 get
                 {
                     RefreshEncounter();
-                    return ConfigManager.Get(enabled) && Owner && Owner.isCharging && BossBonusReady(phase,Defeated,extraSeen,extraDefeated);
+                    return ConfigManager.Get(Teleporter.enabled) && Owner && Owner.isCharging && BossBonusReady(phase,Defeated,extraSeen,extraDefeated);
                 }
             }
             void RefreshEncounter()
@@ -150,7 +150,7 @@ namespace Tweaks.Interactables
             {
                 if(!Zone)return;
                 RefreshEncounter();
-                bool active=ConfigManager.Get(enabled);
+                bool active=ConfigManager.Get(Teleporter.enabled);
                 Zone.baseRadius=active?ConfigManager.Get(radius):OriginalRadius;
                 // Outside the normal phase the zone's current duration is kept, so overcharge
                 // states keep their own timing. This runs on every update, so setting changes

@@ -19,7 +19,7 @@ internal static class QoLChests
     {
         range = ConfigManager.Bind(Section, "Glow Range (m)", 100f, new ConfigDescription(
             "Maximum distance from your character at which QoL Chests highlights interactables.",
-            new AcceptableValueRange<float>(0f, 1000f)), syncWithServer: true);
+            new AcceptableValueRange<float>(0f, 1000f)));
         disableWhileBlind = ConfigManager.BindBool(Section, "Disable Glow While Blind", true,
             "Hide QoL Chests highlights while you have Hex of Blindness or the Blinded status.", synced: true);
         RoR2Application.onLoad += Install;

@@ -124,7 +124,7 @@ namespace Tweaks.Others
         /// protection. Both the cooldown buff and the cooldown deadline block it, because the buff
         /// exists only when cooldown &gt; 0.
         /// </summary>
-        private static bool Eligible(CharacterBody body)
+        internal static bool Eligible(CharacterBody body)
         {
             if (!body || ShieldMechanics.DisablesOneShotProtection(body)) return false;
             if (!body.hasOneShotProtection || !installed || !ConfigManager.Get<bool>(enabled)) return body.hasOneShotProtection;

@@ -50,7 +50,7 @@ namespace Tweaks.Stages
                     DirectorPlacementRule rule = new DirectorPlacementRule { placementMode = DirectorPlacementRule.PlacementMode.Random };
                     GameObject spawned = DirectorCore.instance.TrySpawnObject(new DirectorSpawnRequest(card, rule, rng));
                     if (!spawned) continue;
-                    Tweaks.DebugStuff.InteractablePlacementEditor.Register(spawned, settings.Name, settings.Enabled.Definition.Section, validatedMap: true);
+                    Tweaks.DebugStuff.InteractablePlacementEditor.Register(spawned, settings.Name, settings.Enabled.Definition.Section, alreadySpawned: true);
                     return;
                 }
                 RaldaLio.Log.Warning("Stage 1 Concept Reliquary: no valid director placement found after 32 attempts.");

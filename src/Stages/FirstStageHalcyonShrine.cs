@@ -86,7 +86,7 @@ namespace Tweaks.Stages
                     DirectorPlacementRule rule = new DirectorPlacementRule { placementMode = DirectorPlacementRule.PlacementMode.Random };
                     GameObject spawned = DirectorCore.instance.TrySpawnObject(new DirectorSpawnRequest(card, rule, pending.Rng));
                     if (!spawned) continue;
-                    Tweaks.DebugStuff.InteractablePlacementEditor.Register(spawned, settings.Name, settings.Enabled.Definition.Section, validatedMap: true);
+                    Tweaks.DebugStuff.InteractablePlacementEditor.Register(spawned, settings.Name, settings.Enabled.Definition.Section, alreadySpawned: true);
                     RaldaLio.Log.Info("Stage feature spawned Halcyon Shrine on " + director.gameObject.scene.name + " at " + spawned.transform.position);
                     return;
                 }

@@ -40,7 +40,7 @@ internal static class AurelioniteFragmentSpawnHelper
         return value;
     }
 
-    static void Spawn(Settings settings, Xoroshiro128Plus rng)
+    internal static void Spawn(Settings settings, Xoroshiro128Plus rng)
     {
         if (!StageFeatureSpawnHelper.ExpansionEnabled("RoR2/DLC2/Common/DLC2.asset")) return;
         GameObject prefab = StageFeatureSpawnHelper.LoadPrefab("RoR2/DLC2/ShrineHalcyonite.prefab");

@@ -463,8 +463,8 @@ internal static class Artificer
     {
         SurvivorSettings.Skill bar = p.Skill;
         object sample = bar.Sample;
-        // Flamethrower and Ion Surge are bound with requireAll set.
-        bar.Bind(requireAll: p.Index is 6 or 7);
+        // Flamethrower and Ion Surge are bound as explosive.
+        bar.Bind(explosive: p.Index is 6 or 7);
         if (p.Index <= 5)
         {
             p.Projectile = SurvivorSettings.Read(sample, "projectilePrefab") as GameObject;
@@ -506,7 +506,7 @@ internal static class Artificer
             // gives ceil(14) = 14 ticks, so a total of 20 becomes about 142.9% per tick.
             int nativeTicks = Math.Max(1, (int)Math.Ceiling(native * frequency));
             bar.BindDamage(SurvivorSettings.Value(sample, "totalDamageCoefficient", 0f) / nativeTicks * 100f,
-                radius: 100f, proc: proc, agile: true);
+                defaultPercent: 100f, nativeProc: proc, periodic: true);
             bar.Duration = SurvivorSettings.Float(bar.Section, "Duration", 3f, native,
                 "Flamethrower duration in seconds.", 0.001f);
             // The vanilla tick count has one more than nativeTicks because ticks are counted at

@@ -334,8 +334,8 @@ namespace Tweaks.Survivors
         {
             var skill = p.Skill;
             int i = p.Index;
-            skill.Bind(cooldown: i >= 5 ? 6f : (float?)null, unlimitedStock: i >= 2 && i <= 4 ? true : (bool?)null, agile: false, rechargeGroups: 1,
-                overrideCooldownAnimations: i >= 2 && i <= 4 ? false : (bool?)null);
+            skill.Bind(changedCooldown: i >= 5 ? 6f : (float?)null, changedAgile: i >= 2 && i <= 4 ? true : (bool?)null, explosive: false, nativeProc: 1,
+                changedCombat: i >= 2 && i <= 4 ? false : (bool?)null);
             float damage = SurvivorSettings.Value(skill.Sample, i == 4 ? "blastAttackDamageCoefficient" : "damageCoefficient", 1f) * 100f;
             float proc = SurvivorSettings.Value(skill.Sample, i == 4 ? "blastAttackProcCoefficient" : "procCoefficient", 1f);
             // The shiv's proc coefficient is read from its projectile's controller, which
@@ -635,8 +635,8 @@ namespace Tweaks.Survivors
             switch (f)
             {
                 case SurvivorSettings.AreaFalloff.Linear: return BlastAttack.FalloffModel.Linear;
-                case SurvivorSettings.AreaFalloff.HalfLinear: return BlastAttack.FalloffModel.SmallLinear;
-                case SurvivorSettings.AreaFalloff.QuarterLinear: return BlastAttack.FalloffModel.VeryShortLinear;
+                case SurvivorSettings.AreaFalloff.HalfLinear: return BlastAttack.FalloffModel.HalfLinear;
+                case SurvivorSettings.AreaFalloff.QuarterLinear: return BlastAttack.FalloffModel.QuarterLinear;
                 case SurvivorSettings.AreaFalloff.SweetSpot: return BlastAttack.FalloffModel.SweetSpot;
                 default: return BlastAttack.FalloffModel.None;
             }
@@ -760,7 +760,7 @@ namespace Tweaks.Survivors
             // original callback back even when Fire throws.
             __instance.hitCallback = (BulletAttack attack, ref BulletAttack.BulletHit hit) =>
             {
-                HurtBox hitBox = hit.hurtBox ? hit.hurtBox : hit.hitHurtBox;
+                HurtBox hitBox = hit.hitHurtBox;
                 HealthComponent target = hitBox ? hitBox.healthComponent : hit.entityObject ? hit.entityObject.GetComponent<HealthComponent>() : null;
                 bool enemy = target && TeamComponent.GetObjectTeam(target.gameObject) != TeamComponent.GetObjectTeam(attack.owner);
                 bool countTarget = enemy && context.Targets.Add(target);

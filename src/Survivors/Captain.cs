@@ -292,8 +292,7 @@ namespace Tweaks.Survivors
                 prefix == null ? null : new HarmonyMethod(typeof(Captain), prefix),
                 postfix == null ? null : new HarmonyMethod(typeof(Captain), postfix),
                 null,
-                finalizer == null ? null : new HarmonyMethod(typeof(Captain), finalizer),
-                null);
+                finalizer == null ? null : new HarmonyMethod(typeof(Captain), finalizer));
         }
         static void Hook(Type type)
         {

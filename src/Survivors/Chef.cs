@@ -263,7 +263,7 @@ namespace Tweaks.Survivors {
    // This method may be absent, so its patch is optional. When present, AfterProjectile runs twice
    // per projectile, and its work has to be repeatable.
    var initialised=typeof(ProjectileController).GetMethod("DispatchOnInitialized",BindingFlags.Instance|BindingFlags.Public|BindingFlags.NonPublic);
-   if(initialised!=null)harmony.Patch(initialised,null,new HarmonyMethod(typeof(Chef),"AfterProjectile"),null,null,null);
+   if(initialised!=null)harmony.Patch(initialised,null,new HarmonyMethod(typeof(Chef),"AfterProjectile"),null,null);
    Patch(typeof(OverlapAttack),"Fire",prefix:"BeforeOverlap",postfix:"AfterOverlap",args:new[]{typeof(List<HurtBox>)});
    Patch(typeof(BulletAttack),"Fire",prefix:"BeforeBullet",args:Type.EmptyTypes);
    Patch(typeof(BlastAttack),"Fire",prefix:"BeforeBlast",args:Type.EmptyTypes);

@@ -552,7 +552,7 @@ namespace Tweaks.Survivors
             if (active.GetType().Name.StartsWith("DeathState", StringComparison.Ordinal)) { var body = __instance.attacker ? __instance.attacker.GetComponent<CharacterBody>() : null; if (body) __instance.baseDamage = body.damage * F(p, "Explosion Damage (%)") / 100f; if (p.Skill.Area != null) __instance.falloffModel = Area(ConfigManager.Get(p.Skill.Area)); }
             if (p.NativeDamage > 0f) __instance.baseDamage *= ConfigManager.Get(p.Skill.Damage) / p.NativeDamage;
         }
-        private static BlastAttack.FalloffModel Area(SurvivorSettings.AreaFalloff v) => v == SurvivorSettings.AreaFalloff.Linear ? BlastAttack.FalloffModel.Linear : v == SurvivorSettings.AreaFalloff.SweetSpot ? BlastAttack.FalloffModel.SweetSpot : v == SurvivorSettings.AreaFalloff.HalfLinear ? BlastAttack.FalloffModel.BackHalf : v == SurvivorSettings.AreaFalloff.QuarterLinear ? BlastAttack.FalloffModel.SharpTail : BlastAttack.FalloffModel.None;
+        private static BlastAttack.FalloffModel Area(SurvivorSettings.AreaFalloff v) => v == SurvivorSettings.AreaFalloff.Linear ? BlastAttack.FalloffModel.Linear : v == SurvivorSettings.AreaFalloff.SweetSpot ? BlastAttack.FalloffModel.SweetSpot : v == SurvivorSettings.AreaFalloff.HalfLinear ? BlastAttack.FalloffModel.HalfLinear : v == SurvivorSettings.AreaFalloff.QuarterLinear ? BlastAttack.FalloffModel.QuarterLinear : BlastAttack.FalloffModel.None;
         private static bool BeforeTransmute(Component __instance, UnityEngine.GameObject __0)
         {
             // Runs only on the server, for loose pickups hit by a Drifter-owned projectile.

@@ -233,7 +233,7 @@ internal static class Huntress
     static void BindSkill(SurvivorSettings.Skill s, int index)
     {
         s.Bind(index == 3 ? 4.5f : index == 4 ? 6f : (float?)null, index == 3 ? 1 : null, index is 2 or 3 or 4 ? true : null,
-            duration: index is 4 or 5 ? "duration" : null, orbs: index == 3 ? 1 : null);
+            durationField: index is 4 or 5 ? "duration" : null, nativeConsumeOverride: index == 3 ? 1 : null);
         if (index < 2)
         {
             s.BindDamage(SurvivorSettings.Value(s.Sample, "orbDamageCoefficient") * 100f, index == 0 ? 170f : null,

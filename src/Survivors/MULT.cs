@@ -242,7 +242,7 @@ internal static class MULT {
         // Retool's stance-swap state is patched separately below, because its scope comes from
         // ToolbotStanceSwap rather than from the activation state.
         skill.Bind(index switch { 2 => 2f, _ => null }, null, index is 3 or 5 or 6 ? true : null,
-            duration: index == 5 ? "baseDuration" : null);
+            durationField: index == 5 ? "baseDuration" : null);
         if (index <= 5) {
             // Power-Saw's coefficients are per second. Dividing by the fire frequency gives a
             // per-tick value. For example, 10 per second at 5 ticks per second gives 2 per tick.

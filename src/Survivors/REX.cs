@@ -380,7 +380,7 @@ namespace Tweaks.Survivors {
             baseFlowers = SurvivorSettings.Int(section, "Base Flowers", 2, 2, "Flowers that can be active at base. Each extra utility stock adds one flower.", 0);
             maxFlowers = ConfigManager.Bind(section, "Maximum Flowers", 3, new ConfigDescription("Absolute maximum active flowers per player. Vanilla: No absolute maximum.", new AcceptableValueRange<int>(0, int.MaxValue)));
             // Largest finite range among the flower's skill drivers; 60 if none.
-            float aiRange = master.GetComponents<RoR2.CharacterAI.AISkillDriver>().Where(d => d.skillSlot != RoR2.CharacterAI.SkillSlot.None && !float.IsInfinity(d.maxDistance)).Select(d => d.maxDistance).DefaultIfEmpty(60).Max();
+            float aiRange = master.GetComponents<RoR2.CharacterAI.AISkillDriver>().Where(d => d.skillSlot != RoR2.SkillSlot.None && !float.IsInfinity(d.maxDistance)).Select(d => d.maxDistance).DefaultIfEmpty(60).Max();
             flowerRange = SurvivorSettings.Float(section, "Flower Range", 90f, aiRange, "Maximum range at which flowers attack, in metres.", 0f);
             var prefabTurret = prefabBody.GetComponent(Native("TurretTracking"));
             teleportRange = SurvivorSettings.Float(section, "Teleport Range", 80f, SurvivorSettings.Value(prefabTurret, "maxTrackingDisance", 20f), "Maximum distance to target a flower for teleportation, in metres.", 0f);
@@ -727,7 +727,7 @@ namespace Tweaks.Survivors {
             // outright.
             deployable.onUndeploy ??= new(); deployable.onUndeploy.AddListener(() => { if (flower && flower.GetBody() && flower.GetBody().healthComponent.alive) flower.TrueKill(); });
             var body = flower.GetBody(); if (body) { ApplyBody(body); body.MarkAllStatsDirty(); }
-            foreach (var driver in flower.GetComponents<RoR2.CharacterAI.AISkillDriver>()) if (driver.skillSlot != RoR2.CharacterAI.SkillSlot.None) driver.maxDistance = ConfigManager.Get<float>(flowerRange);
+            foreach (var driver in flower.GetComponents<RoR2.CharacterAI.AISkillDriver>()) if (driver.skillSlot != RoR2.SkillSlot.None) driver.maxDistance = ConfigManager.Get<float>(flowerRange);
         }
         private static void BeforeFlowerShot(EntityState __instance, out Scope __state) {
             __state = new() { Previous = activeState };
@@ -1068,7 +1068,7 @@ namespace Tweaks.Survivors {
         }
         private static void ScaleRadius(GameObject obj, float scale) { var group = obj.GetComponent<HitBoxGroup>(); if (group) foreach (var box in group.hitBoxes) if (box) box.transform.localScale *= scale; }
         private static float RadiusOf(GameObject obj) { var group = obj.GetComponent<HitBoxGroup>(); if (!group || group.hitBoxes.Length == 0) throw new MissingMemberException("REX area hitbox unavailable."); var box = group.hitBoxes[0]; var sphere = box.GetComponent<SphereCollider>(); if (sphere) return sphere.radius * box.transform.lossyScale.x; var boxCollider = box.GetComponent<BoxCollider>(); if (boxCollider) return boxCollider.size.x * box.transform.lossyScale.x * .5f; var capsule = box.GetComponent<CapsuleCollider>(); return capsule ? capsule.radius * box.transform.lossyScale.x : box.transform.lossyScale.x * .5f; }
-        private static RoR2.BlastAttack.FalloffModel Area(SurvivorSettings.AreaFalloff value) => value == SurvivorSettings.AreaFalloff.Linear ? RoR2.BlastAttack.FalloffModel.Linear : value == SurvivorSettings.AreaFalloff.HalfLinear ? RoR2.BlastAttack.FalloffModel.SharpDropoff : value == SurvivorSettings.AreaFalloff.QuarterLinear ? RoR2.BlastAttack.FalloffModel.LinearSteep : value == SurvivorSettings.AreaFalloff.SweetSpot ? RoR2.BlastAttack.FalloffModel.SweetSpot : RoR2.BlastAttack.FalloffModel.None;
+        private static RoR2.BlastAttack.FalloffModel Area(SurvivorSettings.AreaFalloff value) => value == SurvivorSettings.AreaFalloff.Linear ? RoR2.BlastAttack.FalloffModel.Linear : value == SurvivorSettings.AreaFalloff.HalfLinear ? RoR2.BlastAttack.FalloffModel.HalfLinear : value == SurvivorSettings.AreaFalloff.QuarterLinear ? RoR2.BlastAttack.FalloffModel.QuarterLinear : value == SurvivorSettings.AreaFalloff.SweetSpot ? RoR2.BlastAttack.FalloffModel.SweetSpot : RoR2.BlastAttack.FalloffModel.None;
         /// <summary>
         /// Remembers the enemy hit by Bramble Volley so the next heal orb can scale to that enemy.
         /// </summary>

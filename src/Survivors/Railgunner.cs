@@ -224,7 +224,7 @@ namespace Tweaks.Survivors
                 int original = skill.Definition.baseMaxStock; skill.Definition.baseMaxStock = 1; ConfigEntry<int> entry = Int(skill.Section, "Base Stocks", 1, 1, "Maximum number of stocks.");
                 if (original >= 100000 && entry.Value == Math.Min(original, 1000000)) entry.Value = 1;
             }
-            skill.Bind(canCancel: i is 3 or 4 ? true : null, sprint: false, jump: false, agile: false, keywords: null, generic: false, damageMultiplier: 1f, stockToConsume: i is 1 ? 1 : null);
+            skill.Bind(changedAgile: i is 3 or 4 ? true : null, explosive: false, damage: false, interval: false, durationField: null, area: false, nativeProc: 1f, nativeConsumeOverride: i is 1 ? 1 : null);
             if (i is not 4) skill.BindDamage(Number(skill.Sample, "damageCoefficient", 1) * 100, i == 3 ? 50f : i == 6 ? 2000f : null, Number(skill.Sample, "procCoefficient", 1), false, i == 3 ? 0.1f : null);
             if (i is 0 or 3 or 4)
             {
@@ -252,7 +252,7 @@ namespace Tweaks.Survivors
                 if (i is 3) { p.SelfDamage = Bool(skill.Section, "Can Damage Self", false, false, "Allow Concussion Device to damage its owner. Disabled preserves the launch force while preventing self-damage and self-hit procs."); p.NativeInputForce = Number(skill.Sample, "force"); p.NativeForce = p.NativeInputForce > 0 ? p.NativeInputForce : explosion ? Vector3.Distance(explosion.bonusBlastForce, Vector3.zero) : 0; p.Push = Float(skill.Section, "Push Force", p.NativeForce, p.NativeForce, "Force applied by the concussion blast."); }
                 BuffWard ward = p.ProjectileFamily.SelectMany(g => g.GetComponentsInChildren<BuffWard>(true)).FirstOrDefault();
                 p.NativeRadius = i == 4 && ward ? ward.radius : explosion ? explosion.blastRadius : 0; skill.Radius = Float(skill.Section, "AOE Radius", p.NativeRadius, p.NativeRadius, "Area radius in metres.");
-                skill.Area = ConfigManager.Bind(skill.Section, "AOE Damage Falloff", i == 3 ? AreaFalloff.Constant : explosion ? (AreaFalloff)Enum.Parse(typeof(AreaFalloff), explosion.falloffModel.ToString()) : AreaFalloff.None, "Damage falloff from the centre of the area. Vanilla: " + (explosion ? explosion.falloffModel.ToString() : "None") + ".");
+                skill.Area = ConfigManager.Bind(skill.Section, "AOE Damage Falloff", i == 3 ? AreaFalloff.None : explosion ? (AreaFalloff)Enum.Parse(typeof(AreaFalloff), explosion.falloffModel.ToString()) : AreaFalloff.None, "Damage falloff from the centre of the area. Vanilla: " + (explosion ? explosion.falloffModel.ToString() : "None") + ".");
                 if (i is 4)
                 {
                     float duration = ward && ward.expires ? ward.expireDuration : 8; skill.Duration = Float(skill.Section, "AOE Duration", duration, duration, "Field duration in seconds. -1 lasts until it is removed.", -1);

@@ -68,7 +68,7 @@ internal static class SurvivorSettings
         }
 
         internal void Bind(float? changedCooldown = null, int? changedStocks = null, bool? changedAgile = null,
-            bool explosive = false, bool damage = true, bool interval = false, string durationField = null,
+            bool explosive = false, bool damage = false, bool interval = false, string durationField = null,
             bool area = false, float nativeProc = 1f, int? nativeConsumeOverride = null,
             bool? changedCombat = null)
         {
@@ -199,7 +199,7 @@ internal static class SurvivorSettings
             SetKeyword("KEYWORD_AGILE", autoSprintManaged ? !nativeCancelSprintOnUse && !nativeCancelSkillOnSprint : allowAgile);
         }
 
-        internal void SetKeyword(string token, bool enabled)
+        internal void SetKeyword(string token, bool enabled = true)
         {
             if (!Loaded || string.IsNullOrEmpty(token)) return;
             IEnumerable<string> current = Definition.keywordTokens ?? [];
@@ -496,7 +496,7 @@ internal static class SurvivorSettings
         ConfigManager.Bind(section, key, value, new ConfigDescription(description + " Vanilla: " + vanilla + ".",
             new AcceptableValueRange<int>(minimum, 1000000)));
 
-    internal static ConfigEntry<bool> Bool(string section, string key, bool value, bool vanilla, string description) =>
+    internal static ConfigEntry<bool> Bool(string section, string key, bool value, bool vanilla = false, string description = "") =>
         ConfigManager.BindBool(section, key, value, description + " Vanilla: " + (vanilla ? "True" : "False") + ".");
 
     /// <summary>
@@ -538,7 +538,7 @@ internal static class SurvivorSettings
         return int.TryParse(value, out int stocks) ? Math.Max(0, Math.Min(maximum, stocks)) : Math.Min(maximum, fallback);
     }
 
-    internal static int Reload(string value, int maximum, int fallback)
+    internal static int Reload(string value, int maximum, int fallback = 0)
     {
         // Null means Vanilla. Percentages are clamped to 0 through 100 and floored, so 50% of 3
         // gives 1.
@@ -552,7 +552,7 @@ internal static class SurvivorSettings
     internal static string Damage(string text) => "<style=cIsDamage>" + text + "</style>";
     internal static string Utility(string text) => "<style=cIsUtility>" + text + "</style>";
 
-    internal static string DamageText(float percent, float interval, bool periodic)
+    internal static string DamageText(float percent, float interval = 0f, bool periodic = true)
     {
         // Non-periodic damage, or a zero interval, is shown as a plain percent. Otherwise 50%
         // every 0.25 seconds reads as 200% per second.

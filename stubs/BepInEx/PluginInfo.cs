@@ -9,7 +9,5 @@ namespace BepInEx
         public IEnumerable<BepInDependency> Dependencies { get; set; }
         public string Location { get; set; }
         public BaseUnityPlugin Instance { get; set; }
-
-        public override string ToString() => $"{Metadata?.Name} {Metadata?.Version}";
     }
 }

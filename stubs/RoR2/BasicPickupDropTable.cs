@@ -16,6 +16,10 @@ namespace RoR2
         public float voidBossWeight;
         private readonly WeightedSelection<UniquePickup> selector = new WeightedSelection<UniquePickup>();
 
+        public void RegenerateDropTable(Run run)
+        {
+        }
+
         public override int GetPickupCount() => selector.Count;
 
         public override UniquePickup GeneratePickupPreReplacement(Xoroshiro128Plus rng) => selector.Count == 0 ? UniquePickup.none : selector.Evaluate(rng.nextNormalizedFloat);

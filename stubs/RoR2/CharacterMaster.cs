@@ -47,6 +47,7 @@ namespace RoR2
 
         public Inventory inventory => GetComponent<Inventory>();
         public PlayerCharacterMasterController playerCharacterMasterController => GetComponent<PlayerCharacterMasterController>();
+        public MinionOwnership minionOwnership => GetComponent<MinionOwnership>();
         public TeamIndex teamIndex { get; set; }
         public Loadout loadout { get; } = new Loadout();
         public bool hasBody => bodyInstanceObject;

@@ -31,6 +31,7 @@ namespace RoR2
             }
         }
 
+        public static ResourceAvailability availability;
         public static Dictionary<PickupIndex, List<RecipeEntry>> resultToRecipeSearchTable = new Dictionary<PickupIndex, List<RecipeEntry>>();
         public static Dictionary<PickupIndex, List<RecipeEntry>> pickupToIngredientSearchTable = new Dictionary<PickupIndex, List<RecipeEntry>>();
         private static List<RecipeEntry> allRecipes = new List<RecipeEntry>();

@@ -13,7 +13,7 @@ namespace RoR2
 
         public string skillName;
         [SerializeField]
-        private SkillFamily _skillFamily;
+        internal SkillFamily _skillFamily;
         public SkillDef baseSkill;
         public bool hideInCharacterSelect;
         public int maxStock = 1;

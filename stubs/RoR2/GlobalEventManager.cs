@@ -14,7 +14,7 @@ namespace RoR2
         public static event Action<DamageReport, float> onServerCharacterExecuted;
         public static Action<CharacterBody, PickupIndex, int> onCharacterPickupItem;
 
-        private void OnEnable()
+        public GlobalEventManager()
         {
             instance = this;
         }

@@ -9,5 +9,6 @@ namespace RoR2
         public CharacterMaster cachedMaster;
         public CharacterBody cachedBody;
         public MPEventSystem eventSystem;
+        public UserProfile userProfile;
     }
 }

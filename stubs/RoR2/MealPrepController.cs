@@ -6,6 +6,7 @@ namespace RoR2
     public class MealPrepController : NetworkBehaviour
     {
         public CraftingController craftingController;
+        private EntityStateMachine esm;
 
         private bool IsAffordable(PickupIndex[] itemsToTake, CharacterBody body) => true;
 

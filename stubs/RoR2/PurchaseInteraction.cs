@@ -91,6 +91,10 @@ namespace RoR2
         {
         }
 
+        private void OnDestroy()
+        {
+        }
+
         public static void CreateItemTakenOrb(Vector3 effectOrigin, GameObject targetObject, ItemIndex itemIndex)
         {
         }

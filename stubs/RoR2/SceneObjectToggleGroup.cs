@@ -1,4 +1,4 @@
-// Stand-in for the game's RoR2.SceneObjectToggleGroup: plain values; Generate turns nothing on or off.
+// Stand-in for the game's RoR2.SceneObjectToggleGroup and GameObjectToggleGroup: plain values; Generate turns nothing on or off.
 using UnityEngine;
 using UnityEngine.Networking;
 
@@ -6,6 +6,7 @@ namespace RoR2
 {
     public class SceneObjectToggleGroup : NetworkBehaviour
     {
+        public GameObjectToggleGroup[] toggleGroups = new GameObjectToggleGroup[0];
         private GameObject[] allToggleableObjects = new GameObject[0];
         private bool[] activations = new bool[0];
 
@@ -16,4 +17,7 @@ namespace RoR2
 
         public void Generate() => activations = new bool[allToggleableObjects.Length];
     }
+
+    [System.Serializable]
+    public struct GameObjectToggleGroup { public GameObject[] objects; public int minEnabled; public int maxEnabled; }
 }

@@ -58,6 +58,7 @@ namespace UnityEngine
 
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
         public Component GetComponent(Type type) => components.FirstOrDefault(type.IsInstanceOfType);
+        public Component GetComponent(string type) => components.FirstOrDefault(c => c.GetType().Name == type);
         public bool TryGetComponent<T>(out T component) => (component = GetComponent<T>()) != null;
         public T[] GetComponents<T>() => components.OfType<T>().ToArray();
         public Component[] GetComponents(Type type) => components.Where(type.IsInstanceOfType).ToArray();

@@ -132,8 +132,8 @@ internal static class CommonItemSupport {
     /// Each name gets its own Harmony id under a shared prefix.
     /// </summary>
     internal static Harmony Harmony(string name) => new Harmony("quameTia.sybeVia.Common." + name);
-    internal static void Patch(Harmony h, Type type, string name, Type owner, string prefix = null, string postfix = null, string transpiler = null, Type[] args = null) {
-        var m = args == null ? ReflectionTools.Method(type, name) : ReflectionTools.Method(type, name, args);
+    internal static void Patch(Harmony h, Type type, string name, Type owner, string prefix = null, string postfix = null, string transpiler = null, Type[] parameters = null) {
+        var m = parameters == null ? ReflectionTools.Method(type, name) : ReflectionTools.Method(type, name, parameters);
         // A missing target throws instead of being skipped, so a changed game method shows up at
         // once.
         if (m == null) throw new MissingMethodException(type.FullName, name);
@@ -266,8 +266,8 @@ internal static class CommonItemSupport {
     private static bool Disabled(Inventory inventory, ItemIndex item) => itemDisabled != null && itemDisabled.ReturnType == typeof(bool)
         ? (bool)itemDisabled.Invoke(inventory, new object[] { item })
         : TotalHeld(inventory, item) > 0 && inventory.GetItemCountEffective(item) <= 0;
-    private static readonly MemberInfo rentalFlag = ReflectionTools.Field(typeof(UniquePickup), "isRental") ?? ReflectionTools.Property(typeof(UniquePickup), "isRental");
-    private static readonly MemberInfo rentalPermission = ReflectionTools.Field(typeof(PickupPickerController), "canUseRentalItems") ?? ReflectionTools.Property(typeof(PickupPickerController), "canUseRentalItems");
+    private static readonly MemberInfo rentalFlag = (MemberInfo)ReflectionTools.Field(typeof(UniquePickup), "isRental") ?? ReflectionTools.Property(typeof(UniquePickup), "isRental");
+    private static readonly MemberInfo rentalPermission = (MemberInfo)ReflectionTools.Field(typeof(PickupPickerController), "canUseRentalItems") ?? ReflectionTools.Property(typeof(PickupPickerController), "canUseRentalItems");
     private static void ScrapMenu(PickupPickerController __instance, Interactor activator, ref List<PickupPickerController.Option> __result) {
         if (__result == null || !__instance.GetComponent<ScrapperController>() || !activator) return;
         var body = activator.GetComponent<CharacterBody>();

@@ -32,7 +32,7 @@ namespace Tweaks.Items.Common {
 				new HarmonyMethod(typeof(TriTipDagger), nameof(Before)), null, null,
 				new HarmonyMethod(typeof(TriTipDagger), nameof(Finish)));
 			CommonItemSupport.Patch(harmony, typeof(DotController), nameof(DotController.InflictDot),
-				typeof(TriTipDagger), nameof(Dot), null, null, typeof(InflictDotInfo).MakeByRefType());
+				typeof(TriTipDagger), nameof(Dot), null, null, new[] { typeof(InflictDotInfo).MakeByRefType() });
 			settings.Describe("ITEM_BLEEDONHIT_DESC", () =>
 				"Gain a <style=cIsDamage>" + ConfigManager.Get(chance) + "%</style> <style=cStack>(+" +
 				ConfigManager.Get(chanceStack) + "% per stack)</style> chance on hit to <style=cIsDamage>bleed</style> for <style=cIsUtility>" +

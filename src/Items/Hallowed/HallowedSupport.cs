@@ -128,7 +128,7 @@ namespace Tweaks.Items.Hallowed
         /// The vanilla value is read from the static field now. NaN, infinite and negative values
         /// register nothing.
         /// </summary>
-        internal void StaticField(string declaring, string fieldName, string[] readers)
+        internal void StaticField(string declaring, string fieldName, params string[] readers)
         {
             var owner = typeof(CharacterBody).Assembly.GetType(declaring);
             var field = owner == null ? null : ReflectionTools.Field(owner, fieldName);

@@ -59,7 +59,7 @@ namespace Tweaks.Items.Lunar
 		/// any other opcode. The operand may be a LocalBuilder, a LocalVariableInfo or a plain
 		/// number.
 		/// </summary>
-		internal static int LocalIndex(CodeInstruction i, bool store)
+		internal static int LocalIndex(CodeInstruction i, bool store = false)
 		{
 			if (i.opcode == (store ? OpCodes.Stloc_0 : OpCodes.Ldloc_0)) return 0;
 			if (i.opcode == (store ? OpCodes.Stloc_1 : OpCodes.Ldloc_1)) return 1;

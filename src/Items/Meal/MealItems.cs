@@ -92,9 +92,9 @@ namespace Tweaks.Items.Meal {
             c.Number("Trigger Chance (%)", 10f,
                 "Base proc chance, before the native reduction for active wyrms.");
             v.Literal("RoR2.Items.WyrmOnHitBehavior", "SolveForProcChance",
-                10f, () => v.F("Trigger Chance (%)"), index: 0);
+                10f, () => v.F("Trigger Chance (%)"), occurrence: 0);
             v.Literal("RoR2.Items.WyrmOnHitBehavior", "SolveForProcChance",
-                10f, () => v.F("Trigger Chance (%)"), index: 1);
+                10f, () => v.F("Trigger Chance (%)"), occurrence: 1);
             c.Literal("RoR2.Items.WyrmOnHitBehavior", "TryFire",
                 10f, "Wyrm Duration", 1f, 0);
             c.Literal("RoR2.Items.WyrmOnHitBehavior", "TryFire",
@@ -236,7 +236,7 @@ namespace Tweaks.Items.Lunar {
 
             Uncommon.UncommonItemSupport.Harmony.Patch(ReflectionTools.Method(
                 typeof(HealthComponent), nameof(HealthComponent.Heal),
-                typeof(float), typeof(ProcChainMask), typeof(bool)), null, null,
+                new[] { typeof(float), typeof(ProcChainMask), typeof(bool) }), null, null,
                 new HarmonyMethod(typeof(Corpsebloom), nameof(Healing)));
             Type repeatType = typeof(CharacterBody).Assembly.GetType(Repeat);
             Uncommon.UncommonItemSupport.Harmony.Patch(ReflectionTools.Method(
@@ -247,7 +247,7 @@ namespace Tweaks.Items.Lunar {
             c.Values.Literal(Repeat, "FixedUpdate", .2f,
                 () => Mathf.Max(.001f, c.Values.F("Healing Interval")));
             c.Values.Literal(Repeat, "FixedUpdate", .2f,
-                () => Mathf.Max(.001f, c.Values.F("Healing Interval")), index: 1);
+                () => Mathf.Max(.001f, c.Values.F("Healing Interval")), occurrence: 1);
         }
         /// <summary>
         /// Treats native - 1 as the stack count. For example, native 3 gives 2 stacks, so 1 + Total

@@ -16,16 +16,16 @@ namespace Tweaks.Items.Uncommon {
 			const int max = int.MaxValue;
 			// Vanilla stores damage as a coefficient, so the percentage is divided by 100: 240%
 			// becomes 2.4.
-			c.Literal("RoR2.Items.DroneDynamiteBehaviour", "FixedUpdate", 2.4f, () => c.F("Damage (%)") / 100f, lower: 0, upper: max);
+			c.Literal("RoR2.Items.DroneDynamiteBehaviour", "FixedUpdate", 2.4f, () => c.F("Damage (%)") / 100f, occurrence: 0, window: max);
 			// "Damage (%) Per Stack" is the per-stack half of the Pair. A value of 120 becomes 1.2
 			// in place of 0.85.
-			c.Literal("RoR2.Items.DroneDynamiteBehaviour", "FixedUpdate", 0.85f, () => c.F("Damage (%) Per Stack") / 100f, lower: 0, upper: max);
-			c.Literal("RoR2.Items.DroneDynamiteBehaviour", "FixedUpdate", 10f, () => c.F("Cooldown"), lower: 0, upper: max);
-			c.Literal("RoR2.Items.DroneDynamiteBehaviour", "FixedUpdate", 0.25f, () => c.F("Search Interval"), lower: 0, upper: max);
-			// The same 0.25 constant is bound a second time with lower 1. Both entries read Search
+			c.Literal("RoR2.Items.DroneDynamiteBehaviour", "FixedUpdate", 0.85f, () => c.F("Damage (%) Per Stack") / 100f, occurrence: 0, window: max);
+			c.Literal("RoR2.Items.DroneDynamiteBehaviour", "FixedUpdate", 10f, () => c.F("Cooldown"), occurrence: 0, window: max);
+			c.Literal("RoR2.Items.DroneDynamiteBehaviour", "FixedUpdate", 0.25f, () => c.F("Search Interval"), occurrence: 0, window: max);
+			// The second 0.25 constant in the method is bound too (occurrence 1). Both entries read Search
 			// Interval.
-			c.Literal("RoR2.Items.DroneDynamiteBehaviour", "FixedUpdate", 0.25f, () => c.F("Search Interval"), lower: 1, upper: max);
-			c.Literal("RoR2.Items.DroneDynamiteBehaviour", "IsEnemyNearby", 2.5f, () => c.F("Search Radius"), lower: 0, upper: max);
+			c.Literal("RoR2.Items.DroneDynamiteBehaviour", "FixedUpdate", 0.25f, () => c.F("Search Interval"), occurrence: 1, window: max);
+			c.Literal("RoR2.Items.DroneDynamiteBehaviour", "IsEnemyNearby", 2.5f, () => c.F("Search Radius"), occurrence: 0, window: max);
 			// This is deferred until the game has loaded, when the dynamite projectile in
 			// CommonAssets can be read.
 			RoR2Application.onLoad += () => UncommonProjectiles.RegisterLoaded(c, CharacterBody.CommonAssets.droneDynamiteProjectile, "DroneDynamiteDisplay");

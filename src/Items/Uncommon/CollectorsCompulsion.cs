@@ -61,7 +61,7 @@ namespace Tweaks.Items.Uncommon {
                 Finalize(typeof(GenericPickupController),"AttemptGrant","EndGrant");
                 UncommonItemSupport.Patch(typeof(BarrelInteraction),"OnInteractionBegin",typeof(CollectorsCompulsion),"BarrelBefore","BarrelAfter");
                 UncommonItemSupport.Patch(typeof(BarrelInteraction),"DropPickupIfSpeedOnPickup",typeof(CollectorsCompulsion),"NativeBarrel",null);
-                CommonItemSupport.Patch(UncommonItemSupport.Harmony,typeof(PickupDropletController),"CreatePickupDroplet",typeof(CollectorsCompulsion),"DropBefore",null,null,typeof(GenericPickupController.CreatePickupInfo),typeof(Vector3),typeof(Vector3));
+                CommonItemSupport.Patch(UncommonItemSupport.Harmony,typeof(PickupDropletController),"CreatePickupDroplet",typeof(CollectorsCompulsion),"DropBefore",null,null,new[]{typeof(GenericPickupController.CreatePickupInfo),typeof(Vector3),typeof(Vector3)});
                 // Throw here so printer detection cannot fail without notice.
                 MethodInfo printerDrop=ReflectionTools.Method(typeof(ShopTerminalBehavior),"DropPickup",new[]{typeof(bool)}); if(printerDrop==null) throw new MissingMethodException(typeof(ShopTerminalBehavior).FullName,"DropPickup(bool)");
                 UncommonItemSupport.Harmony.Patch(printerDrop,new HarmonyMethod(typeof(CollectorsCompulsion),"PrinterDropBefore"),null,null,new HarmonyMethod(typeof(CollectorsCompulsion),"PrinterDropAfter"));
@@ -69,9 +69,9 @@ namespace Tweaks.Items.Uncommon {
                 UncommonItemSupport.Harmony.Patch(drop,null,null,null,new HarmonyMethod(typeof(CollectorsCompulsion),"DropAfter"));
                 UncommonItemSupport.Patch(typeof(PickupDropletController),"CreatePickup",typeof(CollectorsCompulsion),"TransferBefore",null);
                 Finalize(typeof(PickupDropletController),"CreatePickup","TransferAfter");
-                CommonItemSupport.Patch(UncommonItemSupport.Harmony,typeof(GenericPickupController),"CreatePickup",typeof(CollectorsCompulsion),null,"Created",null,typeof(GenericPickupController.CreatePickupInfo).MakeByRefType());
+                CommonItemSupport.Patch(UncommonItemSupport.Harmony,typeof(GenericPickupController),"CreatePickup",typeof(CollectorsCompulsion),null,"Created",null,new[]{typeof(GenericPickupController.CreatePickupInfo).MakeByRefType()});
             }
-            if(c.Enabled.Value) UncommonItemSupport.Harmony.Patch(ReflectionTools.Method(typeof(CharacterBody),"RecalculateStats"),null,null,new HarmonyMethod(typeof(CollectorsCompulsion),"DurabilityIL"),null,null);
+            if(c.Enabled.Value) UncommonItemSupport.Harmony.Patch(ReflectionTools.Method(typeof(CharacterBody),"RecalculateStats"),null,null,new HarmonyMethod(typeof(CollectorsCompulsion),"DurabilityIL"),null);
             UncommonItemSupport.Ensure(); UncommonItemSupport.Stats+=Stats; UncommonItemSupport.Tick+=Sync;
             // Server only. Buffs and totals are cleared together, so Sync cannot restore counts
             // from the previous stage.
@@ -80,7 +80,7 @@ namespace Tweaks.Items.Uncommon {
             Tweaks.ModCompatibility.LookingGlassStatRegistry.RegisterItem(()=>c.Item?c.Item.itemIndex:ItemIndex.None,(master,n,text)=>{ CharacterBody b=master?master.GetBody():null; float v=b?Bonus(b,n):0; return Tweaks.ModCompatibility.LookingGlassStatRegistry.AddValue("","Current Stat Bonus",v,"%","#E5C962",""); },()=>c.Active);
             c.Text(()=>"Collecting items grants "+c.V("Stat Increase (%)","%","cIsUtility")+" to <style=cIsUtility>all stats</style>"+(c.F("Duration")<0?" for the rest of the stage":" for "+c.V("Duration","s","cIsUtility"))+"."+(c.F("Maximum Stacks")>=0?" Stacks up to "+c.F("Maximum Stacks")+" times.":"")+" Minor pickups grant "+(100-c.F("Minor Reduction (%)"))+"% of this bonus.",()=>"Collecting items grants stacking bonuses to <style=cIsUtility>all stats</style>.");
         }
-        static void Finalize(Type type,string method,string finalizer) => UncommonItemSupport.Harmony.Patch(ReflectionTools.Method(type,method),null,null,null,new HarmonyMethod(typeof(CollectorsCompulsion),finalizer),null);
+        static void Finalize(Type type,string method,string finalizer) => UncommonItemSupport.Harmony.Patch(ReflectionTools.Method(type,method),null,null,null,new HarmonyMethod(typeof(CollectorsCompulsion),finalizer));
         /// <summary>
         /// The prior category is kept in __state, and EndGrant restores it even when AttemptGrant
         /// throws. Without this, a failed or nested grant would leak its category into later

@@ -21,7 +21,7 @@ sealed class UncommonConfig{
  internal readonly Dictionary<string,ConfigEntry<bool>>Flags=new();internal Func<string,bool>ShowStat;
  internal Func<string,int,float,float>StatValue;
  internal ItemDef Item=>ItemCatalog.GetItemDef(ItemCatalog.FindItemIndex(ItemName));internal bool Active=>ConfigManager.Get(Enabled);
- internal UncommonConfig(string name,string item,bool enabled,string category="02 Uncommon"){Name=name;ItemName=item;
+ internal UncommonConfig(string name,string item,bool enabled=true,string category="02 Uncommon"){Name=name;ItemName=item;
   // Quotes and apostrophes are stripped because BepInEx rejects them in section names.
   Section=$"Items - {category} - {name.Replace("'","").Replace("\"","")}";Enabled=ConfigManager.BindStartupBool(Section,"Enabled",enabled,"Enable this item's configurable changes. Restart to apply.");
   UncommonItemSupport.Configs.Add(this);

@@ -121,7 +121,7 @@ internal static class UncommonNative
         installed.Add(target);
     }
     internal static void AddCount(UncommonConfig c, string type, string method, string item, float native, ConfigEntry<float> first, ConfigEntry<float> extra, float unit) => Add(type, method, new() { Config = c, Item = item, Native = native, First = first, Extra = extra, Unit = unit, Count = true });
-    internal static void AddLiteral(UncommonConfig c, string type, string method, float native, Func<float> value, string anchor, int occurrence, int window) => Add(type, method, new() { Config = c, Native = native, Value = value, Anchor = anchor, Occurrence = occurrence, Window = window });
+    internal static void AddLiteral(UncommonConfig c, string type, string method, float native, Func<float> value, string anchor = null, int occurrence = 0, int window = int.MaxValue) => Add(type, method, new() { Config = c, Native = native, Value = value, Anchor = anchor, Occurrence = occurrence, Window = window });
     internal static void AddAssign(UncommonConfig c, string type, string method, string member, Func<float> value, string anchor) => Add(type, method, new() { Config = c, Item = member, Value = value, Anchor = anchor, Assign = true });
     internal static void AddField(UncommonConfig c, string type, string method, string field, Func<float> value) => Add(type, method, new() { Config = c, Anchor = field, Value = value, Field = true });
     sealed class Rule { internal UncommonConfig Config; internal string Item; internal string Anchor; internal float Native; internal Func<float> Value; internal ConfigEntry<float> First; internal ConfigEntry<float> Extra; internal float Unit = 1f; internal int Occurrence; internal int Window; internal bool Count; internal bool Field; internal bool Assign; }
@@ -192,7 +192,7 @@ internal static class UncommonNative
                     // Otherwise only an integer load equal to a whole-number Native matches.
                     bool ambiguous = code.Skip(anchor).Take(rule.Window).Any(i => original.Contains(i) && i.opcode == OpCodes.Ldc_R4 && i.LoadsConstant(rule.Native));
                     int seen = 0;
-                    for (int i = anchor; i < Math.Min(code.Count, anchor + rule.Window); i++)
+                    for (int i = anchor; i < Math.Min(code.Count, (long)anchor + rule.Window); i++)
                         if (original.Contains(code[i]) && (ambiguous ? code[i].opcode == OpCodes.Ldc_R4 && code[i].LoadsConstant(rule.Native) : rule.Native == (int)rule.Native && code[i].LoadsConstant((long)(int)rule.Native)))
                         { if (seen++ != rule.Occurrence) continue; code.Insert(i + 1, new(OpCodes.Ldc_I4, id)); code.Insert(i + 2, new(OpCodes.Call, Method(typeof(UncommonNative), code[i].opcode == OpCodes.Ldc_R4 ? nameof(Literal) : nameof(IntLiteral)))); patched++; break; }
                 }

@@ -104,9 +104,9 @@ internal static class ModdedStageFeatures
 
     internal static void RegisterScrapper(string section, string scene, string title, Vector3 position)
     {
-        // The mapped point is bound with zero yaw and a chance of 1.
+        // The mapped point is bound facing world forward and always spawns.
         var placement = StageFeatureSpawnHelper.Bind(section, scene, title,
-            position.x, position.y, position.z, yaw: 0f, randomChance: 1f);
+            position.x, position.y, position.z);
         StageFeatureSpawnHelper.Register(placement, (settings, _) => StageFeatureSpawnHelper.Spawn(
             settings, StageInteractableAssets.Prefab("Scrapper")));
     }

@@ -274,7 +274,7 @@ namespace Tweaks.Others.RemoteOperation
                 }
                 // The motion since the last step is swept for world geometry. On a wall hit the
                 // segment is cut at the impact point, so enemies behind the wall are not struck.
-                Vector3 origin=transform.position,delta=origin-last;bool worldHit=delta.sqrMagnitude>0.0001f&&Physics.Raycast(last,delta.normalized,out RaycastHit hit,delta.magnitude,LayerIndex.world.mask,QueryTriggerInteraction.Ignore);if(worldHit){origin=hit.point;delta=origin-last;}
+                Vector3 origin=transform.position,delta=origin-last;RaycastHit hit=default;bool worldHit=delta.sqrMagnitude>0.0001f&&Physics.Raycast(last,delta.normalized,out hit,delta.magnitude,LayerIndex.world.mask,QueryTriggerInteraction.Ignore);if(worldHit){origin=hit.point;delta=origin-last;}
                 float radius=Mathf.Max(0.1f,ConfigManager.Get(boltHitRadius));
                 // The capsule covers the whole path since the last step, so a fast bolt cannot
                 // skip past a hurtbox between steps. Trigger colliders are included, and the first

@@ -120,7 +120,7 @@ namespace Tweaks.Stages.Stage2
                 // Each droplet turns 137.5° from the last so they spread out, e.g. i=1 at 137.5°,
                 // i=2 at 275°.
                 var impulse = Quaternion.AngleAxis(i * 137.5f, Vector3.up) * new Vector3(3, 8, 0);
-                PickupDropletController.CreatePickupDroplet(new()
+                PickupDropletController.CreatePickupDroplet(new GenericPickupController.CreatePickupInfo()
                 {
                     pickup = new(PickupCatalog.FindPickupIndex(index)),
                     position = position,

@@ -39,19 +39,12 @@ namespace BepInEx.Configuration
             get { lock (ioLock) return Entries[key]; }
         }
 
-        public ConfigEntryBase this[string section, string key] => this[new ConfigDefinition(section, key)];
         public int Count { get { lock (ioLock) return Entries.Count; } }
         public ICollection<ConfigDefinition> Keys { get { lock (ioLock) return Entries.Keys.ToArray(); } }
-        public ICollection<ConfigEntryBase> Values { get { lock (ioLock) return Entries.Values.ToArray(); } }
 
         public bool ContainsKey(ConfigDefinition key)
         {
             lock (ioLock) return Entries.ContainsKey(key);
-        }
-
-        public bool TryGetValue(ConfigDefinition key, out ConfigEntryBase value)
-        {
-            lock (ioLock) return Entries.TryGetValue(key, out value);
         }
 
         public bool Remove(ConfigDefinition key)

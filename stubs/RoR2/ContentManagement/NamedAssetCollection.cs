@@ -12,7 +12,7 @@ namespace RoR2.ContentManagement
 
         public TAsset this[int i] => assets[i];
 
-        public void Add(TAsset[] newAssets)
+        public void Add(params TAsset[] newAssets)
         {
             assets.AddRange(newAssets);
         }

@@ -39,6 +39,7 @@ namespace EntityStates
         public Animator GetModelAnimator() => GetModelTransform() ? GetModelTransform().GetComponent<Animator>() : null;
         public ChildLocator GetModelChildLocator() => GetModelTransform() ? GetModelTransform().GetComponent<ChildLocator>() : null;
         public void PlayAnimation(string layerName, string animationStateName) { }
+        public void PlayAnimation(string layerName, int animationStateHash) { }
         public void PlayCrossfade(string layerName, string animationStateName, float crossfadeDuration) { }
         public void PlayCrossfade(string layerName, string animationStateName, string playbackRateParam, float duration, float crossfadeDuration) { }
         public static void Destroy(Object obj) => Object.Destroy(obj);

@@ -37,6 +37,10 @@ namespace EntityStates.Commando.CommandoWeapon
     {
     }
 
+    public class Sabotage : BaseState
+    {
+    }
+
     public class FireShotgunBlast : GenericBulletBaseState
     {
         public float delayBetweenShotgunBlasts = 0.2f;

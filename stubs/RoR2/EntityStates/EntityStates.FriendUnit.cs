@@ -3,6 +3,11 @@ using RoR2;
 
 namespace EntityStates.FriendUnit
 {
+    public class FriendUnitLovesYou : BaseState
+    {
+        public static float cleanseRadius = 30f;
+    }
+
     public class KineticAura : BaseState
     {
         public static float chargeDamageCoefficient = 1f;

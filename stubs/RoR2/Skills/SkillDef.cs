@@ -55,6 +55,8 @@ namespace RoR2.Skills
 
         public virtual bool IsReady(GenericSkill skillSlot) => HasRequiredStockAndDelay(skillSlot);
 
+        protected bool IsAlreadyInState(GenericSkill skillSlot) => skillSlot.stateMachine && skillSlot.stateMachine.state?.GetType() == activationState.stateType;
+
         public virtual EntityState InstantiateNextState(GenericSkill skillSlot) => EntityStateCatalog.InstantiateState(ref activationState);
 
         public virtual void OnExecute(GenericSkill skillSlot)

@@ -13,6 +13,7 @@ namespace RoR2.UI
 
         public SkillIcon[] skillIcons = new SkillIcon[0];
         public CameraRigController cameraRigController;
+        public MoneyText lunarCoinText;
 
         public GameObject targetBodyObject { get; set; }
         public LocalUser localUserViewer { get; set; }

@@ -1,4 +1,4 @@
-// Stand-in for Unity's UnityEngine.AddressableAssets.Addressables: no catalog; loads complete at once as Failed with a null result.
+// Stand-in for Unity's UnityEngine.AddressableAssets.Addressables: no catalog; loads complete at once, Failed with a null result except for the few placeholders.
 using System;
 using System.Collections.Generic;
 using UnityEngine.AddressableAssets.ResourceLocators;
@@ -11,7 +11,8 @@ namespace UnityEngine.AddressableAssets
     {
         public static IEnumerable<IResourceLocator> ResourceLocators => new IResourceLocator[0];
 
-        public static AsyncOperationHandle<TObject> LoadAssetAsync<TObject>(object key) => new AsyncOperationHandle<TObject>(default, AsyncOperationStatus.Failed);
+        public static AsyncOperationHandle<TObject> LoadAssetAsync<TObject>(object key) => RoR2.AddressablePlaceholders.Find(key) is TObject found
+            ? new AsyncOperationHandle<TObject>(found, AsyncOperationStatus.Succeeded) : new AsyncOperationHandle<TObject>(default, AsyncOperationStatus.Failed);
         public static AsyncOperationHandle<IList<IResourceLocation>> LoadResourceLocationsAsync(object key, Type type = null) => new AsyncOperationHandle<IList<IResourceLocation>>(new List<IResourceLocation>(), AsyncOperationStatus.Succeeded);
         public static void Release<TObject>(AsyncOperationHandle<TObject> handle) { }
     }

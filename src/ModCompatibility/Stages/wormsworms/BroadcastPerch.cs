@@ -16,6 +16,6 @@ internal static class BroadcastPerch
         var direction = Quaternion.Euler(0f, 41.95f, 0f) * Vector3.forward;
         Tweaks.Stages.Stage3.IronAlluvium.RegisterChest(Section + " - Command Chest", SceneName,
             "Broadcast Perch", new Vector3(-122.06f, 132.49f, -92.78f),
-            direction.x, direction.z, includeSingle: false);
+            direction.x, direction.z, false, false);
     }
 }

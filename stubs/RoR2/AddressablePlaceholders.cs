@@ -1,0 +1,34 @@
+// Stand-in for the game's addressable content: blank placeholders for the assets a job needs (a survivor body with one skill).
+using System;
+using System.Collections.Generic;
+using EntityStates;
+using RoR2.Skills;
+using UnityEngine;
+
+namespace RoR2
+{
+    internal static class AddressablePlaceholders
+    {
+        static readonly Dictionary<string, Lazy<UnityEngine.Object>> assets = new Dictionary<string, Lazy<UnityEngine.Object>>
+        {
+            ["RoR2/Base/Commando/CommandoBody.prefab"] = new Lazy<UnityEngine.Object>(() => Body("CommandoBody", "COMMANDO_PRIMARY", typeof(EntityStates.Commando.CommandoWeapon.FirePistol2))),
+        };
+
+        internal static UnityEngine.Object Find(object key) => key is string name && assets.TryGetValue(name, out var asset) ? asset.Value : null;
+
+        static GameObject Body(string name, string skillToken, Type state)
+        {
+            var body = new GameObject(name);
+            body.AddComponent<CharacterBody>();
+            var skill = ScriptableObject.CreateInstance<SkillDef>();
+            skill.name = skill.skillName = name + "Primary";
+            skill.skillNameToken = skillToken + "_NAME";
+            skill.skillDescriptionToken = skillToken + "_DESCRIPTION";
+            skill.activationState = new SerializableEntityStateType(state);
+            var family = ScriptableObject.CreateInstance<SkillFamily>();
+            family.variants = new[] { new SkillFamily.Variant { skillDef = skill } };
+            body.AddComponent<GenericSkill>()._skillFamily = family;
+            return body;
+        }
+    }
+}

@@ -1,0 +1,117 @@
+using BepInEx.Configuration;
+using RoR2;
+using Tweaks.Items.Uncommon;
+using UnityEngine;
+using Xunit;
+
+// Items I: src/Items/Common and src/Items/Uncommon.
+public class ItemsCommonUncommonTests
+{
+    const string Watch = "Items - 01 Common - Delicate Watch", Broken = Watch + " (Broken)", Rework = Watch + " (Wear-Down Rework)";
+
+    static ConfigEntry<T> Setting<T>(string section, string key)
+    {
+        Assert.True(Config.ConfigManager.SettingsFile(section).TryGetEntry(section, key, out ConfigEntry<T> entry), key);
+        return entry;
+    }
+
+    // The game's content: the two watch defs, then a body (base damage 10, health 100) holding watches.
+    static CharacterBody Body(int watches)
+    {
+        DLC1Content.Items.FragileDamageBonus ??= Def("FragileDamageBonus", 9001);
+        DLC1Content.Items.FragileDamageBonusConsumed ??= Def("FragileDamageBonusConsumed", 9002);
+        var body = new GameObject("Body").AddComponent<CharacterBody>();
+        body.gameObject.AddComponent<Inventory>().GiveItemPermanent(DLC1Content.Items.FragileDamageBonus, watches);
+        body.gameObject.AddComponent<HealthComponent>().health = 100;
+        body.baseDamage = 10;
+        body.baseMaxHealth = 100;
+        body.RecalculateStats();
+        return body;
+    }
+
+    static ItemDef Def(string name, int index)
+    {
+        var def = ScriptableObject.CreateInstance<ItemDef>();
+        def.name = name;
+        def.itemIndex = (ItemIndex)index;
+        return def;
+    }
+
+    static void Hit(CharacterBody body, float damage)
+    {
+        GlobalEventManager.ServerDamageDealt(new DamageReport(new DamageInfo { damage = damage }, body.healthComponent, damage, body.healthComponent.combinedHealth));
+        body.RecalculateStats();
+    }
+
+    static int Count(CharacterBody body, ItemDef def) => body.inventory.GetItemCountPermanent(def);
+
+    [Fact]
+    public void DelicateWatchRaisesDamageAsSetAndBreaksAtLowHealth()
+    {
+        Game.Start();
+        Assert.True(Game.Logged("Initialized tweak: DelicateWatch"));
+        Assert.Contains("[" + Broken + "]", System.IO.File.ReadAllText(Game.SettingsPath("Items")));
+        var body = Body(2);
+        Assert.Equal(13f, body.damage, 3);
+        var damage = Setting<float>(Watch, "Damage (%)");
+        damage.Value = 25;
+        try { body.RecalculateStats(); Assert.Equal(14f, body.damage, 3); }
+        finally { damage.Value = 15; }
+        Hit(body, 5);
+        Assert.Equal(2, Count(body, DLC1Content.Items.FragileDamageBonus));
+        body.healthComponent.health = 25;
+        Hit(body, 5);
+        Assert.Equal(0, Count(body, DLC1Content.Items.FragileDamageBonus));
+        Assert.Equal(2, Count(body, DLC1Content.Items.FragileDamageBonusConsumed));
+        Assert.Equal(10.5f, body.damage, 3);
+    }
+
+    [Fact]
+    public void DescriptionsReadTheSettingsThroughTheLanguageLookup()
+    {
+        Game.Start();
+        const string token = "ITEM_FRAGILEDAMAGEBONUSCONSUMED_DESC";
+        Assert.StartsWith("Gain <style=cIsDamage>2.5%</style> <style=cStack>(+2.5% per stack)</style>", Language.GetString(token));
+        var first = Setting<float>(Broken, "Damage (%)");
+        var extra = Setting<float>(Broken, "Damage Per Stack (%)");
+        first.Value = 4;
+        extra.Value = 0;
+        try { Assert.StartsWith("Gain <style=cIsDamage>4%</style> <style=cIsDamage>damage</style>.", Language.currentLanguage.GetLocalizedStringByToken(token)); }
+        finally { first.Value = extra.Value = 2.5f; }
+    }
+
+    [Fact]
+    public void WearDownReworkLowersTheBonusThenBreaksOneWatchAtATime()
+    {
+        Game.Start();
+        var enabled = Setting<bool>(Rework, "Enabled");
+        Assert.False(enabled.Value);
+        enabled.Value = true;
+        try
+        {
+            var body = Body(2);
+            Assert.Equal(14f, body.damage, 3);
+            // Two watches break after 100% + 50% of maximum health; 75% taken halves the bonus.
+            Hit(body, 75);
+            Assert.Equal(12f, body.damage, 3);
+            // 165% breaks one; the 15% left over wears the last watch (threshold 100%).
+            Hit(body, 90);
+            Assert.Equal(1, Count(body, DLC1Content.Items.FragileDamageBonus));
+            Assert.Equal(1, Count(body, DLC1Content.Items.FragileDamageBonusConsumed));
+            Assert.Equal(10f * 1.17f * 1.025f, body.damage, 3);
+        }
+        finally { enabled.Value = false; }
+    }
+
+    [Fact]
+    public void UncommonCalculations()
+    {
+        Assert.Equal(55f, UncommonCalculations.StealthChance(10, .25f, .5f), 3);
+        Assert.Equal(100f, UncommonCalculations.StealthChance(10, 2, .5f), 3);
+        Assert.Equal(3f, UncommonCalculations.InfusionRequirement(1, 250, 100, 1), 3);
+        Assert.Equal(3, UncommonCalculations.ExtraRewardRolls(250, true, true));
+        Assert.Equal(1, UncommonCalculations.ExtraRewardRolls(250, false, true));
+        Assert.Equal(25f, UncommonCalculations.StackCooldown(100, 50, 3), 3);
+        Assert.Equal(0f, UncommonCalculations.StackCooldown(100, 150, 2), 3);
+    }
+}

@@ -1,0 +1,126 @@
+using System.IO;
+using System.Reflection;
+using RoR2;
+using RoR2.UI;
+using Tweaks.Others;
+using UnityEngine;
+using Xunit;
+
+// Jobs 10 and 11: the Others changes and the Remote Operation drones.
+public class OthersTests
+{
+    static object CallPrivate(object target, string method, params object[] args) =>
+        target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(target, args);
+
+    [Fact]
+    public void LevelCapAndTemporaryItemsChangeTheGamesAnswers()
+    {
+        Game.Start();
+        // The XP curve is rescaled to reach level 100 at vanilla's XP limit; the first level-up stays at 20 XP.
+        Assert.Equal(100u, TeamManager.FindLevelForExperience(TeamManager.hardExpCap));
+        Assert.Equal(20ul, TeamManager.GetExperienceForLevel(2));
+        Assert.Equal(2u, TeamManager.FindLevelForExperience(25));
+        Assert.Equal(1u, TeamManager.FindLevelForExperience(0));
+        Assert.Equal(TeamManager.hardExpCap, TeamManager.GetExperienceForLevel(500));
+        Assert.Equal(90f, CallPrivate(new GameObject().AddComponent<TempItemContainer>(), "CalcDecayRateForItem", ItemIndex.None));
+    }
+
+    [Fact]
+    public void BuffIconGetsTheTooltipAndGivesItBack()
+    {
+        Game.Start();
+        var icon = new GameObject().AddComponent<BuffIcon>();
+        icon.buffDef = ScriptableObject.CreateInstance<BuffDef>();
+        icon.buffDef.name = "MELREVEX_ONE_SHOT_PROTECTION_COOLDOWN";
+        icon.UpdateIcon();
+        var tooltip = icon.GetComponent<TooltipProvider>();
+        Assert.Equal("One-Shot Protection Cooldown", tooltip.overrideTitleText);
+        Assert.Contains("5 seconds", tooltip.overrideBodyText);
+        icon.buffDef = ScriptableObject.CreateInstance<BuffDef>();
+        icon.UpdateIcon();
+        Assert.Null(tooltip.overrideTitleText);
+        Assert.False(tooltip.enabled);
+    }
+
+    [Fact]
+    public void RemoteDroneCostsComeFromTheDroneSettings()
+    {
+        Game.Start();
+        var picker = new GameObject().AddComponent<RemoteOperationDronePickerPanel>();
+        DroneDef Drone(string body) { var d = ScriptableObject.CreateInstance<DroneDef>(); d.remoteOpBody = new GameObject(body); d.remoteOpCost = 77; return d; }
+        var run = new GameObject().AddComponent<Run>();
+        Run.instance = run;
+        try
+        {
+            Assert.Equal(200, CallPrivate(picker, "GetDroneCost", Drone("MissileDroneBody")));
+            Assert.Equal(300, CallPrivate(picker, "GetDroneCost", Drone("CopycatDroneBody")));
+            Assert.Equal(50, CallPrivate(picker, "GetDroneCost", Drone("JunkMissileDroneBody")));
+            Assert.Equal(77, CallPrivate(picker, "GetDroneCost", Drone("SomeOtherBody")));
+        }
+        finally { Run.instance = null; }
+    }
+
+    [Fact]
+    public void OthersAndDroneSettingsGoToTheirOwnFiles()
+    {
+        Game.Start();
+        var others = File.ReadAllText(Game.SettingsPath("Others"));
+        var drones = File.ReadAllText(Game.SettingsPath("RemoteOperation"));
+        foreach (var section in new[] { "Other - Shield Mechanics", "Other - One-Shot Protection", "Other - Lunar Coins", "Others - Player Levels" })
+            Assert.Contains("[" + section + "]", others);
+        foreach (var section in new[] { "Remote Operation - General", "Remote Operation - Skills", "Remote Operation - Drone Costs" })
+            Assert.Contains("[" + section + "]", drones);
+        Assert.DoesNotContain("[Remote Operation", others);
+        Assert.DoesNotContain("[Other", drones);
+    }
+
+    [Fact]
+    public void RemoteOperationSwitchSkipsOnlyTheDrones()
+    {
+        var folder = Game.NewFolder();
+        Directory.CreateDirectory(folder);
+        File.WriteAllText(Path.Combine(folder, RaldaLio.VanillaTweaksPlugin.PluginGUID + ".cfg"), "[01 Modules]\n\nRemote Operation Drones = false\n");
+        var output = Game.Run(folder);
+        Assert.Contains("Module disabled; skipped tweak: MultiplayerDrones", output);
+        Assert.Contains("Module disabled; skipped tweak: RemoteDroneSkills", output);
+        Assert.DoesNotContain("Initialized tweak: RemoteDrone", output);
+        Assert.DoesNotContain("Initialized tweak: MultiplayerDrones", output);
+        Assert.Contains("Initialized tweak: ShieldMechanics", output);
+        Assert.Contains("Initialized tweak: PlayerLevelCap", output);
+    }
+
+    [Fact]
+    public void ShieldAndBarrierGatesStopTheSpill()
+    {
+        Assert.Equal(0f, ShieldMechanics.SpillDamage(100, 10, true));
+        Assert.Equal(90f, ShieldMechanics.SpillDamage(100, 10, false));
+        Assert.Equal(100f, ShieldMechanics.SpillDamage(100, 0, true));
+        Assert.Equal(0f, ShieldMechanics.SpillDamage(30, 10, true, true, 3));
+        Assert.Equal(21f, ShieldMechanics.SpillDamage(31, 10, true, true, 3));
+        Assert.Equal(0f, BarrierMechanics.SpillDamage(30, 10, true, true, 3));
+        Assert.Equal(21f, BarrierMechanics.SpillDamage(31, 10, true, true, 3));
+        Assert.Equal(-5f, BarrierMechanics.SpillDamage(5, 10, false));
+        Assert.Equal(0.5f, ShieldMechanics.RechargeRate(2));
+        Assert.Equal(100f, ShieldMechanics.RechargeRate(0));
+        Assert.Equal(150f, ShieldMechanics.HealingMaximum(100, 50, true));
+        Assert.Equal(100f, ShieldMechanics.HealingMaximum(100, 50, false));
+    }
+
+    [Fact]
+    public void OneShotProtectionThresholdAndAllowance()
+    {
+        Assert.Equal(300f, OneShotProtection.CountedMaximum(100, 50, 30, 2, true, true, false));
+        Assert.Equal(100f, OneShotProtection.CountedMaximum(100, -50, 30, 0.5f, true, true, false));
+        Assert.Equal(180f, OneShotProtection.CountedMaximum(100, 50, 30, 2, false, true, true));
+        Assert.False(OneShotProtection.AboveThreshold(270, 300, 90));
+        Assert.True(OneShotProtection.AboveThreshold(271, 300, 90));
+        Assert.False(OneShotProtection.AboveThreshold(0, 0, 0));
+        Assert.True(OneShotProtection.AboveThreshold(301, 300, 150));
+        Assert.False(OneShotProtection.AboveThreshold(300, 300, 150));
+        Assert.Equal(275f, OneShotProtection.DamageAllowance(250, 90, 300, 50));
+        Assert.Equal(99f, OneShotProtection.DamageAllowance(1000, 90, 100, 0));
+        Assert.Equal(0f, OneShotProtection.DamageAllowance(0, 90, 0, 0));
+        Assert.True(MultiplayerDrones.HasSpawns(5, -1));
+        Assert.False(MultiplayerDrones.HasSpawns(2, 2));
+    }
+}
