@@ -30,12 +30,29 @@ internal static class Game
     // Runs the start (example) in its own process and returns what it printed.
     public static string Run(params string[] args)
     {
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
-        start.ArgumentList.Add(typeof(GameHost).Assembly.Location);
-        foreach (var arg in args) start.ArgumentList.Add(arg);
-        using var process = Process.Start(start);
+        using var process = Launch(args);
         var output = process.StandardOutput.ReadToEnd();
         process.WaitForExit();
         return output;
+    }
+
+    public static Process Launch(params string[] args)
+    {
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
+        start.ArgumentList.Add(typeof(GameHost).Assembly.Location);
+        foreach (var arg in args) start.ArgumentList.Add(arg);
+        return Process.Start(start);
+    }
+
+    // Reads a launched start's output until a line holds the text.
+    public static void WaitFor(Process process, string text)
+    {
+        for (var line = process.StandardOutput.ReadLine(); line != null; line = process.StandardOutput.ReadLine())
+            if (line.Contains(text))
+            {
+                _ = process.StandardOutput.ReadToEndAsync();
+                return;
+            }
+        throw new InvalidOperationException("The start ended before printing " + text);
     }
 }

@@ -15,13 +15,17 @@ public class ItemsCommonUncommonTests
         return entry;
     }
 
-    // The game's content: the two watch defs, then a body (base damage 10, health 100) holding watches.
+    // The game's content: the two watch defs, then a player (base damage 10, health 100) holding watches.
     static CharacterBody Body(int watches)
     {
         DLC1Content.Items.FragileDamageBonus ??= Def("FragileDamageBonus", 9001);
         DLC1Content.Items.FragileDamageBonusConsumed ??= Def("FragileDamageBonusConsumed", 9002);
+        var master = new GameObject("Master").AddComponent<CharacterMaster>();
+        master.gameObject.AddComponent<Inventory>().GiveItemPermanent(DLC1Content.Items.FragileDamageBonus, watches);
         var body = new GameObject("Body").AddComponent<CharacterBody>();
-        body.gameObject.AddComponent<Inventory>().GiveItemPermanent(DLC1Content.Items.FragileDamageBonus, watches);
+        body.bodyIndex = (BodyIndex)9000;
+        body.masterObject = master.gameObject;
+        body.gameObject.AddComponent<TeamComponent>().teamIndex = TeamIndex.Player;
         body.gameObject.AddComponent<HealthComponent>().health = 100;
         body.baseDamage = 10;
         body.baseMaxHealth = 100;
@@ -104,7 +108,7 @@ public class ItemsCommonUncommonTests
     }
 
     [Fact]
-    public void UncommonCalculations()
+    public void UncommonChanceRollAndCooldownRules()
     {
         Assert.Equal(55f, UncommonCalculations.StealthChance(10, .25f, .5f), 3);
         Assert.Equal(100f, UncommonCalculations.StealthChance(10, 2, .5f), 3);

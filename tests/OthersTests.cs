@@ -38,7 +38,7 @@ public class OthersTests
         Assert.Contains("5 seconds", tooltip.overrideBodyText);
         icon.buffDef = ScriptableObject.CreateInstance<BuffDef>();
         icon.UpdateIcon();
-        Assert.Null(tooltip.overrideTitleText);
+        Assert.Equal("", tooltip.overrideTitleText);
         Assert.False(tooltip.enabled);
     }
 
@@ -85,7 +85,7 @@ public class OthersTests
         Assert.Contains("Module disabled; skipped tweak: RemoteDroneSkills", output);
         Assert.DoesNotContain("Initialized tweak: RemoteDrone", output);
         Assert.DoesNotContain("Initialized tweak: MultiplayerDrones", output);
-        Assert.Contains("Initialized tweak: ShieldMechanics", output);
+        Assert.Contains("Initialized tweak: CloneAwareness", output);
         Assert.Contains("Initialized tweak: PlayerLevelCap", output);
     }
 

@@ -58,6 +58,14 @@ namespace RoR2
         {
         }
 
+        private void OnEnable()
+        {
+        }
+
+        private void OnDisable()
+        {
+        }
+
         public static GenericPickupController CreatePickup(in CreatePickupInfo createPickupInfo)
         {
             GameObject gameObject = new GameObject("GenericPickup");

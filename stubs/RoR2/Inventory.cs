@@ -67,6 +67,9 @@ namespace RoR2
         private class TempItemsStorage
         {
             public readonly Dictionary<ItemIndex, float> counts = new Dictionary<ItemIndex, float>();
+            public float decayDuration = 80f;
+
+            public void SetDecayDurationServer(float newDecayDuration) => decayDuration = newDecayDuration;
         }
 
         public static Func<ItemIndex, bool> defaultItemCopyFilterDelegate = index => true;
@@ -157,6 +160,7 @@ namespace RoR2
         public void SetItemDecayDurationServer(float duration)
         {
             itemDecayDuration = duration;
+            tempItems.SetDecayDurationServer(duration);
         }
 
         public bool HasAtLeastXTotalRemovablePermanentItemsOfTier(ItemTier itemTier, int x)

@@ -29,6 +29,10 @@ namespace RoR2
         {
         }
 
+        private void OnDisable()
+        {
+        }
+
         public void InitializePickup()
         {
         }

@@ -39,6 +39,14 @@ namespace RoR2
         {
         }
 
+        private void OnEnable()
+        {
+        }
+
+        private void OnDisable()
+        {
+        }
+
         public void SetAvailable(bool newAvailable) => available = newAvailable;
 
         public void SetOptionsServer(Option[] newOptions) => options = newOptions;

@@ -20,7 +20,7 @@ namespace RoR2
 
         public static class Items
         {
-            public static ItemDef BarrierOnKill, Bear, BleedOnHit, BleedOnHitAndExplode, BoostAttackSpeed, BoostDamage, BoostHp, CaptainDefenseMatrix, Clover, Crowbar, ExtraLife, ExtraLifeConsumed, Firework, FlatHealth, Ghost, GoldOnHit, HeadHunter, HealWhileSafe, HealthDecay, LunarBadLuck, LunarPrimaryReplacement, LunarSecondaryReplacement, LunarSpecialReplacement, LunarUtilityReplacement, Medkit, MonstersOnShrineUse, NovaOnHeal, Pearl, ScrapGreen, ScrapRed, ScrapWhite, ScrapYellow, SecondarySkillMagazine, Seed, ShieldOnly, ShinyPearl, StickyBomb, StunChanceOnHit, TPHealingNova, TeamSizeDamageBonus, Tooth, WardOnLevel;
+            public static ItemDef BarrierOnKill, Bear, BleedOnHit, BleedOnHitAndExplode, BoostAttackSpeed, BoostDamage, BoostHp, CaptainDefenseMatrix, Clover, Crowbar, ExtraLife, ExtraLifeConsumed, Firework, FlatHealth, Ghost, GoldOnHit, HeadHunter, HealWhileSafe, HealthDecay, IgniteOnKill, LunarBadLuck, LunarPrimaryReplacement, LunarSecondaryReplacement, LunarSpecialReplacement, LunarUtilityReplacement, Medkit, MonstersOnShrineUse, NovaOnHeal, Pearl, ScrapGreen, ScrapRed, ScrapWhite, ScrapYellow, SecondarySkillMagazine, Seed, ShieldOnly, ShinyPearl, StickyBomb, StunChanceOnHit, TPHealingNova, TeamSizeDamageBonus, Tooth, WardOnLevel;
         }
     }
 }

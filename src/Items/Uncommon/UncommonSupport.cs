@@ -208,7 +208,7 @@ namespace Tweaks.Items.Uncommon
             var a=new List<CodeInstruction>(input);int start=a.FindIndex(i=>i.operand is FieldInfo f&&f.Name=="IncreasePrimaryDamageBuff");
             // The first 3 within 40 instructions after the IncreasePrimaryDamageBuff reference is
             // taken as the charge threshold.
-            for(int i=start;i<Math.Min(a.Count,start+40);i++)if(a[i].LoadsConstant(3)){a.Insert(i+1,new CodeInstruction(OpCodes.Call,typeof(LuminousSupport).Method(nameof(Required))));return a;}
+            for(int i=start;start>=0&&i<Math.Min(a.Count,start+40);i++)if(a[i].LoadsConstant(3)){a.Insert(i+1,new CodeInstruction(OpCodes.Call,typeof(LuminousSupport).Method(nameof(Required))));return a;}
             throw new InvalidOperationException("Luminous Shot charge threshold missing.");
         }
     }

@@ -7,7 +7,7 @@ namespace EntityStates.MushShot
 {
     public class MushShotFall : BaseState
     {
-        public static EntityStateGameObject mushShotSplatPrefab;
+        public static EntityStateGameObject mushShotSplatPrefab = new EntityStateGameObject();
 
         public void DoStompExplosionAuthority() { }
     }

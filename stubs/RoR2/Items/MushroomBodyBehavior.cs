@@ -5,5 +5,8 @@ namespace RoR2.Items
     {
         private HealingWard mushroomHealingWard;
 
+        private void FixedUpdate()
+        {
+        }
     }
 }

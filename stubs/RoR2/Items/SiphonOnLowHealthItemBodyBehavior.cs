@@ -3,6 +3,10 @@ namespace RoR2.Items
 {
     public class SiphonOnLowHealthItemBodyBehavior : BaseItemBodyBehavior
     {
+        private SiphonNearbyController siphonNearbyController;
 
+        private void FixedUpdate()
+        {
+        }
     }
 }

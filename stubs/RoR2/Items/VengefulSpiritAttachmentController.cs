@@ -12,5 +12,13 @@ namespace RoR2.Items
         private void TryDistributeDamage(DamageInfo damageInfo)
         {
         }
+
+        private void OnSpiritDefeatedServer(DamageReport damageReport)
+        {
+        }
+
+        private void FixedUpdate()
+        {
+        }
     }
 }

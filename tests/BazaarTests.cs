@@ -1,0 +1,192 @@
+using System;
+using System.Linq;
+using System.Reflection;
+using RoR2;
+using Tweaks.Interactables;
+using UnityEngine;
+using UnityEngine.Networking;
+using Xunit;
+using Phase = Tweaks.Interactables.Teleporter.Settings.Phase;
+
+// Jobs 7, 8 and 12: the Bazaar, the interactables and the artifacts.
+public class BazaarTests
+{
+    static object Call(object target, string method, params object[] args) =>
+        target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Invoke(target, args);
+
+    static T Live<T>(string name = "") where T : Component { var c = new GameObject(name).AddComponent<T>(); Call(c, "OnEnable"); return c; }
+
+    static SceneDef Scene(string name) { var s = ScriptableObject.CreateInstance<SceneDef>(); s.cachedName = name; return s; }
+
+    // The game as host: the server runs while the test acts, and stops afterwards.
+    static void AsHost(Action act)
+    {
+        Assert.True(NetworkServer.Listen(0));
+        try { act(); } finally { NetworkServer.Shutdown(); SceneCatalog.mostRecentSceneDef = null; }
+    }
+
+    [Fact]
+    public void FleetingMoonIsInTheCatalogAndMakesARunsCoinsTemporary()
+    {
+        Game.Start();
+        Assert.True(Game.Logged("Initialized 2 artifact module(s)."));
+        var def = ArtifactCatalog.FindArtifactDef("MELREVEX_ARTIFACT_FLEETING_MOON");
+        Assert.Same(def, ArtifactCatalog.GetArtifactDef(def.artifactIndex));
+        Assert.Equal("Artifact of the Fleeting Moon", Language.GetString(def.nameToken));
+        var user = Live<NetworkUser>();
+        var manager = Live<RunArtifactManager>();
+        var run = Live<Run>();
+        try
+        {
+            AsHost(() =>
+            {
+                user.netLunarCoins = 100;
+                user.isParticipating = true;
+                manager.SetArtifactEnabledServer(def, true);
+                run.Start();
+                GameHost.NextFrame();
+                Assert.Equal(5u, user.netLunarCoins);
+                user.DeductLunarCoins(2);
+                Assert.Equal(3u, user.netLunarCoins);
+                // A reward that is no world pickup goes to the account, not to the run's wallet.
+                user.AwardLunarCoins(10);
+                Assert.Equal(3u, user.netLunarCoins);
+                Call(new GameObject().AddComponent<BossGroup>(), "OnDefeatedServer");
+                Assert.Equal(6u, user.netLunarCoins);
+                Call(run, "OnDestroy");
+                Assert.Equal(110u, user.netLunarCoins);
+            });
+        }
+        finally { Call(user, "OnDisable"); Call(manager, "OnDisable"); Call(run, "OnDisable"); }
+    }
+
+    [Fact]
+    public void CommandDropsASingleOptionDirectly()
+    {
+        Game.Start();
+        var droplet = new GameObject().AddComponent<PickupDropletController>();
+        droplet.createPickupInfo.pickup = new UniquePickup(new PickupIndex(7));
+        AsHost(() => Call(droplet, "CreateCommandCube"));
+        Assert.Contains(UnityEngine.Object.FindObjectsOfType<GenericPickupController>(), p => p.pickup.pickupIndex == new PickupIndex(7));
+    }
+
+    [Fact]
+    public void LunarShopRerollPricesFollowTheFormulaAndPurchasesStopRerolls()
+    {
+        Game.Start();
+        var stage = Live<Stage>();
+        var recycler = new GameObject("LunarRecycler").AddComponent<PurchaseInteraction>();
+        var bud = new GameObject("LunarShopTerminal").AddComponent<ShopTerminalBehavior>();
+        try
+        {
+            AsHost(() =>
+            {
+                SceneCatalog.mostRecentSceneDef = Scene("bazaar");
+                // "x + y" from a starting price of 1.
+                var prices = Enumerable.Range(0, 4).Select(_ => { recycler.ScaleCost(2f); return recycler.cost; });
+                Assert.Equal(new[] { 2, 4, 7, 11 }, prices.ToArray());
+                for (int i = 0; i < 5; i++)
+                {
+                    Assert.True(recycler.available);
+                    bud.NetworkhasBeenPurchased = false;
+                    bud.DropPickup();
+                }
+                Assert.False(recycler.available);
+            });
+        }
+        finally { Call(stage, "OnDisable"); UnityEngine.Object.Destroy(recycler.gameObject); UnityEngine.Object.Destroy(bud.gameObject); }
+    }
+
+    [Fact]
+    public void BazaarGoldCanFallButNotRiseInTheBazaarOnly()
+    {
+        Game.Start();
+        var master = new GameObject().AddComponent<CharacterMaster>();
+        AsHost(() =>
+        {
+            master.money = 50;
+            SceneCatalog.mostRecentSceneDef = Scene("bazaar");
+            master.GiveMoney(10);
+            master.money = 60;
+            Assert.Equal(50u, master.money);
+            master.money = 30;
+            Assert.Equal(30u, master.money);
+            SceneCatalog.mostRecentSceneDef = Scene("golemplains");
+            master.GiveMoney(10);
+            Assert.Equal(40u, master.money);
+        });
+    }
+
+    [Fact]
+    public void TeleporterZoneTakesTheSettingsAndWidensAfterTheBoss()
+    {
+        Game.Start();
+        var zone = new GameObject().AddComponent<HoldoutZoneController>();
+        zone.baseRadius = 60;
+        zone.baseChargeDuration = 60;
+        var teleporter = zone.gameObject.AddComponent<TeleporterInteraction>();
+        teleporter.holdoutZoneController = zone;
+        teleporter.bossGroup = new GameObject().AddComponent<BossGroup>();
+        Call(teleporter, "Start");
+        zone.DoUpdate(0.1f);
+        Assert.Equal(90f, zone.currentRadius);
+        Assert.Equal(1f / 90f, zone.currentChargeRateServer, 5);
+        teleporter.BeginCharging();
+        AsHost(() => Call(teleporter.bossGroup, "OnDefeatedServer"));
+        zone.DoUpdate(0.1f);
+        Assert.Equal(10000f, zone.currentRadius);
+        Assert.Equal(1.5f / 90f, zone.currentChargeRateServer, 5);
+    }
+
+    [Fact]
+    public void TeleporterOverchargeKeepsItsOwnTimingAndBossBonus()
+    {
+        Assert.Equal(Phase.Overcharge, Teleporter.Settings.Classify("EntityStates.TeleporterCatastrophe.DLC4.Teleporter.OverchargingState"));
+        Assert.Equal(Phase.Interlude, Teleporter.Settings.Classify("EntityStates.TeleporterCatastrophe.DLC4.Teleporter.OverchargingInterludeState"));
+        Assert.Equal(Phase.Normal, Teleporter.Settings.Classify(null));
+        Assert.Equal(90f, Teleporter.Settings.DurationForPhase(Phase.Normal, 30, true, 90, 60));
+        Assert.Equal(60f, Teleporter.Settings.DurationForPhase(Phase.Normal, 30, false, 90, 60));
+        Assert.Equal(30f, Teleporter.Settings.DurationForPhase(Phase.Overcharge, 30, true, 90, 60));
+        Assert.Equal(0.2f, Teleporter.Settings.RateForPhase(Phase.Overcharge, 0.2f, true, 1.5f));
+        Assert.Equal(0f, Teleporter.Settings.RateForPhase(Phase.Normal, 0f, true, 1.5f));
+        Assert.False(Teleporter.Settings.BossBonusReady(Phase.Overcharge, true, false, false));
+        Assert.True(Teleporter.Settings.BossBonusReady(Phase.Overcharge, false, true, true));
+        Assert.False(Teleporter.Settings.BossBonusReady(Phase.Interlude, true, true, true));
+    }
+
+    [Fact]
+    public void VoidSeedLimitGrowsWithLoopsAndItemsUpToTheCap()
+    {
+        Assert.Equal(7, VoidSeedLimit.CalculateLimit(3, 2, 1, 12, 5, 10));
+        Assert.Equal(10, VoidSeedLimit.CalculateLimit(3, int.MaxValue, int.MaxValue, 0, 5, 10));
+        Assert.Equal(10, VoidSeedLimit.CalculateLimit(3, 0, 0, long.MaxValue, 1, 10));
+        Assert.Equal(2, VoidSeedLimit.CalculateLimit(-5, 0, 0, 10, 5, 10));
+        Assert.Equal(3, VoidSeedLimit.CalculateLimit(3, 0, 0, 100, 0, 10));
+        Assert.Equal(0, VoidSeedLimit.CalculateLimit(3, 0, 0, 0, 5, -1));
+    }
+
+    [Fact]
+    public void ChanceShrineImprovesFromCommonThenUncommonThenFailure()
+    {
+        float[] weights = { 50, 0, 40, 9, 1 };
+        ShrineOfChance.Improve(weights, 10, 9, 1);
+        Assert.Equal(new float[] { 50, 0, 30, 18, 2 }, weights);
+        weights = new float[] { 50, 0, 1, 30, 19 };
+        ShrineOfChance.Improve(weights, 10, 9, 1);
+        Assert.Equal(new float[] { 50, 0, 1, 20, 29 }, weights);
+        weights = new float[] { 5, 0, 1, 1, 93 };
+        ShrineOfChance.Improve(weights, 10, 9, 1);
+        Assert.Equal(new float[] { 0, 0, 1, 1, 98 }, weights);
+    }
+
+    [Fact]
+    public void GreenPortalsRouteThroughTheFullPathAndLateMeridian()
+    {
+        Assert.Equal("habitat", GreenPortals.SelectDestination(true, false, 2, 1, "lemuriantemple", false));
+        Assert.Equal("habitatfall", GreenPortals.SelectDestination(true, false, 2, 1, "lemuriantemple", true));
+        Assert.Equal("meridian", GreenPortals.SelectDestination(true, false, 3, 2, "habitatfall", false));
+        Assert.Equal("lemuriantemple", GreenPortals.SelectDestination(true, false, 3, 2, "golemplains", false));
+        Assert.Equal("meridian", GreenPortals.SelectDestination(false, true, 4, 0, "golemplains", false));
+        Assert.Null(GreenPortals.SelectDestination(false, true, 3, 0, "golemplains", false));
+    }
+}

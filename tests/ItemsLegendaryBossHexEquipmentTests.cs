@@ -1,0 +1,135 @@
+using System.Linq;
+using System.Runtime.CompilerServices;
+using BepInEx.Configuration;
+using RoR2;
+using Tweaks.Items.Hex;
+using Tweaks.Items.Legendary;
+using Tweaks.Items.Uncommon;
+using UnityEngine;
+using Xunit;
+
+// Items II: src/Items/Legendary, Boss, Hex, Equipment and the legendary modules at src's root.
+public class ItemsLegendaryBossHexEquipmentTests
+{
+    const string Scope = "Items - 03 Legendary - Laser Scope", Core = "Items - 03 Legendary - Orphaned Core", Elephant = "Items - Equipment - Jade Elephant";
+    static ItemDef orphanedCore;
+    static EquipmentDef jadeElephant;
+
+    // The game's catalogs hold their content before it loads; these are the ones tried here.
+    [ModuleInitializer]
+    internal static void Content()
+    {
+        orphanedCore = Item("PhysicsProjectile");
+        DLC1Content.Items.CritDamage = Item("CritDamage");
+        ItemCatalog.SetItemDefs(ItemCatalog.allItemDefs.Append(orphanedCore).Append(DLC1Content.Items.CritDamage).ToArray());
+        jadeElephant = ScriptableObject.CreateInstance<EquipmentDef>();
+        jadeElephant.name = "GainArmor";
+        jadeElephant.descriptionToken = "EQUIPMENT_GAINARMOR_DESC";
+        jadeElephant.cooldown = 45;
+        var equipment = Enumerable.Range(0, 1000).Select(i => EquipmentCatalog.GetEquipmentDef((EquipmentIndex)i)).TakeWhile(d => d);
+        EquipmentCatalog.SetEquipmentDefs(equipment.Append(jadeElephant).ToArray());
+    }
+
+    static ItemDef Item(string name)
+    {
+        var def = ScriptableObject.CreateInstance<ItemDef>();
+        def.name = name;
+        def.descriptionToken = "ITEM_" + name.ToUpperInvariant() + "_DESC";
+        return def;
+    }
+
+    static ConfigEntry<float> Setting(string section, string key)
+    {
+        Assert.True(Config.ConfigManager.SettingsFile(section).TryGetEntry(section, key, out ConfigEntry<float> entry), key);
+        return entry;
+    }
+
+    static CharacterBody Scoped(int stacks)
+    {
+        var body = new GameObject("Body").AddComponent<CharacterBody>();
+        body.gameObject.AddComponent<Inventory>().GiveItemPermanent(DLC1Content.Items.CritDamage, stacks);
+        body.baseCrit = 1;
+        body.RecalculateStats();
+        return body;
+    }
+
+    // Laser Scope's On.RoR2.CharacterBody.RecalculateStats hook: crit chance and crit damage by stacks, as set.
+    [Fact]
+    public void LaserScopeHookSetsCritFromTheSettings()
+    {
+        Game.Start();
+        Assert.True(Game.Logged("Initialized tweak: LaserScope"));
+        Assert.Contains("[" + Scope + "]", System.IO.File.ReadAllText(Game.SettingsPath("Items")));
+        var body = Scoped(3);
+        Assert.Equal(11f, body.crit, 3);
+        Assert.Equal(2f, body.critMultiplier, 3);
+        Assert.Equal(1f, Scoped(0).crit, 3);
+        var chance = Setting(Scope, "Crit Chance Per Stack");
+        var damage = Setting(Scope, "Crit Damage Per Stack (%)");
+        chance.Value = 5;
+        damage.Value = 50;
+        try
+        {
+            body = Scoped(3);
+            Assert.Equal(21f, body.crit, 3);
+            // Configured 100% + 2 x 50% in place of vanilla's 3 x 100%.
+            Assert.Equal(1f, body.critMultiplier, 3);
+            System.IO.File.WriteAllText("/tmp/items2-desc.txt", Language.GetString("ITEM_CRITDAMAGE_DESC"));
+        }
+        finally { chance.Value = 0; damage.Value = 100; }
+    }
+
+    [Fact]
+    public void ItemAndEquipmentDescriptionsShowTheSettingsThroughTheLanguageLookup()
+    {
+        Game.Start();
+        Assert.StartsWith("Gain a friendly <style=cIsUtility>Solus unit</style> that rams enemies for <style=cIsDamage>400%</style> <style=cStack>(+400% per stack)</style> damage.",
+            Language.GetString(orphanedCore.descriptionToken));
+        Assert.Equal("Gain <style=cIsHealing>500 armor</style> for <style=cIsUtility>5 seconds</style>.", Language.GetString("EQUIPMENT_GAINARMOR_DESC"));
+        Assert.Equal(30f, jadeElephant.cooldown);
+        var damage = Setting(Core, "Damage (%)");
+        var interval = Setting(Core, "Cleanse Interval");
+        var armour = Setting(Elephant, "Armour");
+        var cooldown = Setting(Elephant, "Cooldown");
+        damage.Value = 250;
+        interval.Value = 12;
+        armour.Value = 800;
+        cooldown.Value = 20;
+        try
+        {
+            var core = Language.currentLanguage.GetLocalizedStringByToken("ITEM_PHYSICSPROJECTILE_DESC");
+            Assert.Contains("rams enemies for <style=cIsDamage>250%</style>", core);
+            Assert.Contains("every <style=cIsUtility>12 seconds</style> <style=cStack>(-10% time per stack)</style>.", core);
+            Assert.Equal("Gain <style=cIsHealing>800 armor</style> for <style=cIsUtility>5 seconds</style>.", Language.GetString(jadeElephant.descriptionToken));
+            Assert.Equal(20f, jadeElephant.cooldown);
+        }
+        finally { damage.Value = 400; interval.Value = 30; armour.Value = 500; cooldown.Value = 30; }
+    }
+
+    // Hex penalties stack as odds: always below 100%, none without stacks.
+    [Fact]
+    public void HexPenaltiesDiminish()
+    {
+        Assert.Equal(30f, HexMechanics.DiminishingPercent(30, 30, 1), 3);
+        Assert.Equal(40f, HexMechanics.DiminishingPercent(25, 25, 2), 3);
+        Assert.Equal(0f, HexMechanics.DiminishingPercent(25, 25, 0), 3);
+        Assert.InRange(HexMechanics.DiminishingPercent(150, 100, 3), 99f, 99.999f);
+    }
+
+    // Native numbers in an item's text follow their settings; a number shared by two differing settings stays.
+    [Fact]
+    public void LegendaryTextRewritesNativeNumbers()
+    {
+        Game.Start();
+        var config = new LegendaryConfig(new UncommonConfig("Rewrite Trial", "RewriteTrial", true, "03 Legendary"), "RewriteTrial");
+        config.Number("Radius", 12, "Radius.");
+        config.Number("Chance (%)", .05f, "Chance.", 100);
+        config.Pair("Damage", 10, 10, "Damage.");
+        Setting(config.Values.Section, "Radius").Value = 20;
+        Assert.Equal("20m, 5% chance, 10 damage, #12 and x12", config.Rewrite("12m, 5% chance, 10 damage, #12 and x12"));
+        Setting(config.Values.Section, "Damage").Value = 15;
+        Assert.Equal("10 damage", config.Rewrite("10 damage"));
+        Setting(config.Values.Section, "Damage Per Stack").Value = 15;
+        Assert.Equal("15 damage", config.Rewrite("10 damage"));
+    }
+}

@@ -1,0 +1,115 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using BepInEx.Configuration;
+using Config;
+using LookingGlass.ItemStatsNameSpace;
+using RoR2;
+using RoR2.Skills;
+using Tweaks.DebugStuff;
+using Tweaks.ModCompatibility;
+using UnityEngine;
+using Xunit;
+
+// Job 13 (mod compatibility: LookingGlass) and job 14 (debug tools).
+public class ModCompatibilityTests
+{
+    static ConfigEntry<T> Setting<T>(string section, string key)
+    {
+        Assert.True(ConfigManager.SettingsFile(section).TryGetEntry(section, key, out ConfigEntry<T> entry), key);
+        return entry;
+    }
+
+    static void With<T>(ConfigEntry<T> entry, T value, Action check)
+    {
+        var old = entry.Value;
+        entry.Value = value;
+        try { check(); } finally { entry.Value = old; }
+    }
+
+    static ItemIndex CatalogItem(string name)
+    {
+        if (ItemCatalog.FindItemIndex(name) == ItemIndex.None)
+        {
+            var def = ScriptableObject.CreateInstance<ItemDef>();
+            def.name = name;
+            ItemCatalog.SetItemDefs(ItemCatalog.allItemDefs.Append(def).ToArray());
+        }
+        return ItemCatalog.FindItemIndex(name);
+    }
+
+    [Fact]
+    public void LookingGlassItemStatsComeFromThePluginsFormatterWhileTheItemIsConfigured()
+    {
+        Game.Start();
+        Assert.True(Game.Logged("LookingGlass compatibility: installed generic registered-item stat formatter."));
+        const string steak = "Items - 01 Common - Bison Steak";
+        // LookingGlass's own definition for Bison Steak: 25 health per stack.
+        var native = new ItemStatsDef { calculateValues = (_, count) => new List<float> { 25f * count } };
+        native.descriptions.Add("Health: ");
+        native.measurementUnits.Add("");
+        ItemDefinitions.allItemDefinitions[(int)CatalogItem("FlatHealth")] = native;
+        string Formatted() { var text = "Bison Steak"; ItemStats.GetItemStatsFormatted(native, 3, ref text, null); return text; }
+        Assert.Equal("Bison Steak\nHealth: 75", Formatted());
+        With(Setting<bool>(steak, "Enabled"), true, () =>
+            With(Setting<float>(steak, "Maximum Health"), 40f, () =>
+                With(Setting<float>(steak, "Maximum Health Per Stack"), 10f, () =>
+                    Assert.Equal("Bison Steak\nMaximum Health: <color=#E5C962>60</color>", Formatted()))));
+    }
+
+    [Fact]
+    public void LookingGlassSkillTooltipsUseRegisteredProcAndExtraThroughTheVanillaAlias()
+    {
+        Game.Start();
+        var skill = ScriptableObject.CreateInstance<SkillDef>();
+        skill.skillNameToken = "MODCOMPAT_TEST_SKILL_NAME";
+        ProcCoefficientData.extraInfo["MODCOMPAT_VANILLA_NAME"] = "\nRange: 20m";
+        LookingGlassSkillStats.Register(skill, () => "\nBlast Radius: 6m", () => 0.7f, "MODCOMPAT_VANILLA_NAME");
+        Assert.True(ProcCoefficientData.hasProcCoefficient("MODCOMPAT_TEST_SKILL_NAME"));
+        Assert.Equal(0.7f, ProcCoefficientData.GetProcCoefficient("MODCOMPAT_TEST_SKILL_NAME"));
+        Assert.Equal("\nRange: 20m\nBlast Radius: 6m", ProcCoefficientData.GetExtraInfo("MODCOMPAT_TEST_SKILL_NAME"));
+        Assert.False(ProcCoefficientData.hasProcCoefficient("MODCOMPAT_UNREGISTERED_NAME"));
+    }
+
+    [Fact]
+    public void StatTextKeepsItsLabelsAndOnlyRewritesTheNumbers()
+    {
+        // An existing label keeps its sign and unit; style tags between label and number stay.
+        Assert.Equal("Damage: <style=cIsDamage>+<color=#fff>30</color>%</style>",
+            LookingGlassStatRegistry.AddValue("Damage: <style=cIsDamage>+25%</style>", "Damage", 30f, "%", "#fff"));
+        // A new label goes on its own line with sign and suffix inside the colour.
+        Assert.Equal("Shield: 5\nRadius: <color=#fff>+12.5m</color>", LookingGlassStatRegistry.AddValue("Shield: 5", "Radius", 12.5f, "m", "#fff", "+"));
+        Assert.Equal("A\nRadius: <color=#fff>1.23</color>", LookingGlassStatRegistry.AddValue("A\n", "Radius", 1.234f, "", "#fff"));
+        // Every match is replaced, whatever the case of the label.
+        Assert.Equal("crit: <color=#c>7</color> / Crit: -<color=#c>7</color>", LookingGlassStatRegistry.ReplaceValue("crit: 1.5 / Crit: -2", "Crit:", 7f, "#c"));
+    }
+
+    [Fact]
+    public void PlayerCoordinatesAnswerTheirKeyOnlyWithDebugOptionsOn()
+    {
+        Game.Start();
+        var body = new GameObject("Coordinates Body").AddComponent<CharacterBody>();
+        body.transform.position = new Vector3(1.26f, 0f, -3f);
+        var users = (List<LocalUser>)typeof(LocalUserManager).GetField("localUsersList", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+        users.Add(new LocalUser { cachedBody = body });
+        var overlay = typeof(PlayerCoordinates).GetNestedType("CoordinateOverlay", BindingFlags.NonPublic);
+        // Unity's frame: the pressed key, then Update on every live behaviour of the tool.
+        int Frame()
+        {
+            var before = GameHost.Log.Count;
+            Input.keysDown.Add(KeyCode.F8);
+            foreach (var behaviour in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>().Where(b => b.GetType() == overlay && b.enabled))
+                overlay.GetMethod("Update", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(behaviour, null);
+            Input.keysDown.Clear();
+            return GameHost.Log.Skip(before).Count(line => line.Contains("[Player Coordinates]") && line.Contains("Position: 1.3, 0.0, -3.0"));
+        }
+        try
+        {
+            Assert.Equal(0, Frame());
+            With(Setting<bool>("00 General", "Use Debug Options"), true, () =>
+                With(Setting<int>("Debug - Player Coordinates", "Decimal Places"), 1, () => Assert.Equal(1, Frame())));
+        }
+        finally { users.Clear(); }
+    }
+}
