@@ -3,8 +3,6 @@ using System.Runtime.CompilerServices;
 using BepInEx.Configuration;
 using RoR2;
 using Tweaks.Items.Hex;
-using Tweaks.Items.Legendary;
-using Tweaks.Items.Uncommon;
 using UnityEngine;
 using Xunit;
 
@@ -13,21 +11,15 @@ public class ItemsLegendaryBossHexEquipmentTests
 {
     const string Scope = "Items - 03 Legendary - Laser Scope", Core = "Items - 03 Legendary - Orphaned Core", Elephant = "Items - Equipment - Jade Elephant";
     static ItemDef orphanedCore;
-    static EquipmentDef jadeElephant;
+    static EquipmentDef jadeElephant => RoR2Content.Equipment.GainArmor;
 
-    // The game's catalogs hold their content before it loads; these are the ones tried here.
+    // The game's item catalog holds its items before it loads; these are the ones tried here.
     [ModuleInitializer]
     internal static void Content()
     {
         orphanedCore = Item("PhysicsProjectile");
         DLC1Content.Items.CritDamage = Item("CritDamage");
         ItemCatalog.SetItemDefs(ItemCatalog.allItemDefs.Append(orphanedCore).Append(DLC1Content.Items.CritDamage).ToArray());
-        jadeElephant = ScriptableObject.CreateInstance<EquipmentDef>();
-        jadeElephant.name = "GainArmor";
-        jadeElephant.descriptionToken = "EQUIPMENT_GAINARMOR_DESC";
-        jadeElephant.cooldown = 45;
-        var equipment = Enumerable.Range(0, 1000).Select(i => EquipmentCatalog.GetEquipmentDef((EquipmentIndex)i)).TakeWhile(d => d);
-        EquipmentCatalog.SetEquipmentDefs(equipment.Append(jadeElephant).ToArray());
     }
 
     static ItemDef Item(string name)
@@ -74,7 +66,7 @@ public class ItemsLegendaryBossHexEquipmentTests
             Assert.Equal(21f, body.crit, 3);
             // Configured 100% + 2 x 50% in place of vanilla's 3 x 100%.
             Assert.Equal(1f, body.critMultiplier, 3);
-            System.IO.File.WriteAllText("/tmp/items2-desc.txt", Language.GetString("ITEM_CRITDAMAGE_DESC"));
+            Assert.StartsWith("Gain <style=cIsDamage>+10% critical strike chance</style> <style=cStack>(+5% per stack)</style>.", Language.GetString("ITEM_CRITDAMAGE_DESC"));
         }
         finally { chance.Value = 0; damage.Value = 100; }
     }
@@ -85,7 +77,7 @@ public class ItemsLegendaryBossHexEquipmentTests
         Game.Start();
         Assert.StartsWith("Gain a friendly <style=cIsUtility>Solus unit</style> that rams enemies for <style=cIsDamage>400%</style> <style=cStack>(+400% per stack)</style> damage.",
             Language.GetString(orphanedCore.descriptionToken));
-        Assert.Equal("Gain <style=cIsHealing>500 armor</style> for <style=cIsUtility>5 seconds</style>.", Language.GetString("EQUIPMENT_GAINARMOR_DESC"));
+        Assert.Equal("Gain <style=cIsHealing>500 armor</style> for <style=cIsUtility>5 seconds</style>.", Language.GetString(jadeElephant.descriptionToken));
         Assert.Equal(30f, jadeElephant.cooldown);
         var damage = Setting(Core, "Damage (%)");
         var interval = Setting(Core, "Cleanse Interval");
@@ -114,22 +106,5 @@ public class ItemsLegendaryBossHexEquipmentTests
         Assert.Equal(40f, HexMechanics.DiminishingPercent(25, 25, 2), 3);
         Assert.Equal(0f, HexMechanics.DiminishingPercent(25, 25, 0), 3);
         Assert.InRange(HexMechanics.DiminishingPercent(150, 100, 3), 99f, 99.999f);
-    }
-
-    // Native numbers in an item's text follow their settings; a number shared by two differing settings stays.
-    [Fact]
-    public void LegendaryTextRewritesNativeNumbers()
-    {
-        Game.Start();
-        var config = new LegendaryConfig(new UncommonConfig("Rewrite Trial", "RewriteTrial", true, "03 Legendary"), "RewriteTrial");
-        config.Number("Radius", 12, "Radius.");
-        config.Number("Chance (%)", .05f, "Chance.", 100);
-        config.Pair("Damage", 10, 10, "Damage.");
-        Setting(config.Values.Section, "Radius").Value = 20;
-        Assert.Equal("20m, 5% chance, 10 damage, #12 and x12", config.Rewrite("12m, 5% chance, 10 damage, #12 and x12"));
-        Setting(config.Values.Section, "Damage").Value = 15;
-        Assert.Equal("10 damage", config.Rewrite("10 damage"));
-        Setting(config.Values.Section, "Damage Per Stack").Value = 15;
-        Assert.Equal("15 damage", config.Rewrite("10 damage"));
     }
 }

@@ -123,7 +123,8 @@ internal static class LookingGlass
     /// <summary>
     /// __2 binds the third parameter by position, which is why Init only accepts a ref string
     /// there. Returning false skips LookingGlass's own formatter so the registry text is used.
-    /// Returning true, on a miss or on an error, keeps the native text.
+    /// Returning true, on a miss or on an error, keeps the native text. Harmony writes __args back
+    /// into ref parameters after a patch that takes it, so both hooks store the text there too.
     /// </summary>
     private static bool BeforeFormatting(ref string __2, object?[] __args, MethodBase __originalMethod)
     {
@@ -131,7 +132,7 @@ internal static class LookingGlass
         {
             if (!LookingGlassStatRegistry.TryFormatItem(__2, __args, __originalMethod, out var result))
                 return true;
-            __2 = result!;
+            __args[2] = __2 = result!;
             return false;
         }
         catch (Exception e)
@@ -153,7 +154,7 @@ internal static class LookingGlass
     {
         try
         {
-            __2 = LookingGlassStatRegistry.Format(__2);
+            __args[2] = __2 = LookingGlassStatRegistry.Format(__2);
         }
         catch (Exception e)
         {

@@ -16,6 +16,10 @@ namespace RoR2
         public static class Equipment
         {
             public static EquipmentDef BFG, DroneBackup, Recycle, Scanner;
+            // A blank placeholder (a job tries its description); the catalog starts with it.
+            public static EquipmentDef GainArmor = UnityEngine.ScriptableObject.CreateInstance<EquipmentDef>();
+
+            static Equipment() => GainArmor.name = nameof(GainArmor);
         }
 
         public static class Items

@@ -86,7 +86,7 @@ namespace Tweaks.Items.Legendary
             string description = "Gain <style=cIsDamage>" + firstChance + " critical strike chance</style>";
             // The per-stack note is left out when per-stack chance is zero.
             if (Mathf.Approximately(Get(critChancePerStack), 0f)) description += ".";
-            else description += " <style=cStack>(+" + chancePerStack + " per stack)</style>.";
+            else description += " <style=cStack>(" + chancePerStack + " per stack)</style>.";
 
             LanguageAPI.Add("ITEM_CRITDAMAGE_DESC", description + " Critical strikes deal an additional <style=cIsDamage>" + firstDamage + " damage</style> <style=cStack>(" + damagePerStack + " per stack)</style>.");
             LanguageAPI.Add("ITEM_CRITDAMAGE_PICKUP", description + " Critical strikes deal more damage.");
