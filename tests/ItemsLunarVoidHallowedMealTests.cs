@@ -80,7 +80,7 @@ public class ItemsLunarVoidHallowedMealTests
         first.Value = 0.2f;
         extra.Value = 0.1f;
         try { Assert.Equal(1, Strikes(true)); }
-        finally { first.Value = extra.Value = 3; }
+        finally { first.Value = extra.Value = 3; Object.Destroy(attacker); }
     }
 
     [Fact]
