@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using BepInEx.Configuration;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -26,6 +27,20 @@ internal static class Game
         Path.Combine(Folder, RaldaLio.VanillaTweaksPlugin.PluginGUID + (module == null ? "" : "." + module) + ".cfg");
 
     public static bool Logged(string text) => GameHost.Log.Any(line => line.Contains(text));
+
+    public static ConfigEntry<T> Setting<T>(string section, string key)
+    {
+        Assert.True(Config.ConfigManager.SettingsFile(section).TryGetEntry(section, key, out ConfigEntry<T> entry), key);
+        return entry;
+    }
+
+    // Runs the check with the setting at the value, then puts the old value back.
+    public static void With<T>(ConfigEntry<T> entry, T value, Action check)
+    {
+        var old = entry.Value;
+        entry.Value = value;
+        try { check(); } finally { entry.Value = old; }
+    }
 
     // Runs the start (example) in its own process and returns what it printed.
     public static string Run(params string[] args)

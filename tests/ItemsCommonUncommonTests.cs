@@ -9,12 +9,6 @@ public class ItemsCommonUncommonTests
 {
     const string Watch = "Items - 01 Common - Delicate Watch", Broken = Watch + " (Broken)", Rework = Watch + " (Wear-Down Rework)";
 
-    static ConfigEntry<T> Setting<T>(string section, string key)
-    {
-        Assert.True(Config.ConfigManager.SettingsFile(section).TryGetEntry(section, key, out ConfigEntry<T> entry), key);
-        return entry;
-    }
-
     // The game's content: the two watch defs, then a player (base damage 10, health 100) holding watches.
     static CharacterBody Body(int watches)
     {
@@ -57,7 +51,7 @@ public class ItemsCommonUncommonTests
         Assert.Contains("[" + Broken + "]", System.IO.File.ReadAllText(Game.SettingsPath("Items")));
         var body = Body(2);
         Assert.Equal(13f, body.damage, 3);
-        var damage = Setting<float>(Watch, "Damage (%)");
+        var damage = Game.Setting<float>(Watch, "Damage (%)");
         damage.Value = 25;
         try { body.RecalculateStats(); Assert.Equal(14f, body.damage, 3); }
         finally { damage.Value = 15; }
@@ -76,8 +70,8 @@ public class ItemsCommonUncommonTests
         Game.Start();
         const string token = "ITEM_FRAGILEDAMAGEBONUSCONSUMED_DESC";
         Assert.StartsWith("Gain <style=cIsDamage>2.5%</style> <style=cStack>(+2.5% per stack)</style>", Language.GetString(token));
-        var first = Setting<float>(Broken, "Damage (%)");
-        var extra = Setting<float>(Broken, "Damage Per Stack (%)");
+        var first = Game.Setting<float>(Broken, "Damage (%)");
+        var extra = Game.Setting<float>(Broken, "Damage Per Stack (%)");
         first.Value = 4;
         extra.Value = 0;
         try { Assert.StartsWith("Gain <style=cIsDamage>4%</style> <style=cIsDamage>damage</style>.", Language.currentLanguage.GetLocalizedStringByToken(token)); }
@@ -88,7 +82,7 @@ public class ItemsCommonUncommonTests
     public void WearDownReworkLowersTheBonusThenBreaksOneWatchAtATime()
     {
         Game.Start();
-        var enabled = Setting<bool>(Rework, "Enabled");
+        var enabled = Game.Setting<bool>(Rework, "Enabled");
         Assert.False(enabled.Value);
         enabled.Value = true;
         try

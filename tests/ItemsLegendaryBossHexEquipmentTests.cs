@@ -30,12 +30,6 @@ public class ItemsLegendaryBossHexEquipmentTests
         return def;
     }
 
-    static ConfigEntry<float> Setting(string section, string key)
-    {
-        Assert.True(Config.ConfigManager.SettingsFile(section).TryGetEntry(section, key, out ConfigEntry<float> entry), key);
-        return entry;
-    }
-
     static CharacterBody Scoped(int stacks)
     {
         var body = new GameObject("Body").AddComponent<CharacterBody>();
@@ -56,8 +50,8 @@ public class ItemsLegendaryBossHexEquipmentTests
         Assert.Equal(11f, body.crit, 3);
         Assert.Equal(2f, body.critMultiplier, 3);
         Assert.Equal(1f, Scoped(0).crit, 3);
-        var chance = Setting(Scope, "Crit Chance Per Stack");
-        var damage = Setting(Scope, "Crit Damage Per Stack (%)");
+        var chance = Game.Setting<float>(Scope, "Crit Chance Per Stack");
+        var damage = Game.Setting<float>(Scope, "Crit Damage Per Stack (%)");
         chance.Value = 5;
         damage.Value = 50;
         try
@@ -79,10 +73,10 @@ public class ItemsLegendaryBossHexEquipmentTests
             Language.GetString(orphanedCore.descriptionToken));
         Assert.Equal("Gain <style=cIsHealing>500 armor</style> for <style=cIsUtility>5 seconds</style>.", Language.GetString(jadeElephant.descriptionToken));
         Assert.Equal(30f, jadeElephant.cooldown);
-        var damage = Setting(Core, "Damage (%)");
-        var interval = Setting(Core, "Cleanse Interval");
-        var armour = Setting(Elephant, "Armour");
-        var cooldown = Setting(Elephant, "Cooldown");
+        var damage = Game.Setting<float>(Core, "Damage (%)");
+        var interval = Game.Setting<float>(Core, "Cleanse Interval");
+        var armour = Game.Setting<float>(Elephant, "Armour");
+        var cooldown = Game.Setting<float>(Elephant, "Cooldown");
         damage.Value = 250;
         interval.Value = 12;
         armour.Value = 800;

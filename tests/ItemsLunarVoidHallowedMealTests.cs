@@ -30,12 +30,6 @@ public class ItemsLunarVoidHallowedMealTests
         return def;
     }
 
-    static ConfigEntry<float> Setting(string section, string key)
-    {
-        Assert.True(Config.ConfigManager.SettingsFile(section).TryGetEntry(section, key, out ConfigEntry<float> entry), key);
-        return entry;
-    }
-
     [Fact]
     public void LunarAndVoidDescriptionsShowTheSettingsThroughTheLanguageLookup()
     {
@@ -44,8 +38,8 @@ public class ItemsLunarVoidHallowedMealTests
         Assert.Contains("[Items - Void - Polylute]", System.IO.File.ReadAllText(Game.SettingsPath("Items")));
         Assert.StartsWith("Increase <style=cIsHealing>maximum health</style> by <style=cIsHealing>50%</style> <style=cStack>(+50% per stack)</style>.",
             Language.GetString(transcendence.descriptionToken));
-        var health = Setting("Items - Lunar - Transcendence", "Maximum Health Increase (%)");
-        var strikes = Setting("Items - Void - Polylute", "Strikes Per Stack");
+        var health = Game.Setting<float>("Items - Lunar - Transcendence", "Maximum Health Increase (%)");
+        var strikes = Game.Setting<float>("Items - Void - Polylute", "Strikes Per Stack");
         health.Value = 80;
         strikes.Value = 2;
         try
@@ -75,8 +69,8 @@ public class ItemsLunarVoidHallowedMealTests
         }
         Assert.Equal(6, Strikes(true));
         Assert.Equal(7, Strikes(false));
-        var first = Setting("Items - Void - Polylute", "Strikes");
-        var extra = Setting("Items - Void - Polylute", "Strikes Per Stack");
+        var first = Game.Setting<float>("Items - Void - Polylute", "Strikes");
+        var extra = Game.Setting<float>("Items - Void - Polylute", "Strikes Per Stack");
         first.Value = 0.2f;
         extra.Value = 0.1f;
         try { Assert.Equal(1, Strikes(true)); }

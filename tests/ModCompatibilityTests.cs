@@ -15,19 +15,6 @@ using Xunit;
 // Job 13 (mod compatibility: LookingGlass) and job 14 (debug tools).
 public class ModCompatibilityTests
 {
-    static ConfigEntry<T> Setting<T>(string section, string key)
-    {
-        Assert.True(ConfigManager.SettingsFile(section).TryGetEntry(section, key, out ConfigEntry<T> entry), key);
-        return entry;
-    }
-
-    static void With<T>(ConfigEntry<T> entry, T value, Action check)
-    {
-        var old = entry.Value;
-        entry.Value = value;
-        try { check(); } finally { entry.Value = old; }
-    }
-
     static ItemIndex CatalogItem(string name)
     {
         if (ItemCatalog.FindItemIndex(name) == ItemIndex.None)
@@ -52,9 +39,9 @@ public class ModCompatibilityTests
         ItemDefinitions.allItemDefinitions[(int)CatalogItem("FlatHealth")] = native;
         string Formatted() { var text = "Bison Steak"; ItemStats.GetItemStatsFormatted(native, 3, ref text, null); return text; }
         Assert.Equal("Bison Steak\nHealth: 75", Formatted());
-        With(Setting<bool>(steak, "Enabled"), true, () =>
-            With(Setting<float>(steak, "Maximum Health"), 40f, () =>
-                With(Setting<float>(steak, "Maximum Health Per Stack"), 10f, () =>
+        Game.With(Game.Setting<bool>(steak, "Enabled"), true, () =>
+            Game.With(Game.Setting<float>(steak, "Maximum Health"), 40f, () =>
+                Game.With(Game.Setting<float>(steak, "Maximum Health Per Stack"), 10f, () =>
                     Assert.Equal("Bison Steak\nMaximum Health: <color=#E5C962>60</color>", Formatted()))));
     }
 
@@ -107,8 +94,8 @@ public class ModCompatibilityTests
         try
         {
             Assert.Equal(0, Frame());
-            With(Setting<bool>("00 General", "Use Debug Options"), true, () =>
-                With(Setting<int>("Debug - Player Coordinates", "Decimal Places"), 1, () => Assert.Equal(1, Frame())));
+            Game.With(Game.Setting<bool>("00 General", "Use Debug Options"), true, () =>
+                Game.With(Game.Setting<int>("Debug - Player Coordinates", "Decimal Places"), 1, () => Assert.Equal(1, Frame())));
         }
         finally { users.Clear(); }
     }

@@ -18,19 +18,6 @@ public class SurvivorsTests
     static SkillDef DoubleTapDef => Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Commando/CommandoBody.prefab").WaitForCompletion()
         .GetComponent<GenericSkill>().skillFamily.variants[0].skillDef;
 
-    static ConfigEntry<T> Setting<T>(string section, string key)
-    {
-        Assert.True(ConfigManager.SettingsFile(section).TryGetEntry(section, key, out ConfigEntry<T> entry), key);
-        return entry;
-    }
-
-    static void With<T>(ConfigEntry<T> entry, T value, Action check)
-    {
-        var old = entry.Value;
-        entry.Value = value;
-        try { check(); } finally { entry.Value = old; }
-    }
-
     [Fact]
     public void CommandoSettingsDescriptionAndDamageFollowTheConfig()
     {
@@ -39,7 +26,7 @@ public class SurvivorsTests
         Assert.Contains("[" + DoubleTap + "]", File.ReadAllText(Game.SettingsPath("Survivors")));
         Assert.Contains("[Survivor-Stats - 01 Commando]", File.ReadAllText(Game.SettingsPath("Survivor-Stats")));
         Assert.True(ConfigManager.SurvivorStatsFile.ContainsKey(new ConfigDefinition("Survivor-Stats - 01 Commando", "Health Per Level")));
-        With(Setting<float>(DoubleTap, "Damage (%)"), 150f, () =>
+        Game.With(Game.Setting<float>(DoubleTap, "Damage (%)"), 150f, () =>
         {
             Assert.Equal("Shoot for <style=cIsDamage>150% damage</style>.", Language.GetString(DoubleTapDef.skillDescriptionToken));
             new FirePistol2().OnEnter();
@@ -52,8 +39,8 @@ public class SurvivorsTests
     {
         Game.Start();
         var def = DoubleTapDef;
-        With(Setting<int>(DoubleTap, "Base Stocks"), 4, () => With(Setting<string>(DoubleTap, "Stocks Consumed On Use"), "All", () =>
-            With(Setting<bool>(DoubleTap, "Agile"), true, () =>
+        Game.With(Game.Setting<int>(DoubleTap, "Base Stocks"), 4, () => Game.With(Game.Setting<string>(DoubleTap, "Stocks Consumed On Use"), "All", () =>
+            Game.With(Game.Setting<bool>(DoubleTap, "Agile"), true, () =>
             {
                 Assert.Equal((4, 4, 4), (def.baseMaxStock, def.stockToConsume, def.requiredStock));
                 Assert.False(def.cancelSprintingOnActivation);
@@ -78,8 +65,8 @@ public class SurvivorsTests
     {
         Game.Start();
         Assert.Equal("<style=cIsDamage>50% damage</style>", SurvivorSettings.DamageText(50f, .25f, false));
-        With(SurvivorSettings.TickDescriptions, true, () => Assert.Equal("<style=cIsDamage>50% damage</style> every <style=cIsUtility>0.25 seconds</style>", SurvivorSettings.DamageText(50f, .25f)));
-        With(SurvivorSettings.TickDescriptions, false, () => Assert.Equal("<style=cIsDamage>200% damage per second</style>", SurvivorSettings.DamageText(50f, .25f)));
+        Game.With(SurvivorSettings.TickDescriptions, true, () => Assert.Equal("<style=cIsDamage>50% damage</style> every <style=cIsUtility>0.25 seconds</style>", SurvivorSettings.DamageText(50f, .25f)));
+        Game.With(SurvivorSettings.TickDescriptions, false, () => Assert.Equal("<style=cIsDamage>200% damage per second</style>", SurvivorSettings.DamageText(50f, .25f)));
     }
 
     [Fact]
