@@ -7,18 +7,9 @@ namespace RoR2
     {
         public enum FalloffModel { None, Linear, SweetSpot, HalfLinear, QuarterLinear }
 
-        public struct HitPoint
-        {
-            public HurtBox hurtBox;
-            public Vector3 hitPosition;
-            public Vector3 hitNormal;
-            public float distanceSqr;
-        }
-
         public struct Result
         {
             public int hitCount;
-            public HitPoint[] hitPoints;
         }
 
         public GameObject attacker;
@@ -40,7 +31,7 @@ namespace RoR2
 
         public Result Fire()
         {
-            return new Result { hitPoints = new HitPoint[0] };
+            return new Result();
         }
     }
 }

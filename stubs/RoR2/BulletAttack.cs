@@ -11,7 +11,6 @@ namespace RoR2
         {
             public Vector3 direction;
             public Vector3 point;
-            public Vector3 surfaceNormal;
             public float distance;
             public Collider collider;
             public HurtBox hitHurtBox;

@@ -7,8 +7,6 @@ namespace RoR2
     {
         public class EffectParams
         {
-            public string startSound;
-            public string stopSound;
             public Material overlayMaterial;
             public GameObject fireEffectPrefab;
         }

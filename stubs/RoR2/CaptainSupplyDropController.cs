@@ -6,8 +6,6 @@ namespace RoR2
 {
     public class CaptainSupplyDropController : NetworkBehaviour
     {
-        public GenericSkill orbitalStrikeSkill;
-        public GenericSkill prepSupplyDropSkill;
         public GenericSkill supplyDrop1Skill;
         public GenericSkill supplyDrop2Skill;
         public SkillDef usedUpSkillDef;

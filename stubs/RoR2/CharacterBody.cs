@@ -70,7 +70,6 @@ namespace RoR2
         public event Action onInventoryChanged;
 
         public string baseNameToken;
-        public string subtitleNameToken;
         public BodyIndex bodyIndex = BodyIndex.None;
         public BodyFlags bodyFlags;
         public GameObject masterObject;

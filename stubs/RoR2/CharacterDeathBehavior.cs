@@ -6,7 +6,6 @@ namespace RoR2
 {
     public class CharacterDeathBehavior : MonoBehaviour
     {
-        public EntityStateMachine deathStateMachine;
         public SerializableEntityStateType deathState;
         public EntityStateMachine[] idleStateMachine = new EntityStateMachine[0];
     }

@@ -9,7 +9,6 @@ namespace RoR2
         public Vector3 rootMotion;
         public int jumpCount;
         public float mass = 1f;
-        public float airControl = 0.25f;
         public float walkSpeedPenaltyCoefficient = 1f;
         public bool disableAirControlUntilCollision;
         public bool isGrounded { get; set; }

@@ -27,8 +27,6 @@ namespace RoR2
 
         public float monsterCredit;
         public float creditMultiplier = 1f;
-        public float expRewardCoefficient = 0.2f;
-        public float goldRewardCoefficient = 1f;
         public float minSeriesSpawnInterval = 0.1f;
         public float maxSeriesSpawnInterval = 1f;
         public float minRerollSpawnInterval = 2.333f;

@@ -32,8 +32,6 @@ namespace RoR2
 
         public class PayCostResults
         {
-            public System.Collections.Generic.List<ItemIndex> itemsTaken = new System.Collections.Generic.List<ItemIndex>();
-            public System.Collections.Generic.List<EquipmentIndex> equipmentTaken = new System.Collections.Generic.List<EquipmentIndex>();
         }
 
         public string name;
@@ -41,8 +39,6 @@ namespace RoR2
         public ItemTier itemTier = ItemTier.NoTier;
         public ColorCatalog.ColorIndex colorIndex;
         public string costStringFormatToken;
-        public bool saturateWorldStyledCostString = true;
-        public bool darkenWorldStyledCostString = true;
         public IsAffordableDelegate isAffordable;
         public PayCostDelegate payCost;
 

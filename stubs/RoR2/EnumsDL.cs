@@ -42,7 +42,6 @@ namespace RoR2
 
     public enum EffectIndex { Invalid = -1 }
 
-    public enum EliteIndex { None = -1 }
 
     public enum EntityStateIndex { Invalid = -1 }
 

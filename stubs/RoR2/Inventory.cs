@@ -20,7 +20,6 @@ namespace RoR2
             public struct CanTakeResult
             {
                 public int permanentCount;
-                public int tempCount;
                 public int totalToTake;
             }
 

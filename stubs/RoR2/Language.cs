@@ -3,15 +3,7 @@ namespace RoR2
 {
     public class Language
     {
-        public static Language currentLanguage { get; } = new Language("en");
-        public static string currentLanguageName => currentLanguage.name;
-
-        public readonly string name;
-
-        public Language(string name)
-        {
-            this.name = name;
-        }
+        public static Language currentLanguage { get; } = new Language();
 
         public string GetLocalizedStringByToken(string token) => token;
 

@@ -1,6 +1,5 @@
 // Stand-in for the game's RoR2.PickupCatalog: holds what SetEntries gives it, no game content.
 using System;
-using System.Collections.Generic;
 
 namespace RoR2
 {
@@ -9,7 +8,6 @@ namespace RoR2
         private static PickupDef[] entries = Array.Empty<PickupDef>();
 
         public static int pickupCount => entries.Length;
-        public static IEnumerable<PickupDef> allPickups => entries;
 
         public static void SetEntries(PickupDef[] pickupDefs)
         {

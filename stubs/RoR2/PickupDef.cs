@@ -10,7 +10,6 @@ namespace RoR2
             public CharacterBody body;
             public GenericPickupController controller;
             public bool shouldDestroy;
-            public bool shouldNotify;
         }
 
         public PickupIndex pickupIndex = PickupIndex.none;

@@ -15,8 +15,6 @@ namespace RoR2
             public FixedTimeStamp(float t) { this.t = t; }
             public static FixedTimeStamp now => new FixedTimeStamp(instance ? instance.fixedTime : Time.fixedTime);
             public float timeSince => now.t - t;
-            public float timeUntil => t - now.t;
-            public bool hasPassed => t <= now.t;
             public bool isInfinity => float.IsInfinity(t);
             public int CompareTo(FixedTimeStamp other) => t.CompareTo(other.t);
             public static FixedTimeStamp operator +(FixedTimeStamp a, float b) => new FixedTimeStamp(a.t + b);
@@ -45,7 +43,6 @@ namespace RoR2
         public SceneCollection startingSceneGroup;
         public SceneDef[] startingScenes = Array.Empty<SceneDef>();
         public SceneDef[] blacklistedScenesForFirstScene = Array.Empty<SceneDef>();
-        public Xoroshiro128Plus runRNG = new Xoroshiro128Plus(0);
         public Xoroshiro128Plus nextStageRng = new Xoroshiro128Plus(1);
         public Xoroshiro128Plus stageRng = new Xoroshiro128Plus(2);
         public Xoroshiro128Plus treasureRng = new Xoroshiro128Plus(3);

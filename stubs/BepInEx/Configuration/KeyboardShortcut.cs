@@ -44,7 +44,6 @@ namespace BepInEx.Configuration
         public string Serialize() => allKeys == null ? string.Empty : string.Join(" + ", allKeys.Select(x => x.ToString()));
 
         public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && ModifierKeyTest();
-        public bool IsPressed() => MainKey != KeyCode.None && Input.GetKey(MainKey) && ModifierKeyTest();
 
         // As in BepInEx, every modifier must be held and no other key may be.
         private bool ModifierKeyTest()

@@ -39,17 +39,13 @@ namespace RoR2.CharacterAI
 
         public struct SkillDriverEvaluation
         {
-            public AISkillDriver dominantSkillDriver;
             public Target target;
             public Target aimTarget;
-            public float separationSqrMagnitude;
         }
 
         public class SkillDriverEvaluationContext
         {
-            public float myHealthFraction;
             public bool hasTauntedDebuff;
-            public SkillDriverEvaluation currentSkillDriverEvaluation;
         }
 
         public Target currentEnemy = new Target();

@@ -6,12 +6,8 @@ namespace EntityStates
 {
     public class AimThrowableBase : BaseSkillState
     {
-        public GameObject arcVisualizerPrefab;
         public GameObject projectilePrefab;
-        public GameObject endpointVisualizerPrefab;
-        public float endpointVisualizerRadiusScale;
         public float maxDistance;
-        public float rayRadius;
         public float baseMinimumDuration;
         public float damageCoefficient;
         public float projectileBaseSpeed;

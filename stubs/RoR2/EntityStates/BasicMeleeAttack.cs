@@ -12,7 +12,6 @@ namespace EntityStates
         public float forceMagnitude;
         public string hitBoxGroupName;
         public GameObject hitEffectPrefab;
-        public GameObject swingEffectPrefab;
         public float duration;
         public OverlapAttack overlapAttack;
 

@@ -19,7 +19,6 @@ namespace EntityStates.Toolbot
 
     public class FireNailgun : BaseNailgunState
     {
-        public static float baseRefireInterval = 0.1f;
 
         public override void FixedUpdate() { base.FixedUpdate(); }
         public override void OnExit() { base.OnExit(); }

@@ -10,7 +10,6 @@ namespace EntityStates
         public int bulletCount = 1;
         public float maxDistance = 50f;
         public float bulletRadius;
-        public bool useSmartCollision;
         public float damageCoefficient = 0.1f;
         public float procCoefficient = 1f;
         public float force = 100f;
@@ -18,17 +17,11 @@ namespace EntityStates
         public float maxSpread;
         public float spreadPitchScale = 1f;
         public float spreadYawScale = 1f;
-        public float spreadBloomValue;
-        public float recoilAmplitudeY;
-        public float recoilAmplitudeX;
         public string muzzleName;
-        public string fireSoundString;
-        public GameObject muzzleFlashPrefab;
         public GameObject tracerEffectPrefab;
         public GameObject hitEffectPrefab;
 
         public override void OnEnter() { base.OnEnter(); }
         public virtual void FireBullet(Ray aimRay) { }
-        public virtual void ModifyBullet(BulletAttack bulletAttack) { }
     }
 }

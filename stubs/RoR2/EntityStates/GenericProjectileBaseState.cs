@@ -13,15 +13,11 @@ namespace EntityStates
         public float minSpread;
         public float maxSpread;
         public float baseDuration = 2f;
-        public float recoilAmplitude = 1f;
         public string attackSoundString;
-        public float projectilePitchBonus;
-        public float baseDelayBeforeFiringProjectile;
         public string targetMuzzle;
         public float bloom;
         public float duration;
         public float delayBeforeFiringProjectile;
-        public bool firedProjectile;
 
         public override void OnEnter() { base.OnEnter(); }
         public override void FixedUpdate() { base.FixedUpdate(); }

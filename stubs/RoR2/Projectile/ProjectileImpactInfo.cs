@@ -7,6 +7,5 @@ namespace RoR2.Projectile
     {
         public Collider collider;
         public Vector3 estimatedPointOfImpact;
-        public Vector3 estimatedImpactNormal;
     }
 }

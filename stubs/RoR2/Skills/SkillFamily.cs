@@ -15,9 +15,7 @@ namespace RoR2.Skills
         }
 
         public Variant[] variants = Array.Empty<Variant>();
-        public uint defaultVariantIndex;
 
         public int catalogIndex { get; set; } = -1;
-        public SkillDef defaultSkillDef => variants.Length > defaultVariantIndex ? variants[defaultVariantIndex].skillDef : null;
     }
 }

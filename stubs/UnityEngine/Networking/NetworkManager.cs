@@ -28,12 +28,6 @@ namespace UnityEngine.Networking
             return client;
         }
 
-        public void StopHost()
-        {
-            NetworkServer.Shutdown();
-            StopClient();
-        }
-
         public void StopClient()
         {
             client?.Shutdown();

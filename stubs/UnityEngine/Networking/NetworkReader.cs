@@ -29,7 +29,6 @@ namespace UnityEngine.Networking
         public double ReadDouble() => reader.ReadDouble();
         public bool ReadBoolean() => reader.ReadBoolean();
         public uint ReadPackedUInt32() => (uint)reader.Read7BitEncodedInt();
-        public ulong ReadPackedUInt64() => (ulong)reader.Read7BitEncodedInt64();
         public NetworkInstanceId ReadNetworkId() => new NetworkInstanceId(ReadPackedUInt32());
         public Vector3 ReadVector3() => new Vector3(ReadSingle(), ReadSingle(), ReadSingle());
         public Quaternion ReadQuaternion() => new Quaternion(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());

@@ -14,7 +14,6 @@ namespace UnityEngine.Networking
 
         public short Position => (short)stream.Position;
         public byte[] ToArray() => stream.ToArray();
-        public byte[] AsArray() => stream.ToArray();
 
         public void Write(byte value) => writer.Write(value);
         public void Write(sbyte value) => writer.Write(value);
@@ -28,7 +27,6 @@ namespace UnityEngine.Networking
         public void Write(double value) => writer.Write(value);
         public void Write(bool value) => writer.Write(value);
         public void WritePackedUInt32(uint value) => writer.Write7BitEncodedInt((int)value);
-        public void WritePackedUInt64(ulong value) => writer.Write7BitEncodedInt64((long)value);
         public void Write(NetworkInstanceId value) => WritePackedUInt32(value.Value);
         public void Write(Vector3 value) { Write(value.x); Write(value.y); Write(value.z); }
         public void Write(Quaternion value) { Write(value.x); Write(value.y); Write(value.z); Write(value.w); }
