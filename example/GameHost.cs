@@ -63,10 +63,11 @@ public static class GameHost
         return manager;
     }
 
-    // Handler by handler, so that one failing for want of game content is logged and the rest
-    // still run.
+    // The game's load (GameContent), then onLoad handler by handler, so that one failing for want
+    // of game content is logged and the rest still run.
     static void RaiseOnLoad()
     {
+        GameContent.Load();
         foreach (var handler in RoR2Application.onLoad?.GetInvocationList() ?? Array.Empty<Delegate>())
             try { handler.DynamicInvoke(); }
             catch (Exception e) { Console.WriteLine("[Game] onLoad handler " + handler.Method.DeclaringType + "." + handler.Method.Name + " failed: " + (e.InnerException ?? e).Message); }

@@ -9,11 +9,9 @@ public class ItemsCommonUncommonTests
 {
     const string Watch = "Items - 01 Common - Delicate Watch", Broken = Watch + " (Broken)", Rework = Watch + " (Wear-Down Rework)";
 
-    // The game's content: the two watch defs, then a player (base damage 10, health 100) holding watches.
+    // A player (base damage 10, health 100) holding the game's watches.
     static CharacterBody Body(int watches)
     {
-        DLC1Content.Items.FragileDamageBonus ??= Def("FragileDamageBonus", 9001);
-        DLC1Content.Items.FragileDamageBonusConsumed ??= Def("FragileDamageBonusConsumed", 9002);
         var master = new GameObject("Master").AddComponent<CharacterMaster>();
         master.gameObject.AddComponent<Inventory>().GiveItemPermanent(DLC1Content.Items.FragileDamageBonus, watches);
         var body = new GameObject("Body").AddComponent<CharacterBody>();
@@ -25,14 +23,6 @@ public class ItemsCommonUncommonTests
         body.baseMaxHealth = 100;
         body.RecalculateStats();
         return body;
-    }
-
-    static ItemDef Def(string name, int index)
-    {
-        var def = ScriptableObject.CreateInstance<ItemDef>();
-        def.name = name;
-        def.itemIndex = (ItemIndex)index;
-        return def;
     }
 
     static void Hit(CharacterBody body, float damage)

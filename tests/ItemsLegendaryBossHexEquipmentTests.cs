@@ -13,27 +13,23 @@ public class ItemsLegendaryBossHexEquipmentTests
     static ItemDef orphanedCore;
     static EquipmentDef jadeElephant => RoR2Content.Equipment.GainArmor;
 
-    // The game's item catalog holds its items before it loads; these are the ones tried here.
+    // Orphaned Core is not in the stand-ins' content holders, so it joins the item catalog before the game's load.
     [ModuleInitializer]
     internal static void Content()
     {
-        orphanedCore = Item("PhysicsProjectile");
-        DLC1Content.Items.CritDamage = Item("CritDamage");
-        ItemCatalog.SetItemDefs(ItemCatalog.allItemDefs.Append(orphanedCore).Append(DLC1Content.Items.CritDamage).ToArray());
+        orphanedCore = ScriptableObject.CreateInstance<ItemDef>();
+        orphanedCore.name = "PhysicsProjectile";
+        orphanedCore.descriptionToken = "ITEM_PHYSICSPROJECTILE_DESC";
+        ItemCatalog.SetItemDefs(ItemCatalog.allItemDefs.Append(orphanedCore).ToArray());
     }
 
-    static ItemDef Item(string name)
-    {
-        var def = ScriptableObject.CreateInstance<ItemDef>();
-        def.name = name;
-        def.descriptionToken = "ITEM_" + name.ToUpperInvariant() + "_DESC";
-        return def;
-    }
-
+    // A body holding Laser Scopes (the game's loaded def) beside other items.
     static CharacterBody Scoped(int stacks)
     {
         var body = new GameObject("Body").AddComponent<CharacterBody>();
-        body.gameObject.AddComponent<Inventory>().GiveItemPermanent(DLC1Content.Items.CritDamage, stacks);
+        var inventory = body.gameObject.AddComponent<Inventory>();
+        inventory.GiveItemPermanent(DLC1Content.Items.CritDamage, stacks);
+        foreach (var other in new[] { RoR2Content.Items.Crowbar, RoR2Content.Items.BoostHp, DLC1Content.Items.OutOfCombatArmor }) inventory.GiveItemPermanent(other);
         body.baseCrit = 1;
         body.RecalculateStats();
         return body;

@@ -10,24 +10,18 @@ using Xunit;
 // Items III: src/Items/Lunar, Void, Hallowed and Meal.
 public class ItemsLunarVoidHallowedMealTests
 {
-    static ItemDef transcendence, polylute;
+    static ItemDef polylute;
+    static ItemDef transcendence => RoR2Content.Items.ShieldOnly;
 
-    // The game's catalog holds its items before it loads; these two are the ones tried here.
+    // Polylute is not in the stand-ins' content holders, so it joins the item catalog before the game's load.
     [ModuleInitializer]
     internal static void Content()
     {
-        RoR2Content.Items.ShieldOnly = transcendence = Def("ShieldOnly");
-        polylute = Def("ChainLightningVoid");
-        ItemCatalog.SetItemDefs(ItemCatalog.allItemDefs.Append(transcendence).Append(polylute).ToArray());
-    }
-
-    static ItemDef Def(string name)
-    {
-        var def = ScriptableObject.CreateInstance<ItemDef>();
-        def.name = name;
-        def.descriptionToken = "ITEM_" + name.ToUpperInvariant() + "_DESC";
-        def.pickupToken = "ITEM_" + name.ToUpperInvariant() + "_PICKUP";
-        return def;
+        polylute = ScriptableObject.CreateInstance<ItemDef>();
+        polylute.name = "ChainLightningVoid";
+        polylute.descriptionToken = "ITEM_CHAINLIGHTNINGVOID_DESC";
+        polylute.pickupToken = "ITEM_CHAINLIGHTNINGVOID_PICKUP";
+        ItemCatalog.SetItemDefs(ItemCatalog.allItemDefs.Append(polylute).ToArray());
     }
 
     [Fact]

@@ -15,17 +15,6 @@ using Xunit;
 // Job 13 (mod compatibility: LookingGlass) and job 14 (debug tools).
 public class ModCompatibilityTests
 {
-    static ItemIndex CatalogItem(string name)
-    {
-        if (ItemCatalog.FindItemIndex(name) == ItemIndex.None)
-        {
-            var def = ScriptableObject.CreateInstance<ItemDef>();
-            def.name = name;
-            ItemCatalog.SetItemDefs(ItemCatalog.allItemDefs.Append(def).ToArray());
-        }
-        return ItemCatalog.FindItemIndex(name);
-    }
-
     [Fact]
     public void LookingGlassItemStatsComeFromThePluginsFormatterWhileTheItemIsConfigured()
     {
@@ -36,7 +25,7 @@ public class ModCompatibilityTests
         var native = new ItemStatsDef { calculateValues = (_, count) => new List<float> { 25f * count } };
         native.descriptions.Add("Health: ");
         native.measurementUnits.Add("");
-        ItemDefinitions.allItemDefinitions[(int)CatalogItem("FlatHealth")] = native;
+        ItemDefinitions.allItemDefinitions[(int)RoR2Content.Items.FlatHealth.itemIndex] = native;
         string Formatted() { var text = "Bison Steak"; ItemStats.GetItemStatsFormatted(native, 3, ref text, null); return text; }
         Assert.Equal("Bison Steak\nHealth: 75", Formatted());
         Game.With(Game.Setting<bool>(steak, "Enabled"), true, () =>

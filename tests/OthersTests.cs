@@ -4,6 +4,7 @@ using RoR2;
 using RoR2.UI;
 using Tweaks.Others;
 using UnityEngine;
+using UnityEngine.Networking;
 using Xunit;
 
 // Jobs 10 and 11: the Others changes and the Remote Operation drones.
@@ -58,6 +59,27 @@ public class OthersTests
             Assert.Equal(77, CallPrivate(picker, "GetDroneCost", Drone("SomeOtherBody")));
         }
         finally { Run.instance = null; }
+    }
+
+    // The game's load runs the drone pack's provider: its skill texts and the Disconnect equipment
+    // are loaded, and a drone that starts under a player holding Jade Elephant gets Disconnect.
+    [Fact]
+    public void RemoteDronePackLoadsAndADroneStartsWithDisconnect()
+    {
+        Game.Start();
+        Assert.Equal("Junk Cube", Language.GetString("MELREVEX_REMOTE_JUNKCUBE_NAME"));
+        var disconnect = EquipmentCatalog.GetEquipmentDef(EquipmentCatalog.FindEquipmentIndex("MELREVEXRemoteDroneDisconnect"));
+        Assert.True(disconnect);
+        var master = new GameObject("Player").AddComponent<CharacterMaster>();
+        master.gameObject.AddComponent<PlayerCharacterMasterController>();
+        master.gameObject.AddComponent<Inventory>().SetEquipmentIndex(RoR2Content.Equipment.GainArmor.equipmentIndex);
+        var drone = new GameObject("Drone").AddComponent<CharacterBody>();
+        drone.masterObject = master.gameObject;
+        drone.isRemoteOp = true;
+        Assert.True(NetworkServer.Listen(0));
+        try { CallPrivate(drone, "Start"); }
+        finally { NetworkServer.Shutdown(); }
+        Assert.Equal(disconnect.equipmentIndex, master.inventory.currentEquipmentIndex);
     }
 
     [Fact]

@@ -49,6 +49,8 @@ public class SettingsTests
         var output = Game.Run(folder);
         Assert.Contains("Module disabled; skipped tweak: DelicateWatch", output);
         Assert.Contains("Initialized tweak: ", output);
+        // At the game's load a content pack provider that fails for want of game content is named with its cause.
+        Assert.Contains("[Game] content pack provider quameTia.sybeVia.Captain failed: Object reference not set", output);
     }
 
     [Fact]

@@ -26,8 +26,12 @@ public class SurvivorsTests
         Assert.Contains("[" + DoubleTap + "]", File.ReadAllText(Game.SettingsPath("Survivors")));
         Assert.Contains("[Survivor-Stats - 01 Commando]", File.ReadAllText(Game.SettingsPath("Survivor-Stats")));
         Assert.True(ConfigManager.SurvivorStatsFile.ContainsKey(new ConfigDefinition("Survivor-Stats - 01 Commando", "Health Per Level")));
+        var other = new GameObject("OtherBody").AddComponent<CharacterBody>();
+        other.baseMaxHealth = 42;
         Game.With(Game.Setting<float>(DoubleTap, "Damage (%)"), 150f, () =>
         {
+            // Commando's stats go to Commando's bodies only (compared by body index).
+            Assert.Equal(42f, other.baseMaxHealth);
             Assert.Equal("Shoot for <style=cIsDamage>150% damage</style>.", Language.GetString(DoubleTapDef.skillDescriptionToken));
             new FirePistol2().OnEnter();
             Assert.Equal(1.5f, FirePistol2.damageCoefficient);

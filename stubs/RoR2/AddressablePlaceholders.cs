@@ -1,6 +1,7 @@
 // Stand-in for the game's addressable content: blank placeholders for the assets a job needs (a survivor body with one skill).
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using EntityStates;
 using RoR2.Skills;
 using UnityEngine;
@@ -15,6 +16,8 @@ namespace RoR2
         };
 
         internal static UnityEngine.Object Find(object key) => key is string name && assets.TryGetValue(name, out var asset) ? asset.Value : null;
+
+        internal static IEnumerable<GameObject> Bodies => assets.Values.Select(asset => asset.Value).OfType<GameObject>().Where(asset => asset.GetComponent<CharacterBody>());
 
         static GameObject Body(string name, string skillToken, Type state)
         {

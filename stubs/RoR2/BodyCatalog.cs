@@ -1,4 +1,4 @@
-// Stand-in for the game's RoR2.BodyCatalog: hands out the body prefabs it is given.
+// Stand-in for the game's RoR2.BodyCatalog: hands out the body prefabs it is given and, at load, the placeholder bodies.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -13,6 +13,9 @@ namespace RoR2
         private static GenericSkill[][] skillSlots = Array.Empty<GenericSkill[]>();
 
         public static IEnumerable<GameObject> allBodyPrefabs => bodyPrefabs;
+
+        // At the game's load: its bodies (here the placeholder bodies) get their indexes after any given before.
+        public static void Init() => SetBodyPrefabs(bodyPrefabs.Concat(AddressablePlaceholders.Bodies).ToArray());
 
         public static void SetBodyPrefabs(GameObject[] newBodyPrefabs)
         {

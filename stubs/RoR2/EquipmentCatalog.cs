@@ -9,8 +9,6 @@ namespace RoR2
         private static EquipmentDef[] equipmentDefs = Array.Empty<EquipmentDef>();
         private static readonly Dictionary<string, EquipmentIndex> equipmentNameToIndex = new Dictionary<string, EquipmentIndex>();
 
-        static EquipmentCatalog() => SetEquipmentDefs(new[] { RoR2Content.Equipment.GainArmor });
-
         public static void SetEquipmentDefs(EquipmentDef[] newEquipmentDefs)
         {
             equipmentDefs = (EquipmentDef[])newEquipmentDefs.Clone();

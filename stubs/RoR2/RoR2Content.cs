@@ -1,4 +1,4 @@
-// Stand-in for the game's RoR2.RoR2Content: static content holders, left null (no game content).
+// Stand-in for the game's RoR2.RoR2Content: static content holders, left null until the game's load fills them.
 namespace RoR2
 {
     public class RoR2Content
@@ -15,11 +15,7 @@ namespace RoR2
 
         public static class Equipment
         {
-            public static EquipmentDef BFG, DroneBackup, Recycle, Scanner;
-            // A blank placeholder (a job tries its description); the catalog starts with it.
-            public static EquipmentDef GainArmor = UnityEngine.ScriptableObject.CreateInstance<EquipmentDef>();
-
-            static Equipment() => GainArmor.name = nameof(GainArmor);
+            public static EquipmentDef BFG, DroneBackup, GainArmor, Recycle, Scanner;
         }
 
         public static class Items

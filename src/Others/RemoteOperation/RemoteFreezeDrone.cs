@@ -108,7 +108,7 @@ namespace Tweaks.Others.RemoteOperation
         private static readonly Dictionary<SkillDef,StockOptions> stocks=[];
         private static SkillDef Skill(string name,string title,Type state,string machine,float cooldown,SkillDef def,int maximum=1,bool onEnd=false)
         {
-            SkillDef skill=MakeSkill(name,title,"",state,machine,cooldown,null,onEnd,def);
+            SkillDef skill=MakeSkill(name,title,"",state,machine,cooldown,null,onEnd,def,false);
             // Options are kept per def so Refresh can reapply edited stock settings.
             stocks[skill]=new StockOptions(title,maximum);stocks[skill].Apply(skill);return skill;
         }
