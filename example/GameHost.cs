@@ -9,22 +9,20 @@ using UnityEngine;
 using UnityEngine.Networking;
 
 // The host's part and no more: what BepInEx does (config folder, plug-in list, the plug-in on a
-// GameObject), what Unity does (Awake, Start, Update every frame) and what the game does (its
-// load event after the first frames, its per-frame events, hosting or joining on 127.0.0.1).
+// GameObject), what Unity does (frames that send the behaviours' messages) and what the game does
+// (its load event after the first frames, hosting or joining on 127.0.0.1).
 public static class GameHost
 {
     public const int LoadFrame = 3;
     public static RaldaLio.VanillaTweaksPlugin Plugin { get; private set; }
     public static int Frame { get; private set; }
     public static readonly List<string> Log = new List<string>();
-    static RoR2Application application;
 
     public static void Start(string configFolder)
     {
         Directory.CreateDirectory(configFolder);
         new GameObject("GlobalEventManager").AddComponent<GlobalEventManager>();
-        application = new GameObject("RoR2Application").AddComponent<RoR2Application>();
-        Call(application, "Awake");
+        new GameObject("RoR2Application").AddComponent<RoR2Application>();
         Paths.ConfigPath = configFolder;
         // The R2API plug-ins that it depends on are loaded before it.
         foreach (var dependency in typeof(RaldaLio.VanillaTweaksPlugin).GetCustomAttributes<BepInDependency>())
@@ -32,12 +30,13 @@ public static class GameHost
                 Chainloader.PluginInfos[dependency.DependencyGUID] = new PluginInfo();
         // BepInEx loads every plug-in assembly in its folder; LookingGlass is one of them.
         Assembly.Load("LookingGlass");
+        // Inactive until its log is followed: Unity sends Awake when the object becomes active.
         var owner = new GameObject("BepInEx_Manager");
+        owner.SetActive(false);
         Plugin = owner.AddComponent<RaldaLio.VanillaTweaksPlugin>();
         Chainloader.PluginInfos[RaldaLio.VanillaTweaksPlugin.PluginGUID] = Plugin.Info;
         foreach (var source in BepInEx.Logging.Logger.Sources) source.LogEvent += (_, line) => Log.Add(line.ToString());
-        Call(Plugin, "Awake");
-        Call(Plugin, "Start");
+        owner.SetActive(true);
     }
 
     public static void Host(int port) => Network(port).StartHost();
@@ -47,10 +46,9 @@ public static class GameHost
     public static void NextFrame()
     {
         Time.frameCount = ++Frame;
-        Call(Plugin, "Update");
+        Time.time += Time.deltaTime;
+        MonoBehaviour.RunFrame();
         if (Frame == LoadFrame) RaiseOnLoad();
-        Call(application, "Update");
-        Call(application, "FixedUpdate");
         NetworkServer.Update();
         NetworkClient.UpdateClients();
     }
@@ -71,7 +69,4 @@ public static class GameHost
             try { handler.DynamicInvoke(); }
             catch (Exception e) { Console.WriteLine("[Game] onLoad handler " + handler.Method.DeclaringType + "." + handler.Method.Name + " failed: " + (e.InnerException ?? e).Message); }
     }
-
-    static void Call(object target, string method) =>
-        target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(target, null);
 }

@@ -14,8 +14,6 @@ public class BazaarTests
     static object Call(object target, string method, params object[] args) =>
         target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Invoke(target, args);
 
-    static T Live<T>(string name = "") where T : Component { var c = new GameObject(name).AddComponent<T>(); Call(c, "OnEnable"); return c; }
-
     static SceneDef Scene(string name) { var s = ScriptableObject.CreateInstance<SceneDef>(); s.cachedName = name; return s; }
 
     // The game as host: the server runs while the test acts, and stops afterwards.
@@ -33,9 +31,9 @@ public class BazaarTests
         var def = ArtifactCatalog.FindArtifactDef("MELREVEX_ARTIFACT_FLEETING_MOON");
         Assert.Same(def, ArtifactCatalog.GetArtifactDef(def.artifactIndex));
         Assert.Equal("Artifact of the Fleeting Moon", Language.GetString(def.nameToken));
-        var user = Live<NetworkUser>();
-        var manager = Live<RunArtifactManager>();
-        var run = Live<Run>();
+        var user = new GameObject().AddComponent<NetworkUser>();
+        var manager = new GameObject().AddComponent<RunArtifactManager>();
+        var run = new GameObject().AddComponent<Run>();
         try
         {
             AsHost(() =>
@@ -43,7 +41,6 @@ public class BazaarTests
                 user.netLunarCoins = 100;
                 user.isParticipating = true;
                 manager.SetArtifactEnabledServer(def, true);
-                run.Start();
                 GameHost.NextFrame();
                 Assert.Equal(5u, user.netLunarCoins);
                 user.DeductLunarCoins(2);
@@ -53,11 +50,11 @@ public class BazaarTests
                 Assert.Equal(3u, user.netLunarCoins);
                 Call(new GameObject().AddComponent<BossGroup>(), "OnDefeatedServer");
                 Assert.Equal(6u, user.netLunarCoins);
-                Call(run, "OnDestroy");
+                UnityEngine.Object.Destroy(run.gameObject);
                 Assert.Equal(110u, user.netLunarCoins);
             });
         }
-        finally { Call(user, "OnDisable"); Call(manager, "OnDisable"); Call(run, "OnDisable"); }
+        finally { UnityEngine.Object.Destroy(user.gameObject); UnityEngine.Object.Destroy(manager.gameObject); UnityEngine.Object.Destroy(run.gameObject); }
     }
 
     [Fact]
@@ -74,7 +71,7 @@ public class BazaarTests
     public void LunarShopRerollPricesFollowTheFormulaAndPurchasesStopRerolls()
     {
         Game.Start();
-        var stage = Live<Stage>();
+        var stage = new GameObject().AddComponent<Stage>();
         var recycler = new GameObject("LunarRecycler").AddComponent<PurchaseInteraction>();
         var bud = new GameObject("LunarShopTerminal").AddComponent<ShopTerminalBehavior>();
         try
@@ -94,7 +91,7 @@ public class BazaarTests
                 Assert.False(recycler.available);
             });
         }
-        finally { Call(stage, "OnDisable"); UnityEngine.Object.Destroy(recycler.gameObject); UnityEngine.Object.Destroy(bud.gameObject); }
+        finally { UnityEngine.Object.Destroy(stage.gameObject); UnityEngine.Object.Destroy(recycler.gameObject); UnityEngine.Object.Destroy(bud.gameObject); }
     }
 
     [Fact]
@@ -127,7 +124,7 @@ public class BazaarTests
         var teleporter = zone.gameObject.AddComponent<TeleporterInteraction>();
         teleporter.holdoutZoneController = zone;
         teleporter.bossGroup = new GameObject().AddComponent<BossGroup>();
-        Call(teleporter, "Start");
+        GameHost.NextFrame();
         zone.DoUpdate(0.1f);
         Assert.Equal(90f, zone.currentRadius);
         Assert.Equal(1f / 90f, zone.currentChargeRateServer, 5);

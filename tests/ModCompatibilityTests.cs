@@ -80,14 +80,12 @@ public class ModCompatibilityTests
         body.transform.position = new Vector3(1.26f, 0f, -3f);
         var users = (List<LocalUser>)typeof(LocalUserManager).GetField("localUsersList", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
         users.Add(new LocalUser { cachedBody = body });
-        var overlay = typeof(PlayerCoordinates).GetNestedType("CoordinateOverlay", BindingFlags.NonPublic);
-        // Unity's frame: the pressed key, then Update on every live behaviour of the tool.
+        // A frame with the key pressed: Unity sends Update to the tool's overlay.
         int Frame()
         {
             var before = GameHost.Log.Count;
             Input.keysDown.Add(KeyCode.F8);
-            foreach (var behaviour in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>().Where(b => b.GetType() == overlay && b.enabled))
-                overlay.GetMethod("Update", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(behaviour, null);
+            GameHost.NextFrame();
             Input.keysDown.Clear();
             return GameHost.Log.Skip(before).Count(line => line.Contains("[Player Coordinates]") && line.Contains("Position: 1.3, 0.0, -3.0"));
         }

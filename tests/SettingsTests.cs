@@ -1,5 +1,9 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
 using System.IO;
 using Config;
+using UnityEngine;
 using Xunit;
 
 // Jobs 1 and 2: the start, the settings files, module switches, regeneration and migrations.
@@ -26,6 +30,87 @@ public class SettingsTests
             "Bazaar", "Artifacts", "Others", "RemoteOperation", "ModCompatibility", "Survivors" })
             Assert.True(File.Exists(Game.SettingsPath(module)), module);
         Assert.StartsWith("# Item balance notes", File.ReadAllText(Game.SettingsPath("Items")));
+    }
+
+    class ListenerBase : MonoBehaviour
+    {
+        internal static readonly List<string> Messages = new List<string>();
+        void OnDestroy() => Messages.Add("OnDestroy");
+    }
+
+    sealed class Listener : ListenerBase
+    {
+        void Awake() => Messages.Add("Awake");
+        void OnEnable() => Messages.Add("OnEnable");
+        void Start() => Messages.Add("Start");
+        void FixedUpdate() => Messages.Add("FixedUpdate");
+        void Update() => Messages.Add("Update");
+        void LateUpdate() => Messages.Add("LateUpdate");
+        void OnDisable() => Messages.Add("OnDisable");
+    }
+
+    sealed class Thrower : MonoBehaviour
+    {
+        void Update() => throw new InvalidOperationException("Update failed");
+    }
+
+    static IEnumerator Routine(List<string> heard)
+    {
+        heard.Add("started");
+        yield return null;
+        heard.Add("resumed");
+        yield return Nested(heard);
+        heard.Add("after nested");
+        yield return new WaitForSeconds(0.5f);
+        heard.Add("0.5 s");
+        yield return new WaitForSecondsRealtime(0.05f);
+        heard.Add("0.05 s real");
+        while (true) { yield return null; heard.Add("tick"); }
+    }
+
+    static IEnumerator Nested(List<string> heard)
+    {
+        yield return null;
+        heard.Add("nested");
+    }
+
+    // The start's frames play Unity's part: messages in Unity's order, one behaviour's exception
+    // stops no other, and coroutines wait a frame, by game time or by real time.
+    [Fact]
+    public void FramesSendUnitysMessagesAndRunCoroutines()
+    {
+        Game.Start();
+        var heard = ListenerBase.Messages;
+        string Heard() { var text = string.Join(" ", heard); heard.Clear(); return text; }
+        heard.Clear();
+        var thrower = new GameObject().AddComponent<Thrower>();
+        var listener = new GameObject().AddComponent<Listener>();
+        Assert.Equal("Awake OnEnable", Heard());
+        GameHost.NextFrame();
+        UnityEngine.Object.Destroy(thrower.gameObject);
+        Assert.Equal("Start FixedUpdate Update LateUpdate", Heard());
+
+        listener.StartCoroutine(Routine(heard));
+        GameHost.NextFrame();
+        GameHost.NextFrame();
+        Assert.Equal("started FixedUpdate Update resumed LateUpdate FixedUpdate Update nested after nested LateUpdate", Heard());
+        float waitFrom = Time.time, before;
+        do { before = Time.time; GameHost.NextFrame(); } while (!heard.Contains("0.5 s"));
+        Assert.True(before < waitFrom + 0.5f && Time.time >= waitFrom + 0.5f);
+        float real = Time.realtimeSinceStartup;
+        while (!heard.Contains("0.05 s real")) GameHost.NextFrame();
+        Assert.True(Time.realtimeSinceStartup - real >= 0.05f);
+
+        heard.Clear();
+        listener.gameObject.SetActive(false);
+        GameHost.NextFrame();
+        listener.gameObject.SetActive(true);
+        GameHost.NextFrame();
+        listener.enabled = false;
+        GameHost.NextFrame();
+        UnityEngine.Object.Destroy(listener.gameObject);
+        GameHost.NextFrame();
+        Assert.Equal("OnDisable OnEnable FixedUpdate Update LateUpdate OnDisable OnDestroy", Heard());
     }
 
     [Fact]

@@ -21,10 +21,6 @@ public class StagesTests : System.IDisposable
 
     static T New<T>() where T : Component => new GameObject(typeof(T).Name).AddComponent<T>();
 
-    // What Unity does: calls a component's own message (Start, Awake).
-    static void Unity(Component component, string message) =>
-        component.GetType().GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Invoke(component, null);
-
     static SceneDef Scene(string name, SceneType type = SceneType.Stage)
     {
         var scene = ScriptableObject.CreateInstance<SceneDef>();
@@ -64,7 +60,7 @@ public class StagesTests : System.IDisposable
         SceneDef plains = Scene("golemplains"), plainsAlternate = Scene("golemplains2"), roost = Scene("blackbeach");
         var stage = New<Stage>();
         stage.sceneDef = plains;
-        Unity(stage, "Start");
+        GameHost.NextFrame();
         var choices = new WeightedSelection<SceneDef>();
         choices.AddChoice(plainsAlternate, 1000f);
         choices.AddChoice(roost, 0.001f);
@@ -139,7 +135,7 @@ public class StagesTests : System.IDisposable
     public void EnemyGoldFollowsEntryDifficultyCreditsAndInflationAndBanksFractions()
     {
         var run = Server("golemplains");
-        run.Start();
+        GameHost.NextFrame();
         run.difficultyCoefficient = 3f;
         run.stageClearCount = 1;
         Stage.instance = New<Stage>();
@@ -149,7 +145,7 @@ public class StagesTests : System.IDisposable
             var body = New<CharacterBody>();
             var rewards = body.gameObject.AddComponent<DeathRewards>();
             rewards.goldReward = gold;
-            Unity(body, "Start");
+            GameHost.NextFrame();
             return rewards.goldReward;
         }
         // 30 × 0.85 × 2/3 ÷ 1.2 × 1.2·2^0.25/1.4 = 14.44: 14 paid, 0.44 banked each time.
@@ -164,12 +160,15 @@ public class StagesTests : System.IDisposable
         GameObjectToggleGroup[] Awaken(string scene)
         {
             SceneManager.LoadScene(scene);
-            var toggle = New<SceneObjectToggleGroup>();
+            // A scene object gets Awake once it is active, with its fields already set.
+            var owner = new GameObject();
+            owner.SetActive(false);
+            var toggle = owner.AddComponent<SceneObjectToggleGroup>();
             toggle.toggleGroups = new[] {
                 new GameObjectToggleGroup { objects = new[] { Plate(), Plate(), Plate(), Plate(), Plate(), Plate() }, minEnabled = 1, maxEnabled = 2 },
                 new GameObjectToggleGroup { objects = new[] { Plate(), Plate() }, minEnabled = 1, maxEnabled = 1 },
                 new GameObjectToggleGroup { objects = new[] { Plate(), new GameObject() }, minEnabled = 1, maxEnabled = 1 } };
-            Unity(toggle, "Awake");
+            owner.SetActive(true);
             return toggle.toggleGroups;
         }
         var groups = Awaken("goolake");

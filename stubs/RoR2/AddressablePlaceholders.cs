@@ -16,9 +16,18 @@ namespace RoR2
 
         internal static UnityEngine.Object Find(object key) => key is string name && assets.TryGetValue(name, out var asset) ? asset.Value : null;
 
+        // A prefab is an asset, not a scene object: kept under an inactive holder, it gets no Unity messages.
+        static GameObject holder;
+
         static GameObject Body(string name, string skillToken, Type state)
         {
+            if (!holder)
+            {
+                holder = new GameObject("PlaceholderPrefabs");
+                holder.SetActive(false);
+            }
             var body = new GameObject(name);
+            body.transform.SetParent(holder.transform);
             body.AddComponent<CharacterBody>();
             var skill = ScriptableObject.CreateInstance<SkillDef>();
             skill.name = skill.skillName = name + "Primary";

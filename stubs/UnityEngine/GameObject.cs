@@ -28,8 +28,8 @@ namespace UnityEngine
             scene = SceneManager.GetActiveScene();
             Type transformType = components.FirstOrDefault(typeof(Transform).IsAssignableFrom) ?? typeof(Transform);
             Attach((Component)Activator.CreateInstance(transformType, true));
-            foreach (Type type in components) if (type != transformType) AddComponent(type);
             lock (live) live.Add(this);
+            foreach (Type type in components) if (type != transformType) AddComponent(type);
         }
 
         public static GameObject CreatePrimitive(PrimitiveType type) => new GameObject(type.ToString(), typeof(MeshFilter), typeof(MeshRenderer), type == PrimitiveType.Sphere ? typeof(SphereCollider) : typeof(BoxCollider));
@@ -53,6 +53,7 @@ namespace UnityEngine
         {
             Component c = Attach((Component)Activator.CreateInstance(componentType, true));
             foreach (RequireComponent r in componentType.GetCustomAttributes(typeof(RequireComponent), true)) if (GetComponent(r.m_Type0) == null) AddComponent(r.m_Type0);
+            (c as MonoBehaviour)?.Refresh();
             return c;
         }
 
@@ -88,7 +89,17 @@ namespace UnityEngine
         public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
         public T[] GetComponentsInParent<T>(bool includeInactive) => Above(includeInactive).SelectMany(g => g.components.OfType<T>()).ToArray();
 
-        public void SetActive(bool value) => active = value;
+        public void SetActive(bool value)
+        {
+            active = value;
+            Refresh();
+        }
+
+        // Awake, OnEnable or OnDisable to the behaviours below whose state changed.
+        internal void Refresh()
+        {
+            foreach (MonoBehaviour b in GetComponentsInChildren<MonoBehaviour>(true)) b.Refresh();
+        }
 
         internal GameObject CloneGameObject(Dictionary<Object, Object> map)
         {
@@ -111,6 +122,7 @@ namespace UnityEngine
         internal void OnDestroyed()
         {
             lock (live) live.Remove(this);
+            foreach (MonoBehaviour b in components.OfType<MonoBehaviour>().ToArray()) b.Destroying();
             foreach (Component c in components) c.destroyed = true;
             foreach (Transform child in transform.children.ToArray()) DestroyImmediate(child.gameObject);
             transform.SetParent(null, true);

@@ -47,7 +47,7 @@ namespace UnityEngine
         public static bool operator ==(Object a, Object b) => (object)a == null ? !Alive(b) : (object)b == null ? !Alive(a) : ReferenceEquals(a, b);
         public static bool operator !=(Object a, Object b) => !(a == b);
 
-        public static T Instantiate<T>(T original) where T : Object => (T)Copy(original, null);
+        public static T Instantiate<T>(T original) where T : Object => Awaken((T)Copy(original, null));
         public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
         {
@@ -56,7 +56,7 @@ namespace UnityEngine
             if (t == null) return copy;
             t.SetParent(parent, worldPositionStays);
             if (!worldPositionStays) t.SetLocalPositionAndRotation(from.localPosition, from.localRotation);
-            return copy;
+            return Awaken(copy);
         }
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => Instantiate(original, position, rotation, null);
@@ -69,10 +69,17 @@ namespace UnityEngine
                 t.SetParent(parent, false);
                 t.SetPositionAndRotation(position, rotation);
             }
-            return copy;
+            return Awaken(copy);
         }
 
         private static Transform TransformOf(Object o) => (o as GameObject)?.transform ?? (o as Component)?.transform;
+
+        // The copy's behaviours get Awake and OnEnable once it is in place.
+        private static T Awaken<T>(T copy) where T : Object
+        {
+            TransformOf(copy)?.gameObject.Refresh();
+            return copy;
+        }
 
         internal static Object Copy(Object original, Dictionary<Object, Object> map)
         {
@@ -112,6 +119,7 @@ namespace UnityEngine
         public static void DestroyImmediate(Object obj)
         {
             if (!Alive(obj)) return;
+            (obj as MonoBehaviour)?.Destroying();
             obj.destroyed = true;
             if (obj is GameObject go) go.OnDestroyed();
             else if (obj is Component c && c.gameObject != null) c.gameObject.components.Remove(c);

@@ -1,8 +1,10 @@
-// Stand-in for Unity's UnityEngine.WaitForSeconds: a plain marker.
+// Stand-in for Unity's UnityEngine.WaitForSeconds: holds the wait, which a coroutine measures by Time.time.
 namespace UnityEngine
 {
     public sealed class WaitForSeconds
     {
-        public WaitForSeconds(float seconds) { }
+        internal readonly float seconds;
+
+        public WaitForSeconds(float seconds) => this.seconds = seconds;
     }
 }

@@ -1,8 +1,10 @@
-// Stand-in for Unity's UnityEngine.WaitForSecondsRealtime: a plain marker.
+// Stand-in for Unity's UnityEngine.WaitForSecondsRealtime: holds the wait, which a coroutine measures by real time.
 namespace UnityEngine
 {
     public class WaitForSecondsRealtime
     {
-        public WaitForSecondsRealtime(float time) { }
+        internal readonly float seconds;
+
+        public WaitForSecondsRealtime(float time) => seconds = time;
     }
 }
