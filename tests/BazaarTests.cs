@@ -16,6 +16,16 @@ public class BazaarTests
 
     static T Live<T>(string name = "") where T : Component { var c = new GameObject(name).AddComponent<T>(); Call(c, "OnEnable"); return c; }
 
+    // A boss group with its squad, awake as Unity leaves it, and the squad's defeat on the server: its last member lost.
+    static BossGroup Boss() { var b = new GameObject().AddComponent<BossGroup>(); Call(b, "Awake"); return b; }
+
+    static void Defeat(BossGroup boss)
+    {
+        var member = new GameObject().AddComponent<CharacterMaster>();
+        boss.combatSquad.AddMember(member);
+        boss.combatSquad.RemoveMember(member);
+    }
+
     static SceneDef Scene(string name) { var s = ScriptableObject.CreateInstance<SceneDef>(); s.cachedName = name; return s; }
 
     // The game as host: the server runs while the test acts, and stops afterwards.
@@ -36,6 +46,9 @@ public class BazaarTests
         var user = Live<NetworkUser>();
         var manager = Live<RunArtifactManager>();
         var run = Live<Run>();
+        int defeats = 0;
+        Action<BossGroup> defeated = _ => defeats++;
+        BossGroup.onBossGroupDefeatedServer += defeated;
         try
         {
             AsHost(() =>
@@ -51,13 +64,14 @@ public class BazaarTests
                 // A reward that is no world pickup goes to the account, not to the run's wallet.
                 user.AwardLunarCoins(10);
                 Assert.Equal(3u, user.netLunarCoins);
-                Call(new GameObject().AddComponent<BossGroup>(), "OnDefeatedServer");
+                Defeat(Boss());
+                Assert.Equal(1, defeats);
                 Assert.Equal(6u, user.netLunarCoins);
                 Call(run, "OnDestroy");
                 Assert.Equal(110u, user.netLunarCoins);
             });
         }
-        finally { Call(user, "OnDisable"); Call(manager, "OnDisable"); Call(run, "OnDisable"); }
+        finally { Call(user, "OnDisable"); Call(manager, "OnDisable"); Call(run, "OnDisable"); BossGroup.onBossGroupDefeatedServer -= defeated; }
     }
 
     [Fact]
@@ -126,13 +140,13 @@ public class BazaarTests
         zone.baseChargeDuration = 60;
         var teleporter = zone.gameObject.AddComponent<TeleporterInteraction>();
         teleporter.holdoutZoneController = zone;
-        teleporter.bossGroup = new GameObject().AddComponent<BossGroup>();
+        teleporter.bossGroup = Boss();
         Call(teleporter, "Start");
         zone.DoUpdate(0.1f);
         Assert.Equal(90f, zone.currentRadius);
         Assert.Equal(1f / 90f, zone.currentChargeRateServer, 5);
         teleporter.BeginCharging();
-        AsHost(() => Call(teleporter.bossGroup, "OnDefeatedServer"));
+        AsHost(() => Defeat(teleporter.bossGroup));
         zone.DoUpdate(0.1f);
         Assert.Equal(10000f, zone.currentRadius);
         Assert.Equal(1.5f / 90f, zone.currentChargeRateServer, 5);

@@ -1,3 +1,5 @@
+using System.Linq;
+using System.Runtime.CompilerServices;
 using BepInEx.Configuration;
 using RoR2;
 using Tweaks.Items.Uncommon;
@@ -7,13 +9,22 @@ using Xunit;
 // Items I: src/Items/Common and src/Items/Uncommon.
 public class ItemsCommonUncommonTests
 {
-    const string Watch = "Items - 01 Common - Delicate Watch", Broken = Watch + " (Broken)", Rework = Watch + " (Wear-Down Rework)";
+    const string Watch = "Items - 01 Common - Delicate Watch", Broken = Watch + " (Broken)", Rework = Watch + " (Wear-Down Rework)", Guillotine = "Items - 02 Uncommon - Old Guillotine";
+    static ItemDef guillotine;
 
-    // The game's content: the two watch defs, then a player (base damage 10, health 100) holding watches.
+    // The game's content holds its items before it loads: the two watch defs, and Old Guillotine in the item catalog.
+    [ModuleInitializer]
+    internal static void Content()
+    {
+        DLC1Content.Items.FragileDamageBonus = Def("FragileDamageBonus", 9001);
+        DLC1Content.Items.FragileDamageBonusConsumed = Def("FragileDamageBonusConsumed", 9002);
+        guillotine = Def("ExecuteLowHealthElite", 0);
+        ItemCatalog.SetItemDefs(ItemCatalog.allItemDefs.Append(guillotine).ToArray());
+    }
+
+    // A player (base damage 10, health 100) holding watches.
     static CharacterBody Body(int watches)
     {
-        DLC1Content.Items.FragileDamageBonus ??= Def("FragileDamageBonus", 9001);
-        DLC1Content.Items.FragileDamageBonusConsumed ??= Def("FragileDamageBonusConsumed", 9002);
         var master = new GameObject("Master").AddComponent<CharacterMaster>();
         master.gameObject.AddComponent<Inventory>().GiveItemPermanent(DLC1Content.Items.FragileDamageBonus, watches);
         var body = new GameObject("Body").AddComponent<CharacterBody>();
@@ -99,6 +110,22 @@ public class ItemsCommonUncommonTests
             Assert.Equal(10f * 1.17f * 1.025f, body.damage, 3);
         }
         finally { enabled.Value = false; }
+    }
+
+    // Old Guillotine's execute threshold goes through the game's amplification-to-reduction conversion: 3 x 13% executes below 28.1%.
+    [Fact]
+    public void OldGuillotineExecutesElitesBelowTheConvertedThreshold()
+    {
+        Game.Start();
+        Game.With(Game.Setting<bool>(Guillotine, "Rework"), false, () =>
+        {
+            var body = new GameObject("Body").AddComponent<CharacterBody>();
+            body.gameObject.AddComponent<Inventory>().GiveItemPermanent(guillotine, 3);
+            body.RecalculateStats();
+            Assert.Equal(1f - 100f / 139f, body.executeEliteHealthFraction, 4);
+            Assert.StartsWith("Instantly kill <style=cIsDamage>elite monsters</style> below <style=cIsHealth>11.5% health</style>.", Language.GetString("MELREVEX_EXECUTELOWHEALTHELITE_DESC"));
+            Game.With(Game.Setting<float>(Guillotine, "Elite Execute Threshold (%)"), 25f, () => Assert.StartsWith("Instantly kill <style=cIsDamage>elite monsters</style> below <style=cIsHealth>20% health</style>.", Language.GetString("MELREVEX_EXECUTELOWHEALTHELITE_DESC")));
+        });
     }
 
     [Fact]

@@ -1,16 +1,18 @@
+using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using BepInEx.Configuration;
 using RoR2;
 using Tweaks.Items.Hex;
 using UnityEngine;
+using UnityEngine.Networking;
 using Xunit;
 
 // Items II: src/Items/Legendary, Boss, Hex, Equipment and the legendary modules at src's root.
 public class ItemsLegendaryBossHexEquipmentTests
 {
     const string Scope = "Items - 03 Legendary - Laser Scope", Core = "Items - 03 Legendary - Orphaned Core", Elephant = "Items - Equipment - Jade Elephant";
-    static ItemDef orphanedCore;
+    static ItemDef orphanedCore, knurl;
     static EquipmentDef jadeElephant => RoR2Content.Equipment.GainArmor;
 
     // The game's item catalog holds its items before it loads; these are the ones tried here.
@@ -18,8 +20,9 @@ public class ItemsLegendaryBossHexEquipmentTests
     internal static void Content()
     {
         orphanedCore = Item("PhysicsProjectile");
+        knurl = Item("Knurl");
         DLC1Content.Items.CritDamage = Item("CritDamage");
-        ItemCatalog.SetItemDefs(ItemCatalog.allItemDefs.Append(orphanedCore).Append(DLC1Content.Items.CritDamage).ToArray());
+        ItemCatalog.SetItemDefs(ItemCatalog.allItemDefs.Append(orphanedCore).Append(knurl).Append(DLC1Content.Items.CritDamage).ToArray());
     }
 
     static ItemDef Item(string name)
@@ -30,18 +33,23 @@ public class ItemsLegendaryBossHexEquipmentTests
         return def;
     }
 
+    // A 500-health body with Laser Scopes and two Titanic Knurls.
     static CharacterBody Scoped(int stacks)
     {
         var body = new GameObject("Body").AddComponent<CharacterBody>();
-        body.gameObject.AddComponent<Inventory>().GiveItemPermanent(DLC1Content.Items.CritDamage, stacks);
+        var inventory = body.gameObject.AddComponent<Inventory>();
+        inventory.GiveItemPermanent(DLC1Content.Items.CritDamage, stacks);
+        inventory.GiveItemPermanent(knurl, 2);
         body.baseCrit = 1;
+        body.baseMaxHealth = 500;
         body.RecalculateStats();
         return body;
     }
 
-    // Laser Scope's On.RoR2.CharacterBody.RecalculateStats hook: crit chance and crit damage by stacks, as set.
+    // Laser Scope's On.RoR2.CharacterBody.RecalculateStats hook: crit chance and crit damage by stacks, as set;
+    // its orig runs RecalculateStats with the other modules' transpilers (Titanic Knurl's health).
     [Fact]
-    public void LaserScopeHookSetsCritFromTheSettings()
+    public void RecalculateStatsRunsLaserScopesHookAndTheTranspilers()
     {
         Game.Start();
         Assert.True(Game.Logged("Initialized tweak: LaserScope"));
@@ -49,6 +57,8 @@ public class ItemsLegendaryBossHexEquipmentTests
         var body = Scoped(3);
         Assert.Equal(11f, body.crit, 3);
         Assert.Equal(2f, body.critMultiplier, 3);
+        // 10% and 10% per stack: 500 x 1.2.
+        Assert.Equal(600f, body.maxHealth, 3);
         Assert.Equal(1f, Scoped(0).crit, 3);
         var chance = Game.Setting<float>(Scope, "Crit Chance Per Stack");
         var damage = Game.Setting<float>(Scope, "Crit Damage Per Stack (%)");
@@ -58,8 +68,11 @@ public class ItemsLegendaryBossHexEquipmentTests
         {
             body = Scoped(3);
             Assert.Equal(21f, body.crit, 3);
-            // Configured 100% + 2 x 50% in place of vanilla's 3 x 100%.
+            // Configured 100% + 2 x 50% in place of vanilla's 3 x 100%, the same on every recalculation.
             Assert.Equal(1f, body.critMultiplier, 3);
+            body.RecalculateStats();
+            Assert.Equal(1f, body.critMultiplier, 3);
+            Assert.Equal(600f, body.maxHealth, 3);
             Assert.StartsWith("Gain <style=cIsDamage>+10% critical strike chance</style> <style=cStack>(+5% per stack)</style>.", Language.GetString("ITEM_CRITDAMAGE_DESC"));
         }
         finally { chance.Value = 0; damage.Value = 100; }
@@ -90,6 +103,29 @@ public class ItemsLegendaryBossHexEquipmentTests
             Assert.Equal(20f, jadeElephant.cooldown);
         }
         finally { damage.Value = 400; interval.Value = 30; armour.Value = 500; cooldown.Value = 30; }
+    }
+
+    // The Back-up's hook on its Fire member, reached by using the equipment: drones as set, each with its lifetime.
+    [Fact]
+    public void TheBackUpCallsItsDronesWhenTheEquipmentIsUsed()
+    {
+        Game.Start();
+        // Given after the load, so that the settings stay those of the start that a host runs (no Cooldown for it).
+        RoR2Content.Equipment.DroneBackup ??= ScriptableObject.CreateInstance<EquipmentDef>();
+        RoR2Content.Equipment.DroneBackup.name = "DroneBackup";
+        EquipmentCatalog.SetEquipmentDefs(new[] { RoR2Content.Equipment.GainArmor, RoR2Content.Equipment.DroneBackup });
+        var owner = new GameObject("Owner").AddComponent<CharacterMaster>();
+        owner.gameObject.AddComponent<Inventory>().SetEquipmentIndex(RoR2Content.Equipment.DroneBackup.equipmentIndex);
+        var body = new GameObject("Body").AddComponent<CharacterBody>();
+        body.masterObject = owner.gameObject;
+        var drones = new List<CharacterMaster>();
+        System.Action<MasterSummon.MasterSummonReport> summoned = report => drones.Add(report.summonMasterInstance);
+        MasterSummon.onServerMasterSummonGlobal += summoned;
+        Assert.True(NetworkServer.Listen(0));
+        try { body.gameObject.AddComponent<EquipmentSlot>().ExecuteAllIfReady(); }
+        finally { NetworkServer.Shutdown(); MasterSummon.onServerMasterSummonGlobal -= summoned; }
+        Assert.Equal(4, drones.Count);
+        Assert.All(drones, drone => Assert.InRange(drone.GetComponent<MasterSuicideOnTimer>().lifeTimer, 25f, 28f));
     }
 
     // Hex penalties stack as odds: always below 100%, none without stacks.

@@ -5,21 +5,31 @@ using RoR2;
 using RoR2.Orbs;
 using Tweaks.Items.Lunar;
 using UnityEngine;
+using UnityEngine.Networking;
 using Xunit;
 
 // Items III: src/Items/Lunar, Void, Hallowed and Meal.
 public class ItemsLunarVoidHallowedMealTests
 {
-    static ItemDef transcendence, polylute;
+    static ItemDef transcendence, polylute, hoof, feather;
 
-    // The game's catalog holds its items before it loads; these two are the ones tried here.
+    // The game's catalog holds its items before it loads; these are the ones tried here.
     [ModuleInitializer]
     internal static void Content()
     {
         RoR2Content.Items.ShieldOnly = transcendence = Def("ShieldOnly");
         polylute = Def("ChainLightningVoid");
-        ItemCatalog.SetItemDefs(ItemCatalog.allItemDefs.Append(transcendence).Append(polylute).ToArray());
+        DLC1Content.Items.CloverVoid = Def("CloverVoid");
+        DLC1Content.Items.CloverVoid.tier = ItemTier.VoidTier3;
+        hoof = Def("Hoof");
+        feather = Def("Feather");
+        feather.tier = ItemTier.Tier2;
+        ItemCatalog.SetItemDefs(ItemCatalog.allItemDefs.Append(transcendence).Append(polylute).Append(DLC1Content.Items.CloverVoid).Append(hoof).Append(feather).ToArray());
     }
+
+    // What Unity does: calls a component's own message.
+    static void Unity(Component component, string message) =>
+        component.GetType().GetMethod(message, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(component, null);
 
     static ItemDef Def(string name)
     {
@@ -75,6 +85,28 @@ public class ItemsLunarVoidHallowedMealTests
         extra.Value = 0.1f;
         try { Assert.Equal(1, Strikes(true)); }
         finally { first.Value = extra.Value = 3; Object.Destroy(attacker); }
+    }
+
+    // Benthic Bloom's hook on the master's per-stage upgrades, reached by a stage starting on the server:
+    // each common becomes one of the run's uncommons, one copy per selection.
+    [Fact]
+    public void BenthicBloomUpgradesItemsWhenAStageBeginsOnTheServer()
+    {
+        Game.Start();
+        var pickups = Enumerable.Range(0, PickupCatalog.pickupCount).Select(i => PickupCatalog.GetPickupDef(new PickupIndex(i)));
+        PickupCatalog.SetEntries(pickups.Append(new PickupDef { itemIndex = feather.itemIndex }).ToArray());
+        Run.instance = new GameObject("Run").AddComponent<Run>();
+        Run.instance.availableTier2DropList.Add(new PickupIndex(PickupCatalog.pickupCount - 1));
+        var master = new GameObject("Master").AddComponent<CharacterMaster>();
+        var inventory = master.gameObject.AddComponent<Inventory>();
+        inventory.GiveItemPermanent(DLC1Content.Items.CloverVoid);
+        inventory.GiveItemPermanent(hoof, 2);
+        Unity(master, "OnEnable");
+        Assert.True(NetworkServer.Listen(0));
+        try { Unity(new GameObject("Stage").AddComponent<Stage>(), "Start"); }
+        finally { NetworkServer.Shutdown(); Unity(master, "OnDisable"); Run.instance = null; }
+        Assert.Equal(0, inventory.GetItemCountPermanent(hoof));
+        Assert.Equal(2, inventory.GetItemCountPermanent(feather));
     }
 
     [Fact]

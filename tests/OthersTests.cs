@@ -25,6 +25,19 @@ public class OthersTests
         Assert.Equal(90f, CallPrivate(new GameObject().AddComponent<TempItemContainer>(), "CalcDecayRateForItem", ItemIndex.None));
     }
 
+    // Lunar Coins' prefix on the player controller's Awake (Unity's message) starts each player at the set drop chance.
+    [Fact]
+    public void LunarCoinChanceStartsAtTheSetting()
+    {
+        Game.Start();
+        Game.With(Game.Setting<float>("Other - Lunar Coins", "Initial Drop Chance (%)"), 2f, () =>
+        {
+            var player = new GameObject().AddComponent<PlayerCharacterMasterController>();
+            CallPrivate(player, "Awake");
+            Assert.Equal(2f, player.lunarCoinChanceMultiplier);
+        });
+    }
+
     [Fact]
     public void BuffIconGetsTheTooltipAndGivesItBack()
     {

@@ -1,4 +1,4 @@
-// Stand-in for the game's addressable content: blank placeholders for the assets a job needs (a survivor body with one skill).
+// Stand-in for the game's addressable content and resources: blank placeholders for the assets a job needs (a survivor body with one skill, The Back-up's drone master).
 using System;
 using System.Collections.Generic;
 using EntityStates;
@@ -12,6 +12,7 @@ namespace RoR2
         static readonly Dictionary<string, Lazy<UnityEngine.Object>> assets = new Dictionary<string, Lazy<UnityEngine.Object>>
         {
             ["RoR2/Base/Commando/CommandoBody.prefab"] = new Lazy<UnityEngine.Object>(() => Body("CommandoBody", "COMMANDO_PRIMARY", typeof(EntityStates.Commando.CommandoWeapon.FirePistol2))),
+            ["Prefabs/CharacterMasters/DroneBackupMaster"] = new Lazy<UnityEngine.Object>(() => new GameObject("DroneBackupMaster", typeof(CharacterMaster))),
         };
 
         internal static UnityEngine.Object Find(object key) => key is string name && assets.TryGetValue(name, out var asset) ? asset.Value : null;

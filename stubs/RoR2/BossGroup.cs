@@ -1,9 +1,10 @@
-// Stand-in for the game's RoR2.BossGroup: plain values; drops no rewards.
+// Stand-in for the game's RoR2.BossGroup: plain values; joined to its squad, whose defeat raises the event; drops no rewards.
 using System;
 using UnityEngine;
 
 namespace RoR2
 {
+    [RequireComponent(typeof(CombatSquad))]
     public class BossGroup : MonoBehaviour
     {
         public static event Action<BossGroup> onBossGroupDefeatedServer;
@@ -15,12 +16,19 @@ namespace RoR2
 
         public CombatSquad combatSquad => GetComponent<CombatSquad>();
 
+        private void Awake()
+        {
+            combatSquad.onMemberAddedServer += OnMemberAddedServer;
+            combatSquad.onDefeatedServer += OnDefeatedServer;
+        }
+
         private void OnMemberAddedServer(CharacterMaster memberMaster)
         {
         }
 
         private void OnDefeatedServer()
         {
+            DropRewards();
             onBossGroupDefeatedServer?.Invoke(this);
         }
 

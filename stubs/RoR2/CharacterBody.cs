@@ -203,6 +203,7 @@ namespace RoR2
             damage = baseDamage + levelDamage * levelBonus;
             attackSpeed = baseAttackSpeed + levelAttackSpeed * levelBonus;
             crit = baseCrit + levelCrit * levelBonus;
+            critMultiplier = 2f;
             armor = baseArmor + levelArmor * levelBonus;
             visionDistance = baseVisionDistance;
             maxBarrier = maxHealth + maxShield;

@@ -1,4 +1,4 @@
-// Stand-in for the game's RoR2.CharacterMaster: plain values, no game rules.
+// Stand-in for the game's RoR2.CharacterMaster: plain values, no game rules; a stage's start on the server runs its per-stage upgrades.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -66,11 +66,20 @@ namespace RoR2
         private void OnEnable()
         {
             instancesList.Add(this);
+            Stage.onServerStageBegin += OnServerStageBegin;
         }
 
         private void OnDisable()
         {
             instancesList.Remove(this);
+            Stage.onServerStageBegin -= OnServerStageBegin;
+        }
+
+        private void OnServerStageBegin(Stage stage)
+        {
+            TryCloverVoidUpgrades();
+            TryRegenerateScrap();
+            TrySaleStar();
         }
 
         public CharacterBody GetBody()

@@ -1,4 +1,4 @@
-// Stand-in for the game's RoR2.EquipmentSlot: plain values, no game rules.
+// Stand-in for the game's RoR2.EquipmentSlot: plain values, no game rules; a use calls the held equipment's Fire member.
 using System;
 using UnityEngine.Networking;
 
@@ -29,7 +29,27 @@ namespace RoR2
             if (PerformEquipmentAction(EquipmentCatalog.GetEquipmentDef(equipmentIndex))) OnEquipmentExecuted();
         }
 
-        private bool PerformEquipmentAction(EquipmentDef equipmentDef) => false;
+        // The held equipment's own Fire member, by the def's name.
+        private bool PerformEquipmentAction(EquipmentDef equipmentDef)
+        {
+            switch (equipmentDef ? equipmentDef.name : null)
+            {
+                case "BFG": return FireBfg();
+                case "BurnNearby": return FireBurnNearby();
+                case "CommandMissile": return FireCommandMissile();
+                case "CrippleWard": return FireCrippleWard();
+                case "CritOnUse": return FireCritOnUse();
+                case "DroneBackup": return FireDroneBackup();
+                case "Fruit": return FireFruit();
+                case "GainArmor": return FireGainArmor();
+                case "LifestealOnHit": return FireLifeStealOnHit();
+                case "Lightning": return FireLightning();
+                case "PassiveHealing": return FirePassiveHealing();
+                case "TeamWarCry": return FireTeamWarCry();
+                case "Tonic": return FireTonic();
+                default: return false;
+            }
+        }
 
         public void OnEquipmentExecuted()
         {

@@ -14,7 +14,9 @@ namespace RoR2
         public NetworkUser networkUser;
         public CharacterMaster master => GetComponent<CharacterMaster>();
 
-        private void Awake() => lunarCoinChanceMultiplier = 0.5f;
+        private void Awake()
+        {
+        }
 
         private void OnEnable() => instancesList.Add(this);
 

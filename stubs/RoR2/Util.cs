@@ -12,7 +12,7 @@ namespace RoR2
 
         public static float ConvertAmplificationPercentageIntoReductionPercentage(float amplificationPercentage, float maxChance = 100f) => (1f - 100f / (100f + amplificationPercentage)) * maxChance;
 
-        public static float ConvertAmplificationPercentageIntoReductionNormalized(float amplificationNormal, float maxChance = 1f) => (1f - 1f / (1f + amplificationNormal)) * maxChance;
+        public static float ConvertAmplificationPercentageIntoReductionNormalized(float amplificationPercentage, float maxChance = 1f) => (1f - 100f / (100f + amplificationPercentage)) * maxChance;
 
         public static float ConvertAmplificationPercentageIntoReductionNormalizedInverted(float amplificationNormal) => 1f / (1f + amplificationNormal);
 

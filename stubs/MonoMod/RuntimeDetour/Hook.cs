@@ -1,4 +1,4 @@
-// Stand-in for MonoMod.RuntimeDetour.Hook: a real detour made with a Harmony prefix; orig calls an unpatched copy (reverse patch) of the method.
+// Stand-in for MonoMod.RuntimeDetour.Hook: a real detour made with a Harmony prefix; orig calls a copy of the method's body with the Harmony transpilers it has now (a snapshot reverse patch).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -13,9 +13,10 @@ namespace MonoMod.RuntimeDetour
     {
         static readonly Harmony harmony = new Harmony("MonoMod.RuntimeDetour");
         static readonly Dictionary<MethodBase, List<Hook>> chains = new Dictionary<MethodBase, List<Hook>>();
-        static readonly Dictionary<MethodBase, MethodInfo> originals = new Dictionary<MethodBase, MethodInfo>();
+        static readonly Dictionary<MethodBase, (Patch[] transpilers, MethodInfo copy)> bodies = new Dictionary<MethodBase, (Patch[], MethodInfo)>();
         static readonly Dictionary<Type, Func<Func<object[], object>, Delegate>> forwarders = new Dictionary<Type, Func<Func<object[], object>, Delegate>>();
         static ModuleBuilder module;
+        static int copies;
         readonly MethodBase method;
         readonly Delegate target;
 
@@ -33,9 +34,8 @@ namespace MonoMod.RuntimeDetour
             if (IsApplied) return;
             if (!chains.TryGetValue(method, out var chain))
             {
-                if (!originals.ContainsKey(method)) originals[method] = Original(method);
                 chains[method] = chain = new List<Hook>();
-                // Last among the prefixes, so the others run first as if inside orig; one that skips the original skips the hooks too (Harmony skips later prefixes).
+                // Last among the prefixes, so the others run first as if inside orig (the postfixes run after the hooks); one that skips the original skips the hooks too (Harmony skips later prefixes).
                 harmony.Patch(method, prefix: new HarmonyMethod(typeof(Hook), Returns(method) == typeof(void) ? nameof(RunVoid) : nameof(Run)) { priority = Priority.Last });
             }
             chain.Add(this);
@@ -76,7 +76,7 @@ namespace MonoMod.RuntimeDetour
         // The last hook added is outermost; each hook's orig calls the one added before it, the first one's the original.
         static object Next(MethodBase method, Delegate[] hooks, int index, object[] full)
         {
-            if (index < 0) return originals[method].Invoke(null, BindingFlags.DoNotWrapExceptions, null, full, null);
+            if (index < 0) return Body(method).Invoke(null, BindingFlags.DoNotWrapExceptions, null, full, null);
             var invoke = hooks[index].GetType().GetMethod("Invoke");
             var orig = Forward(invoke.GetParameters()[0].ParameterType, a => Next(method, hooks, index - 1, a));
             return invoke.Invoke(hooks[index], BindingFlags.DoNotWrapExceptions, null, full.Prepend(orig).ToArray(), null);
@@ -99,18 +99,26 @@ namespace MonoMod.RuntimeDetour
 
         static Type Returns(MethodBase method) => method is MethodInfo info ? info.ReturnType : typeof(void);
 
-        // Harmony's reverse patch copies the unpatched body into a static stand-in with self as first parameter.
-        static MethodInfo Original(MethodBase method)
+        // The copy is made again when the method's transpilers have changed since the last one.
+        static MethodInfo Body(MethodBase method)
         {
-            module ??= AssemblyBuilder.DefineDynamicAssembly(new AssemblyName("MonoMod.Originals"), AssemblyBuilderAccess.Run).DefineDynamicModule("MonoMod.Originals");
-            var type = module.DefineType("Original" + originals.Count, TypeAttributes.Public | TypeAttributes.Abstract | TypeAttributes.Sealed);
+            var transpilers = Harmony.GetPatchInfo(method).Transpilers.ToArray();
+            if (!bodies.TryGetValue(method, out var body) || !body.transpilers.SequenceEqual(transpilers)) bodies[method] = body = (transpilers, Copy(method));
+            return body.copy;
+        }
+
+        // Harmony's snapshot reverse patch copies the body, with the transpilers applied, into a static stand-in with self as first parameter.
+        static MethodInfo Copy(MethodBase method)
+        {
+            module ??= AssemblyBuilder.DefineDynamicAssembly(new AssemblyName("MonoMod.Copies"), AssemblyBuilderAccess.Run).DefineDynamicModule("MonoMod.Copies");
+            var type = module.DefineType("Copy" + copies++, TypeAttributes.Public | TypeAttributes.Abstract | TypeAttributes.Sealed);
             var parameters = method.GetParameters().Select(p => p.ParameterType);
             if (!method.IsStatic) parameters = parameters.Prepend(method.DeclaringType);
             var standin = type.DefineMethod(method.Name, MethodAttributes.Public | MethodAttributes.Static, Returns(method), parameters.ToArray());
             var il = standin.GetILGenerator();
             il.Emit(OpCodes.Ldnull);
             il.Emit(OpCodes.Throw);
-            return Harmony.ReversePatch(method, new HarmonyMethod(type.CreateType().GetMethod(method.Name)));
+            return Harmony.ReversePatch(method, new HarmonyMethod(type.CreateType().GetMethod(method.Name)) { reversePatchType = HarmonyReversePatchType.Snapshot });
         }
     }
 }
