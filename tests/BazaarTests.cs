@@ -14,6 +14,16 @@ public class BazaarTests
     static object Call(object target, string method, params object[] args) =>
         target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Invoke(target, args);
 
+    // A boss group with its squad, and the squad's defeat on the server: its last member lost.
+    static BossGroup Boss() => new GameObject().AddComponent<BossGroup>();
+
+    static void Defeat(BossGroup boss)
+    {
+        var member = new GameObject().AddComponent<CharacterMaster>();
+        boss.combatSquad.AddMember(member);
+        boss.combatSquad.RemoveMember(member);
+    }
+
     static SceneDef Scene(string name) { var s = ScriptableObject.CreateInstance<SceneDef>(); s.cachedName = name; return s; }
 
     // The game as host: the server runs while the test acts, and stops afterwards.
@@ -34,6 +44,9 @@ public class BazaarTests
         var user = new GameObject().AddComponent<NetworkUser>();
         var manager = new GameObject().AddComponent<RunArtifactManager>();
         var run = new GameObject().AddComponent<Run>();
+        int defeats = 0;
+        Action<BossGroup> defeated = _ => defeats++;
+        BossGroup.onBossGroupDefeatedServer += defeated;
         try
         {
             AsHost(() =>
@@ -48,13 +61,14 @@ public class BazaarTests
                 // A reward that is no world pickup goes to the account, not to the run's wallet.
                 user.AwardLunarCoins(10);
                 Assert.Equal(3u, user.netLunarCoins);
-                Call(new GameObject().AddComponent<BossGroup>(), "OnDefeatedServer");
+                Defeat(Boss());
+                Assert.Equal(1, defeats);
                 Assert.Equal(6u, user.netLunarCoins);
                 UnityEngine.Object.Destroy(run.gameObject);
                 Assert.Equal(110u, user.netLunarCoins);
             });
         }
-        finally { UnityEngine.Object.Destroy(user.gameObject); UnityEngine.Object.Destroy(manager.gameObject); UnityEngine.Object.Destroy(run.gameObject); }
+        finally { UnityEngine.Object.Destroy(user.gameObject); UnityEngine.Object.Destroy(manager.gameObject); UnityEngine.Object.Destroy(run.gameObject); BossGroup.onBossGroupDefeatedServer -= defeated; }
     }
 
     [Fact]
@@ -123,13 +137,13 @@ public class BazaarTests
         zone.baseChargeDuration = 60;
         var teleporter = zone.gameObject.AddComponent<TeleporterInteraction>();
         teleporter.holdoutZoneController = zone;
-        teleporter.bossGroup = new GameObject().AddComponent<BossGroup>();
+        teleporter.bossGroup = Boss();
         GameHost.NextFrame();
         zone.DoUpdate(0.1f);
         Assert.Equal(90f, zone.currentRadius);
         Assert.Equal(1f / 90f, zone.currentChargeRateServer, 5);
         teleporter.BeginCharging();
-        AsHost(() => Call(teleporter.bossGroup, "OnDefeatedServer"));
+        AsHost(() => Defeat(teleporter.bossGroup));
         zone.DoUpdate(0.1f);
         Assert.Equal(10000f, zone.currentRadius);
         Assert.Equal(1.5f / 90f, zone.currentChargeRateServer, 5);

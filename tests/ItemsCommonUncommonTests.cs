@@ -1,3 +1,5 @@
+using System.Linq;
+using System.Runtime.CompilerServices;
 using BepInEx.Configuration;
 using RoR2;
 using Tweaks.Items.Uncommon;
@@ -7,7 +9,17 @@ using Xunit;
 // Items I: src/Items/Common and src/Items/Uncommon.
 public class ItemsCommonUncommonTests
 {
-    const string Watch = "Items - 01 Common - Delicate Watch", Broken = Watch + " (Broken)", Rework = Watch + " (Wear-Down Rework)";
+    const string Watch = "Items - 01 Common - Delicate Watch", Broken = Watch + " (Broken)", Rework = Watch + " (Wear-Down Rework)", Guillotine = "Items - 02 Uncommon - Old Guillotine";
+    static ItemDef guillotine;
+
+    // Old Guillotine is not in the stand-ins' content holders, so it joins the item catalog before the game's load.
+    [ModuleInitializer]
+    internal static void Content()
+    {
+        guillotine = ScriptableObject.CreateInstance<ItemDef>();
+        guillotine.name = "ExecuteLowHealthElite";
+        ItemCatalog.SetItemDefs(ItemCatalog.allItemDefs.Append(guillotine).ToArray());
+    }
 
     // A player (base damage 10, health 100) holding the game's watches.
     static CharacterBody Body(int watches)
@@ -89,6 +101,22 @@ public class ItemsCommonUncommonTests
             Assert.Equal(10f * 1.17f * 1.025f, body.damage, 3);
         }
         finally { enabled.Value = false; }
+    }
+
+    // Old Guillotine's execute threshold goes through the game's amplification-to-reduction conversion: 3 x 13% executes below 28.1%.
+    [Fact]
+    public void OldGuillotineExecutesElitesBelowTheConvertedThreshold()
+    {
+        Game.Start();
+        Game.With(Game.Setting<bool>(Guillotine, "Rework"), false, () =>
+        {
+            var body = new GameObject("Body").AddComponent<CharacterBody>();
+            body.gameObject.AddComponent<Inventory>().GiveItemPermanent(guillotine, 3);
+            body.RecalculateStats();
+            Assert.Equal(1f - 100f / 139f, body.executeEliteHealthFraction, 4);
+            Assert.StartsWith("Instantly kill <style=cIsDamage>elite monsters</style> below <style=cIsHealth>11.5% health</style>.", Language.GetString("MELREVEX_EXECUTELOWHEALTHELITE_DESC"));
+            Game.With(Game.Setting<float>(Guillotine, "Elite Execute Threshold (%)"), 25f, () => Assert.StartsWith("Instantly kill <style=cIsDamage>elite monsters</style> below <style=cIsHealth>20% health</style>.", Language.GetString("MELREVEX_EXECUTELOWHEALTHELITE_DESC")));
+        });
     }
 
     [Fact]

@@ -5,23 +5,33 @@ using RoR2;
 using RoR2.Orbs;
 using Tweaks.Items.Lunar;
 using UnityEngine;
+using UnityEngine.Networking;
 using Xunit;
 
 // Items III: src/Items/Lunar, Void, Hallowed and Meal.
 public class ItemsLunarVoidHallowedMealTests
 {
-    static ItemDef polylute;
+    static ItemDef polylute, hoof, feather;
     static ItemDef transcendence => RoR2Content.Items.ShieldOnly;
 
-    // Polylute is not in the stand-ins' content holders, so it joins the item catalog before the game's load.
+    // Polylute, Paul's Goat Hoof and Hopoo Feather are not in the stand-ins' content holders, so they join the item catalog before the game's load.
     [ModuleInitializer]
     internal static void Content()
     {
-        polylute = ScriptableObject.CreateInstance<ItemDef>();
-        polylute.name = "ChainLightningVoid";
-        polylute.descriptionToken = "ITEM_CHAINLIGHTNINGVOID_DESC";
-        polylute.pickupToken = "ITEM_CHAINLIGHTNINGVOID_PICKUP";
-        ItemCatalog.SetItemDefs(ItemCatalog.allItemDefs.Append(polylute).ToArray());
+        polylute = Def("ChainLightningVoid");
+        hoof = Def("Hoof");
+        feather = Def("Feather");
+        feather.tier = ItemTier.Tier2;
+        ItemCatalog.SetItemDefs(ItemCatalog.allItemDefs.Append(polylute).Append(hoof).Append(feather).ToArray());
+    }
+
+    static ItemDef Def(string name)
+    {
+        var def = ScriptableObject.CreateInstance<ItemDef>();
+        def.name = name;
+        def.descriptionToken = "ITEM_" + name.ToUpperInvariant() + "_DESC";
+        def.pickupToken = "ITEM_" + name.ToUpperInvariant() + "_PICKUP";
+        return def;
     }
 
     [Fact]
@@ -69,6 +79,29 @@ public class ItemsLunarVoidHallowedMealTests
         extra.Value = 0.1f;
         try { Assert.Equal(1, Strikes(true)); }
         finally { first.Value = extra.Value = 3; Object.Destroy(attacker); }
+    }
+
+    // Benthic Bloom's hook on the master's per-stage upgrades, reached by a stage starting on the server:
+    // each common becomes one of the run's uncommons, one copy per selection.
+    [Fact]
+    public void BenthicBloomUpgradesItemsWhenAStageBeginsOnTheServer()
+    {
+        Game.Start();
+        var pickups = Enumerable.Range(0, PickupCatalog.pickupCount).Select(i => PickupCatalog.GetPickupDef(new PickupIndex(i)));
+        PickupCatalog.SetEntries(pickups.Append(new PickupDef { itemIndex = feather.itemIndex }).ToArray());
+        Run.instance = new GameObject("Run").AddComponent<Run>();
+        Run.instance.availableTier2DropList.Add(new PickupIndex(PickupCatalog.pickupCount - 1));
+        var master = new GameObject("Master").AddComponent<CharacterMaster>();
+        var inventory = master.gameObject.AddComponent<Inventory>();
+        DLC1Content.Items.CloverVoid.tier = ItemTier.VoidTier3;
+        inventory.GiveItemPermanent(DLC1Content.Items.CloverVoid);
+        inventory.GiveItemPermanent(hoof, 2);
+        Assert.True(NetworkServer.Listen(0));
+        new GameObject("Stage").AddComponent<Stage>();
+        try { GameHost.NextFrame(); }
+        finally { NetworkServer.Shutdown(); Object.Destroy(master.gameObject); Run.instance = null; }
+        Assert.Equal(0, inventory.GetItemCountPermanent(hoof));
+        Assert.Equal(2, inventory.GetItemCountPermanent(feather));
     }
 
     [Fact]

@@ -26,6 +26,18 @@ public class OthersTests
         Assert.Equal(90f, CallPrivate(new GameObject().AddComponent<TempItemContainer>(), "CalcDecayRateForItem", ItemIndex.None));
     }
 
+    // Lunar Coins' prefix on the player controller's Awake (Unity's message) starts each player at the set drop chance.
+    [Fact]
+    public void LunarCoinChanceStartsAtTheSetting()
+    {
+        Game.Start();
+        Game.With(Game.Setting<float>("Other - Lunar Coins", "Initial Drop Chance (%)"), 2f, () =>
+        {
+            var player = new GameObject().AddComponent<PlayerCharacterMasterController>();
+            Assert.Equal(2f, player.lunarCoinChanceMultiplier);
+        });
+    }
+
     [Fact]
     public void BuffIconGetsTheTooltipAndGivesItBack()
     {
@@ -77,7 +89,7 @@ public class OthersTests
         drone.masterObject = master.gameObject;
         drone.isRemoteOp = true;
         Assert.True(NetworkServer.Listen(0));
-        try { CallPrivate(drone, "Start"); }
+        try { GameHost.NextFrame(); }
         finally { NetworkServer.Shutdown(); }
         Assert.Equal(disconnect.equipmentIndex, master.inventory.currentEquipmentIndex);
     }
