@@ -463,7 +463,8 @@ internal static class Artificer
     {
         SurvivorSettings.Skill bar = p.Skill;
         object sample = bar.Sample;
-        bar.Bind();
+        // Flamethrower and Ion Surge are bound as explosive.
+        bar.Bind(explosive: p.Index is 6 or 7);
         if (p.Index <= 5)
         {
             p.Projectile = SurvivorSettings.Read(sample, "projectilePrefab") as GameObject;

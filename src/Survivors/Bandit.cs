@@ -334,7 +334,8 @@ namespace Tweaks.Survivors
         {
             var skill = p.Skill;
             int i = p.Index;
-            skill.Bind(changedCooldown: i >= 5 ? 6f : (float?)null);
+            skill.Bind(changedCooldown: i >= 5 ? 6f : (float?)null, changedAgile: i >= 2 && i <= 4 ? true : (bool?)null, explosive: false, nativeProc: 1,
+                changedCombat: i >= 2 && i <= 4 ? false : (bool?)null);
             float damage = SurvivorSettings.Value(skill.Sample, i == 4 ? "blastAttackDamageCoefficient" : "damageCoefficient", 1f) * 100f;
             float proc = SurvivorSettings.Value(skill.Sample, i == 4 ? "blastAttackProcCoefficient" : "procCoefficient", 1f);
             // The shiv's proc coefficient is read from its projectile's controller, which

@@ -224,7 +224,7 @@ namespace Tweaks.Survivors
                 int original = skill.Definition.baseMaxStock; skill.Definition.baseMaxStock = 1; ConfigEntry<int> entry = Int(skill.Section, "Base Stocks", 1, 1, "Maximum number of stocks.");
                 if (original >= 100000 && entry.Value == Math.Min(original, 1000000)) entry.Value = 1;
             }
-            skill.Bind(nativeConsumeOverride: i is 1 ? 1 : null);
+            skill.Bind(changedAgile: i is 3 or 4 ? true : null, explosive: false, damage: false, interval: false, durationField: null, area: false, nativeProc: 1f, nativeConsumeOverride: i is 1 ? 1 : null);
             if (i is not 4) skill.BindDamage(Number(skill.Sample, "damageCoefficient", 1) * 100, i == 3 ? 50f : i == 6 ? 2000f : null, Number(skill.Sample, "procCoefficient", 1), false, i == 3 ? 0.1f : null);
             if (i is 0 or 3 or 4)
             {

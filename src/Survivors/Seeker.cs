@@ -208,7 +208,7 @@ internal static class Seeker {
     }
     private static void Bind(Profile p) {
         var skill = p.Skill; var index = p.Index;
-        skill.Bind();
+        skill.Bind(changedAgile: index >= 2 && index <= 4 ? true : (bool?)null);
         var sample = skill.Sample;
         p.Projectile = Asset(Read(sample, index == 1 ? "fistProjectilePrefab" : "projectilePrefab"));
         p.Finisher = Asset(Read(sample, "projectileFinisherPrefab"));
