@@ -28,6 +28,25 @@ public class SettingsTests
         Assert.StartsWith("# Item balance notes", File.ReadAllText(Game.SettingsPath("Items")));
     }
 
+    // The minimum bound with a pair is for its first-stack value; the per-stack entry keeps its 0, so
+    // a fresh host sends it as a default.
+    [Fact]
+    public void PerStackDefaultsOfZeroSurviveTheFirstStacksMinimum()
+    {
+        Game.Start();
+        var items = File.ReadAllText(Game.SettingsPath("Items"));
+        foreach (var (section, key) in new[] { ("Items - 03 Legendary - Symbiotic Scorpion", "Target Health Interval (%)"),
+            ("Items - Hallowed - Corpse Lily", "Blight Duration"), ("Items - Void - Singularity Band", "Cooldown") })
+        {
+            var extra = Game.Setting<float>(section, key + " Per Stack");
+            Assert.Equal(0f, extra.Value);
+            Assert.Equal(extra.DefaultValue, extra.Value);
+            Assert.Contains(key + " Per Stack = 0\n", items.Substring(items.IndexOf("[" + section + "]")));
+            var first = Game.Setting<float>(section, key);
+            Game.With(first, 0f, () => Assert.True(first.Value > 0f, key));
+        }
+    }
+
     [Fact]
     public void SectionsGoToTheirModuleFiles()
     {

@@ -39,8 +39,9 @@ sealed class UncommonConfig{
  internal int Count(CharacterBody b)=>Active&&b&&b.inventory?b.inventory.GetItemCountEffective(Item):0;
  /// <summary>
  /// V, Total and NativeCount find the partner key by appending " Per Stack", so keep that naming.
+ /// The minimum is for the first-stack value; the per-stack entry also allows 0.
  /// </summary>
- internal void Pair(string key,float first,float extra,string vanilla,float min=0){N(key,first,vanilla,min);N(key+" Per Stack",extra,"Additional amount per extra item stack. "+vanilla,min);}
+ internal void Pair(string key,float first,float extra,string vanilla,float min=0){N(key,first,vanilla,min);N(key+" Per Stack",extra,"Additional amount per extra item stack. "+vanilla,Math.Min(0,min));}
  /// <summary>
  /// For example, 400 with 100 per stack renders "400%" followed by "(+100% per stack)". A per-stack
  /// value of 0 drops the stack text.
