@@ -14,6 +14,9 @@ internal static class Game
     public static readonly string Folder = NewFolder();
     static readonly Lazy<bool> started = new Lazy<bool>(() =>
     {
+        // The user's Items file switches on two items whose texts are registered only at start.
+        Directory.CreateDirectory(Folder);
+        File.WriteAllText(SettingsPath("Items"), "[Items - 01 Common - Eclipse Lite]\n\nEnabled = true\n\n[Items - 01 Common - Elusive Antlers]\n\nEnabled = true\n");
         GameHost.Start(Folder);
         while (GameHost.Frame <= GameHost.LoadFrame) GameHost.NextFrame();
         return true;

@@ -46,6 +46,39 @@ public class ModCompatibilityTests
     }
 
     [Fact]
+    public void EclipseLiteAndElusiveAntlersShowTheirSettingsInLookingGlassAndTheirDescriptions()
+    {
+        Game.Start();
+        const string eclipse = "Items - 01 Common - Eclipse Lite", antlers = "Items - 01 Common - Elusive Antlers";
+        string Formatted(string item)
+        {
+            var native = new ItemStatsDef { calculateValues = (_, count) => new List<float> { count } };
+            native.descriptions.Add("Stacks: ");
+            native.measurementUnits.Add("");
+            ItemDefinitions.allItemDefinitions[(int)CatalogItem(item)] = native;
+            var text = "";
+            ItemStats.GetItemStatsFormatted(native, 3, ref text, null);
+            return text;
+        }
+        Assert.StartsWith("Whenever a skill <style=cIsUtility>recharges</style>, gain a <style=cIsHealing>temporary barrier</style> for <style=cIsHealing>1%</style> <style=cStack>(+1% per stack)</style>",
+            Language.GetString("ITEM_BARRIERONCOOLDOWN_DESC"));
+        Game.With(Game.Setting<float>(eclipse, "Barrier Per Cooldown Second (%)"), 2f, () =>
+            Game.With(Game.Setting<float>(eclipse, "Barrier Per Cooldown Second Per Stack (%)"), .5f, () =>
+            {
+                Assert.Equal("\nBarrier Per Cooldown Second: <color=#A5EE77>3%</color>", Formatted("BarrierOnCooldown"));
+                Assert.Contains("<style=cIsHealing>2%</style> <style=cStack>(+0.5% per stack)</style>", Language.GetString("ITEM_BARRIERONCOOLDOWN_DESC"));
+            }));
+        Game.With(Game.Setting<int>(antlers, "Maximum Buffs"), 4, () =>
+            Game.With(Game.Setting<int>(antlers, "Maximum Buffs Per Stack"), 2, () =>
+            {
+                Assert.Equal("\nMaximum Buffs: <color=#E5C962>8</color>", Formatted("SpeedBoostPickup"));
+                Assert.Contains("up to <style=cIsUtility>4</style> <style=cStack>(+2 per stack)</style> buffs", Language.GetString("ITEM_SPEEDBOOSTPICKUP_DESC"));
+            }));
+        // Switched off, LookingGlass's own line is back.
+        Game.With(Game.Setting<bool>(antlers, "Enabled"), false, () => Assert.Equal("\nStacks: 3", Formatted("SpeedBoostPickup")));
+    }
+
+    [Fact]
     public void LookingGlassSkillTooltipsUseRegisteredProcAndExtraThroughTheVanillaAlias()
     {
         Game.Start();

@@ -13,6 +13,7 @@ namespace RoR2
             public static BuffDef BoostAllStatsBuff;
             public static BuffDef Boosted;
             public static BuffDef ChakraBuff;
+            public static BuffDef ElusiveAntlersBuff;
             public static BuffDef EnergizedCore;
             public static BuffDef FreeUnlocks;
             public static BuffDef FreezeImmune;
@@ -33,6 +34,7 @@ namespace RoR2
         {
             public static ItemDef IncreaseDamageOnMultiKill;
             public static ItemDef LowerPricedChestsConsumed;
+            public static ItemDef SpeedBoostPickup;
         }
     }
 }

@@ -4,11 +4,21 @@ namespace Tweaks.Items.Common;
 // The Common modules that the pickup texts and the LookingGlass stats look up by name.
 internal static class EclipseLite {
  static VanillaCommonConfig settings;
- internal static void Init(){settings=new("Eclipse Lite");}
+ /// <summary>
+ /// The text is registered before the count rule, whose anchor is in the game's own recharge code.
+ /// </summary>
+ internal static void Init(){settings=new("Eclipse Lite");barrier=settings.Number("Barrier Per Cooldown Second (%)",1,"First-stack barrier per second of the recharged skill's cooldown, as a percentage of maximum health. Vanilla: 1%.");extra=settings.Number("Barrier Per Cooldown Second Per Stack (%)",1,"Bonus per additional stack. Vanilla: 1%.");settings.Describe("ITEM_BARRIERONCOOLDOWN_DESC",()=>$"Whenever a skill <style=cIsUtility>recharges</style>, gain a <style=cIsHealing>temporary barrier</style> for <style=cIsHealing>{ConfigManager.Get(barrier)}%</style> <style=cStack>(+{ConfigManager.Get(extra)}% per stack)</style> of your maximum health for every second of its cooldown.");settings.Count("RoR2.GenericSkill","RunRecharge","BarrierOnCooldown",.01f,barrier,extra,100);}
+ static ConfigEntry<float> barrier,extra;
 }
 internal static class ElusiveAntlers {
  static VanillaCommonConfig settings;
- internal static void Init(){settings=new("Elusive Antlers");}
+ internal static void Init(){settings=new("Elusive Antlers");cap=settings.Integer("Maximum Buffs",6,"Maximum movement speed buffs at one item stack. Vanilla: 6.",1,10000);capStack=settings.Integer("Maximum Buffs Per Stack",3,"Additional maximum buffs per extra item stack. Vanilla: 3.",0,10000);settings.Describe("ITEM_SPEEDBOOSTPICKUP_DESC",()=>$"Occasionally spawn <style=cIsUtility>antler orbs</style> nearby. Picking one up grants a temporary <style=cIsUtility>movement speed</style> buff, up to <style=cIsUtility>{ConfigManager.Get(cap)}</style> <style=cStack>(+{ConfigManager.Get(capStack)} per stack)</style> buffs.");
+  if(settings.Enabled.Value)CommonItemSupport.Patch(CommonItemSupport.Harmony("ElusiveAntlers"),typeof(RoR2.CharacterBody),"AddTimedBuff",typeof(ElusiveAntlers),nameof(Cap),null,null,new[]{typeof(RoR2.BuffDef),typeof(float),typeof(int)});}
+ static ConfigEntry<int> cap,capStack;
+ /// <summary>
+ /// The antler buff's stack limit follows the holder's item count: 3 stacks give 6 + 2 × 3 = 12.
+ /// </summary>
+ static void Cap(RoR2.CharacterBody __instance,RoR2.BuffDef buffDef,ref int maxStacks){if(settings.Active&&buffDef&&buffDef==RoR2.DLC2Content.Buffs.ElusiveAntlersBuff)maxStacks=(int)CommonItemSupport.Linear(CommonItemSupport.Count(__instance,RoR2.DLC2Content.Items.SpeedBoostPickup),ConfigManager.Get(cap),ConfigManager.Get(capStack));}
 }
 internal static class EnergyDrink {
  static VanillaCommonConfig settings;
