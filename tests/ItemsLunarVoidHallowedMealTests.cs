@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using BepInEx.Configuration;
 using RoR2;
@@ -11,11 +12,17 @@ using Xunit;
 public class ItemsLunarVoidHallowedMealTests
 {
     static ItemDef transcendence, polylute;
+    const string Chalice = "Items - Hallowed - ITEM_SANGUINECHALICE_NAME";
 
-    // The game's catalog holds its items before it loads; these two are the ones tried here.
+    // The game's catalog holds its items before it loads; these two are the ones tried here (the
+    // stand-in catalogs start with the blank lunar and Hallowed placeholders). Two items' changes
+    // are switched on in the settings before the start.
     [ModuleInitializer]
     internal static void Content()
     {
+        System.IO.Directory.CreateDirectory(Game.Folder);
+        System.IO.File.AppendAllText(Game.SettingsPath("Items"),
+            "[Items - Lunar - ITEM_FOCUSCONVERGENCE_NAME]\nEnabled = true\n\n[" + Chalice + "]\nEnabled = true\n\n");
         RoR2Content.Items.ShieldOnly = transcendence = Def("ShieldOnly");
         polylute = Def("ChainLightningVoid");
         ItemCatalog.SetItemDefs(ItemCatalog.allItemDefs.Append(transcendence).Append(polylute).ToArray());
@@ -92,5 +99,48 @@ public class ItemsLunarVoidHallowedMealTests
         Assert.Equal("<style=cIsDamage>Hit </style><style=cIsHealth>lose 5%</style><style=cIsDamage> more</style>",
             LunarDescriptionColours.Highlight("<style=cIsDamage>Hit <style=cStack>lose 5%</style> more</style>", @"lose \d+%"));
         Assert.Equal("no match <style=cIsUtility>here</style>", LunarDescriptionColours.Highlight("no match <style=cIsUtility>here</style>", "absent"));
+    }
+
+    // The lunar load runs through every lunar item and equipment in the catalog, Corpsebloom included.
+    [Fact]
+    public void LunarLoadConfiguresCorpsebloomAndTheLunarEquipment()
+    {
+        Game.Start();
+        var items = System.IO.File.ReadAllText(Game.SettingsPath("Items"));
+        Assert.Contains("[Items - Lunar - ITEM_REPEATHEAL_NAME]", items);
+        foreach (var name in new[] { "BURNNEARBY", "CRIPPLEWARD", "METEOR", "SPAWNALTAR", "TONIC" })
+            Assert.Contains("[Items - Lunar - Equipment - EQUIPMENT_" + name + "_NAME]", items);
+    }
+
+    // Sanguine Chalice adds its bleed chance above the vanilla 10 on each stat recalculation of a holder.
+    [Fact]
+    public void SanguineChaliceAddsTheConfiguredBleedChanceToAHolder()
+    {
+        Game.Start();
+        var holder = new GameObject("Holder");
+        var body = holder.AddComponent<CharacterBody>();
+        holder.AddComponent<Inventory>().GiveItemPermanent(ItemCatalog.FindItemIndex("SanguineChalice"), 1);
+        Game.With(Game.Setting<float>(Chalice, "Bleed Chance (%)"), 25f, () =>
+        {
+            body.RecalculateStats();
+            body.RecalculateStats();
+            Assert.Equal(15f, body.bleedChance);
+        });
+        Object.Destroy(holder);
+    }
+
+    // Focused Convergence's prefixes on a kill zone's controller read its count and leave an empty zone alone.
+    [Fact]
+    public void FocusedConvergenceLeavesAKillZoneWithoutStacksUnchanged()
+    {
+        Game.Start();
+        var zone = new GameObject("KillZone");
+        zone.AddComponent<KillZoneController>();
+        var controller = zone.AddComponent(typeof(KillZoneController).GetNestedType("FocusConvergenceController", BindingFlags.NonPublic));
+        object[] value = { 40f };
+        controller.GetType().GetMethod("ApplyRadius", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(controller, value);
+        controller.GetType().GetMethod("ApplyRate", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(controller, value);
+        Assert.Equal(40f, value[0]);
+        Object.Destroy(zone);
     }
 }

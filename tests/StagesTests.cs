@@ -12,11 +12,11 @@ public class StagesTests : System.IDisposable
 {
     bool listening;
 
-    // Leaves no server, run, stage or scene behind for other tests.
+    // Leaves no server, run, stage, scene or mission behind for other tests.
     public void Dispose()
     {
         if (listening) NetworkServer.Shutdown();
-        Run.instance = null; Stage.instance = null; SceneInfo.instance = null;
+        Run.instance = null; Stage.instance = null; SceneInfo.instance = null; MoonBatteryMissionController.instance = null;
     }
 
     static T New<T>() where T : Component => new GameObject(typeof(T).Name).AddComponent<T>();
@@ -178,5 +178,37 @@ public class StagesTests : System.IDisposable
         Assert.Equal((1, 1), (groups[2].minEnabled, groups[2].maxEnabled));
         groups = Awaken("foggyswamp");
         Assert.Equal((1, 2), (groups[0].minEnabled, groups[0].maxEnabled));
+    }
+
+    // Commencement's mission reads the controller's pillar lists on Awake and sets the required count.
+    [Fact]
+    public void MoonMissionAwakeTakesThePillarsAndTheRequiredCount()
+    {
+        Server("moon2");
+        SceneManager.LoadScene("moon2");
+        var controller = New<MoonBatteryMissionController>();
+        Unity(controller, "Awake");
+        var mission = controller.GetComponent<Tweaks.Stages.Commencement.Mission>();
+        Assert.Equal(4, mission.Needed);
+        Assert.Empty(mission.Zones);
+    }
+
+    // Void Locus's mission draws the signal count before Start spawns; with no signals spawned it
+    // opens the portal at once, which stops where the portal's content is absent.
+    [Fact]
+    public void VoidLocusMissionStartDrawsTheSignalsAndStopsAtTheAbsentPortal()
+    {
+        Server("voidstage");
+        SceneManager.LoadScene("voidstage");
+        DLC1Content.DLC1 = ScriptableObject.CreateInstance<RoR2.ExpansionManagement.ExpansionDef>();
+        try
+        {
+            var controller = New<VoidStageMissionController>();
+            var error = Assert.Throws<TargetInvocationException>(() => Unity(controller, "Start"));
+            Assert.Equal("Void Locus Deep Void Portal assets are unavailable.", error.InnerException.Message);
+            Assert.InRange(controller.batteryCount, 4, 8);
+            Assert.NotNull(controller.GetComponent<Tweaks.Stages.VoidLocus.Mission>());
+        }
+        finally { DLC1Content.DLC1 = null; }
     }
 }

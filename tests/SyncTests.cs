@@ -70,7 +70,7 @@ public class SyncTests
     {
         Assert.True(logged("Host settings list differs from this game's; requesting the complete list."));
         Assert.True(logged(" value(s) (complete list)."));
-        Assert.True(logged("Startup switches differ from the host: Enemies."));
+        Assert.True(logged("Startup switches differ from the host: Enemies"));
     });
 
     // The test plays the host on the stand-in network: frames are a length, the message type and

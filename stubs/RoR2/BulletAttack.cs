@@ -5,7 +5,7 @@ namespace RoR2
 {
     public class BulletAttack
     {
-        public enum FalloffModel { None, DefaultBullet, Buckshot }
+        public enum FalloffModel { None, DefaultBullet, Buckshot, RiotShotgun, Slug }
 
         public struct BulletHit
         {

@@ -148,6 +148,7 @@ namespace RoR2
         public float damage { get; set; }
         public float attackSpeed { get; set; } = 1f;
         public float crit { get; set; }
+        public float bleedChance { get; set; }
         public float critMultiplier { get; set; } = 2f;
         public float armor { get; set; }
         public float visionDistance { get; set; } = float.PositiveInfinity;
@@ -206,6 +207,7 @@ namespace RoR2
             armor = baseArmor + levelArmor * levelBonus;
             visionDistance = baseVisionDistance;
             maxBarrier = maxHealth + maxShield;
+            bleedChance = 0f;
         }
 
         public void MarkAllStatsDirty()

@@ -9,7 +9,7 @@ namespace RoR2
     {
         public enum DotIndex
         {
-            None = -1, Bleed, Burn, Helfire, PercentBurn, Poison, Blight, SuperBleed, StrongerBurn, Fracture, LunarRuin, Count
+            None = -1, Bleed, Burn, Helfire, PercentBurn, Poison, Blight, SuperBleed, StrongerBurn, Fracture, LunarRuin, Haunt, Count
         }
 
         public class DotDef

@@ -24,6 +24,10 @@ namespace RoR2
             baggedObject = passengerObject;
         }
 
+        private void ResetBaggedObject()
+        {
+        }
+
         public void AssignPassengerAndBaggedStateExternally(GameObject passengerObject)
         {
             AssignPassenger(passengerObject);

@@ -36,7 +36,7 @@ namespace RoR2
     [Flags]
     public enum DamageTypeExtended : uint { Generic = 0u, ApplyFriendlyFireScaling = 1u << 20, BypassDelayedDamage = 1u << 21 }
 
-    public enum DeployableSlot { EngiMine, EngiTurret, BeetleGuardAlly, EngiBubbleShield, LoaderPylon, ParentPodAlly, ParentAlly, PowerWard, CrippleWard, DeathProjectile, RoboBallMini, GummyClone, LunarSunBomb, VendingMachine, VoidMegaCrabItem, DroneWeaponsDrone, MinorConstructOnKill, CaptainSupplyDrop, None }
+    public enum DeployableSlot { EngiMine, EngiTurret, BeetleGuardAlly, EngiBubbleShield, LoaderPylon, ParentPodAlly, ParentAlly, PowerWard, CrippleWard, DeathProjectile, RoboBallMini, GummyClone, LunarSunBomb, VendingMachine, VoidMegaCrabItem, DroneWeaponsDrone, MinorConstructOnKill, CaptainSupplyDrop, GhostBlade, VengefulSpiritFollower, None }
 
     public enum DroneIndex { None = -1 }
 

@@ -9,7 +9,17 @@ namespace RoR2
         private static EquipmentDef[] equipmentDefs = Array.Empty<EquipmentDef>();
         private static readonly Dictionary<string, EquipmentIndex> equipmentNameToIndex = new Dictionary<string, EquipmentIndex>();
 
-        static EquipmentCatalog() => SetEquipmentDefs(new[] { RoR2Content.Equipment.GainArmor });
+        // Blank placeholders besides Jade Elephant's: the lunar equipment, whose settings the lunar load makes.
+        static EquipmentCatalog() => SetEquipmentDefs(new[] { RoR2Content.Equipment.GainArmor,
+            Blank("BurnNearby"), Blank("CrippleWard"), Blank("Meteor"), Blank("SpawnAltar"), Blank("Tonic") });
+
+        static EquipmentDef Blank(string name)
+        {
+            var def = UnityEngine.ScriptableObject.CreateInstance<EquipmentDef>();
+            def.name = name;
+            def.nameToken = "EQUIPMENT_" + name.ToUpperInvariant() + "_NAME";
+            return def;
+        }
 
         public static void SetEquipmentDefs(EquipmentDef[] newEquipmentDefs)
         {

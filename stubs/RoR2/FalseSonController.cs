@@ -21,6 +21,10 @@ namespace RoR2
         {
         }
 
+        private void ExpandGrowthLevelTotalCosts(bool reset)
+        {
+        }
+
         public float GetBonusHealth() => 0f;
 
         public int GetGrowthSpecialStock() => laserBurstStockStatValue;

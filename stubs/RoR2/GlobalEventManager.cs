@@ -75,6 +75,10 @@ namespace RoR2
 
         public static bool IsImmuneToFallDamage(CharacterBody body) => false;
 
+        public static void OnCharacterHitGroundServer(CharacterBody characterBody)
+        {
+        }
+
         public static void ServerDamageDealt(DamageReport damageReport)
         {
             onServerDamageDealt?.Invoke(damageReport);

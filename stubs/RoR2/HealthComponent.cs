@@ -20,6 +20,11 @@ namespace RoR2
             public float reserve;
             public float timer;
             public HealthComponent healthComponent;
+            public float healthFractionToRestorePerSecond;
+
+            public void RecalculateStats()
+            {
+            }
 
             private void FixedUpdate()
             {

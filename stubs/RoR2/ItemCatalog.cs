@@ -11,6 +11,19 @@ namespace RoR2
 
         public static int itemCount => itemDefs.Length;
 
+        // Blank placeholders (the lunar and Hallowed item settings need their items); the catalog starts with them.
+        static ItemCatalog() => SetItemDefs(new[] { Blank("RepeatHeal"), Blank("FocusConvergence"), Blank("SanguineChalice") });
+
+        static ItemDef Blank(string name)
+        {
+            var def = UnityEngine.ScriptableObject.CreateInstance<ItemDef>();
+            def.name = name;
+            def.nameToken = "ITEM_" + name.ToUpperInvariant() + "_NAME";
+            def.pickupToken = "ITEM_" + name.ToUpperInvariant() + "_PICKUP";
+            def.descriptionToken = "ITEM_" + name.ToUpperInvariant() + "_DESC";
+            return def;
+        }
+
         public static ItemDef[] allItemDefs => itemDefs;
 
         public static IEnumerable<ItemIndex> allItems

@@ -10,6 +10,7 @@ namespace RoR2
         {
             private static float cap = 3f;
             private static float startupDelay = 3f;
+            private int currentFocusConvergenceCount;
 
             private void ApplyRadius(ref float radius)
             {

@@ -7,6 +7,10 @@ namespace RoR2
     {
         public static MoonBatteryMissionController instance;
         private int _numChargedBatteries;
+        private int _numRequiredBatteries;
+        private HoldoutZoneController[] batteryHoldoutZones = new HoldoutZoneController[0];
+        private EntityStateMachine[] batteryStateMachines = new EntityStateMachine[0];
+        private EntityStateMachine[] elevatorStateMachines = new EntityStateMachine[0];
 
         public int numChargedBatteries => _numChargedBatteries;
 

@@ -13,7 +13,7 @@ namespace RoR2
         public static event Action<NetworkUser> onNetworkUserLoadedSceneServer;
 
         public uint netLunarCoins;
-        public NetworkUserId id;
+        public NetworkUserId id { get; set; }
         public bool isParticipating;
         public CharacterMaster master;
         public LocalUser localUser;

@@ -1,16 +1,13 @@
-// Stand-in for the game's RoR2.OilController: plain values, no game rules.
+// Stand-in for the game's OilController (global namespace; the code finds it by that name): plain values, no game rules.
 using UnityEngine;
 
-namespace RoR2
+public class OilController : MonoBehaviour
 {
-    public class OilController : MonoBehaviour
-    {
-        public float lifetime = 5f;
-        public bool isBoosted;
-        public bool isFrozen;
+    public float lifetime = 5f;
+    public bool isBoosted;
+    public bool isFrozen;
 
-        public void IgniteOil(bool fromBody)
-        {
-        }
+    public void IgniteOil(bool fromBody)
+    {
     }
 }

@@ -7,7 +7,12 @@ namespace RoR2
     public class OutOfTPRadiusManager : MonoBehaviour
     {
         private static GameObject _fogDamageControllerPrefab;
-        private static Dictionary<TeamIndex, FogDamageController> _teamIndextoFogDamageController = new Dictionary<TeamIndex, FogDamageController>();
+        private class FogDamagerEntry
+        {
+            public FogDamageController fogDamageControllerInstance;
+        }
+
+        private static Dictionary<TeamIndex, FogDamagerEntry> _teamIndextoFogDamageController = new Dictionary<TeamIndex, FogDamagerEntry>();
 
         private static void InstantiateDamagerForTeam(TeamIndex teamIndex)
         {

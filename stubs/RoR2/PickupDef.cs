@@ -1,5 +1,6 @@
 // Stand-in for the game's RoR2.PickupDef: plain values, no game rules.
 using UnityEngine;
+using UnityEngine.AddressableAssets;
 
 namespace RoR2
 {
@@ -22,5 +23,7 @@ namespace RoR2
         public Color darkColor;
         public GameObject dropletDisplayPrefab;
         public Sprite iconSprite;
+        public Texture iconTexture;
+        public AssetReferenceT<Sprite> iconSpriteReference;
     }
 }

@@ -19,7 +19,9 @@ namespace RoR2
         {
         }
 
-        private void UnlockGateEffects()
+        public void CallCmdIncrementChakraGate() => CmdIncrementChakraGate();
+
+        private void UnlockGateEffects(byte chakraGate)
         {
         }
 

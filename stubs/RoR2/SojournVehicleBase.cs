@@ -7,6 +7,7 @@ namespace RoR2
     public class SojournVehicleBase : NetworkBehaviour
     {
         public CharacterBody characterBody;
+        public VehicleSeat vehicleSeat;
 
         protected virtual void FixedUpdate()
         {

@@ -5,6 +5,12 @@ namespace RoR2
 {
     public class SoulSpiralOrbiter : MonoBehaviour
     {
+        public SeekerController seekerController;
+
+        private void HandleBoostExpiring(float currentTime, ref float elapsed)
+        {
+        }
+
         private void UpdateCurrentSpeedAndDamage(float _currentTime)
         {
         }

@@ -6,5 +6,9 @@ namespace RoR2
     public class VehicleSeat : NetworkBehaviour
     {
         public CharacterBody currentPassengerBody;
+
+        public void EjectPassenger() => currentPassengerBody = null;
+
+        public void CallCmdEjectPassenger() => EjectPassenger();
     }
 }

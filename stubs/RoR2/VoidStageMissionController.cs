@@ -1,4 +1,5 @@
 // Stand-in for the game's RoR2.VoidStageMissionController: plain values, no game rules.
+using UnityEngine;
 using UnityEngine.Networking;
 
 namespace RoR2
@@ -7,6 +8,12 @@ namespace RoR2
     {
         public static VoidStageMissionController instance;
         public int batteryCount = 3;
+        public InteractableSpawnCard batterySpawnCard;
+        public InteractableSpawnCard deepVoidPortalSpawnCard;
+        public Transform portalRoot;
+        public string portalOpenChatToken;
+        public GenericObjectiveProvider deepVoidPortalObjectiveProvider;
+        private Xoroshiro128Plus rng;
         private int _numBatteriesSpawned;
         private int _numBatteriesActivated;
 

@@ -7,7 +7,12 @@ namespace RoR2
 {
     public class WokController : NetworkBehaviour, IInteractable
     {
-        private static Dictionary<string, object> wokDataDictionary = new Dictionary<string, object>();
+        private class WokData
+        {
+            public bool unlockedChef;
+        }
+
+        private static Dictionary<NetworkInstanceId, WokData> wokDataDictionary = new Dictionary<NetworkInstanceId, WokData>();
         public Animator WokAnimator;
 
         public string GetContextString(Interactor activator) => null;

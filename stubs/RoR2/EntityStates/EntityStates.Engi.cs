@@ -71,6 +71,7 @@ namespace EntityStates.Engi.EngiWeapon
 
         public override void OnEnter() { base.OnEnter(); }
         public override void FixedUpdate() { base.FixedUpdate(); }
+        private void FireGrenade(string targetMuzzle) { }
     }
 
     public class EnterEngiLaserCutter : BaseState

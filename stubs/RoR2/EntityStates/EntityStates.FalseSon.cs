@@ -79,6 +79,7 @@ namespace EntityStates.FalseSon
     {
         public override void OnEnter() { base.OnEnter(); }
         public override void FixedUpdate() { base.FixedUpdate(); }
+        public void FireBullet(UnityEngine.Transform modelTransform, UnityEngine.Ray aimRay, string muzzleName, float maxDistance) { }
     }
 
     public class LaserFatherBurstPrep : BaseSkillState

@@ -5,6 +5,7 @@ namespace EntityStates.LaserTurbine
 {
     public class LaserTurbineBaseState : EntityState
     {
+        protected RoR2.CharacterBody ownerBody { get; set; }
         public Ray GetAimRay() => new Ray(transform.position, transform.forward);
     }
 

@@ -5,6 +5,7 @@ namespace EntityStates.VoidSurvivor
 {
     public class VoidBlinkBase : BaseState
     {
+        protected virtual UnityEngine.Vector3 GetVelocity() => UnityEngine.Vector3.zero;
         public override void OnEnter() { base.OnEnter(); }
         public override void FixedUpdate() { base.FixedUpdate(); }
         public override void OnExit() { base.OnExit(); }

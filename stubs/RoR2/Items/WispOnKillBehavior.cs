@@ -4,6 +4,8 @@ namespace RoR2.Items
     public class WispOnKillBehavior : BaseItemBodyBehavior
     {
         private float wispSpawnInterval;
+        private int killCount;
+        private int wispsToSpawn;
         private float baseOrbitRadius;
         private float orbitRadiusPerStack;
 

@@ -30,6 +30,10 @@ namespace RoR2.Projectile
 
         private void Start() => DispatchOnInitialized();
 
+        private void DisconnectFromGhost()
+        {
+        }
+
         private void DispatchOnInitialized() => onInitialized?.Invoke(this);
 
         public void IgnoreCollisionsWithOwner(bool shouldIgnore)

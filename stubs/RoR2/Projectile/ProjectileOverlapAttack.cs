@@ -22,5 +22,9 @@ namespace RoR2.Projectile
         private OverlapAttack attack;
 
         public void AddToDamageCoefficient(float bonusDamageCoefficient) => damageCoefficient += bonusDamageCoefficient;
+
+        private void UpdateAttackValues()
+        {
+        }
     }
 }
