@@ -14,9 +14,10 @@ internal static class Game
     public static readonly string Folder = NewFolder();
     static readonly Lazy<bool> started = new Lazy<bool>(() =>
     {
-        // The user's Items file switches on two items whose texts are registered only at start.
+        // The user's Items file switches on items whose texts or hooks are installed only at start.
         Directory.CreateDirectory(Folder);
-        File.WriteAllText(SettingsPath("Items"), "[Items - 01 Common - Eclipse Lite]\n\nEnabled = true\n\n[Items - 01 Common - Elusive Antlers]\n\nEnabled = true\n");
+        File.WriteAllText(SettingsPath("Items"), string.Concat(new[] { "01 Common - Eclipse Lite", "01 Common - Elusive Antlers", "Lunar - ITEM_FOCUSCONVERGENCE_NAME", "Hallowed - ITEM_SANGUINECHALICE_NAME" }
+            .Select(section => "[Items - " + section + "]\n\nEnabled = true\n\n")));
         GameHost.Start(Folder);
         while (GameHost.Frame <= GameHost.LoadFrame) GameHost.NextFrame();
         return true;

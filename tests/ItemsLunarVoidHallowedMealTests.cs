@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using BepInEx.Configuration;
 using RoR2;
@@ -13,6 +14,7 @@ public class ItemsLunarVoidHallowedMealTests
 {
     static ItemDef polylute, hoof, feather;
     static ItemDef transcendence => RoR2Content.Items.ShieldOnly;
+    const string Chalice = "Items - Hallowed - ITEM_SANGUINECHALICE_NAME";
 
     // Polylute, Paul's Goat Hoof and Hopoo Feather are not in the stand-ins' content holders, so they join the item catalog before the game's load.
     [ModuleInitializer]
@@ -119,5 +121,52 @@ public class ItemsLunarVoidHallowedMealTests
         Assert.Equal("<style=cIsDamage>Hit </style><style=cIsHealth>lose 5%</style><style=cIsDamage> more</style>",
             LunarDescriptionColours.Highlight("<style=cIsDamage>Hit <style=cStack>lose 5%</style> more</style>", @"lose \d+%"));
         Assert.Equal("no match <style=cIsUtility>here</style>", LunarDescriptionColours.Highlight("no match <style=cIsUtility>here</style>", "absent"));
+    }
+
+    // The lunar load runs through every lunar item and equipment in the catalog, Corpsebloom included.
+    [Fact]
+    public void LunarLoadConfiguresCorpsebloomAndTheLunarEquipment()
+    {
+        Game.Start();
+        var items = System.IO.File.ReadAllText(Game.SettingsPath("Items"));
+        Assert.Contains("[Items - Lunar - ITEM_REPEATHEAL_NAME]", items);
+        foreach (var name in new[] { "BURNNEARBY", "CRIPPLEWARD", "METEOR", "SPAWNALTAR", "TONIC" })
+            Assert.Contains("[Items - Lunar - Equipment - EQUIPMENT_" + name + "_NAME]", items);
+    }
+
+    // Sanguine Chalice adds its bleed chance above the vanilla 10 on each stat recalculation of a holder.
+    [Fact]
+    public void SanguineChaliceAddsTheConfiguredBleedChanceToAHolder()
+    {
+        Game.Start();
+        var holder = new GameObject("Holder");
+        var body = holder.AddComponent<CharacterBody>();
+        holder.AddComponent<Inventory>().GiveItemPermanent(ItemCatalog.FindItemIndex("SanguineChalice"), 1);
+        Game.With(Game.Setting<float>(Chalice, "Bleed Chance (%)"), 25f, () =>
+        {
+            body.RecalculateStats();
+            body.RecalculateStats();
+            Assert.Equal(15f, body.bleedChance);
+        });
+        Object.Destroy(holder);
+    }
+
+    // Focused Convergence's prefixes on a charging zone's controller, reached by the zone's radius and rate:
+    // they read its count and leave a zone without stacks alone.
+    [Fact]
+    public void FocusedConvergenceLeavesAZoneWithoutStacksUnchanged()
+    {
+        Game.Start();
+        var zone = new GameObject("HoldoutZone");
+        zone.SetActive(false);
+        var holdout = zone.AddComponent<HoldoutZoneController>();
+        holdout.applyFocusConvergence = true;
+        holdout.baseRadius = 40;
+        holdout.baseChargeDuration = 60;
+        zone.SetActive(true);
+        holdout.DoUpdate(0.1f);
+        Assert.Equal(40f, holdout.currentRadius);
+        Assert.Equal(1f / 60f, holdout.currentChargeRateServer, 5);
+        Object.Destroy(zone);
     }
 }

@@ -19,6 +19,7 @@ namespace RoR2
         public static class Items
         {
             public static ItemDef RoamingItemDisable;
+            public static ItemDef SanguineChalice;
         }
     }
 }

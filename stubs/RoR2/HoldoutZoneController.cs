@@ -24,6 +24,18 @@ namespace RoR2
                 holdoutZoneController = GetComponent<HoldoutZoneController>();
             }
 
+            private void OnEnable()
+            {
+                holdoutZoneController.calcRadius += ApplyRadius;
+                holdoutZoneController.calcChargeRate += ApplyRate;
+            }
+
+            private void OnDisable()
+            {
+                holdoutZoneController.calcRadius -= ApplyRadius;
+                holdoutZoneController.calcChargeRate -= ApplyRate;
+            }
+
             private void ApplyRadius(ref float radius)
             {
             }
@@ -68,6 +80,11 @@ namespace RoR2
         public static int CountPlayersInRadius(HoldoutZoneController holdoutZoneController, Vector3 origin, float chargingRadiusSqr, TeamIndex teamIndex) => 0;
 
         public bool IsBodyInChargingRadius(CharacterBody body) => body && (body.corePosition - transform.position).sqrMagnitude <= currentRadius * currentRadius;
+
+        private void Awake()
+        {
+            if (applyFocusConvergence) gameObject.AddComponent<FocusConvergenceController>();
+        }
 
         private void Start()
         {

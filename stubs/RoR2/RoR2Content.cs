@@ -15,12 +15,12 @@ namespace RoR2
 
         public static class Equipment
         {
-            public static EquipmentDef BFG, DroneBackup, GainArmor, Recycle, Scanner;
+            public static EquipmentDef BFG, BurnNearby, CrippleWard, DroneBackup, GainArmor, Meteor, Recycle, Scanner, SpawnAltar, Tonic;
         }
 
         public static class Items
         {
-            public static ItemDef BarrierOnCooldown, BarrierOnKill, Bear, BleedOnHit, BleedOnHitAndExplode, BoostAttackSpeed, BoostDamage, BoostHp, CaptainDefenseMatrix, Clover, Crowbar, ExtraLife, ExtraLifeConsumed, Firework, FlatHealth, Ghost, GoldOnHit, HeadHunter, HealWhileSafe, HealthDecay, IgniteOnKill, LunarBadLuck, LunarPrimaryReplacement, LunarSecondaryReplacement, LunarSpecialReplacement, LunarUtilityReplacement, Medkit, MonstersOnShrineUse, NovaOnHeal, Pearl, ScrapGreen, ScrapRed, ScrapWhite, ScrapYellow, SecondarySkillMagazine, Seed, ShieldOnly, ShinyPearl, StickyBomb, StunChanceOnHit, TPHealingNova, TeamSizeDamageBonus, Tooth, WardOnLevel;
+            public static ItemDef BarrierOnCooldown, BarrierOnKill, Bear, BleedOnHit, BleedOnHitAndExplode, BoostAttackSpeed, BoostDamage, BoostHp, CaptainDefenseMatrix, Clover, Crowbar, ExtraLife, ExtraLifeConsumed, Firework, FlatHealth, FocusConvergence, Ghost, GoldOnHit, HeadHunter, HealWhileSafe, HealthDecay, IgniteOnKill, LunarBadLuck, LunarPrimaryReplacement, LunarSecondaryReplacement, LunarSpecialReplacement, LunarUtilityReplacement, Medkit, MonstersOnShrineUse, NovaOnHeal, Pearl, RepeatHeal, ScrapGreen, ScrapRed, ScrapWhite, ScrapYellow, SecondarySkillMagazine, Seed, ShieldOnly, ShinyPearl, StickyBomb, StunChanceOnHit, TPHealingNova, TeamSizeDamageBonus, Tooth, WardOnLevel;
         }
     }
 }
