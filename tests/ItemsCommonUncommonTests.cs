@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Runtime.CompilerServices;
 using BepInEx.Configuration;
 using RoR2;
 using Tweaks.Items.Uncommon;
@@ -10,16 +9,6 @@ using Xunit;
 public class ItemsCommonUncommonTests
 {
     const string Watch = "Items - 01 Common - Delicate Watch", Broken = Watch + " (Broken)", Rework = Watch + " (Wear-Down Rework)", Guillotine = "Items - 02 Uncommon - Old Guillotine";
-    static ItemDef guillotine;
-
-    // Old Guillotine is not in the stand-ins' content holders, so it joins the item catalog before the game's load.
-    [ModuleInitializer]
-    internal static void Content()
-    {
-        guillotine = ScriptableObject.CreateInstance<ItemDef>();
-        guillotine.name = "ExecuteLowHealthElite";
-        ItemCatalog.SetItemDefs(ItemCatalog.allItemDefs.Append(guillotine).ToArray());
-    }
 
     // A player (base damage 10, health 100) holding the game's watches.
     static CharacterBody Body(int watches)
@@ -111,7 +100,7 @@ public class ItemsCommonUncommonTests
         Game.With(Game.Setting<bool>(Guillotine, "Rework"), false, () =>
         {
             var body = new GameObject("Body").AddComponent<CharacterBody>();
-            body.gameObject.AddComponent<Inventory>().GiveItemPermanent(guillotine, 3);
+            body.gameObject.AddComponent<Inventory>().GiveItemPermanent(RoR2Content.Items.ExecuteLowHealthElite, 3);
             body.RecalculateStats();
             Assert.Equal(1f - 100f / 139f, body.executeEliteHealthFraction, 4);
             Assert.StartsWith("Instantly kill <style=cIsDamage>elite monsters</style> below <style=cIsHealth>11.5% health</style>.", Language.GetString("MELREVEX_EXECUTELOWHEALTHELITE_DESC"));

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using BepInEx.Configuration;
 using RoR2;
 using Tweaks.Items.Hex;
@@ -12,25 +11,8 @@ using Xunit;
 public class ItemsLegendaryBossHexEquipmentTests
 {
     const string Scope = "Items - 03 Legendary - Laser Scope", Core = "Items - 03 Legendary - Orphaned Core", Elephant = "Items - Equipment - Jade Elephant";
-    static ItemDef orphanedCore, knurl;
+    static ItemDef orphanedCore => DLC3Content.Items.PhysicsProjectile;
     static EquipmentDef jadeElephant => RoR2Content.Equipment.GainArmor;
-
-    // Orphaned Core and Titanic Knurl are not in the stand-ins' content holders, so they join the item catalog before the game's load.
-    [ModuleInitializer]
-    internal static void Content()
-    {
-        orphanedCore = Item("PhysicsProjectile");
-        knurl = Item("Knurl");
-        ItemCatalog.SetItemDefs(ItemCatalog.allItemDefs.Append(orphanedCore).Append(knurl).ToArray());
-    }
-
-    static ItemDef Item(string name)
-    {
-        var def = ScriptableObject.CreateInstance<ItemDef>();
-        def.name = name;
-        def.descriptionToken = "ITEM_" + name.ToUpperInvariant() + "_DESC";
-        return def;
-    }
 
     // A 500-health body with Laser Scopes (the game's loaded def) and two Titanic Knurls beside other items.
     static CharacterBody Scoped(int stacks)
@@ -39,7 +21,7 @@ public class ItemsLegendaryBossHexEquipmentTests
         var inventory = body.gameObject.AddComponent<Inventory>();
         inventory.GiveItemPermanent(DLC1Content.Items.CritDamage, stacks);
         foreach (var other in new[] { RoR2Content.Items.Crowbar, RoR2Content.Items.BoostHp, DLC1Content.Items.OutOfCombatArmor }) inventory.GiveItemPermanent(other);
-        inventory.GiveItemPermanent(knurl, 2);
+        inventory.GiveItemPermanent(RoR2Content.Items.Knurl, 2);
         body.baseCrit = 1;
         body.baseMaxHealth = 500;
         body.RecalculateStats();

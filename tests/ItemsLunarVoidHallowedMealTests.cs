@@ -1,6 +1,5 @@
 using System.Linq;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using BepInEx.Configuration;
 using RoR2;
 using RoR2.Orbs;
@@ -12,29 +11,11 @@ using Xunit;
 // Items III: src/Items/Lunar, Void, Hallowed and Meal.
 public class ItemsLunarVoidHallowedMealTests
 {
-    static ItemDef polylute, hoof, feather;
+    static ItemDef polylute => DLC1Content.Items.ChainLightningVoid;
+    static ItemDef hoof => RoR2Content.Items.Hoof;
+    static ItemDef feather => RoR2Content.Items.Feather;
     static ItemDef transcendence => RoR2Content.Items.ShieldOnly;
     const string Chalice = "Items - Hallowed - ITEM_SANGUINECHALICE_NAME";
-
-    // Polylute, Paul's Goat Hoof and Hopoo Feather are not in the stand-ins' content holders, so they join the item catalog before the game's load.
-    [ModuleInitializer]
-    internal static void Content()
-    {
-        polylute = Def("ChainLightningVoid");
-        hoof = Def("Hoof");
-        feather = Def("Feather");
-        feather.tier = ItemTier.Tier2;
-        ItemCatalog.SetItemDefs(ItemCatalog.allItemDefs.Append(polylute).Append(hoof).Append(feather).ToArray());
-    }
-
-    static ItemDef Def(string name)
-    {
-        var def = ScriptableObject.CreateInstance<ItemDef>();
-        def.name = name;
-        def.descriptionToken = "ITEM_" + name.ToUpperInvariant() + "_DESC";
-        def.pickupToken = "ITEM_" + name.ToUpperInvariant() + "_PICKUP";
-        return def;
-    }
 
     [Fact]
     public void LunarAndVoidDescriptionsShowTheSettingsThroughTheLanguageLookup()
@@ -96,6 +77,7 @@ public class ItemsLunarVoidHallowedMealTests
         var master = new GameObject("Master").AddComponent<CharacterMaster>();
         var inventory = master.gameObject.AddComponent<Inventory>();
         DLC1Content.Items.CloverVoid.tier = ItemTier.VoidTier3;
+        feather.tier = ItemTier.Tier2;
         inventory.GiveItemPermanent(DLC1Content.Items.CloverVoid);
         inventory.GiveItemPermanent(hoof, 2);
         Assert.True(NetworkServer.Listen(0));

@@ -25,6 +25,7 @@ namespace RoR2
         public static class Items
         {
             public static ItemDef BearVoid;
+            public static ItemDef ChainLightningVoid;
             public static ItemDef CloverVoid;
             public static ItemDef ConvertCritChanceToCritDamage;
             public static ItemDef CritDamage;

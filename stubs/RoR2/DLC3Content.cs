@@ -26,6 +26,7 @@ namespace RoR2
         {
             public static ItemDef DroneUpgradeHidden;
             public static ItemDef Junk;
+            public static ItemDef PhysicsProjectile;
         }
     }
 }

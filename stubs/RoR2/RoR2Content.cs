@@ -20,7 +20,7 @@ namespace RoR2
 
         public static class Items
         {
-            public static ItemDef BarrierOnCooldown, BarrierOnKill, Bear, BleedOnHit, BleedOnHitAndExplode, BoostAttackSpeed, BoostDamage, BoostHp, CaptainDefenseMatrix, Clover, Crowbar, ExtraLife, ExtraLifeConsumed, Firework, FlatHealth, FocusConvergence, Ghost, GoldOnHit, HeadHunter, HealWhileSafe, HealthDecay, IgniteOnKill, LunarBadLuck, LunarPrimaryReplacement, LunarSecondaryReplacement, LunarSpecialReplacement, LunarUtilityReplacement, Medkit, MonstersOnShrineUse, NovaOnHeal, Pearl, RepeatHeal, ScrapGreen, ScrapRed, ScrapWhite, ScrapYellow, SecondarySkillMagazine, Seed, ShieldOnly, ShinyPearl, StickyBomb, StunChanceOnHit, TPHealingNova, TeamSizeDamageBonus, Tooth, WardOnLevel;
+            public static ItemDef BarrierOnCooldown, BarrierOnKill, Bear, BleedOnHit, BleedOnHitAndExplode, BoostAttackSpeed, BoostDamage, BoostHp, CaptainDefenseMatrix, Clover, Crowbar, ExecuteLowHealthElite, ExtraLife, ExtraLifeConsumed, Feather, Firework, FlatHealth, FocusConvergence, Ghost, GoldOnHit, HeadHunter, HealWhileSafe, HealthDecay, Hoof, IgniteOnKill, Knurl, LunarBadLuck, LunarPrimaryReplacement, LunarSecondaryReplacement, LunarSpecialReplacement, LunarUtilityReplacement, Medkit, MonstersOnShrineUse, NovaOnHeal, Pearl, RepeatHeal, ScrapGreen, ScrapRed, ScrapWhite, ScrapYellow, SecondarySkillMagazine, Seed, ShieldOnly, ShinyPearl, StickyBomb, StunChanceOnHit, TPHealingNova, TeamSizeDamageBonus, Tooth, WardOnLevel;
         }
     }
 }
