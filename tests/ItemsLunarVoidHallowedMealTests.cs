@@ -70,10 +70,8 @@ public class ItemsLunarVoidHallowedMealTests
     public void BenthicBloomUpgradesItemsWhenAStageBeginsOnTheServer()
     {
         Game.Start();
-        var pickups = Enumerable.Range(0, PickupCatalog.pickupCount).Select(i => PickupCatalog.GetPickupDef(new PickupIndex(i)));
-        PickupCatalog.SetEntries(pickups.Append(new PickupDef { itemIndex = feather.itemIndex }).ToArray());
         Run.instance = new GameObject("Run").AddComponent<Run>();
-        Run.instance.availableTier2DropList.Add(new PickupIndex(PickupCatalog.pickupCount - 1));
+        Run.instance.availableTier2DropList.Add(PickupCatalog.FindPickupIndex(feather.itemIndex));
         var master = new GameObject("Master").AddComponent<CharacterMaster>();
         var inventory = master.gameObject.AddComponent<Inventory>();
         DLC1Content.Items.CloverVoid.tier = ItemTier.VoidTier3;

@@ -1,8 +1,14 @@
-// Stand-in for the game's RoR2.ItemTierCatalog: no tier defs are registered, so look-ups find nothing.
+// Stand-in for the game's RoR2.ItemTierCatalog: holds the tier defs the game's load gives it and answers from them.
+using System;
+
 namespace RoR2
 {
     public static class ItemTierCatalog
     {
-        public static ItemTierDef GetItemTierDef(ItemTier itemTier) => null;
+        private static ItemTierDef[] itemTierDefs = Array.Empty<ItemTierDef>();
+
+        public static void SetItemTierDefs(ItemTierDef[] newItemTierDefs) => itemTierDefs = newItemTierDefs;
+
+        public static ItemTierDef GetItemTierDef(ItemTier itemTier) => Array.Find(itemTierDefs, def => def.tier == itemTier);
     }
 }
