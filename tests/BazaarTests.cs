@@ -142,6 +142,36 @@ public class BazaarTests
         zone.DoUpdate(0.1f);
         Assert.Equal(90f, zone.currentRadius);
         Assert.Equal(1f / 90f, zone.currentChargeRateServer, 5);
+        // Two living players, one inside: (1/2)^1 of the rate, or the full rate with "Full Speed With One Player".
+        CharacterBody Player(float x)
+        {
+            var master = new GameObject().AddComponent<CharacterMaster>();
+            master.gameObject.AddComponent<PlayerCharacterMasterController>();
+            master.teamIndex = TeamIndex.Player;
+            master.bodyPrefab = new GameObject();
+            master.bodyPrefab.AddComponent<CharacterBody>();
+            master.bodyPrefab.AddComponent<HealthComponent>().health = 1;
+            return master.SpawnBody(new Vector3(x, 0, 0), Quaternion.identity);
+        }
+        float Charge() { zone.charge = 0; zone.DoUpdate(1); return zone.charge; }
+        CharacterBody inside = Player(0), outside = Player(500);
+        Assert.Equal(0.5f / 90f, Charge(), 5);
+        Game.With(Game.Setting<bool>("Interactables - Teleporter", "Full Speed With One Player"), true, () => Assert.Equal(1f / 90f, Charge(), 5));
+        // A player's living Remote Operation drone inside counts in both totals (2 of 3); outside, in neither.
+        var drone = new GameObject().AddComponent<CharacterBody>();
+        drone.gameObject.AddComponent<HealthComponent>().health = 1;
+        drone.gameObject.AddComponent<TeamComponent>().teamIndex = TeamIndex.Player;
+        drone.masterObject = inside.masterObject;
+        drone.isRemoteOp = true;
+        Game.With(Game.Setting<bool>("Remote Operation - General", "Drones Can Charge Teleporter"), true, () =>
+        {
+            Assert.Equal(2f / 3f / 90f, Charge(), 5);
+            drone.transform.position = new Vector3(500, 0, 0);
+            Assert.Equal(0.5f / 90f, Charge(), 5);
+        });
+        outside.transform.position = Vector3.zero;
+        Assert.Equal(1f / 90f, Charge(), 5);
+        foreach (var body in new[] { inside, outside, drone }) { UnityEngine.Object.Destroy(body.masterObject); UnityEngine.Object.Destroy(body.gameObject); }
         teleporter.BeginCharging();
         AsHost(() => Defeat(teleporter.bossGroup));
         zone.DoUpdate(0.1f);

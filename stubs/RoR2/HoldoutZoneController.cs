@@ -1,4 +1,5 @@
-// Stand-in for the game's RoR2.HoldoutZoneController: charge and radius held as plain values, no game rules.
+// Stand-in for the game's RoR2.HoldoutZoneController: radius held as a plain value; the charge grows as the game's does,
+// at its rate times (living players inside ÷ living players) ^ playerCountScaling, not while none is inside.
 using UnityEngine;
 using UnityEngine.Networking;
 
@@ -75,9 +76,23 @@ namespace RoR2
         public float currentChargeRateServer { get; private set; }
         public bool isFullyCharged => charge >= maxCharge;
 
-        public static int CountLivingPlayers(TeamIndex teamIndex) => 0;
+        public static int CountLivingPlayers(TeamIndex teamIndex) => CountLivingPlayersWithin(Vector3.zero, float.PositiveInfinity, teamIndex);
 
-        public static int CountPlayersInRadius(HoldoutZoneController holdoutZoneController, Vector3 origin, float chargingRadiusSqr, TeamIndex teamIndex) => 0;
+        public static int CountPlayersInRadius(HoldoutZoneController holdoutZoneController, Vector3 origin, float chargingRadiusSqr, TeamIndex teamIndex) =>
+            CountLivingPlayersWithin(origin, chargingRadiusSqr, teamIndex);
+
+        // The living bodies of the team's player-controlled masters whose position lies within the radius.
+        private static int CountLivingPlayersWithin(Vector3 origin, float radiusSqr, TeamIndex teamIndex)
+        {
+            int count = 0;
+            foreach (PlayerCharacterMasterController player in PlayerCharacterMasterController.instances)
+            {
+                CharacterMaster master = player ? player.master : null;
+                CharacterBody body = master && master.teamIndex == teamIndex ? master.GetBody() : null;
+                if (body && body.healthComponent && body.healthComponent.alive && (body.corePosition - origin).sqrMagnitude <= radiusSqr) count++;
+            }
+            return count;
+        }
 
         public bool IsBodyInChargingRadius(CharacterBody body) => body && (body.corePosition - transform.position).sqrMagnitude <= currentRadius * currentRadius;
 
@@ -108,7 +123,10 @@ namespace RoR2
             float rate = baseChargeDuration > 0f ? 1f / baseChargeDuration : 0f;
             calcChargeRate?.Invoke(ref rate);
             currentChargeRateServer = rate;
+            int living = CountLivingPlayers(chargingTeam);
+            int inside = CountPlayersInRadius(this, transform.position, currentRadius * currentRadius, chargingTeam);
             float accumulated = charge;
+            if (inside > 0) accumulated += rate * deltaTime * Mathf.Pow((float)inside / living, playerCountScaling);
             calcAccumulatedCharge?.Invoke(ref accumulated);
             charge = Mathf.Min(accumulated, maxCharge);
         }
