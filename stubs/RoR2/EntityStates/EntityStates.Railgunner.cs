@@ -74,6 +74,16 @@ namespace EntityStates.Railgunner.Scope
     public class WindUpScopeLight : BaseWindUp
     {
     }
+
+    public class ActiveScopeHeavy : BaseState
+    {
+        public SkillDef primaryOverride;
+    }
+
+    public class ActiveScopeLight : BaseState
+    {
+        public SkillDef primaryOverride;
+    }
 }
 
 namespace EntityStates.Railgunner.Reload
@@ -110,6 +120,16 @@ namespace EntityStates.Railgunner.Backpack
 
     public class ChargingCryo : BaseCharging
     {
+    }
+
+    public class ChargedSuper : BaseBackpack
+    {
+        public SkillDef primaryOverride;
+    }
+
+    public class ChargedCryo : BaseBackpack
+    {
+        public SkillDef primaryOverride;
     }
 
     public class Offline : BaseBackpack
