@@ -67,6 +67,10 @@ public class ItemsCommonUncommonTests
         extra.Value = 0;
         try { Assert.StartsWith("Gain <style=cIsDamage>4%</style> <style=cIsDamage>damage</style>.", Language.currentLanguage.GetLocalizedStringByToken(token)); }
         finally { first.Value = extra.Value = 2.5f; }
+        // Infusion is found by its internal name, so its own text answers the game's token.
+        const string infusion = "Kills permanently increase <style=cIsHealth>health</style> by <style=cIsHealth>";
+        Assert.StartsWith(infusion + "1</style>", Language.GetString("ITEM_INFUSION_DESC"));
+        Game.With(Game.Setting<float>("Items - 02 Uncommon - Infusion", "Health Per Award"), 3f, () => Assert.StartsWith(infusion + "3</style>", Language.GetString("ITEM_INFUSION_DESC")));
     }
 
     [Fact]

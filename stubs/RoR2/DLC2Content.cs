@@ -27,14 +27,33 @@ namespace RoR2
 
         public static class Equipment
         {
+            public static EquipmentDef EliteAurelioniteEquipment;
+            public static EquipmentDef EliteBeadEquipment;
             public static EquipmentDef HealAndRevive;
+            public static EquipmentDef HealAndReviveConsumed;
         }
 
         public static class Items
         {
+            public static ItemDef AttackSpeedPerNearbyAllyOrEnemy;
+            public static ItemDef BarrageOnBoss;
+            public static ItemDef BoostAllStats;
+            public static ItemDef DelayedDamage;
+            public static ItemDef ExtraShrineItem;
+            public static ItemDef ExtraStatsOnLevelUp;
             public static ItemDef IncreaseDamageOnMultiKill;
+            public static ItemDef IncreasePrimaryDamage;
+            public static ItemDef ItemDropChanceOnKill;
+            public static ItemDef KnockBackHitEnemies;
+            public static ItemDef LowerPricedChests;
             public static ItemDef LowerPricedChestsConsumed;
+            public static ItemDef MeteorAttackOnHighDamage;
+            public static ItemDef OnLevelUpFreeUnlock;
             public static ItemDef SpeedBoostPickup;
+            public static ItemDef StunAndPierce;
+            public static ItemDef TeleportOnLowHealth;
+            public static ItemDef TeleportOnLowHealthConsumed;
+            public static ItemDef TriggerEnemyDebuffs;
         }
     }
 }

@@ -22,11 +22,25 @@ namespace RoR2
             public static BuffDef VultureRoot;
         }
 
+        public static class Equipment
+        {
+            public static EquipmentDef EliteCollectiveEquipment;
+        }
+
         public static class Items
         {
+            public static ItemDef BonusHealthBoost;
+            public static ItemDef CookedSteak;
+            public static ItemDef CritAtLowerElevation;
             public static ItemDef DroneUpgradeHidden;
+            public static ItemDef DronesDropDynamite;
             public static ItemDef Junk;
             public static ItemDef PhysicsProjectile;
+            public static ItemDef PowerCube;
+            public static ItemDef SpeedOnPickup;
+            public static ItemDef Stew;
+            public static ItemDef UltimateMeal;
+            public static ItemDef WyrmOnHit;
         }
     }
 }
