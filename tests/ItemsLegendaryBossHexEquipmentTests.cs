@@ -68,6 +68,9 @@ public class ItemsLegendaryBossHexEquipmentTests
             Language.GetString(orphanedCore.descriptionToken));
         Assert.Equal("Gain <style=cIsHealing>500 armor</style> for <style=cIsUtility>5 seconds</style>.", Language.GetString(jadeElephant.descriptionToken));
         Assert.Equal(30f, jadeElephant.cooldown);
+        // Alien Head, moved to the uncommon tier at the load: its def and its pickup alike.
+        Assert.Equal(ItemTier.Tier2, RoR2Content.Items.AlienHead.tier);
+        Assert.Equal(ItemTier.Tier2, PickupCatalog.GetPickupDef(PickupCatalog.FindPickupIndex(RoR2Content.Items.AlienHead.itemIndex)).itemTier);
         var damage = Game.Setting<float>(Core, "Damage (%)");
         var interval = Game.Setting<float>(Core, "Cleanse Interval");
         var armour = Game.Setting<float>(Elephant, "Armour");

@@ -15,7 +15,7 @@ namespace RoR2
 
         public static class Equipment
         {
-            public static EquipmentDef AffixBlue, AffixHaunted, AffixLunar, AffixPoison, AffixRed, AffixWhite, BFG, Blackhole, BurnNearby, Cleanse, CommandMissile, CrippleWard, CritOnUse, DeathProjectile, DroneBackup, DroneShockDamage, EliteDeathEquipment, FireBallDash, Fruit, GainArmor, Gateway, GoldGat, GroundEnemies, Jetpack, LifestealOnHit, Lightning, LunarPotion, Meteor, Parry, PassiveHealing, QuestVolatileBattery, Recycle, Saw, Scanner, SpawnAltar, TeamWarCry, Tonic;
+            public static EquipmentDef BFG, Blackhole, BurnNearby, Cleanse, CommandMissile, CrippleWard, CritOnUse, DeathProjectile, DroneBackup, DroneShockDamage, EliteDeathEquipment, EliteFireEquipment, EliteHauntedEquipment, EliteIceEquipment, EliteLightningEquipment, EliteLunarEquipment, ElitePoisonEquipment, FireBallDash, Fruit, GainArmor, Gateway, GoldGat, GroundEnemies, Jetpack, LifestealOnHit, Lightning, LunarPotion, Meteor, Parry, PassiveHealing, QuestVolatileBattery, Recycle, Saw, Scanner, SpawnAltar, TeamWarCry, Tonic;
         }
 
         public static class Items
