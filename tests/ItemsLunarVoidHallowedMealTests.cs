@@ -1,4 +1,3 @@
-using System.Linq;
 using System.Reflection;
 using BepInEx.Configuration;
 using RoR2;
