@@ -143,35 +143,48 @@ public class BazaarTests
         Assert.Equal(90f, zone.currentRadius);
         Assert.Equal(1f / 90f, zone.currentChargeRateServer, 5);
         // Two living players, one inside: (1/2)^1 of the rate, or the full rate with "Full Speed With One Player".
-        CharacterBody Player(float x)
+        CharacterBody Player(float x, bool remoteOp = false)
         {
             var master = new GameObject().AddComponent<CharacterMaster>();
             master.gameObject.AddComponent<PlayerCharacterMasterController>();
             master.teamIndex = TeamIndex.Player;
             master.bodyPrefab = new GameObject();
-            master.bodyPrefab.AddComponent<CharacterBody>();
+            master.bodyPrefab.AddComponent<CharacterBody>().isRemoteOp = remoteOp;
             master.bodyPrefab.AddComponent<HealthComponent>().health = 1;
+            master.bodyPrefab.AddComponent<TeamComponent>().teamIndex = TeamIndex.Player;
             return master.SpawnBody(new Vector3(x, 0, 0), Quaternion.identity);
         }
         float Charge() { zone.charge = 0; zone.DoUpdate(1); return zone.charge; }
         CharacterBody inside = Player(0), outside = Player(500);
         Assert.Equal(0.5f / 90f, Charge(), 5);
         Game.With(Game.Setting<bool>("Interactables - Teleporter", "Full Speed With One Player"), true, () => Assert.Equal(1f / 90f, Charge(), 5));
-        // A player's living Remote Operation drone inside counts in both totals (2 of 3); outside, in neither.
-        var drone = new GameObject().AddComponent<CharacterBody>();
-        drone.gameObject.AddComponent<HealthComponent>().health = 1;
-        drone.gameObject.AddComponent<TeamComponent>().teamIndex = TeamIndex.Player;
-        drone.masterObject = inside.masterObject;
-        drone.isRemoteOp = true;
-        Game.With(Game.Setting<bool>("Remote Operation - General", "Drones Can Charge Teleporter"), true, () =>
+        // A third player pilots a Remote Operation drone (its master's body): the zone counts it in neither total; with
+        // "Drones Can Charge Teleporter" inside it counts in both (2 of 3), outside in neither.
+        CharacterBody drone = Player(0, true);
+        var drones = Game.Setting<bool>("Remote Operation - General", "Drones Can Charge Teleporter");
+        foreach (var (x, on, share) in new[] { (0f, false, 0.5f), (500f, false, 0.5f), (500f, true, 0.5f), (0f, true, 2f / 3f) })
         {
-            Assert.Equal(2f / 3f / 90f, Charge(), 5);
-            drone.transform.position = new Vector3(500, 0, 0);
-            Assert.Equal(0.5f / 90f, Charge(), 5);
-        });
+            drone.transform.position = new Vector3(x, 0, 0);
+            Game.With(drones, on, () => Assert.Equal(share / 90f, Charge(), 5));
+        }
+        // The charged teleporter brings the pilot back as its survivor, with Immune, when "Revive Drone Players On Boss
+        // Defeat" is on; the walking players keep their bodies.
+        drone.master.originalBodyPrefab = inside.master.bodyPrefab;
+        Run.instance = new GameObject().AddComponent<Run>();
+        try
+        {
+            Game.With(Game.Setting<bool>("Remote Operation - General", "Revive Drone Players On Boss Defeat"), false, () => AsHost(teleporter.FinishCharging));
+            Assert.Same(drone, drone.master.GetBody());
+            AsHost(teleporter.FinishCharging);
+        }
+        finally { Run.instance = null; }
+        CharacterBody pilot = drone.master.GetBody();
+        Assert.False(pilot.isRemoteOp);
+        Assert.True(pilot.HasBuff(RoR2Content.Buffs.Immune));
+        Assert.Same(inside, inside.master.GetBody());
         outside.transform.position = Vector3.zero;
         Assert.Equal(1f / 90f, Charge(), 5);
-        foreach (var body in new[] { inside, outside, drone }) { UnityEngine.Object.Destroy(body.masterObject); UnityEngine.Object.Destroy(body.gameObject); }
+        foreach (var body in new[] { inside, outside, drone, pilot }) { UnityEngine.Object.Destroy(body.masterObject); UnityEngine.Object.Destroy(body.gameObject); }
         teleporter.BeginCharging();
         AsHost(() => Defeat(teleporter.bossGroup));
         zone.DoUpdate(0.1f);

@@ -94,10 +94,10 @@ public class SettingsTests
         GameHost.NextFrame();
         GameHost.NextFrame();
         Assert.Equal("started FixedUpdate Update resumed LateUpdate FixedUpdate Update nested after nested LateUpdate", Heard());
-        float waitFrom = Time.time, before;
-        do { before = Time.time; GameHost.NextFrame(); } while (!heard.Contains("0.5 s"));
+        float waitFrom = Time.time, before, real;
+        // The real-time wait begins in the frame that ends this loop, so its reference is read before that frame.
+        do { before = Time.time; real = Time.realtimeSinceStartup; GameHost.NextFrame(); } while (!heard.Contains("0.5 s"));
         Assert.True(before < waitFrom + 0.5f && Time.time >= waitFrom + 0.5f);
-        float real = Time.realtimeSinceStartup;
         while (!heard.Contains("0.05 s real")) GameHost.NextFrame();
         Assert.True(Time.realtimeSinceStartup - real >= 0.05f);
 

@@ -100,8 +100,10 @@ namespace RoR2
             return body;
         }
 
+        // A master with an original body prefab comes back as that body.
         public CharacterBody Respawn(RespawnArgs respawnArgs)
         {
+            if (originalBodyPrefab) bodyPrefab = originalBodyPrefab;
             return SpawnBody(respawnArgs.spawnBodyArgs.spawnPointPosition, respawnArgs.spawnBodyArgs.spawnPointRotation);
         }
 

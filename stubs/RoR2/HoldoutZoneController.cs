@@ -81,7 +81,7 @@ namespace RoR2
         public static int CountPlayersInRadius(HoldoutZoneController holdoutZoneController, Vector3 origin, float chargingRadiusSqr, TeamIndex teamIndex) =>
             CountLivingPlayersWithin(origin, chargingRadiusSqr, teamIndex);
 
-        // The living bodies of the team's player-controlled masters whose position lies within the radius.
+        // The living bodies of the team's player-controlled masters whose position lies within the radius; a body under remote operation is left out.
         private static int CountLivingPlayersWithin(Vector3 origin, float radiusSqr, TeamIndex teamIndex)
         {
             int count = 0;
@@ -89,7 +89,7 @@ namespace RoR2
             {
                 CharacterMaster master = player ? player.master : null;
                 CharacterBody body = master && master.teamIndex == teamIndex ? master.GetBody() : null;
-                if (body && body.healthComponent && body.healthComponent.alive && (body.corePosition - origin).sqrMagnitude <= radiusSqr) count++;
+                if (body && !body.isRemoteOp && body.healthComponent && body.healthComponent.alive && (body.corePosition - origin).sqrMagnitude <= radiusSqr) count++;
             }
             return count;
         }
