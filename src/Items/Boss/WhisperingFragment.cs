@@ -77,9 +77,9 @@ namespace Tweaks.Items.Boss
         {
             CharacterBody body = controller && controller.owner ? controller.owner.GetComponent<CharacterBody>() : null;
             int count = c.Count(body);
-            // Without stacks, the base from OnEnable stands. For example, 2 base plus 1 per stack
-            // at 3 stacks gives 5.
-            if (count > 0) __instance.charges = Mathf.Max(0, Mathf.RoundToInt(c.F("Wisp Charges") + c.F("Wisp Charges Per Stack") * count));
+            // Without stacks, the base from OnEnable stands. For example, 2 base plus 1 per additional
+            // stack at 3 stacks gives 4.
+            if (count > 0) __instance.charges = Mathf.Max(0, Mathf.RoundToInt(c.F("Wisp Charges") + c.F("Wisp Charges Per Stack") * (count - 1)));
         }
     }
 }
