@@ -103,6 +103,7 @@ namespace Tweaks.Items.Equipment
             // The prefab is marked before its children are walked, so prefabs that reference each
             // other cannot recurse forever.
             if (!prefab || !scanned.Add(prefab)) return;
+            HashSet<string> keys = new HashSet<string>();
             foreach (MonoBehaviour component in prefab.GetComponentsInChildren<MonoBehaviour>(true))
             {
                 if (!component || component is RoR2.Projectile.ProjectileDamage || component.GetType().Assembly != typeof(CharacterBody).Assembly ||
@@ -133,6 +134,7 @@ namespace Tweaks.Items.Equipment
                     // The key is "Prefab - Component - Field", with " (%)" added when the unit is
                     // 100.
                     string key = Words(prefab.name) + " - " + Words(component.GetType().Name) + " - " + Words(name) + (unit == 100 ? " (%)" : "");
+                    string baseKey = key; for (int n = 2; !keys.Add(key); n++) key = baseKey + " " + n;
                     Number(key, native, "Native " + prefab.name + "." + name + ".", unit);
                     // When disabled, the setting is still registered, but the field is left at its
                     // vanilla value.
