@@ -45,7 +45,7 @@ namespace Tweaks.Items.Legendary
             CharacterBody self)
         {
             orig(self);
-            if (!Get(enabled) || !self || !self.inventory) return;
+            if (!Get(enabled) || !self || !self.inventory || !DLC1Content.Items.CritDamage) return;
 
             // No stacks means no change.
             int count = self.inventory.GetItemCountPermanent(DLC1Content.Items.CritDamage.itemIndex);
