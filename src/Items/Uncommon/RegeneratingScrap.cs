@@ -214,9 +214,9 @@ namespace Tweaks.Items.Uncommon
                 // With no permanent scrap, or with the item disabled, the vanilla result stands.
                 if (locked <= 0 || IsDisabled(inventory, item.itemIndex)) return base_result;
                 int removable = 0;
-                // Counts removable items of the tier, stopping at the cost. For example, a cost of
-                // 3 with 2 removable items gives 2.
-                for (int stack = 1; stack <= context.cost; stack++)
+                // Counts removable items of the tier, stopping at the cost plus the permanent scrap.
+                // For example, a cost of 3 with 2 removable items gives 2.
+                for (int stack = 1; stack <= context.cost + locked; stack++)
                 {
                     if (!inventory.HasAtLeastXTotalRemovablePermanentItemsOfTier(tier, stack)) break;
                     removable = stack;
