@@ -14,7 +14,7 @@ namespace Tweaks.Others
    if(!enabled.Value) return;var harmony=new Harmony("quameTia.sybeVia.DestructibleProcFilter");
    // Names that don't resolve are skipped, so listing alternative method names is harmless.
    Patch(harmony,"OnHitEnemy","HitEnemy");Patch(harmony,"ProcessHitEnemy","HitEnemy");Patch(harmony,"OnHitAll","HitAll");Patch(harmony,"OnHitAllProcess","HitAll");
-   Patch(harmony,"TriggerCharacterDeathProc","DeathProc");Patch(harmony,"OnCharacterDeath","DeathProc");Patch(harmony,"ServerDamageDealt","DamageEvent");
+   Patch(harmony,"TriggerCharacterDeathProc","DeathProc");Patch(harmony,"OnCharacterDeath","CharacterDeath");Patch(harmony,"ServerDamageDealt","DamageEvent");
    harmony.Patch(ReflectionTools.Method(typeof(UncommonItemSupport),"Damage"),prefix:new HarmonyMethod(typeof(DestructibleProcFilter),nameof(ItemDamage)){priority=Priority.First});
   }
   private static void Patch(Harmony harmony,string method,string prefix){var target=ReflectionTools.Method(typeof(GlobalEventManager),method);if(target!=null)harmony.Patch(target,prefix:new HarmonyMethod(typeof(DestructibleProcFilter),prefix){priority=Priority.First});}
@@ -44,6 +44,12 @@ namespace Tweaks.Others
    // Non-character victims keep death procs only when they carry a DeathProjectile.
    if(!Active||__0==null||IsCharacter(__0.victimBody,__0.victimMaster))return true;
    DeathProjectile proc;return __0.victim&&__0.victim.TryGetComponent(out proc);
+  }
+  private static bool CharacterDeath(DamageReport __0)
+  {
+   // When the death handler is skipped, the global death event is still raised for other listeners.
+   if(DeathProc(__0))return true;
+   (AccessTools.Field(typeof(GlobalEventManager),"onCharacterDeathGlobal")?.GetValue(null) as System.Action<DamageReport>)?.Invoke(__0);return false;
   }
   private static bool DamageEvent(DamageReport __0){return !Active||__0==null||IsCharacter(__0.victimBody,__0.victimMaster,true);}
   private static bool ItemDamage(HealthComponent __0){return !Active||!IsProp(__0);}
