@@ -1995,7 +1995,7 @@ namespace Tweaks.Others.RemoteOperation
                 }
                 Emit(burstSound, point);
                 Visual burst = SpawnVisual(VisualKind.Burst, base.characterBody, null, point, Mathf.Max(.5f, largeRadius), .4f);
-                if (burst) Destroy(burst.gameObject, .5f);
+                if (burst) UnityEngine.Object.Destroy(burst.gameObject, .5f);
                 GameObject effectPrefab = ResolveOrbExplosion();
                 if (effectPrefab)
                     EffectManager.SpawnEffect(effectPrefab, new EffectData { origin = point, scale = Mathf.Max(1f, largeRadius) }, true);

@@ -43,7 +43,6 @@ namespace EntityStates
         public void PlayCrossfade(string layerName, string animationStateName, float crossfadeDuration) { }
         public void PlayCrossfade(string layerName, string animationStateName, string playbackRateParam, float duration, float crossfadeDuration) { }
         public static void Destroy(Object obj) => Object.Destroy(obj);
-        public static void Destroy(Object obj, float t) => Object.Destroy(obj, t);
         public static T Instantiate<T>(T original) where T : Object => Object.Instantiate(original);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => Object.Instantiate(original, parent, worldPositionStays);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => Object.Instantiate(original, position, rotation);
