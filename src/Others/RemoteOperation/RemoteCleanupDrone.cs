@@ -1088,7 +1088,7 @@ namespace Tweaks.Others.RemoteOperation {
         /// until it finishes.
         /// </summary>
         public sealed class MassRecycling: EntityStates.BaseState {
-            CharacterBody target, protectedTarget; Transform scrappingEffect; float baseHealth, processingHealth, processingAge, processDuration; bool executed, failed, cooldownScheduled, immunityApplied, processingEffectActive;
+            CharacterBody target, protectedTarget; Transform scrappingEffect; float baseHealth, processingHealth, processingAge, processDuration; bool executed, failed, cooldownScheduled, immunityApplied, processingEffectActive, rewarded;
             CleanupResources resources;
             GenericSkill specialSkill;
             public override void OnEnter() { base.OnEnter(); resources=GetComponent<CleanupResources>(); specialSkill=skillLocator?skillLocator.special:null; target=AimEnemy(this, F(massRange), F(massThreshold)/100f);
@@ -1099,7 +1099,7 @@ namespace Tweaks.Others.RemoteOperation {
                 baseHealth=BaseHealth(target); processingHealth=EliteAdjustedBaseHealth(target,baseHealth);
                 // requestVacuumStop is read by the native Cleanup FixedUpdate prefix, which ends
                 // an active native vacuum. recyclingLockoutRemaining at 1 shows a full bar.
-                if (resources) { resources.processing=true; resources.recyclingLockoutRemaining=1f; resources.requestVacuumStop=true; }
+                if (resources) { resources.processing=true; resources.recyclingLockoutRemaining=1f; resources.requestVacuumStop=resources.vacuuming; }
                 if (characterBody) characterBody.MarkAllStatsDirty();
                 if (NetworkServer.active) {
                     // Brief immunity keeps the target alive until capture. It is removed at execution, interrupt or timeout.
@@ -1217,7 +1217,7 @@ namespace Tweaks.Others.RemoteOperation {
                 processingAge+=Time.fixedDeltaTime; if (resources) resources.recyclingLockoutRemaining=1f-Mathf.Clamp01(processingAge/Mathf.Max(.1f,processDuration)); if (processingAge<processDuration) return;
                 // Rewards are tiered by the unadjusted base health. The elite multiplier only
                 // lengthens processing time; it does not raise the reward tier.
-                if (NetworkServer.active) { Util.PlaySound("Play_GG_CleanupDrone_DropHealingOrb", gameObject); ProcessRewards(characterBody, baseHealth); }
+                if (NetworkServer.active && !rewarded) { rewarded=true; Util.PlaySound("Play_GG_CleanupDrone_DropHealingOrb", gameObject); ProcessRewards(characterBody, baseHealth); }
                 StopNativeProcessingEffects();
                 if (isAuthority) outer.SetNextStateToMain(); }
             /// <summary>
