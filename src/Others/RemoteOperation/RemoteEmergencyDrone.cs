@@ -758,7 +758,7 @@ namespace Tweaks.Others.RemoteOperation
         /// <summary>
         /// On the server, attaches a native heal beam to the aimed ally and to the nearest further
         /// allies. The state ends on its first tick, and the beams persist until
-        /// EmergencyBeamMonitor breaks them.
+        /// EmergencyBeamMonitor breaks them or the next cast replaces them.
         /// </summary>
         public class EmergencyHealBeams : EntityStates.BaseState
         {
@@ -801,6 +801,15 @@ namespace Tweaks.Others.RemoteOperation
                     // The limit is never below 1, so the aimed ally always gets a beam.
                     if (targets.Count >= Mathf.Max(1, ConfigManager.Get<int>(beamTargets))) break;
                 if (candidate && candidate.healthComponent && candidate.healthComponent.alive && targetHealthComponents.Add(candidate.healthComponent)) targets.Add(candidate);
+                }
+
+                // Beams from an earlier cast are broken first, so the new set never exceeds the
+                // configured maximum.
+                foreach (var existing in UnityEngine.Object.FindObjectsOfType<EmergencyBeamMonitor>())
+                {
+                    if (existing.Owner != transform) continue;
+                    var existingController = existing.GetComponent<RoR2.HealBeamController>();
+                    if (existingController) existingController.BreakServer(); else UnityEngine.Object.Destroy(existing.gameObject);
                 }
 
                 foreach (var target in targets)
@@ -1018,6 +1027,7 @@ namespace Tweaks.Others.RemoteOperation
         {
             private float nextChargePulse;
             private bool reachedFullCharge;
+            private bool released;
 
             protected virtual bool Enhanced { get { return false; } }
 
@@ -1050,13 +1060,14 @@ namespace Tweaks.Others.RemoteOperation
                 }
                 // Fires when the button is released after the minimum, or automatically after full
                 // charge plus hold time: 2 s + 2 s = 4 s at base speed.
-                if (isAuthority && (fixedAge >= minimumCharge) && (!inputBank.skill3.down || fixedAge >= maximumCharge + Mathf.Max(0f, ConfigManager.Get<float>(novaHold))))
+                if ((isAuthority || NetworkServer.active) && !released && (fixedAge >= minimumCharge) && (!inputBank.skill3.down || fixedAge >= maximumCharge + Mathf.Max(0f, ConfigManager.Get<float>(novaHold))))
                 {
-                    NovaPulseVisuals.Begin(characterBody, ConfigManager.Get<float>(novaRadius), Enhanced);
+                    released = true;
+                    if (isAuthority) NovaPulseVisuals.Begin(characterBody, ConfigManager.Get<float>(novaRadius), Enhanced);
                     // Ring visuals start on the authority; healing, damage and buffs are applied
                     // only on the server.
                     if (NetworkServer.active) PulseController.Begin(characterBody, fraction, damageStat, Enhanced);
-                    outer.SetNextStateToMain();
+                    if (isAuthority) outer.SetNextStateToMain();
                 }
             }
 
