@@ -580,6 +580,7 @@ namespace Tweaks.Others.RemoteOperation
         public sealed class Rescue : BaseState
         {
             HurtBox selected;
+            bool applied;
             public override void OnEnter()
             {
                 base.OnEnter();
@@ -596,8 +597,9 @@ namespace Tweaks.Others.RemoteOperation
                 if (fixedAge < Mathf.Max(0, Config.ConfigManager.Get<float>(rescueCast))) return;
                 // The teleport and barriers are applied only on the server. If the target is lost,
                 // the state just ends.
-                if (NetworkServer.active && selected && selected.healthComponent && selected.healthComponent.body)
+                if (!applied && NetworkServer.active && selected && selected.healthComponent && selected.healthComponent.body)
                 {
+                    applied = true;
                     var ally = selected.healthComponent.body;
                     // The offset is along the ally's right side, so a negative value places the
                     // drone on the left.
