@@ -23,7 +23,8 @@ public class OthersTests
         Assert.Equal(2u, TeamManager.FindLevelForExperience(25));
         Assert.Equal(1u, TeamManager.FindLevelForExperience(0));
         Assert.Equal(TeamManager.hardExpCap, TeamManager.GetExperienceForLevel(500));
-        Assert.Equal(90f, CallPrivate(new GameObject().AddComponent<TempItemContainer>(), "CalcDecayRateForItem", ItemIndex.None));
+        // A temporary item decays at one stack per set duration (90 s).
+        Assert.Equal(1f / 90f, CallPrivate(new GameObject().AddComponent<TempItemContainer>(), "CalcDecayRateForItem", ItemIndex.None));
     }
 
     // Lunar Coins' prefix on the player controller's Awake (Unity's message) starts each player at the set drop chance.

@@ -50,7 +50,7 @@ namespace Tweaks.Others
 
         private static void AfterDuration(ref float __result)
         {
-            if (Config.ConfigManager.Get(enabled)) __result = Config.ConfigManager.Get(duration);
+            if (Config.ConfigManager.Get(enabled)) __result = 1f / Config.ConfigManager.Get(duration);
         }
     }
 }
