@@ -99,7 +99,7 @@ namespace Tweaks.Survivors
         /// </summary>
         sealed class AreaMarker : MonoBehaviour { internal int Index; internal bool Registered; }
         sealed class Payment { internal SkillDef Def; internal int Consume, Required; }
-        sealed class BodyData { internal float DamageWithoutEcho; internal bool DecaySuppressed; }
+        sealed class BodyData { internal float DamageWithoutEcho, SprintWithoutEcho, SprintWithEcho; internal bool DecaySuppressed; }
         /// <summary>
         /// Timer is the time gathered since the last damage tick.
         /// </summary>
@@ -778,6 +778,11 @@ namespace Tweaks.Survivors
             if (favour != null && Has(__instance, favourItem)) __instance.armor += F(favour, "Armour Increase") - 20;
             // Damage is recorded before the echo multiplier so echo attacks can undo it.
             var data = bodyData.GetOrCreateValue(__instance); data.DamageWithoutEcho = __instance.damage;
+            // If the multiplier cannot be read, 1.45 is used. A value still holding the echo bonus
+            // is put back to the value it had before the bonus.
+            var sprint = N(__instance, "sprintingSpeedMultiplier", 1.45f);
+            if (data.SprintWithEcho > 0 && sprint == data.SprintWithEcho) { sprint = data.SprintWithoutEcho; Write(__instance, "sprintingSpeedMultiplier", sprint); }
+            data.SprintWithoutEcho = sprint; data.SprintWithEcho = 0;
             if (!IsEcho(__instance) || !profiles.TryGetValue(12, out var echo)) return;
             // Percent gains multiply: +50% turns 12 damage into 18.
             var o = echo.Options; __instance.damage *= 1 + F(o, "Damage Gained (%)") / 100; __instance.armor += F(o, "Armour Gained");
@@ -785,8 +790,8 @@ namespace Tweaks.Survivors
             __instance.maxHealth *= 1 + F(o, "Health Gained (%)") / 100; __instance.maxShield *= 1 + F(o, "Shield Gained (%)") / 100;
             __instance.moveSpeed *= 1 + F(o, "Move Speed Gained (%)") / 100; __instance.attackSpeed *= 1 + F(o, "Attack Speed Gained (%)") / 100;
             __instance.jumpPower *= 1 + F(o, "Jump Power Gained (%)") / 100; __instance.acceleration *= 1 + F(o, "Acceleration Gained (%)") / 100;
-            // If the multiplier cannot be read, 1.45 is used.
-            Write(__instance, "sprintingSpeedMultiplier", N(__instance, "sprintingSpeedMultiplier", 1.45f) * (1 + F(o, "Sprint Speed Gained (%)") / 100));
+            data.SprintWithEcho = sprint * (1 + F(o, "Sprint Speed Gained (%)") / 100);
+            Write(__instance, "sprintingSpeedMultiplier", data.SprintWithEcho);
             __instance.maxJumpCount += I(o, "Extra Jumps");
         }
         static void AfterBodyUpdate(CharacterBody __instance)
