@@ -377,6 +377,8 @@ internal static class Artificer
                 // The Voltaic Surge state is not patched here.
                 if (i == 7 && expanded) continue;
                 HookState(type);
+                // The wall state fires its projectile on exit, so that call gets the same scope.
+                if (i == 4) Patch(type, "OnExit", "BeforeState", finalizer: nameof(EndScope));
                 // The charge states are hooked as well, so BeforeState can set their charge time.
                 if (i is 2 or 3) HookState(State(i == 2 ? "Weapon.ChargeNovabomb" : "Weapon.ChargeIcebomb"));
             }

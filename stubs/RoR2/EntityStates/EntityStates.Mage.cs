@@ -87,6 +87,7 @@ namespace EntityStates.Mage.Weapon
 
         public override void OnEnter() { base.OnEnter(); }
         public override void FixedUpdate() { base.FixedUpdate(); }
+        public override void OnExit() { base.OnExit(); }
     }
 
     public class FireEarthShards : BaseState
