@@ -87,8 +87,8 @@ namespace Tweaks.Survivors
             internal void Setup(ProjectileController projectile, ProjectileImpactExplosion explosion)
             {
                 // A lifetime at or below 0.001 s means the grenade left with no fuse. Its blast is
-                // allowed to hit the thrower as well.
-                if (explosion.lifetime <= 0.001f) explosion.blastAttackerFiltering = AttackerFiltering.AlwaysHitSelf;
+                // kept off the thrower; any overcook self damage is dealt separately below.
+                if (explosion.lifetime <= 0.001f) explosion.blastAttackerFiltering = AttackerFiltering.NeverHitSelf;
                 if (explosion.lifetime <= 0.001f && ConfigManager.Get(Commando.canCook) && ConfigManager.Get(Commando.selfDamage) && projectile.owner)
                 {
                     var owner = projectile.owner.GetComponent<HealthComponent>();
