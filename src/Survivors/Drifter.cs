@@ -550,7 +550,7 @@ namespace Tweaks.Survivors
             // Death-state explosions recompute base damage from the attacker's damage, for example
             // 12 damage at 800% gives 96.
             if (active.GetType().Name.StartsWith("DeathState", StringComparison.Ordinal)) { var body = __instance.attacker ? __instance.attacker.GetComponent<CharacterBody>() : null; if (body) __instance.baseDamage = body.damage * F(p, "Explosion Damage (%)") / 100f; if (p.Skill.Area != null) __instance.falloffModel = Area(ConfigManager.Get(p.Skill.Area)); }
-            if (p.NativeDamage > 0f) __instance.baseDamage *= ConfigManager.Get(p.Skill.Damage) / p.NativeDamage;
+            else if (p.NativeDamage > 0f) __instance.baseDamage *= ConfigManager.Get(p.Skill.Damage) / p.NativeDamage;
         }
         private static BlastAttack.FalloffModel Area(SurvivorSettings.AreaFalloff v) => v == SurvivorSettings.AreaFalloff.Linear ? BlastAttack.FalloffModel.Linear : v == SurvivorSettings.AreaFalloff.SweetSpot ? BlastAttack.FalloffModel.SweetSpot : v == SurvivorSettings.AreaFalloff.HalfLinear ? BlastAttack.FalloffModel.HalfLinear : v == SurvivorSettings.AreaFalloff.QuarterLinear ? BlastAttack.FalloffModel.QuarterLinear : BlastAttack.FalloffModel.None;
         private static bool BeforeTransmute(Component __instance, UnityEngine.GameObject __0)
