@@ -93,7 +93,7 @@ namespace Tweaks.Survivors {
         private static ProjectileController Controller(EntityState state) => state?.outer ? state.outer.GetComponent<ProjectileController>() : null;
         private static bool Owned(EntityState state) {
             CharacterBody self = Body(state);
-            if (!IsEngineer(self) && !IsTurret(self, 6) || IsTurret(self, 7)) return true;
+            if (IsEngineer(self) || IsTurret(self, 6) || IsTurret(self, 7)) return true;
             ProjectileController projectile = Controller(state);
             return projectile && projectile.owner && IsEngineer(projectile.owner.GetComponent<CharacterBody>());
         }
