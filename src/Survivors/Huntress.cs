@@ -147,7 +147,10 @@ internal static class Huntress
     {
         if (state == null) return null;
         for (Type type = state.GetType(); type != null; type = type.BaseType)
+        {
             if (skills.TryGetValue(type.Name, out SurvivorSettings.Skill skill)) return skill;
+            if (Array.IndexOf(StateNames, type.Name) >= 0) return null;
+        }
         return null;
     }
 
