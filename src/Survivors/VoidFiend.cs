@@ -1027,10 +1027,11 @@ namespace Tweaks.Survivors
             }
             __instance.procCoefficient = Get(p.Skill.Proc);
             __instance.falloffModel = BulletFalloff(Get(p.Skill.Falloff));
-            // At 50% the native SlowOnHit flag is left to apply the slow. Any other value removes
-            // the flag and tags each hit's DamageInfo so AfterDamage can add the chosen buff. An
-            // existing callback still runs first.
-            if (p.Index == 0 && Get(p.Slow) != 50)
+            // At 50%, or when this is not the server, the native SlowOnHit flag is left to apply
+            // the slow, since a tag would not travel with the hit. Otherwise any other value
+            // removes the flag and tags each hit's DamageInfo so AfterDamage can add the chosen
+            // buff. An existing callback still runs first.
+            if (p.Index == 0 && Get(p.Slow) != 50 && NetworkServer.active)
             {
                 __instance.damageType &= (DamageTypeCombo)~DamageType.SlowOnHit;
                 BulletAttack.ModifyOutgoingDamageCallback previous = __instance.modifyOutgoingDamageCallback;
