@@ -14,7 +14,7 @@ public class OthersTests
         target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(target, args);
 
     [Fact]
-    public void LevelCapAndTemporaryItemsChangeTheGamesAnswers()
+    public void LevelCapTemporaryItemsAndPropDeathsChangeTheGamesAnswers()
     {
         Game.Start();
         // The XP curve is rescaled to reach level 100 at vanilla's XP limit; the first level-up stays at 20 XP.
@@ -25,6 +25,19 @@ public class OthersTests
         Assert.Equal(TeamManager.hardExpCap, TeamManager.GetExperienceForLevel(500));
         // A temporary item decays at one stack per set duration (90 s).
         Assert.Equal(1f / 90f, CallPrivate(new GameObject().AddComponent<TempItemContainer>(), "CalcDecayRateForItem", ItemIndex.None));
+        // A destroyed prop triggers no death procs, but the game's death event still reaches its listeners.
+        var prop = new GameObject("Pot");
+        prop.AddComponent<TeamComponent>().teamIndex = TeamIndex.Neutral;
+        prop.AddComponent<CharacterBody>();
+        var health = prop.AddComponent<HealthComponent>();
+        health.health = 1;
+        int deaths = 0, procs = 0;
+        System.Action<DamageReport> death = _ => deaths++, proc = _ => procs++;
+        GlobalEventManager.onCharacterDeathGlobal += death;
+        GlobalEventManager.onDeathProcServer += proc;
+        try { health.TakeDamage(new DamageInfo { damage = 5 }); }
+        finally { GlobalEventManager.onCharacterDeathGlobal -= death; GlobalEventManager.onDeathProcServer -= proc; }
+        Assert.Equal((1, 0), (deaths, procs));
     }
 
     // Lunar Coins' prefix on the player controller's Awake (Unity's message) starts each player at the set drop chance.
