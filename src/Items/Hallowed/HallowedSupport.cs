@@ -219,6 +219,7 @@ namespace Tweaks.Items.Hallowed
         {
             // The scanned set stops projectiles that reference each other from recursing forever.
             if (!prefab || !scanned.Add(prefab)) return;
+            var keys = new HashSet<string>();
             foreach (var component in prefab.GetComponentsInChildren<MonoBehaviour>(true))
             {
                 // Only the game's own components are read. ProjectileDamage is excluded.
@@ -252,6 +253,7 @@ namespace Tweaks.Items.Hallowed
                         float unit = Unit(name);
                         // Key is "Prefab - Component - field", plus " (%)" for percent units.
                         string key = Words(prefab.name) + " - " + Words(component.GetType().Name) + " - " + Words(name) + (unit == 100f ? " (%)" : "");
+                        string baseKey = key; for (int n = 2; !keys.Add(key); n++) key = baseKey + " " + n;
                         Number(key, native, "Native " + prefab.name + "." + name + ".", unit);
                         if (!Values.Enabled.Value) continue;
                         // Writes the setting divided by unit, or the recorded native value when

@@ -250,6 +250,7 @@ namespace Tweaks.Items.Legendary
             // The prefab is marked before scanning, so a projectile that refers back to an
             // ancestor prefab does not recurse forever.
             if (!prefab || !scanned.Add(prefab)) return;
+            HashSet<string> names = new HashSet<string>();
             const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public |
                 BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
             foreach (MonoBehaviour component in prefab
@@ -313,6 +314,7 @@ namespace Tweaks.Items.Legendary
                     string name = Words(prefab.name) + " - " + Words(
                         component.GetType().Name) + " - " + Words(key) +
                         (unit == 100 ? " (%)" : "");
+                    string baseName = name; for (int n = 2; !names.Add(name); n++) name = baseName + " " + n;
                     Number(name, native, "Native " + prefab.name + "." + key + ".", unit);
                     if (!Values.Enabled.Value) continue;
                     // Writes the setting scaled back to native units, or the native value while

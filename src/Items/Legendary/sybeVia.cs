@@ -328,6 +328,7 @@ namespace Tweaks.Items.Hex
             // The scanned set stops revisits and cycles between projectile prefabs that reference
             // each other.
             if (!prefab || !scanned.Add(prefab)) return;
+            HashSet<string> keys = new HashSet<string>();
             foreach (MonoBehaviour component in prefab.GetComponentsInChildren<MonoBehaviour>(true))
             {
                 // Skips damage carriers, components from other assemblies, and presentation
@@ -355,6 +356,7 @@ namespace Tweaks.Items.Hex
                         // and field "lifetime" give "Missile Projectile - Projectile Simple -
                         // lifetime".
                         string key = Words(prefab.name) + " - " + Words(component.GetType().Name) + " - " + Words(name) + (unit == 100 ? " (%)" : "");
+                        string baseKey = key; for (int n = 2; !keys.Add(key); n++) key = baseKey + " " + n;
                         Number(key, native, "Native " + prefab.name + "." + name + ".", unit);
                         if (!Values.Enabled.Value) continue;
                         // When inactive, the native value is written back. For int fields,

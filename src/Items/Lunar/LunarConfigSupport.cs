@@ -298,6 +298,7 @@ namespace Tweaks.Items.Lunar
 			// scanned.Add also stops recursion when nested projectile prefabs refer back to each
 			// other.
 			if (!prefab || !scanned.Add(prefab)) return;
+			HashSet<string> keys = new HashSet<string>();
 			foreach (MonoBehaviour component in prefab.GetComponentsInChildren<MonoBehaviour>(true))
 			{
 				// Skips projectile damage, components from other assemblies and presentation-only
@@ -328,6 +329,7 @@ namespace Tweaks.Items.Lunar
 						// Example: "Projectile Impact Explosion - blast Radius" is prefixed by the
 						// prefab's words.
 						string key = Words(prefab.name) + " - " + Words(component.GetType().Name) + " - " + Words(name) + (unit == 100f ? " (%)" : "");
+						string baseKey = key; for (int n = 2; !keys.Add(key); n++) key = baseKey + " " + n;
 						Number(key, native, "Native " + prefab.name + "." + name + ".", unit);
 						if (!Values.Enabled.Value) continue;
 						// Mutates the prefab itself. When inactive it writes the native value

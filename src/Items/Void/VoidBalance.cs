@@ -65,7 +65,7 @@ internal void Prefab(GameObject prefab){if(!prefab||scanned.Contains(prefab))ret
 /// <summary>
 /// Skips ProjectileDamage, components from other assemblies and cosmetic-looking component types.
 /// </summary>
-void BindPrefab(GameObject prefab){if(!prefab||!scanned.Add(prefab))return;foreach(MonoBehaviour component in prefab.GetComponentsInChildren<MonoBehaviour>(true)){if(!component||component is ProjectileDamage||component.GetType().Assembly!=typeof(CharacterBody).Assembly||Regex.IsMatch(component.GetType().Name,@"(?i)(effect|visual|vfx|sound|camera|animation|audio)"))continue;
+void BindPrefab(GameObject prefab){if(!prefab||!scanned.Add(prefab))return;var keys=new HashSet<string>();foreach(MonoBehaviour component in prefab.GetComponentsInChildren<MonoBehaviour>(true)){if(!component||component is ProjectileDamage||component.GetType().Assembly!=typeof(CharacterBody).Assembly||Regex.IsMatch(component.GetType().Name,@"(?i)(effect|visual|vfx|sound|camera|animation|audio)"))continue;
 // Only fields Unity serializes are considered: public or [SerializeField], and not static,
 // readonly, const or NonSerialized.
 foreach(FieldInfo field in component.GetType().GetFields(Members)){if((field.IsStatic||field.IsInitOnly||field.IsLiteral||field.IsNotSerialized)||(!field.IsPublic&&!field.IsDefined(typeof(SerializeField),true)))continue;
@@ -82,7 +82,7 @@ if(Regex.IsMatch(name,@"(?i)(stopwatch|stopWatch|timer$|netId|hash$|networkInter
 float native=Convert.ToSingle(field.GetValue(component),CultureInfo.InvariantCulture);if(native<0||float.IsNaN(native)||float.IsInfinity(native)||native>100000)continue;
 // e.g. prefab "MissileProjectile", component "ProjectileSimple", field "lifetime" gives "Missile
 // Projectile - Projectile Simple - lifetime".
-float unit=Unit(name);string key=Words(prefab.name)+" - "+Words(component.GetType().Name)+" - "+Words(name)+(unit==100?" (%)":"");
+float unit=Unit(name);string key=Words(prefab.name)+" - "+Words(component.GetType().Name)+" - "+Words(name)+(unit==100?" (%)":"");string baseKey=key;for(int n=2;!keys.Add(key);n++)key=baseKey+" "+n;
 Number(key,native,"Native "+prefab.name+"."+name+".",unit);
 // Applied now and again on every settings change. Inactive settings restore the native value; int
 // conversion rounds to nearest, ties to even.
