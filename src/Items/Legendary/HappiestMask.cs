@@ -28,7 +28,7 @@ MasterSummon summon = new MasterSummon { masterPrefab = master.gameObject, posit
  // A master without a body is destroyed rather than tracked. Extra stacks add time only when the
  // base duration is non-negative: with base 10, 5 per stack and 3 stacks, that is 10 + 2 × 5 = 20
  // s. A negative duration becomes an infinite expiry.
- CharacterMaster g1 = summon.Perform(); if (!g1) return; CharacterBody body = g1.GetBody(); if (!body) { Object.Destroy(g1.gameObject); return; } float duration = c.F("Ghost Duration"); if (duration >= 0 && c.B("Duration Scales With Stacks")) duration += (n - 1) * c.F("Extra Ghost Duration Per Stack"); Ghost ghost = new Ghost { Master = g1, Owner = b.master, Expiry = duration < 0 ? float.PositiveInfinity : Time.fixedTime + duration }; ghosts.Add(g1, ghost); g.Ghosts.Add(ghost); body.healthComponent.godMode = true; body.AddBuff(RoR2Content.Buffs.HiddenInvincibility); body.RecalculateStats(); }
+ CharacterMaster spawned = summon.Perform(); if (!spawned) return; CharacterBody body = spawned.GetBody(); if (!body) { Object.Destroy(spawned.gameObject); return; } float duration = c.F("Ghost Duration"); if (duration >= 0 && c.B("Duration Scales With Stacks")) duration += (n - 1) * c.F("Extra Ghost Duration Per Stack"); Ghost ghost = new Ghost { Master = spawned, Owner = b.master, Expiry = duration < 0 ? float.PositiveInfinity : Time.fixedTime + duration }; ghosts.Add(spawned, ghost); g.Ghosts.Add(ghost); body.healthComponent.godMode = true; body.AddBuff(RoR2Content.Buffs.HiddenInvincibility); body.RecalculateStats(); }
 /// <summary>
 /// Damage follows the owner's current stack count, not the ghost's, and only the part above 100 is
 /// passed on: 300% becomes 200.

@@ -208,7 +208,7 @@ namespace Tweaks.Items.Uncommon {
     // Only visible, saturated greenish pixels are changed: hue 0.16–0.48, green above 1.08×red and
     // at least 0.95×blue. They take the tier colour's hue and keep their saturation, value and
     // alpha.
-    for(int i=0;i<colours.Length;i++){var source2=colours[i];Color.RGBToHSV(source2,out var h,out var s,out var v);var maskedGreen=s>=.35f&&h>=.16f&&h<=.48f&&source2.g>source2.r*1.08f&&source2.g>source2.b*.95f;if(source2.a<=0||!maskedGreen)continue;var colour=Color.HSVToRGB(targetHue,s,v);colour.a=source2.a;colours[i]=colour;}
+    for(int i=0;i<colours.Length;i++){var original=colours[i];Color.RGBToHSV(original,out var h,out var s,out var v);var maskedGreen=s>=.35f&&h>=.16f&&h<=.48f&&original.g>original.r*1.08f&&original.g>original.b*.95f;if(original.a<=0||!maskedGreen)continue;var colour=Color.HSVToRGB(targetHue,s,v);colour.a=original.a;colours[i]=colour;}
     pixels.SetPixels(colours);pixels.Apply();pixels.name="melreVexHuntersHarpoonLegendaryIcon";
     // The new sprite covers the whole cropped texture. The list holds the generated assets for the
     // session.
