@@ -463,10 +463,10 @@ internal static class Artificer
 
     private static void Bind(Profile p)
     {
-        SurvivorSettings.Skill bar = p.Skill;
-        object sample = bar.Sample;
+        SurvivorSettings.Skill skill = p.Skill;
+        object sample = skill.Sample;
         // Flamethrower and Ion Surge are bound as explosive.
-        bar.Bind(explosive: p.Index is 6 or 7);
+        skill.Bind(explosive: p.Index is 6 or 7);
         if (p.Index <= 5)
         {
             p.Projectile = SurvivorSettings.Read(sample, "projectilePrefab") as GameObject;
@@ -483,21 +483,21 @@ internal static class Artificer
                 : p.Projectile.GetComponent<ProjectileController>().procCoefficient;
         if (p.Index is 2 or 3)
         {
-            p.Minimum = SurvivorSettings.Float(bar.Section, "Min Damage (%)", 400f,
+            p.Minimum = SurvivorSettings.Float(skill.Section, "Min Damage (%)", 400f,
                 SurvivorSettings.Value(sample, "minDamageCoefficient", 0f) * 100f,
                 "Damage at minimum charge as a percentage of base damage.", 0f);
-            bar.Damage = SurvivorSettings.Float(bar.Section, "Max Damage (%)", p.Index == 2 ? 2000f : 1500f,
+            skill.Damage = SurvivorSettings.Float(skill.Section, "Max Damage (%)", p.Index == 2 ? 2000f : 1500f,
                 SurvivorSettings.Value(sample, "maxDamageCoefficient", 0f) * 100f,
                 "Damage at full charge as a percentage of base damage.", 0f);
-            bar.Proc = SurvivorSettings.Float(bar.Section, "Proc Coefficient", proc, proc,
+            skill.Proc = SurvivorSettings.Float(skill.Section, "Proc Coefficient", proc, proc,
                 "Proc coefficient per hit.", 0f);
-            bar.Falloff = ConfigManager.Bind(bar.Section, "Damage Falloff",
+            skill.Falloff = ConfigManager.Bind(skill.Section, "Damage Falloff",
                 SurvivorSettings.BulletFalloff.None, "Damage falloff over distance. Vanilla: None.");
             object charge = Sample(p.Index == 2 ? "Weapon.ChargeNovabomb" : "Weapon.ChargeIcebomb");
-            p.ChargeTime = SurvivorSettings.Float(bar.Section, "Charge Time", 2f,
+            p.ChargeTime = SurvivorSettings.Float(skill.Section, "Charge Time", 2f,
                 SurvivorSettings.Value(charge, "baseDuration", 0f),
                 "Time to fully charge in seconds, before attack speed is applied.", 0.001f);
-            p.FloatWhileCharging = SurvivorSettings.Bool(bar.Section, "Float While Charging", true, false,
+            p.FloatWhileCharging = SurvivorSettings.Bool(skill.Section, "Float While Charging", true, false,
                 "Hold your height while charging.");
         }
         else if (p.Index == 6)
@@ -507,36 +507,36 @@ internal static class Artificer
             // Flamethrower damage is shown per tick. For example, duration 2 s at 7 per second
             // gives ceil(14) = 14 ticks, so a total of 20 becomes about 142.9% per tick.
             int nativeTicks = Math.Max(1, (int)Math.Ceiling(native * frequency));
-            bar.BindDamage(SurvivorSettings.Value(sample, "totalDamageCoefficient", 0f) / nativeTicks * 100f,
+            skill.BindDamage(SurvivorSettings.Value(sample, "totalDamageCoefficient", 0f) / nativeTicks * 100f,
                 defaultPercent: 100f, nativeProc: proc, periodic: true);
-            bar.Duration = SurvivorSettings.Float(bar.Section, "Duration", 3f, native,
+            skill.Duration = SurvivorSettings.Float(skill.Section, "Duration", 3f, native,
                 "Flamethrower duration in seconds.", 0.001f);
             // The vanilla tick count has one more than nativeTicks because ticks are counted at
             // both ends of the duration.
-            flameTicks = SurvivorSettings.Int(bar.Section, "Ticks Over Duration", 22, nativeTicks + 1,
+            flameTicks = SurvivorSettings.Int(skill.Section, "Ticks Over Duration", 22, nativeTicks + 1,
                 "Number of damage ticks over the duration at base attack speed.", 1);
-            flameRange = SurvivorSettings.Float(bar.Section, "Range", 30f,
+            flameRange = SurvivorSettings.Float(skill.Section, "Range", 30f,
                 SurvivorSettings.Value(sample, "maxDistance", 0f),
                 "Maximum distance the flames reach, in metres.", 0f);
-            bar.Radius = SurvivorSettings.Float(bar.Section, "AOE Radius",
+            skill.Radius = SurvivorSettings.Float(skill.Section, "AOE Radius",
                 SurvivorSettings.Value(sample, "radius", 0f), SurvivorSettings.Value(sample, "radius", 0f),
                 "Radius of the flames in metres.", 0f);
-            flameBurn = Chance(bar.Section, "Burn Chance (%)", 100f,
+            flameBurn = Chance(skill.Section, "Burn Chance (%)", 100f,
                 SurvivorSettings.Value(sample, "ignitePercentChance", 0f),
                 "Chance for each hit to ignite the target.");
-            cancelFlames = SurvivorSettings.Bool(bar.Section, "Can Cancel", true, false,
+            cancelFlames = SurvivorSettings.Bool(skill.Section, "Can Cancel", true, false,
                 "Press the skill again to end Flamethrower early.");
         }
         else if (p.Index == 7)
         {
-            bar.Damage = SurvivorSettings.Float(bar.Section, "Damage (%)", damage, damage,
+            skill.Damage = SurvivorSettings.Float(skill.Section, "Damage (%)", damage, damage,
                 "Damage per hit as a percentage of base damage.", 0f);
-            bar.Proc = SurvivorSettings.Float(bar.Section, "Proc Coefficient", proc, proc,
+            skill.Proc = SurvivorSettings.Float(skill.Section, "Proc Coefficient", proc, proc,
                 "Proc coefficient per hit.", 0f);
         }
         else
         {
-            bar.BindDamage(damage, p.Index >= 2 ? null : 300f, proc, false);
+            skill.BindDamage(damage, p.Index >= 2 ? null : 300f, proc, false);
         }
 
         if (p.Index <= 5)
@@ -546,20 +546,20 @@ internal static class Artificer
             if (!p.Projectile.GetComponent<ProjectileSimple>() && p.Projectile.GetComponent<ProjectileCharacterController>())
             {
                 ProjectileCharacterController j = p.Projectile.GetComponent<ProjectileCharacterController>();
-                bar.ProjectileSpeed = SurvivorSettings.Float(bar.Section, "Projectile Speed (m/s)",
+                skill.ProjectileSpeed = SurvivorSettings.Float(skill.Section, "Projectile Speed (m/s)",
                     j.velocity, j.velocity, "Projectile speed in metres per second.", 0f);
             }
-            else bar.BindProjectileSpeed(p.Projectile);
+            else skill.BindProjectileSpeed(p.Projectile);
             BindArea(p);
         }
 
         if (p.Index < 2)
         {
-            p.Rapid = SurvivorSettings.Bool(bar.Section, "Rapid", true,
-                SurvivorSettings.Read(bar.Definition, "attackSpeedBuffsRestockSpeed") is bool b && b,
+            p.Rapid = SurvivorSettings.Bool(skill.Section, "Rapid", true,
+                SurvivorSettings.Read(skill.Definition, "attackSpeedBuffsRestockSpeed") is bool b && b,
                 "Reduce the cooldown with attack speed.");
             if (p.Index == 0)
-                boltBurn = Chance(bar.Section, "Burn Chance (%)", 100f, 100f,
+                boltBurn = Chance(skill.Section, "Burn Chance (%)", 100f, 100f,
                     "Chance for each bolt to ignite its targets.");
         }
 
@@ -567,13 +567,13 @@ internal static class Artificer
         {
             ProjectileProximityBeamController source = p.Projectile.GetComponent<ProjectileProximityBeamController>();
             if (!source) throw new MissingMemberException("Nano-Bomb lightning bolts unavailable.");
-            boltDamage = SurvivorSettings.Float(bar.Section, "Bolt Damage (%)", 10f,
+            boltDamage = SurvivorSettings.Float(skill.Section, "Bolt Damage (%)", 10f,
                 source.damageCoefficient * 100f,
                 "Damage per lightning bolt as a percentage of the Nano-Bomb's damage.", 0f);
-            boltProc = SurvivorSettings.Float(bar.Section, "Bolt Proc Coefficient", .3f,
+            boltProc = SurvivorSettings.Float(skill.Section, "Bolt Proc Coefficient", .3f,
                 source.procCoefficient, "Proc coefficient of the lightning bolts.", 0f);
             Rigidbody body = p.Projectile.GetComponent<Rigidbody>();
-            gravity = SurvivorSettings.Bool(bar.Section, "Affected By Gravity", true,
+            gravity = SurvivorSettings.Bool(skill.Section, "Affected By Gravity", true,
                 body && body.useGravity, "Allow gravity to curve the Nano-Bomb's flight.");
         }
 
@@ -605,30 +605,30 @@ internal static class Artificer
                 .SelectMany(child => child.GetComponentsInChildren<DestroyOnTimer>(true)).FirstOrDefault();
             if (destroy)
             {
-                wallDuration = SurvivorSettings.Float(bar.Section, "AOE Duration", destroy.duration,
+                wallDuration = SurvivorSettings.Float(skill.Section, "AOE Duration", destroy.duration,
                     destroy.duration, "How long the ice pillars last, in seconds. -1 lasts until destroyed.", -1f);
-                maxWalls = SurvivorSettings.Int(bar.Section, "Max Instances Of AOE", -1, -1,
+                maxWalls = SurvivorSettings.Int(skill.Section, "Max Instances Of AOE", -1, -1,
                     "Maximum active barriers per player. Recasting at this limit removes the oldest barrier. -1 is unlimited.", -1);
             }
         }
 
         if (p.Index == 5)
         {
-            shards = SurvivorSettings.Int(bar.Section, "Shards", 10,
+            shards = SurvivorSettings.Int(skill.Section, "Shards", 10,
                 (int)SurvivorSettings.Value(sample, "maxProjectiles", 0f), "Number of shards fired.", 1);
             // By default a shard flies about 50 m. The velocity curve is averaged over 128
             // midpoints, with negative values clamped to zero. For example, speed 100 with a curve
             // average of 0.5 gives an effective 50 m/s and a lifetime of 1 s. The .001 floor
             // avoids dividing by zero.
             float age = Lifetime(p.Projectile);
-            float aim = ConfigManager.Get(bar.ProjectileSpeed);
+            float aim = ConfigManager.Get(skill.ProjectileSpeed);
             if (p.Projectile.GetComponent<ProjectileSimple>() is { enableVelocityOverLifetime: true } simple &&
                 simple.velocityOverLifetime != null)
             {
                 aim *= Enumerable.Range(0, 128)
                     .Average(n => Math.Max(0f, simple.velocityOverLifetime.Evaluate((n + .5f) / 128f)));
             }
-            shardLifetime = SurvivorSettings.Float(bar.Section, "Projectile Lifetime",
+            shardLifetime = SurvivorSettings.Float(skill.Section, "Projectile Lifetime",
                 50f / Math.Max(.001f, aim), age, "How long shards travel before disappearing, in seconds.", .001f);
         }
 
@@ -641,21 +641,21 @@ internal static class Artificer
             // divides by.
             surgePeak = Enumerable.Range(0, 129)
                 .Select(n => surgeCurve.Evaluate(n / 128f)).Max();
-            launchVelocity = SurvivorSettings.Float(bar.Section, "Launch Velocity (m/s)",
+            launchVelocity = SurvivorSettings.Float(skill.Section, "Launch Velocity (m/s)",
                 nativeMoveSpeed * surgePeak, nativeMoveSpeed * surgePeak,
                 "Peak upward launch speed at base movement speed, in metres per second.", 0f);
-            launchScale = SurvivorSettings.Int(bar.Section, "Launch Velocity Scale (%)", 0, 100,
+            launchScale = SurvivorSettings.Int(skill.Section, "Launch Velocity Scale (%)", 0, 100,
                 "How much movement speed changes the launch velocity. 0 disables scaling.", 0);
-            fallImmunityTime = SurvivorSettings.Float(bar.Section, "Fall Damage Immunity Time", 3f, 0f,
+            fallImmunityTime = SurvivorSettings.Float(skill.Section, "Fall Damage Immunity Time", 3f, 0f,
                 "Ignore fall damage on your first landing within this many seconds of using the skill. 0 disables protection.", 0f);
-            bar.Duration = SurvivorSettings.Float(bar.Section, "Duration",
+            skill.Duration = SurvivorSettings.Float(skill.Section, "Duration",
                 SurvivorSettings.Value(sample, "duration", 0f), SurvivorSettings.Value(sample, "duration", 0f),
                 "Launch duration in seconds.", .001f);
-            bar.Radius = SurvivorSettings.Float(bar.Section, "AOE Radius",
+            skill.Radius = SurvivorSettings.Float(skill.Section, "AOE Radius",
                 SurvivorSettings.Value(sample, "blastAttackRadius", 0f),
                 SurvivorSettings.Value(sample, "blastAttackRadius", 0f),
                 "Explosion radius in metres.", 0f);
-            bar.Area = ConfigManager.Bind(bar.Section, "AOE Damage Falloff", SurvivorSettings.AreaFalloff.None,
+            skill.Area = ConfigManager.Bind(skill.Section, "AOE Damage Falloff", SurvivorSettings.AreaFalloff.None,
                 "Damage falloff from the centre of the explosion. Vanilla: None.");
         }
     }
@@ -692,19 +692,19 @@ internal static class Artificer
         if (stats != null && prefabBody) stats.Apply(prefabBody);
         foreach (Profile p in allProfiles)
         {
-            SurvivorSettings.Skill bar = p.Skill;
-            bar.ApplyDefinition();
+            SurvivorSettings.Skill skill = p.Skill;
+            skill.ApplyDefinition();
             if (p.Rapid != null)
             {
-                SurvivorSettings.Write(bar.Definition, "attackSpeedBuffsRestockSpeed", ConfigManager.Get(p.Rapid));
-                bar.SetKeyword("KEYWORD_RAPID", ConfigManager.Get(p.Rapid));
+                SurvivorSettings.Write(skill.Definition, "attackSpeedBuffsRestockSpeed", ConfigManager.Get(p.Rapid));
+                skill.SetKeyword("KEYWORD_RAPID", ConfigManager.Get(p.Rapid));
             }
 
             if (p.Index is 0 or 6)
-                bar.SetKeyword("KEYWORD_IGNITE", ConfigManager.Get(p.Index == 0 ? boltBurn : flameBurn) > 0f);
-            if (p.Index is 2 or 7) bar.SetKeyword("KEYWORD_STUNNING", true);
-            if (p.Index is 3 or 4) bar.SetKeyword("KEYWORD_FREEZING", true);
-            SurvivorSettings.SetDescription(bar,
+                skill.SetKeyword("KEYWORD_IGNITE", ConfigManager.Get(p.Index == 0 ? boltBurn : flameBurn) > 0f);
+            if (p.Index is 2 or 7) skill.SetKeyword("KEYWORD_STUNNING", true);
+            if (p.Index is 3 or 4) skill.SetKeyword("KEYWORD_FREEZING", true);
+            SurvivorSettings.SetDescription(skill,
                 p.Index == 7 && expanded
                     ? "MELREVEX_SURGE_LIGHTNING_DESCRIPTION"
                     : $"MELREVEX_ARTIFICER_{p.Index}_DESCRIPTION",
@@ -721,28 +721,28 @@ internal static class Artificer
 
     private static string Description(Profile p)
     {
-        SurvivorSettings.Skill bar = p.Skill;
-        string damage = SurvivorSettings.DamageText(ConfigManager.Get(bar.Damage));
+        SurvivorSettings.Skill skill = p.Skill;
+        string damage = SurvivorSettings.DamageText(ConfigManager.Get(skill.Damage));
         string body = p.Index switch
         {
             0 or 1 =>
                 (ConfigManager.Get(p.Rapid) ? SurvivorSettings.Utility("Rapid. ") : "") +
                 (p.Index == 0 && ConfigManager.Get(boltBurn) > 0f ? SurvivorSettings.Damage("Ignite. ") : "") +
-                $"Fire a bolt for {damage}. Hold up to {SurvivorSettings.Utility(bar.Definition.baseMaxStock.ToString())}.",
+                $"Fire a bolt for {damage}. Hold up to {SurvivorSettings.Utility(skill.Definition.baseMaxStock.ToString())}.",
             2 or 3 =>
                 $"{(p.Index == 2 ? SurvivorSettings.Utility("Stunning. ") + "Charge up an exploding nano-bomb" : SurvivorSettings.Utility("Freezing. ") + "Charge up a piercing nano-spear")} that deals " +
-                $"{SurvivorSettings.Damage(SurvivorSettings.Number(ConfigManager.Get(p.Minimum)) + "%-" + SurvivorSettings.Number(ConfigManager.Get(bar.Damage)) + "% damage")}." +
+                $"{SurvivorSettings.Damage(SurvivorSettings.Number(ConfigManager.Get(p.Minimum)) + "%-" + SurvivorSettings.Number(ConfigManager.Get(skill.Damage)) + "% damage")}." +
                 $"{(ConfigManager.Get(p.FloatWhileCharging) ? " Hover while charging." : "")}",
             4 => SurvivorSettings.Utility("Freezing. ") + $"Create a barrier that hurts enemies for {damage}.",
             5 => $"Fire {SurvivorSettings.Utility(ConfigManager.Get(shards).ToString())} shards for {damage} each.",
             6 =>
-                $"{(ConfigManager.Get(flameBurn) > 0f ? SurvivorSettings.Damage("Ignite. ") : "")}Burn all enemies in front of you, dealing {SurvivorSettings.DamageText(ConfigManager.Get(bar.Damage), FlameInterval(p), true)} for {SurvivorSettings.Utility($"{SurvivorSettings.Number(ConfigManager.Get(bar.Duration))} seconds")}." +
+                $"{(ConfigManager.Get(flameBurn) > 0f ? SurvivorSettings.Damage("Ignite. ") : "")}Burn all enemies in front of you, dealing {SurvivorSettings.DamageText(ConfigManager.Get(skill.Damage), FlameInterval(p), true)} for {SurvivorSettings.Utility($"{SurvivorSettings.Number(ConfigManager.Get(skill.Duration))} seconds")}." +
                 $"{(ConfigManager.Get(cancelFlames) ? " Press again to cancel." : "")}",
             _ =>
                 $"{SurvivorSettings.Utility("Stunning. ")}Burst into the sky, dealing {damage}." +
                 $"{(ConfigManager.Get(fallImmunityTime) > 0f ? $" Your first landing within {SurvivorSettings.Utility($"{SurvivorSettings.Number(ConfigManager.Get(fallImmunityTime))} seconds")} ignores fall damage." : "")}"
         };
-        return bar.AgileText + body;
+        return skill.AgileText + body;
     }
 
     /// <summary>
@@ -759,9 +759,9 @@ internal static class Artificer
         StringBuilder text = new();
         Action<string, string> row = (key, value) =>
             text.Append('\n').Append(key).Append(": ").Append(SurvivorSettings.Utility(value));
-        SurvivorSettings.Skill bar = p.Skill;
-        if (bar.ProjectileSpeed != null) row("Projectile Speed", SurvivorSettings.Number(ConfigManager.Get(bar.ProjectileSpeed)) + "m/s");
-        if (bar.Radius != null) row("AOE Radius", SurvivorSettings.Number(ConfigManager.Get(bar.Radius)) + "m");
+        SurvivorSettings.Skill skill = p.Skill;
+        if (skill.ProjectileSpeed != null) row("Projectile Speed", SurvivorSettings.Number(ConfigManager.Get(skill.ProjectileSpeed)) + "m/s");
+        if (skill.Radius != null) row("AOE Radius", SurvivorSettings.Number(ConfigManager.Get(skill.Radius)) + "m");
         if (p.ChargeTime != null) row("Charge Time", SurvivorSettings.Number(ConfigManager.Get(p.ChargeTime)) + "s");
         if (p.Index == 0) row("Burn Chance", SurvivorSettings.Number(ConfigManager.Get(boltBurn)) + "%");
         if (p.Index == 2)
@@ -847,7 +847,7 @@ internal static class Artificer
         Profile p = ForState(__instance);
         if (p == null || !IsArtificer(Body(__instance))) return;
         activeState = __instance;
-        SurvivorSettings.Skill bar = p.Skill;
+        SurvivorSettings.Skill skill = p.Skill;
         // Charge states only take the charge time. Their throw state gets the damage range when it
         // runs.
         if (__instance.GetType().Name.StartsWith("Charge", StringComparison.Ordinal))
@@ -855,13 +855,13 @@ internal static class Artificer
         else if (p.Minimum != null)
         {
             Set(__state, __instance, "minDamageCoefficient", ConfigManager.Get(p.Minimum) / 100f);
-            Set(__state, __instance, "maxDamageCoefficient", ConfigManager.Get(bar.Damage) / 100f);
+            Set(__state, __instance, "maxDamageCoefficient", ConfigManager.Get(skill.Damage) / 100f);
         }
-        else if (p.Index <= 5) Set(__state, __instance, "damageCoefficient", ConfigManager.Get(bar.Damage) / 100f);
+        else if (p.Index <= 5) Set(__state, __instance, "damageCoefficient", ConfigManager.Get(skill.Damage) / 100f);
         if (p.Index == 5) Set(__state, __instance, "maxProjectiles", ConfigManager.Get(shards));
         if (p.Index == 6)
         {
-            float duration = ConfigManager.Get(bar.Duration);
+            float duration = ConfigManager.Get(skill.Duration);
             // The tick spacing is (ticks - 1) / duration, with ticks counted at both ends. For
             // example 22 ticks over 3 s gives 7 per second. The total is ticks times the per-tick
             // damage: 100% with ceil(3 * 7) = 21 gives 21.0.
@@ -869,20 +869,20 @@ internal static class Artificer
             Set(__state, __instance, "baseFlamethrowerDuration", duration);
             Set(__state, __instance, "tickFrequency", frequency);
             Set(__state, __instance, "totalDamageCoefficient",
-                ConfigManager.Get(bar.Damage) / 100f * Math.Max(1, (int)Math.Ceiling(duration * frequency)));
+                ConfigManager.Get(skill.Damage) / 100f * Math.Max(1, (int)Math.Ceiling(duration * frequency)));
             Set(__state, __instance, "maxDistance", ConfigManager.Get(flameRange));
             Set(__state, __instance, "ignitePercentChance", ConfigManager.Get(flameBurn));
-            Set(__state, __instance, "radius", ConfigManager.Get(bar.Radius));
-            Set(__state, __instance, "procCoefficientPerTick", ConfigManager.Get(bar.Proc));
+            Set(__state, __instance, "radius", ConfigManager.Get(skill.Radius));
+            Set(__state, __instance, "procCoefficientPerTick", ConfigManager.Get(skill.Proc));
             SurvivorSettings.Write(__instance, "shouldReturnToMain", false);
         }
 
         if (p.Index == 7)
         {
-            Set(__state, __instance, "duration", ConfigManager.Get(bar.Duration));
-            Set(__state, __instance, "blastAttackDamageCoefficient", ConfigManager.Get(bar.Damage) / 100f);
-            Set(__state, __instance, "blastAttackRadius", ConfigManager.Get(bar.Radius));
-            Set(__state, __instance, "blastAttackProcCoefficient", ConfigManager.Get(bar.Proc));
+            Set(__state, __instance, "duration", ConfigManager.Get(skill.Duration));
+            Set(__state, __instance, "blastAttackDamageCoefficient", ConfigManager.Get(skill.Damage) / 100f);
+            Set(__state, __instance, "blastAttackRadius", ConfigManager.Get(skill.Radius));
+            Set(__state, __instance, "blastAttackProcCoefficient", ConfigManager.Get(skill.Proc));
         }
     }
 
