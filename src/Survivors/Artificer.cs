@@ -545,9 +545,9 @@ internal static class Artificer
             // BeforeProjectileStart applies it.
             if (!p.Projectile.GetComponent<ProjectileSimple>() && p.Projectile.GetComponent<ProjectileCharacterController>())
             {
-                ProjectileCharacterController j = p.Projectile.GetComponent<ProjectileCharacterController>();
+                ProjectileCharacterController controller = p.Projectile.GetComponent<ProjectileCharacterController>();
                 skill.ProjectileSpeed = SurvivorSettings.Float(skill.Section, "Projectile Speed (m/s)",
-                    j.velocity, j.velocity, "Projectile speed in metres per second.", 0f);
+                    controller.velocity, controller.velocity, "Projectile speed in metres per second.", 0f);
             }
             else skill.BindProjectileSpeed(p.Projectile);
             BindArea(p);
@@ -677,12 +677,12 @@ internal static class Artificer
     /// </summary>
     private static void BindArea(Profile p)
     {
-        ProjectileExplosion x = p.Projectile.GetComponent<ProjectileExplosion>();
-        if (!x) return;
-        p.Skill.Radius = SurvivorSettings.Float(p.Skill.Section, "AOE Radius", x.blastRadius, x.blastRadius,
+        ProjectileExplosion explosion = p.Projectile.GetComponent<ProjectileExplosion>();
+        if (!explosion) return;
+        p.Skill.Radius = SurvivorSettings.Float(p.Skill.Section, "AOE Radius", explosion.blastRadius, explosion.blastRadius,
             "Explosion radius in metres.", 0f);
         SurvivorSettings.AreaFalloff native = Enum.TryParse(
-            x.falloffModel.ToString(), out SurvivorSettings.AreaFalloff a) ? a : 0;
+            explosion.falloffModel.ToString(), out SurvivorSettings.AreaFalloff a) ? a : 0;
         p.Skill.Area = ConfigManager.Bind(p.Skill.Section, "AOE Damage Falloff", native,
             $"Damage falloff from the centre of the explosion. Vanilla: {native}.");
     }
