@@ -673,7 +673,7 @@ internal static class Artificer
 
     /// <summary>
     /// A projectile without ProjectileExplosion gets no radius or falloff settings. The vanilla
-    /// falloff is matched by enum name, and an unknown name falls back to 0.
+    /// falloff is matched by enum name, and an unknown name falls back to None.
     /// </summary>
     private static void BindArea(Profile p)
     {
@@ -682,7 +682,7 @@ internal static class Artificer
         p.Skill.Radius = SurvivorSettings.Float(p.Skill.Section, "AOE Radius", explosion.blastRadius, explosion.blastRadius,
             "Explosion radius in metres.", 0f);
         SurvivorSettings.AreaFalloff native = Enum.TryParse(
-            explosion.falloffModel.ToString(), out SurvivorSettings.AreaFalloff a) ? a : 0;
+            explosion.falloffModel.ToString(), out SurvivorSettings.AreaFalloff a) ? a : SurvivorSettings.AreaFalloff.None;
         p.Skill.Area = ConfigManager.Bind(p.Skill.Section, "AOE Damage Falloff", native,
             $"Damage falloff from the centre of the explosion. Vanilla: {native}.");
     }
