@@ -892,7 +892,7 @@ namespace Tweaks.Survivors {
             if (p == null) return;
             // The laser uses the proc coefficient of its current stage.
             __instance.procCoefficient = p.Index == 1 ? ConfigManager.Get<float>(stages[StageIndex(activeState)].Proc) : ConfigManager.Get<float>(p.Skill.Proc);
-            __instance.falloffModel = (int)ConfigManager.Get<SurvivorSettings.BulletFalloff>(p.Skill.Falloff) == 0 ? BulletAttack.FalloffModel.None : ConfigManager.Get<SurvivorSettings.BulletFalloff>(p.Skill.Falloff) == SurvivorSettings.BulletFalloff.Buckshot ? BulletAttack.FalloffModel.Buckshot : BulletAttack.FalloffModel.DefaultBullet;
+            __instance.falloffModel = ConfigManager.Get<SurvivorSettings.BulletFalloff>(p.Skill.Falloff) == SurvivorSettings.BulletFalloff.None ? BulletAttack.FalloffModel.None : ConfigManager.Get<SurvivorSettings.BulletFalloff>(p.Skill.Falloff) == SurvivorSettings.BulletFalloff.Buckshot ? BulletAttack.FalloffModel.Buckshot : BulletAttack.FalloffModel.DefaultBullet;
             if (p.Index == 6) __instance.maxDistance = ConfigManager.Get<float>(gaussRange);
             // Native slow-on-hit is cleared, so the Carbonizer's slow comes only from the
             // configurable buff in OnDamageDealt.
