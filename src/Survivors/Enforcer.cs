@@ -418,11 +418,11 @@ namespace Tweaks.Survivors
                     Float(p, "Defensive Stance AOE Radius", N(child, "blastRadius", 0f), N(child, "blastRadius", 0f), "Bomblet explosion radius in metres while in defensive stance.");
                     // The game falloff is converted to the config enum by name. Names the config
                     // lacks fall back to None.
-                    if (!Enum.TryParse(((RoR2.Projectile.ProjectileExplosion)child).falloffModel.ToString(), out SurvivorSettings.AreaFalloff stanceFalloff))
+                    if (!Enum.TryParse(child.falloffModel.ToString(), out SurvivorSettings.AreaFalloff stanceFalloff))
                         stanceFalloff = SurvivorSettings.AreaFalloff.None;
                     p.StanceArea = Config.ConfigManager.Bind(s.Section, "Defensive Stance AOE Damage Falloff", stanceFalloff, "Bomblet damage falloff while in defensive stance. Vanilla: " + stanceFalloff + ".");
                     BindArea(s, N(explosion, "blastRadius", 0f),
-                        nativeFalloff: ((RoR2.Projectile.ProjectileExplosion)explosion).falloffModel);
+                        nativeFalloff: explosion.falloffModel);
                 }
             }
             if (p.Index == 2)
