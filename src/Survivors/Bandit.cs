@@ -667,7 +667,7 @@ namespace Tweaks.Survivors
         /// Non-Bandit bodies get back the 0.4 the constant held, so their speed is unchanged. A
         /// setting of 40% becomes 0.4.
         /// </summary>
-        private static float SmokeSpeedBonus(CharacterBody body) { return IsBandit(body) ? (float)Config.ConfigManager.Get<int>(smokeSpeed) / 100f : 0.4f; }
+        private static float SmokeSpeedBonus(CharacterBody body) { return IsBandit(body) ? Config.ConfigManager.Get<int>(smokeSpeed) / 100f : 0.4f; }
         /// <summary>
         /// Replaces the first isSprinting getter call. The body is already on the stack as the
         /// getter's receiver. Pushing this and calling SidearmCancelsFromSprint(body, state) keeps
