@@ -74,7 +74,7 @@ internal static class MULT {
     [ThreadStatic] private static int activeIndex;
 
     private static Type State(string name) => typeof(EntityState).Assembly.GetType("EntityStates.Toolbot." + name);
-    private static bool IsMULT(CharacterBody body) => (bool)body && (bool)prefabBody && body.bodyIndex == prefabBody.bodyIndex;
+    private static bool IsMULT(CharacterBody body) => body && prefabBody && body.bodyIndex == prefabBody.bodyIndex;
     private static CharacterBody Body(EntityState state) => state?.outer ? state.outer.GetComponent<CharacterBody>() : null;
     /// <summary>
     /// False when the field cannot be read.
