@@ -466,7 +466,7 @@ namespace Tweaks.Survivors {
             if (shieldSupportBuff) foreach (CharacterBody body in CharacterBody.readOnlyInstancesList)
                     if (body && body.HasBuff(shieldSupportBuff)) body.RecalculateStats();
             // shieldBuffs is only bound when the shield skill loaded.
-            if (NetworkServer.active && (object)shieldBuffs != null) RefreshShieldRecipients(true);
+            if (NetworkServer.active && shieldBuffs != null) RefreshShieldRecipients(true);
             if (stats != null) stats.Apply(prefabBody);
             foreach (Profile p in allProfiles) {
                 p.Skill.ApplyDefinition();
