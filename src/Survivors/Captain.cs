@@ -1719,8 +1719,8 @@ namespace Tweaks.Survivors
                         if (icon) icon.gameObject.SetActive(false);
                 return;
             }
-            HUD heads = __instance.cameraRigController ? __instance.cameraRigController.hud : null;
-            if (heads == null || heads.skillIcons == null || heads.skillIcons.Length < 4 || !heads.skillIcons[3]) return;
+            HUD playerHud = __instance.cameraRigController ? __instance.cameraRigController.hud : null;
+            if (playerHud == null || playerHud.skillIcons == null || playerHud.skillIcons.Length < 4 || !playerHud.skillIcons[3]) return;
             CaptainSupplyDropController drop = __0.GetComponent<CaptainSupplyDropController>(); if (!drop) return;
             if (!hud) hud = crosshair.gameObject.AddComponent<BeaconHud>();
             GenericSkill[] skills = new[] { drop.supplyDrop1Skill, drop.supplyDrop2Skill };
@@ -1730,7 +1730,7 @@ namespace Tweaks.Survivors
                 SkillIcon icon = hud.Icons[i];
                 if (!icon && active)
                 {
-                    GameObject clone = UnityEngine.Object.Instantiate(heads.skillIcons[3].gameObject, crosshair.transform);
+                    GameObject clone = UnityEngine.Object.Instantiate(playerHud.skillIcons[3].gameObject, crosshair.transform);
                     clone.name = "MELREVEXCaptainBeaconSelection" + (i + 1);
                     StripBeaconBindings(clone);
                     icon = hud.Icons[i] = clone.GetComponent<SkillIcon>();
@@ -1740,7 +1740,7 @@ namespace Tweaks.Survivors
                 }
                 if (!icon) continue; icon.gameObject.SetActive(active); icon.targetSkill = skills[i];
                 icon.targetSkillSlot = i == 0 ? SkillSlot.Primary : SkillSlot.Secondary;
-                icon.playerCharacterMasterController = heads.skillIcons[3].playerCharacterMasterController;
+                icon.playerCharacterMasterController = playerHud.skillIcons[3].playerCharacterMasterController;
             }
         }
 
