@@ -988,8 +988,8 @@ internal static class Huntress
             int native = critical ? nativeCritVolley : nativeFlurryVolley;
             float reload = critical ? nativeCritReload : nativeFlurryReload;
             float attackSpeed = __instance.outer.GetComponent<CharacterBody>().attackSpeed;
-            float native_duration = SurvivorSettings.Value(__instance, "duration", 0f);
-            SurvivorSettings.Write(__instance, "duration", native_duration + Math.Max(0, wanted - native) * reload / Math.Max(.01f, attackSpeed));
+            float nativeDuration = SurvivorSettings.Value(__instance, "duration", 0f);
+            SurvivorSettings.Write(__instance, "duration", nativeDuration + Math.Max(0, wanted - native) * reload / Math.Max(.01f, attackSpeed));
         }
     }
 
