@@ -262,11 +262,11 @@ namespace Tweaks.Survivors
             }
             if (i >= 5)
             {
-                float previousWeakness = (Number(skill.Sample, "critDamageMultiplier", 1) - 1) * 100; p.WeakBonus = Float(skill.Section, "Weakpoint Bonus Damage (%)", i == 5 ? 250 : 150, previousWeakness, "Extra shot damage dealt when hitting a weakpoint.");
+                float nativeWeakBonus = (Number(skill.Sample, "critDamageMultiplier", 1) - 1) * 100; p.WeakBonus = Float(skill.Section, "Weakpoint Bonus Damage (%)", i == 5 ? 250 : 150, nativeWeakBonus, "Extra shot damage dealt when hitting a weakpoint.");
                 float charge = Number(EntityStateCatalog.InstantiateState(State("Backpack." + (i == 5 ? "ChargingSuper" : "ChargingCryo"))), "baseDuration", 2);
                 p.Charge = Float(skill.Section, "Charge Time", 2, charge, "Seconds needed to charge before attack speed is applied.");
-                object recoolState = EntityStateCatalog.InstantiateState(State(i == 5 ? "Backpack.Offline" : "Backpack.UseCryo"));
-                float cooldown = Number(recoolState, i == 5 ? "baseDuration" : "duration", 0);
+                object disableState = EntityStateCatalog.InstantiateState(State(i == 5 ? "Backpack.Offline" : "Backpack.UseCryo"));
+                float cooldown = Number(disableState, i == 5 ? "baseDuration" : "duration", 0);
                 p.Disable = Float(skill.Section, "Disable Duration", i == 5 ? 5 : 0, cooldown, "Seconds weapons are disabled after firing, before attack speed is applied.");
                 if (i == 6) p.Execute = Bool(skill.Section, "Execute With Shot", true, false, "Execute a freezable enemy if the shot lowers it below the frozen execution threshold.");
             }
