@@ -295,18 +295,18 @@ namespace Tweaks.Survivors {
   /// </summary>
   static IEnumerable<CodeInstruction> MealIL(IEnumerable<CodeInstruction> instructions) {
    var list=instructions.ToList();
-   int dices=list.FindIndex(c=>c.operand is FieldInfo f&&f.Name=="CookingChopped"),
-    range=dices<0?-1:list.FindIndex(dices,c=>c.opcode==OpCodes.Ldstr&&Equals(c.operand,"Chef/ChefFoodPickup"));
-   if(dices<0||range<0){Log.Warning("CHEF: meal drop calculation could not be located.");return list;}
-   int total=-1;
+   int start=list.FindIndex(c=>c.operand is FieldInfo f&&f.Name=="CookingChopped"),
+    end=start<0?-1:list.FindIndex(start,c=>c.opcode==OpCodes.Ldstr&&Equals(c.operand,"Chef/ChefFoodPickup"));
+   if(start<0||end<0){Log.Warning("CHEF: meal drop calculation could not be located.");return list;}
+   int threshold=-1;
    // The last 1f in the span is taken as the debuff threshold; earlier 1f constants are left as
    // they are.
-   for(int i=dices;i<range;i++)if(list[i].opcode==OpCodes.Ldc_R4&&list[i].operand is float one&&one==1f)total=i;
-   for(int i=dices;i<range;i++)
+   for(int i=start;i<end;i++)if(list[i].opcode==OpCodes.Ldc_R4&&list[i].operand is float one&&one==1f)threshold=i;
+   for(int i=start;i<end;i++)
    {if(list[i].opcode!=OpCodes.Ldc_R4||!(list[i].operand is float value))continue;
     // Matching is by value. Every 2 and 0.75 in the span is replaced, and 0.04 gets a tolerance
     // because float literals may not compare exactly.
-    string method=i==total?nameof(MealThreshold):value==2?nameof(MealFlat):Math.Abs(value-.04f)<.000001f?nameof(MealFraction):value==.75f?nameof(MealRange):null;
+    string method=i==threshold?nameof(MealThreshold):value==2?nameof(MealFlat):Math.Abs(value-.04f)<.000001f?nameof(MealFraction):value==.75f?nameof(MealRange):null;
     // A parameterless static call returning float pushes one value, just as ldc.r4 does, so the
     // stack shape is unchanged.
     if(method!=null){list[i].opcode=OpCodes.Call;list[i].operand=ReflectionTools.Method(typeof(Chef),method);}
