@@ -1447,8 +1447,8 @@ namespace Tweaks.Survivors
             }
             if (marker.Options.Kind == 3 && __instance.GetType().Name == "HackingInProgressState")
             {
-                GenericEnergyComponent bar = marker.GetComponent<GenericEnergyComponent>();
-                if (bar) marker.HackProgress = Mathf.Clamp01(bar.normalizedEnergy);
+                GenericEnergyComponent hackEnergy = marker.GetComponent<GenericEnergyComponent>();
+                if (hackEnergy) marker.HackProgress = Mathf.Clamp01(hackEnergy.normalizedEnergy);
             }
             // The bar shrinks from the right as lifetime runs out. Unlimited beacons stay full.
             if (marker.LifetimeFill) marker.LifetimeFill.anchorMax = new Vector2(
