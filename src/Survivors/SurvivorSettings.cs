@@ -439,10 +439,10 @@ internal static class SurvivorSettings
                     // Without recolourAll, only fairly saturated, fairly bright pixels with hue
                     // between .12 and .4 change. recolourAll lowers the thresholds and accepts any
                     // hue.
-                    bool isRed = color.a > 0f && saturation > (recolourAll ? .04f : .2f)
+                    bool shouldRecolour = color.a > 0f && saturation > (recolourAll ? .04f : .2f)
                         && value > (recolourAll ? .03f : .12f)
                         && (recolourAll || (hue >= .12f && hue <= .4f));
-                    if (isRed) {
+                    if (shouldRecolour) {
                         hue = targetHue;
                         if (recolourAll) saturation = Mathf.Max(.5f, saturation);
                         value = Mathf.Min(1f, value * (recolourAll ? 1.25f : 1.12f));
