@@ -132,12 +132,12 @@ internal static class Loader
     }
     private static void Patch(System.Type type, string method, string prefix = null, string postfix = null, string finalizer = null, System.Type[] args = null)
     {
-        var o = type is null ? null : ReflectionTools.Method(type, method, args, null);
-        if (o is null) throw new MissingMethodException(type?.FullName, method);
+        var target = type is null ? null : ReflectionTools.Method(type, method, args, null);
+        if (target is null) throw new MissingMethodException(type?.FullName, method);
         // Hook can resolve the same inherited method for more than one state. This key skips a
         // second patch with identical handlers, so a prefix never runs twice per call.
-        if (!patched.Add(o.MethodHandle.Value + ":" + prefix + ":" + postfix + ":" + finalizer)) return;
-        harmony.Patch(o, prefix is null ? null : new HarmonyMethod(typeof(Loader), prefix), postfix is null ? null : new HarmonyMethod(typeof(Loader), postfix), null, finalizer is null ? null : new HarmonyMethod(typeof(Loader), finalizer));
+        if (!patched.Add(target.MethodHandle.Value + ":" + prefix + ":" + postfix + ":" + finalizer)) return;
+        harmony.Patch(target, prefix is null ? null : new HarmonyMethod(typeof(Loader), prefix), postfix is null ? null : new HarmonyMethod(typeof(Loader), postfix), null, finalizer is null ? null : new HarmonyMethod(typeof(Loader), finalizer));
     }
     private static void Hook(System.Type type)
     {
@@ -219,17 +219,17 @@ internal static class Loader
     }
     private static void Bind(Profile p)
     {
-        var o = p.Skill.Sample; var def = p.Skill;
-        def.Bind(null, p.Index == 1 ? 2 : null);
-        var damage = Number(o, "damageCoefficient", 0f) * 100f;
-        var proc = Number(o, "procCoefficient", 1f);
-        p.Projectile = Read(o, "projectilePrefab") as GameObject;
+        var sample = p.Skill.Sample; var skill = p.Skill;
+        skill.Bind(null, p.Index == 1 ? 2 : null);
+        var damage = Number(sample, "damageCoefficient", 0f) * 100f;
+        var proc = Number(sample, "procCoefficient", 1f);
+        p.Projectile = Read(sample, "projectilePrefab") as GameObject;
         if (p.Index is 1 or 2)
         {
             if (!p.Projectile) throw new MissingMemberException("Loader hook projectile is unavailable.");
             var grapple = p.Projectile.GetComponent<ProjectileGrappleController>();
             if (!grapple) throw new MissingMemberException("Loader hook controller is unavailable.");
-            p.Range = SurvivorSettings.Float(def.Section, "Range", 80f, grapple.maxTravelDistance, "Maximum hook travel distance in metres.", 0f);
+            p.Range = SurvivorSettings.Float(skill.Section, "Range", 80f, grapple.maxTravelDistance, "Maximum hook travel distance in metres.", 0f);
             // Hook hits come from the projectile, so its controller's proc is the default rather
             // than the state's.
             proc = p.Projectile.GetComponent<ProjectileController>().procCoefficient;
@@ -239,21 +239,21 @@ internal static class Loader
             var charge = Sample(p.Index == 3 ? nameof(ChargeFist) : nameof(ChargeZapFist));
             // The charge time lives on the charging state, not the swing, so it is read from that
             // state's sample.
-            p.ChargeTime = SurvivorSettings.Float(def.Section, "Max Charge Time", p.Index == 4 ? .4f : 2.5f, Number(charge, "baseChargeDuration", 1f), "Seconds needed to fully charge, before attack speed is applied. 0 is instant.", 0f);
-            p.VelocityDamage = SurvivorSettings.Float(def.Section, "Extra Damage Per 1m/s Velocity (%)", 30f, Number(o, "velocityDamageCoefficient", .3f) * 100f, "Extra damage per metre per second of punch velocity, as a percentage of base damage.", 0f);
-            p.SimpleDescription = ConfigManager.BindBool(def.Section, "Simplify Description", true, "Show the normal punch damage instead of the full velocity damage formula. Vanilla: True.", true);
+            p.ChargeTime = SurvivorSettings.Float(skill.Section, "Max Charge Time", p.Index == 4 ? .4f : 2.5f, Number(charge, "baseChargeDuration", 1f), "Seconds needed to fully charge, before attack speed is applied. 0 is instant.", 0f);
+            p.VelocityDamage = SurvivorSettings.Float(skill.Section, "Extra Damage Per 1m/s Velocity (%)", 30f, Number(sample, "velocityDamageCoefficient", .3f) * 100f, "Extra damage per metre per second of punch velocity, as a percentage of base damage.", 0f);
+            p.SimpleDescription = ConfigManager.BindBool(skill.Section, "Simplify Description", true, "Show the normal punch damage instead of the full velocity damage formula. Vanilla: True.", true);
             if (p.Index == 3)
             {
-                var minimum = Number(o, "minLungeSpeed", 20f);
-                var maximum = Number(o, "maxLungeSpeed", 90f);
-                p.MinimumSpeed = SurvivorSettings.Float(def.Section, "Minimum Launch Speed (m/s)", minimum, minimum, "Velocity gained from an uncharged punch, in metres per second.", 0f);
+                var minimum = Number(sample, "minLungeSpeed", 20f);
+                var maximum = Number(sample, "maxLungeSpeed", 90f);
+                p.MinimumSpeed = SurvivorSettings.Float(skill.Section, "Minimum Launch Speed (m/s)", minimum, minimum, "Velocity gained from an uncharged punch, in metres per second.", 0f);
                 // Charge gain is stored as the extra over the minimum: vanilla 20 and 90 give 70,
                 // never below 0.
-                p.ChargeSpeed = SurvivorSettings.Float(def.Section, "Velocity Gained From Charging (m/s)", Math.Max(0, maximum - minimum), Math.Max(0, maximum - minimum), "Extra launch velocity gained at full charge, in metres per second.", 0f);
+                p.ChargeSpeed = SurvivorSettings.Float(skill.Section, "Velocity Gained From Charging (m/s)", Math.Max(0, maximum - minimum), Math.Max(0, maximum - minimum), "Extra launch velocity gained at full charge, in metres per second.", 0f);
             }
             else
             {
-                p.MinimumSpeed = SurvivorSettings.Float(def.Section, "Velocity (m/s)", 70f, Number(o, "maxLungeSpeed", 70f), "Launch velocity added by Thunder Gauntlet, in metres per second.", 0f);
+                p.MinimumSpeed = SurvivorSettings.Float(skill.Section, "Velocity (m/s)", 70f, Number(sample, "maxLungeSpeed", 70f), "Launch velocity added by Thunder Gauntlet, in metres per second.", 0f);
                 conePrefab = Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Loader/LoaderZapCone.prefab").WaitForCompletion();
                 if (!conePrefab) throw new MissingMemberException("Thunder Gauntlet lightning cone prefab is unavailable.");
                 var beam = conePrefab.GetComponentInChildren<ProjectileProximityBeamController>(true);
@@ -264,12 +264,12 @@ internal static class Loader
                 // overlapProcCoefficient. Configure later reduces this to the controller value
                 // alone.
                 var coneProcDefault = beam ? beam.procCoefficient : Number(conePrefab.GetComponent<ProjectileController>(), "procCoefficient", 1f) * overlap.overlapProcCoefficient;
-                coneDamage = SurvivorSettings.Float(def.Section, "Lightning Cone Damage (%)", 900f, coneDamageDefault * 100f, "Lightning cone damage as a percentage of base damage.", 0f);
-                coneProc = SurvivorSettings.Float(def.Section, "Lightning Cone Proc Coefficient", coneProcDefault, coneProcDefault, "Proc coefficient of the lightning cone.", 0f);
+                coneDamage = SurvivorSettings.Float(skill.Section, "Lightning Cone Damage (%)", 900f, coneDamageDefault * 100f, "Lightning cone damage as a percentage of base damage.", 0f);
+                coneProc = SurvivorSettings.Float(skill.Section, "Lightning Cone Proc Coefficient", coneProcDefault, coneProcDefault, "Proc coefficient of the lightning cone.", 0f);
                 // The native radius is kept so hitbox scaling in Configure can be computed
                 // relative to it.
                 p.NativeConeRadius = beam ? beam.attackRange : Radius(conePrefab);
-                def.Radius = SurvivorSettings.Float(def.Section, "AOE Radius", p.NativeConeRadius, p.NativeConeRadius, "Lightning cone hitbox radius in metres.", 0f);
+                skill.Radius = SurvivorSettings.Float(skill.Section, "AOE Radius", p.NativeConeRadius, p.NativeConeRadius, "Lightning cone hitbox radius in metres.", 0f);
             }
         }
         if (p.Index == 5)
@@ -282,31 +282,31 @@ internal static class Loader
             // full zap damage.
             damage *= beam.damageCoefficient;
             proc = beam.procCoefficient;
-            inactiveTime = SurvivorSettings.Float(def.Section, "Inactive Time", 1.65f, 1.65f, "Seconds before a newly deployed pylon starts zapping.", 0f);
+            inactiveTime = SurvivorSettings.Float(skill.Section, "Inactive Time", 1.65f, 1.65f, "Seconds before a newly deployed pylon starts zapping.", 0f);
             // The lifetime comes from DestroyOnTimer when present, otherwise from
             // ProjectileSimple, otherwise 15 seconds.
-            var lifetime = p.Projectile.GetComponents<Component>().FirstOrDefault(C => C && C.GetType().Name == "DestroyOnTimer") is { } timer ? Number(timer, "duration", Number(p.Projectile.GetComponent<ProjectileSimple>(), "lifetime", 15f)) : Number(p.Projectile.GetComponent<ProjectileSimple>(), "lifetime", 15f);
+            var lifetime = p.Projectile.GetComponents<Component>().FirstOrDefault(component => component && component.GetType().Name == "DestroyOnTimer") is { } timer ? Number(timer, "duration", Number(p.Projectile.GetComponent<ProjectileSimple>(), "lifetime", 15f)) : Number(p.Projectile.GetComponent<ProjectileSimple>(), "lifetime", 15f);
             // The minimum keeps the lifetime above 0.
-            def.Duration = SurvivorSettings.Float(def.Section, "Lifetime", 16.65f, lifetime, "Total pylon lifetime in seconds, including its inactive time.", .001f);
-            def.Interval = SurvivorSettings.Float(def.Section, "Zap Interval", .7f, beam.attackInterval, "Seconds between zaps after the first zap.", .001f);
-            def.Radius = SurvivorSettings.Float(def.Section, "Zap Range", 25f, beam.attackRange, "Maximum zap range in metres.", 0f);
-            pylonTargets = SurvivorSettings.Int(def.Section, "Zap Targets", 10, beam.attackFireCount, "Maximum targets per zap. 0 hits every target in range.", 0);
-            basePylons = SurvivorSettings.Int(def.Section, "Default Maximum", 3, 3, "Pylons that can be active at base. Each extra special stock adds one pylon.", 0);
-            maxPylons = SurvivorSettings.Int(def.Section, "Absolute Maximum", 3, 3, "Absolute maximum active pylons per player.", 0);
+            skill.Duration = SurvivorSettings.Float(skill.Section, "Lifetime", 16.65f, lifetime, "Total pylon lifetime in seconds, including its inactive time.", .001f);
+            skill.Interval = SurvivorSettings.Float(skill.Section, "Zap Interval", .7f, beam.attackInterval, "Seconds between zaps after the first zap.", .001f);
+            skill.Radius = SurvivorSettings.Float(skill.Section, "Zap Range", 25f, beam.attackRange, "Maximum zap range in metres.", 0f);
+            pylonTargets = SurvivorSettings.Int(skill.Section, "Zap Targets", 10, beam.attackFireCount, "Maximum targets per zap. 0 hits every target in range.", 0);
+            basePylons = SurvivorSettings.Int(skill.Section, "Default Maximum", 3, 3, "Pylons that can be active at base. Each extra special stock adds one pylon.", 0);
+            maxPylons = SurvivorSettings.Int(skill.Section, "Absolute Maximum", 3, 3, "Absolute maximum active pylons per player.", 0);
         }
         if (p.Index == 6)
         {
-            damage = Number(o, "blastDamageCoefficient", 0f) * 100f;
-            proc = Number(o, "blastProcCoefficient", 1f);
-            def.Radius = SurvivorSettings.Float(def.Section, "AOE Radius", Number(o, "blastRadius", 0f), Number(o, "blastRadius", 0f), "Explosion radius in metres.", 0f);
-            def.Area = ConfigManager.Bind(def.Section, "AOE Damage Falloff", SurvivorSettings.AreaFalloff.None, "Damage falloff from the centre of the explosion. Vanilla: None.");
+            damage = Number(sample, "blastDamageCoefficient", 0f) * 100f;
+            proc = Number(sample, "blastProcCoefficient", 1f);
+            skill.Radius = SurvivorSettings.Float(skill.Section, "AOE Radius", Number(sample, "blastRadius", 0f), Number(sample, "blastRadius", 0f), "Explosion radius in metres.", 0f);
+            skill.Area = ConfigManager.Bind(skill.Section, "AOE Damage Falloff", SurvivorSettings.AreaFalloff.None, "Damage falloff from the centre of the explosion. Vanilla: None.");
         }
         // Grapple Fist only gets a damage setting if its vanilla damage is above 0; every other
         // skill always gets one.
-        if (p.Index != 1 || damage > 0) def.BindDamage(damage, null, proc, p.Index == 5);
+        if (p.Index != 1 || damage > 0) skill.BindDamage(damage, null, proc, p.Index == 5);
         // Speed is bindable only for projectiles with a component reporting a positive
         // desiredForwardSpeed.
-        if (p.Projectile && p.Projectile.GetComponents<Component>().Any(C => C && Number(C, "desiredForwardSpeed", -1f) > 0)) def.BindProjectileSpeed(p.Projectile);
+        if (p.Projectile && p.Projectile.GetComponents<Component>().Any(component => component && Number(component, "desiredForwardSpeed", -1f) > 0)) skill.BindProjectileSpeed(p.Projectile);
     }
     private static void Apply()
     {
