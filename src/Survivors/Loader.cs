@@ -167,14 +167,14 @@ internal static class Loader
             }
             // Defs are gathered from every slot, so a skill is found by its activation state
             // whatever slot it sits in.
-            var defs = prefabBody.GetComponents<GenericSkill>().Where(HasFamily).SelectMany(S => S.skillFamily.variants.Select(V => V.skillDef)).Where(D => D).Distinct().ToArray();
+            var defs = prefabBody.GetComponents<GenericSkill>().Where(HasFamily).SelectMany(slot => slot.skillFamily.variants.Select(variant => variant.skillDef)).Where(d => d).Distinct().ToArray();
             for (var i = 0; i < Names.Length; i++)
             {
                 if (!switches[Names[i]].Value) continue;
                 try
                 {
                     var type = State(Attacks[i]);
-                    var def = defs.FirstOrDefault(D => D.activationState.stateType == State(Activations[i]));
+                    var def = defs.FirstOrDefault(d => d.activationState.stateType == State(Activations[i]));
                     // This is caught just below, so one missing skill does not stop the others
                     // from loading.
                     if (!def || type is null) throw new MissingMemberException("Loader skill unavailable: " + Names[i]);
@@ -605,8 +605,8 @@ internal static class Loader
     internal static float PunchDamage(float baseDamage, float velocityDamage, float speed) => baseDamage + velocityDamage * speed;
     private static string Description(Profile p)
     {
-        var def = p.Skill;
-        var damage = def.Damage is null ? "" : SurvivorSettings.DamageText(ConfigManager.Get(def.Damage), def.Interval is null ? 0 : ConfigManager.Get(def.Interval), def.Periodic);
+        var skill = p.Skill;
+        var damage = skill.Damage is null ? "" : SurvivorSettings.DamageText(ConfigManager.Get(skill.Damage), skill.Interval is null ? 0 : ConfigManager.Get(skill.Interval), skill.Periodic);
         string text;
         if (p.Index == 0) text = "Swing at nearby enemies for " + damage + ".";
         else if (p.Index is 1 or 2) text = "Fire your gauntlet forward" + (p.Index == 2 ? " for " + damage + ", pulling small enemies to you" : ", pulling you to the target") + ".";
@@ -614,17 +614,17 @@ internal static class Loader
         {
             if (ConfigManager.Get(p.SimpleDescription))
             {
-                var lowest = PunchDamage(ConfigManager.Get(def.Damage), ConfigManager.Get(p.VelocityDamage), ConfigManager.Get(p.MinimumSpeed));
-                var highest = PunchDamage(ConfigManager.Get(def.Damage), ConfigManager.Get(p.VelocityDamage), ConfigManager.Get(p.MinimumSpeed) + (p.ChargeSpeed is null ? 0 : ConfigManager.Get(p.ChargeSpeed)));
+                var lowest = PunchDamage(ConfigManager.Get(skill.Damage), ConfigManager.Get(p.VelocityDamage), ConfigManager.Get(p.MinimumSpeed));
+                var highest = PunchDamage(ConfigManager.Get(skill.Damage), ConfigManager.Get(p.VelocityDamage), ConfigManager.Get(p.MinimumSpeed) + (p.ChargeSpeed is null ? 0 : ConfigManager.Get(p.ChargeSpeed)));
                 // A range is shown only when the charged and uncharged values differ.
                 text = (p.Index == 3 ? "Charge a piercing punch" : "Charge a single-target punch") + " for " + SurvivorSettings.Damage(SurvivorSettings.Number(lowest) + (highest == lowest ? "" : "–" + SurvivorSettings.Number(highest)) + "% damage") + ".";
             }
             else text = "Charge a punch for " + damage + ", plus " + SurvivorSettings.Damage(SurvivorSettings.Number(ConfigManager.Get(p.VelocityDamage)) + "% damage") + " per <style=cIsUtility>1m/s of velocity</style>.";
             if (p.Index == 4) text += " On hit, release lightning for " + SurvivorSettings.Damage(SurvivorSettings.Number(ConfigManager.Get(coneDamage)) + "% damage") + ".";
         }
-        else if (p.Index == 5) text = "Throw a floating pylon that zaps nearby enemies for " + damage + ". Lasts <style=cIsUtility>" + SurvivorSettings.Number(ConfigManager.Get(def.Duration)) + " seconds</style>. Can place up to <style=cIsUtility>" + Math.Min(ConfigManager.Get(basePylons), ConfigManager.Get(maxPylons)) + "</style>.";
+        else if (p.Index == 5) text = "Throw a floating pylon that zaps nearby enemies for " + damage + ". Lasts <style=cIsUtility>" + SurvivorSettings.Number(ConfigManager.Get(skill.Duration)) + " seconds</style>. Can place up to <style=cIsUtility>" + Math.Min(ConfigManager.Get(basePylons), ConfigManager.Get(maxPylons)) + "</style>.";
         else text = "Slam your fists into the ground, dealing " + damage + " and <style=cIsUtility>stunning</style> nearby enemies.";
-        return def.AgileText + (p.Index is 3 or 4 ? "<style=cIsUtility>Heavy.</style> " : "") + text;
+        return skill.AgileText + (p.Index is 3 or 4 ? "<style=cIsUtility>Heavy.</style> " : "") + text;
     }
     private static string Extra(Profile p)
     {
