@@ -125,7 +125,7 @@ namespace Tweaks.Survivors
                 PropertyInfo p = t.GetProperty(name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static | BindingFlags.DeclaredOnly);
                 // Read-only properties are skipped; nothing happens when no writable member
                 // exists.
-                if ((object)p?.GetSetMethod(true) != null)
+                if (p?.GetSetMethod(true) != null)
                 {
                     p.SetValue(obj, value, null);
                     return;
