@@ -497,7 +497,7 @@ namespace Tweaks.Survivors {
     if(p.Index==0){var b=Component(shot.gameObject,"RoR2.Projectile.CleaverProjectile");bool charged=(bool)(Read(b,"charged")??false);var overlap=Read(b,"IdleOverlapAttack");
      // Suspended damage applies from the first idle hit when the fix is on, and only after an idle
      // hit has landed when it is off.
-     if(Read(overlap,"attack")==(object)__instance){__state=shot;if(B(p,"Fix Suspended Bug")||shot.IdleHit)__instance.damage=__instance.attacker.GetComponent<CharacterBody>().damage*F(p,charged?"Charged Damage (%)":"Suspended Damage (%)")/100;__instance.procCoefficient=F(p,charged?"Charged Proc Coefficient":"Suspended Proc Coefficient");}
+     if(Read(overlap,"attack")==__instance){__state=shot;if(B(p,"Fix Suspended Bug")||shot.IdleHit)__instance.damage=__instance.attacker.GetComponent<CharacterBody>().damage*F(p,charged?"Charged Damage (%)":"Suspended Damage (%)")/100;__instance.procCoefficient=F(p,charged?"Charged Proc Coefficient":"Suspended Proc Coefficient");}
      else __instance.procCoefficient=charged?F(p,"Charged Proc Coefficient"):ConfigManager.Get(p.Skill.Proc);}
     else if((shot.Pool&&(p.Index==8||p.Index==9)))
      __instance.procCoefficient=F(p,"Oil Pool Ignite Proc Coefficient");
