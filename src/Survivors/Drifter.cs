@@ -126,8 +126,8 @@ namespace Tweaks.Survivors
         private static void Bind(Profile p)
         {
             var skill = p.Skill; var index = p.Index;
-            var native = skill.Sample; var vanillaDefinition = skill;
-            vanillaDefinition.Bind(index == 8 ? 20f : index == 6 ? 7f : (float?)null, null, index == 2 ? true : (bool?)null, false, false, false, null, false, 1f);
+            var native = skill.Sample;
+            skill.Bind(index == 8 ? 20f : index == 6 ? 7f : (float?)null, null, index == 2 ? true : (bool?)null, false, false, false, null, false, 1f);
             var source = index == 0 ? Sample("BluntForceHit1") : index == 6 ? Sample("TornadoSlam") : native;
             if (index == 1) p.Projectile = Asset(Read(native, "shotgunShotPrefab"));
             if (index == 5) p.Projectile = Asset(Read(native, "projectilePrefab"));
