@@ -921,9 +921,9 @@ namespace Tweaks.Survivors
         private static void OnDeath(DamageReport report)
         {
             if (!NetworkServer.active) return;
-            CharacterMaster reward = null; Profile slot = report.damageInfo == null ? null : ForDamage(report.damageInfo);
-            if (slot != null && slot.Index == 5 && (report.damageInfo.damageType.damageType & DamageType.ResetCooldownsOnKill) != 0
-                || slot != null && slot.Index == 6 && (report.damageInfo.damageType.damageType & DamageType.GiveSkullOnKill) != 0) reward = report.attackerMaster;
+            CharacterMaster reward = null; Profile profile = report.damageInfo == null ? null : ForDamage(report.damageInfo);
+            if (profile != null && profile.Index == 5 && (report.damageInfo.damageType.damageType & DamageType.ResetCooldownsOnKill) != 0
+                || profile != null && profile.Index == 6 && (report.damageInfo.damageType.damageType & DamageType.GiveSkullOnKill) != 0) reward = report.attackerMaster;
             if (report.victim) report.victim.GetComponent<KillMarks>()?.Died(reward);
             if (skills.ContainsKey(States[6]) && IsBandit(report.victimBody) && report.victimBody.master)
             {
