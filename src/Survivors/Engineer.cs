@@ -169,16 +169,16 @@ namespace Tweaks.Survivors {
                 for (int i = 0; i < Names.Length; i++) {
                     if (!switches[Names[i]].Value) continue;
                     Type activation = State(Activations[i]);
-                    Type damage = State(DamageStates[i]);
+                    Type damageState = State(DamageStates[i]);
                     // A variant belongs to skill i when it activates either the listed activation
                     // state or the listed damage state. The harpoon skill also matches by name
                     // token or by any state in the painter namespace.
-                    SkillDef[] candidates = skills.Where(d => d.activationState.stateType == activation || d.activationState.stateType == damage || i == 5 && (d.skillNameToken == "ENGI_SKILL_HARPOON_NAME" || d.activationState.stateType?.Namespace == "EntityStates.Engi.EngiMissilePainter")).ToArray();
+                    SkillDef[] candidates = skills.Where(d => d.activationState.stateType == activation || d.activationState.stateType == damageState || i == 5 && (d.skillNameToken == "ENGI_SKILL_HARPOON_NAME" || d.activationState.stateType?.Namespace == "EntityStates.Engi.EngiMissilePainter")).ToArray();
                     // A missing damage state or no matching variant skips only this skill.
-                    if (candidates.Length == 0 || damage == null) { Log.Warning("Engineer skill unavailable: " + Names[i]); continue; }
+                    if (candidates.Length == 0 || damageState == null) { Log.Warning("Engineer skill unavailable: " + Names[i]); continue; }
                     foreach (SkillDef candidate in candidates) {
                         Profile profile = new Profile { Index = i, Skill = new SurvivorSettings.Skill(
-                            Root + " - " + Names[i], candidate, damage, switches[Names[i]]) };
+                            Root + " - " + Names[i], candidate, damageState, switches[Names[i]]) };
                         if (i == 5) profile.Skill.SprintPolicyState = State("EngiMissilePainter.Paint");
                         Bind(profile);
                         profile.Skill.Loaded = true;
