@@ -931,19 +931,19 @@ namespace Tweaks.Survivors
                     foreach (var c in __instance.GetComponents<Component>()) if (c && Read(c, "maxVelocity") is float) Write(c, "maxVelocity", Config.ConfigManager.Get(p.Skill.ProjectileSpeed));
                 var explosion = __instance.GetComponent<RoR2.Projectile.ProjectileImpactExplosion>();
                 if (explosion && p.Skill.Radius != null) { explosion.blastRadius = Config.ConfigManager.Get(p.Skill.Radius); if (p.Skill.Area != null) explosion.falloffModel = Area(Config.ConfigManager.Get(p.Skill.Area)); }
-                var ov = __instance.GetComponentInChildren<RoR2.Projectile.ProjectileOverlapAttack>(); var dot = __instance.GetComponentInChildren<RoR2.Projectile.ProjectileDotZone>();
+                var overlap = __instance.GetComponentInChildren<RoR2.Projectile.ProjectileOverlapAttack>(); var dot = __instance.GetComponentInChildren<RoR2.Projectile.ProjectileDotZone>();
                 if (p.Index == 5 || p.Index == 8)
                 {
                     float interval = empowered ? F(p.Options, "Empowered Storm Interval") : Config.ConfigManager.Get(p.Skill.Interval);
                     // Frequency is the inverse of the interval, so 0.2 s gives 5 hits per second.
                     // The coefficient is set to 1 because the full per-hit damage was already set
                     // on the projectile when it was fired.
-                    if (ov) { Write(ov, "fireFrequency", 1 / interval); ov.resetInterval = interval; Write(ov, "damageCoefficient", 1); }
+                    if (overlap) { Write(overlap, "fireFrequency", 1 / interval); overlap.resetInterval = interval; Write(overlap, "damageCoefficient", 1); }
                     if (dot) { dot.fireFrequency = 1 / interval; dot.resetFrequency = 1 / interval; Write(dot, "damageCoefficient", 1); }
                     if (p.Index == 5 && B(p.Options, "Stun On Hit"))
                     {
                         var damage = __instance.GetComponent<RoR2.Projectile.ProjectileDamage>(); if (damage) damage.damageType |= DamageType.Stun1s;
-                        var attack = Read(ov, "attack") as OverlapAttack ?? Read(dot, "attack") as OverlapAttack; if (attack != null) attack.damageType |= DamageType.Stun1s;
+                        var attack = Read(overlap, "attack") as OverlapAttack ?? Read(dot, "attack") as OverlapAttack; if (attack != null) attack.damageType |= DamageType.Stun1s;
                     }
                     // A negative duration, whose default is -1, means the projectile has no time
                     // limit.
