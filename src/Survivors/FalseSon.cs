@@ -1314,7 +1314,7 @@ namespace Tweaks.Survivors
             __instance.procCoefficient = Config.Get<float>(profile.Skill.Proc);
             // The configured proc already includes the overlap multiplier; see the product in
             // Bind. The overlap factor is set to 1 so it is not applied twice.
-            if (__instance.TryGetComponent(out ProjectileOverlapAttack poa)) poa.overlapProcCoefficient = 1;
+            if (__instance.TryGetComponent(out ProjectileOverlapAttack overlap)) overlap.overlapProcCoefficient = 1;
             if (profile.Index == 2)
             {
                 var limit = Component(__instance.gameObject, "RoR2.Projectile.ProjectileOverlapLimitHits");
