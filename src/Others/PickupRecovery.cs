@@ -211,10 +211,10 @@ namespace Tweaks.Others
                 }
                 // The offset is added before validation, so the check applies to the final point.
                 point += Vector3.up * ConfigManager.Get<float>(heightOffset);
-                bool destinationRunsTheZone = zone.IsPointInsideMapZone(point);
+                bool destinationInsideZone = zone.IsPointInsideMapZone(point);
                 // The point must lie outside an enter-type zone, or inside an exit-type zone.
                 // Otherwise the pickup would be caught again at once.
-                if (zone.triggerType == MapZone.TriggerType.TriggerEnter ? destinationRunsTheZone : !destinationRunsTheZone)
+                if (zone.triggerType == MapZone.TriggerType.TriggerEnter ? destinationInsideZone : !destinationInsideZone)
                     throw new InvalidOperationException("The game's safe-position search did not find a point outside this fall zone.");
                 foreach (Rigidbody body in pickup.GetComponentsInChildren<Rigidbody>())
                 {
