@@ -234,12 +234,12 @@ namespace Tweaks.Others
             int nativeEligibility = result.FindIndex(i => i.operand is MethodInfo m && m.Name == "get_hasOneShotProtection");
             int nativeTrigger = result.FindIndex(i => i.operand is MethodInfo m && m.Name == "TriggerOneShotProtection");
             if (nativeEligibility < 0 || nativeTrigger <= nativeEligibility) throw new InvalidOperationException("Native OSP block not found; refusing a partial damage patch.");
-            int ceremonyStatement = result.FindIndex(nativeEligibility + 1, nativeTrigger - nativeEligibility - 1,
+            int fullCombinedHealthCall = result.FindIndex(nativeEligibility + 1, nativeTrigger - nativeEligibility - 1,
                 i => i.operand is MethodInfo m && m.Name == "get_fullCombinedHealth");
             // The budget expression is assumed to begin at the "this" load directly before
             // get_fullCombinedHealth and to end at the first local store after it. A missing
             // getter gives -2 here, which the check below rejects.
-            int budgetStart = ceremonyStatement - 1;
+            int budgetStart = fullCombinedHealthCall - 1;
             // Leave the whole OSP ceremony in vanilla; replace only its eligibility and damage cap.
             int budgetEnd = budgetStart < 0 ? -1 : result.FindIndex(budgetStart + 1, i => i.opcode == OpCodes.Stloc || i.opcode == OpCodes.Stloc_S ||
                 i.opcode == OpCodes.Stloc_0 || i.opcode == OpCodes.Stloc_1 || i.opcode == OpCodes.Stloc_2 || i.opcode == OpCodes.Stloc_3);
