@@ -145,10 +145,10 @@ namespace Tweaks.Others.RemoteOperation
                              name.StartsWith("TC280", StringComparison.Ordinal) ? "Remote Operation - TC-280 Prototype" :
                              JunkSection;
             section += " - " + title;
-            bool show = name == "JunkCube";
+            bool junkCube = name == "JunkCube";
             StockConfigs[name] = new StockSettings
             {
-                Maximum = Number(section, "Base Stocks", name == "JailerLockdown" || name == "TC280TwinRocket" ? 2 : (name == "BarrierOrb" || name == "MissilePainting" ? 4 : name == "CleanupTrashCannon" ? 20 : name == "CleanupSuctionBoost" ? 5 : name == "IncineratorFlamethrower" ? 40 : name == "IncineratorJet" ? 2 : name == "EmergencyRestoration" ? 4 : (show ? 4 : (name.EndsWith("Dash", StringComparison.Ordinal) && name != "MissileHeavyDash" ? 2 : 1))), "Maximum charges for this skill."),
+                Maximum = Number(section, "Base Stocks", name == "JailerLockdown" || name == "TC280TwinRocket" ? 2 : (name == "BarrierOrb" || name == "MissilePainting" ? 4 : name == "CleanupTrashCannon" ? 20 : name == "CleanupSuctionBoost" ? 5 : name == "IncineratorFlamethrower" ? 40 : name == "IncineratorJet" ? 2 : name == "EmergencyRestoration" ? 4 : (junkCube ? 4 : (name.EndsWith("Dash", StringComparison.Ordinal) && name != "MissileHeavyDash" ? 2 : 1))), "Maximum charges for this skill."),
                 Recharge = Number(section, "Stocks Recharged", 1, "Charges restored after a cooldown."),
                 Required = Number(section, "Stocks Required", 1, name == "EmergencyRestoration" ? "Siphoning Salvo can fire whenever at least one orb is available." : "Charges needed to use the skill."),
                 Consumed = Number(section, "Stocks Consumed", 1, name == "EmergencyRestoration" ? "Siphoning Salvo automatically consumes every available orb when activated." : "Charges spent on use.")
