@@ -46,18 +46,18 @@ namespace Tweaks.Others.RemoteOperation
             Add("Freeze Drone", 300);
             Add("TC-280 Prototype", 500);
 
-            Harmony hi = new Harmony("quameTia.sybeVia.RemoteDroneCosts");
+            Harmony harmony = new Harmony("quameTia.sybeVia.RemoteDroneCosts");
 
-            hi.Patch(
+            harmony.Patch(
                 ReflectionTools.Method(typeof(RemoteOperationDronePickerPanel), "Awake"),
                 postfix: new HarmonyMethod(typeof(RemoteDroneCosts), nameof(AfterPickerAwake)));
 
-            hi.Patch(
+            harmony.Patch(
                 ReflectionTools.Method(typeof(RemoteOperationDronePickerPanel), "GetDroneCost"),
                 postfix: new HarmonyMethod(typeof(RemoteDroneCosts), nameof(AfterGetDroneCost)));
 
             // Priority First runs this check ahead of other prefixes on the same method.
-            hi.Patch(
+            harmony.Patch(
                 ReflectionTools.Method(typeof(CharacterMaster), "SpawnRemoteOperationDrone"),
                 prefix: new HarmonyMethod(typeof(RemoteDroneCosts), nameof(BeforeSpawn))
                 {
