@@ -754,12 +754,12 @@ namespace Tweaks.Others.RemoteOperation {
                 foreach (object eliteDef in defEnumerable) {
                     if (eliteDef == null) continue;
                     Type eliteType=eliteDef.GetType();
-                    object ee=eliteType.GetField("eliteEquipmentDef",System.Reflection.BindingFlags.Public|System.Reflection.BindingFlags.NonPublic|System.Reflection.BindingFlags.Instance)?.GetValue(eliteDef) ??
+                    object eliteEquipment=eliteType.GetField("eliteEquipmentDef",System.Reflection.BindingFlags.Public|System.Reflection.BindingFlags.NonPublic|System.Reflection.BindingFlags.Instance)?.GetValue(eliteDef) ??
                               eliteType.GetProperty("eliteEquipmentDef",System.Reflection.BindingFlags.Public|System.Reflection.BindingFlags.NonPublic|System.Reflection.BindingFlags.Instance)?.GetValue(eliteDef,null);
-                    if (ee == null) continue;
-                    Type eeType=ee.GetType();
-                    object rawBuff=eeType.GetField("passiveBuffDef",System.Reflection.BindingFlags.Public|System.Reflection.BindingFlags.NonPublic|System.Reflection.BindingFlags.Instance)?.GetValue(ee) ??
-                                   eeType.GetProperty("passiveBuffDef",System.Reflection.BindingFlags.Public|System.Reflection.BindingFlags.NonPublic|System.Reflection.BindingFlags.Instance)?.GetValue(ee,null);
+                    if (eliteEquipment == null) continue;
+                    Type eliteEquipmentType=eliteEquipment.GetType();
+                    object rawBuff=eliteEquipmentType.GetField("passiveBuffDef",System.Reflection.BindingFlags.Public|System.Reflection.BindingFlags.NonPublic|System.Reflection.BindingFlags.Instance)?.GetValue(eliteEquipment) ??
+                                   eliteEquipmentType.GetProperty("passiveBuffDef",System.Reflection.BindingFlags.Public|System.Reflection.BindingFlags.NonPublic|System.Reflection.BindingFlags.Instance)?.GetValue(eliteEquipment,null);
                     if (!(rawBuff is BuffDef passiveBuff) || !passiveBuff || !enemy.HasBuff(passiveBuff)) continue;
                     object rawHealth=eliteType.GetField("healthBoostCoefficient",System.Reflection.BindingFlags.Public|System.Reflection.BindingFlags.NonPublic|System.Reflection.BindingFlags.Instance)?.GetValue(eliteDef) ??
                                       eliteType.GetProperty("healthBoostCoefficient",System.Reflection.BindingFlags.Public|System.Reflection.BindingFlags.NonPublic|System.Reflection.BindingFlags.Instance)?.GetValue(eliteDef,null);
