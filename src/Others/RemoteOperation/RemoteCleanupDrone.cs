@@ -783,8 +783,8 @@ namespace Tweaks.Others.RemoteOperation {
             // return.
             RoR2.AsyncManagement.EntityStateGameObject asset=healing ? EntityStates.Drone.Cleanup.healthPackPrefab : EntityStates.Drone.Cleanup.moneyPackPrefab;
             if (!asset || !asset.gameObject) return false;
-            Transform directPoint=null; Transform model=source.modelLocator ? source.modelLocator.modelTransform : null; ChildLocator cl=model?model.GetComponent<ChildLocator>():null;
-            if (cl!=null && !String.IsNullOrEmpty(EntityStates.Drone.Cleanup.healthDropTransformString)) directPoint=cl.FindChild(EntityStates.Drone.Cleanup.healthDropTransformString);
+            Transform directPoint=null; Transform model=source.modelLocator ? source.modelLocator.modelTransform : null; ChildLocator childLocator=model?model.GetComponent<ChildLocator>():null;
+            if (childLocator!=null && !String.IsNullOrEmpty(EntityStates.Drone.Cleanup.healthDropTransformString)) directPoint=childLocator.FindChild(EntityStates.Drone.Cleanup.healthDropTransformString);
             Vector3 pos=directPoint?directPoint.position:source.corePosition;
             GameObject pickup=UnityEngine.Object.Instantiate(asset.gameObject,pos,UnityEngine.Random.rotation); if (!pickup) return false;
             // With own-pickup collection off, the drone's collider ignores the pickup so the drone
@@ -1154,7 +1154,7 @@ namespace Tweaks.Others.RemoteOperation {
                         SetStateOnHurt hurt=target.GetComponent<SetStateOnHurt>(); if (hurt) hurt.SetStun(.35f);
                         // Hold the target still while it is pulled in.
                         if (target.characterMotor) target.characterMotor.velocity=Vector3.zero;
-                        Rigidbody tb=target.GetComponent<Rigidbody>(); if (tb && !tb.isKinematic) { tb.velocity=Vector3.zero; tb.angularVelocity=Vector3.zero; }
+                        Rigidbody targetRigidbody=target.GetComponent<Rigidbody>(); if (targetRigidbody && !targetRigidbody.isKinematic) { targetRigidbody.velocity=Vector3.zero; targetRigidbody.angularVelocity=Vector3.zero; }
                         // The pull speed is 3 × distance, clamped to 20–75 m/s. Each step stops
                         // 0.35 m short of contact. At 10 m the speed is 30 m/s, which is 0.6 m per
                         // 0.02 s step.
@@ -1184,9 +1184,9 @@ namespace Tweaks.Others.RemoteOperation {
                                     target.characterMotor.velocity = delta / Mathf.Max(Time.fixedDeltaTime, .001f);
                                 }
                             }
-                            if (!moved && !target.characterMotor && tb) { tb.MovePosition(goal); moved=true; }
-                            if (!moved && !target.characterMotor && !tb) target.transform.position=goal;
-                            if (tb && !tb.isKinematic) { tb.velocity=Vector3.zero; tb.angularVelocity=Vector3.zero; }
+                            if (!moved && !target.characterMotor && targetRigidbody) { targetRigidbody.MovePosition(goal); moved=true; }
+                            if (!moved && !target.characterMotor && !targetRigidbody) target.transform.position=goal;
+                            if (targetRigidbody && !targetRigidbody.isKinematic) { targetRigidbody.velocity=Vector3.zero; targetRigidbody.angularVelocity=Vector3.zero; }
                             // The transforms are synced so the ClosestPoint re-check below sees
                             // the position just written.
                             Physics.SyncTransforms();
