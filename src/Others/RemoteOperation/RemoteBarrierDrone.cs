@@ -1752,7 +1752,7 @@ namespace Tweaks.Others.RemoteOperation
                     force.respectKnockupImmune = false;
                     IPhysMotor motor = body.GetComponent<IPhysMotor>();
                     if (motor != null) motor.ApplyForceImpulse(ref force);
-                    else if (body.TryGetComponent(out Rigidbody body_rb) && !body_rb.isKinematic) body_rb.velocity = force.force;
+                    else if (body.TryGetComponent(out Rigidbody rigidbody) && !rigidbody.isKinematic) rigidbody.velocity = force.force;
                 }
                 foreach (CharacterBody body in clearedPushTargets) pushTargets.Remove(body);
             }
