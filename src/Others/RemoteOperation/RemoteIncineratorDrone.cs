@@ -598,7 +598,7 @@ namespace Tweaks.Others.RemoteOperation
             {
                 HealthComponent hc=candidate?candidate.healthComponent:null;
                 if(!hc||!hc.alive||!flameHit.Add(hc))continue;CharacterBody hit=hc.body;if(!hit)continue;
-                Vector3 push3=hit.corePosition-state.characterBody.corePosition;
+                Vector3 pushDirection=hit.corePosition-state.characterBody.corePosition;
                 // Ignite is rolled per target. A chance of 100 or more always ignites.
                 bool igniteThisHit=UnityEngine.Random.value*100f<igniteChance;
                 // Crit is also rolled per target.
@@ -607,7 +607,7 @@ namespace Tweaks.Others.RemoteOperation
                 if(igniteThisHit)ApplyTimedBurn(state.gameObject,hc.gameObject);
                 // Push points from the drone to the target with an extra 15% upward. Zero push, no
                 // motor, or a target at the drone's centre gets none.
-                if(push>0&&hit.characterMotor&&push3.sqrMagnitude>.001f)hit.characterMotor.ApplyForce(push3.normalized*push+Vector3.up*push*.15f,true,true);
+                if(push>0&&hit.characterMotor&&pushDirection.sqrMagnitude>.001f)hit.characterMotor.ApplyForce(pushDirection.normalized*push+Vector3.up*push*.15f,true,true);
             }
         }
         /// <summary>
