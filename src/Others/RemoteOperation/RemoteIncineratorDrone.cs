@@ -857,7 +857,7 @@ namespace Tweaks.Others.RemoteOperation
                 Vector3 position=transform.position;
                 // Starting 2 m above the impact and casting 14 m down snaps the pool to ground up
                 // to 12 m below. Otherwise it stays at the impact point.
-                if(Physics.Raycast(position+Vector3.up*2,Vector3.down,out RaycastHit hit,14,(int)RoR2.LayerIndex.world.mask))position=hit.point;
+                if(Physics.Raycast(position+Vector3.up*2,Vector3.down,out RaycastHit hit,14,RoR2.LayerIndex.world.mask))position=hit.point;
                 ProjectileDamage damage=GetComponent<ProjectileDamage>();
                 // Fire the oil pool as a normal projectile owned by the drone.
                 ProjectileManager.instance.FireProjectile(new FireProjectileInfo{projectilePrefab=pool,position=position,rotation=Quaternion.identity,owner=controller.owner,damage=damage?damage.damage:0,crit=damage&&damage.crit,force=0,damageTypeOverride=DamageTypeCombo.GenericUtility});
@@ -962,7 +962,7 @@ namespace Tweaks.Others.RemoteOperation
                     // the surface.
                     float travel=Mathf.Min(remainingKinematicTravel,75*Time.fixedDeltaTime);
                     Vector3 start=transform.position;
-                    if(Physics.Raycast(start,recoilDirection,out RaycastHit barrier,travel+.25f,(int)RoR2.LayerIndex.world.mask))travel=Mathf.Max(0,barrier.distance-.25f);
+                    if(Physics.Raycast(start,recoilDirection,out RaycastHit barrier,travel+.25f,RoR2.LayerIndex.world.mask))travel=Mathf.Max(0,barrier.distance-.25f);
                     transform.position=start+recoilDirection*travel;
                     // The budget drops by a full step even when blocked, so a wall ends the
                     // travel. 15 m takes about 0.2 s, well inside the 0.55 s state.
