@@ -272,7 +272,7 @@ internal static class RemoteTC280Drone
         secondary.baseRechargeInterval = Value(rocketRecharge);
         // The overdriven recharge is the base recharge divided by the rate multiplier, with a
         // floor of 0.5s. Example: 6s / 4 = 1.5s, while 6s / 20 = 0.3s is raised to 0.5s.
-        arsenalSecondary.baseRechargeInterval = Mathf.Max(0.5f, Value(rocketRecharge) / RocketRate);
+        arsenalSecondary.baseRechargeInterval = Mathf.Max(MinimumCooldown, Value(rocketRecharge) / RocketRate);
         // Stock settings mirror the normal rocket def, so carried stock counts mean the same thing
         // in both modes.
         arsenalSecondary.baseMaxStock = secondary.baseMaxStock;
@@ -280,7 +280,7 @@ internal static class RemoteTC280Drone
         arsenalSecondary.rechargeStock = secondary.rechargeStock;
         secondary.stockToConsume = arsenalSecondary.stockToConsume = 1;
         // This cooldown is the delay before fuel refills, with a floor of 0.5s.
-        utility.baseRechargeInterval = Mathf.Max(0.5f, Value(fuelRechargeDelay));
+        utility.baseRechargeInterval = Mathf.Max(MinimumCooldown, Value(fuelRechargeDelay));
         utility.stockToConsume = 1;
         special.baseRechargeInterval = Value(arsenalRecharge);
 
