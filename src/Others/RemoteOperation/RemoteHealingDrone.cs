@@ -269,9 +269,9 @@ namespace Tweaks.Others.RemoteOperation
                 Util.PlaySound("Play_item_proc_healingPotion", health.gameObject);
                 if (healingImpactEffect)
                 {
-                    var target = new EffectData { origin = box.transform.position, scale = 1f, genericFloat = .15f };
-                    target.SetHurtBoxReference(box);
-                    EffectManager.SpawnEffect(healingImpactEffect, target, true);
+                    var effectData = new EffectData { origin = box.transform.position, scale = 1f, genericFloat = .15f };
+                    effectData.SetHurtBoxReference(box);
+                    EffectManager.SpawnEffect(healingImpactEffect, effectData, true);
                 }
                 if (fullCharge) body.AddTimedBuff(empowered, Mathf.Max(0, Config.ConfigManager.Get<float>(buffDuration)));
                 return;
