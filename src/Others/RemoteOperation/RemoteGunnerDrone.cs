@@ -170,7 +170,7 @@ namespace Tweaks.Others.RemoteOperation
             Refresh();
             if (locator && locator.primary && locator.primary.skillFamily && locator.primary.skillFamily.variants.Length > 0)
             {
-                var vanilla = locator.primary.skillFamily.variants[0].skillDef; primary.icon = vanilla.icon;
+                primary.icon = locator.primary.skillFamily.variants[0].skillDef.icon;
             }
             // Tries the Golem primary icon first, then the Commando secondary, then the drone's
             // primary.
