@@ -61,8 +61,7 @@ namespace Tweaks.Others.RemoteOperation
             if (!ActiveZone(zone) || team != TeamIndex.Player) return 0;
 
             int count = 0;
-            var members = TeamComponent.GetTeamMembers(team);
-            foreach (TeamComponent member in members)
+            foreach (TeamComponent member in TeamComponent.GetTeamMembers(team))
             {
                 CharacterBody body = member ? member.body : null;
                 // Only drones inside are added, and they go into both totals. For example, 1 of 2
