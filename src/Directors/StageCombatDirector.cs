@@ -56,7 +56,7 @@ internal static class StageCombatDirector {
         if (!ConfigManager.Get(enabled) || !NormalStage(sceneDirector)) return;
         // Intervals are divided by the multiplier. A value of 2 turns a 4–8 s series interval into
         // 2–4 s. The 0.1 floor prevents division by zero.
-        float credits = Mathf.Max(0.1f, ConfigManager.Get(spawnRateMultiplier));
+        float rate = Mathf.Max(0.1f, ConfigManager.Get(spawnRateMultiplier));
         int maximum = ConfigManager.Get(maximumSpawnsPerWave);
         foreach (var director in Object.FindObjectsOfType<CombatDirector>()) {
             // Only ambient monster directors in this scene are changed. Excluded are the scene
@@ -64,10 +64,10 @@ internal static class StageCombatDirector {
             // a teleporter or holdout zone.
             if (!director || director.gameObject.scene != sceneDirector.gameObject.scene || director.GetComponent<SceneDirector>() || director.shouldSpawnOneWave || director.teamIndex != TeamIndex.Monster || !director.targetPlayers || director.GetComponentInParent<TeleporterInteraction>() || director.GetComponentInParent<HoldoutZoneController>()) continue;
             director.maximumNumberToSpawnBeforeSkipping = maximum;
-            director.minSeriesSpawnInterval /= credits;
-            director.maxSeriesSpawnInterval /= credits;
-            director.minRerollSpawnInterval /= credits;
-            director.maxRerollSpawnInterval /= credits;
+            director.minSeriesSpawnInterval /= rate;
+            director.maxSeriesSpawnInterval /= rate;
+            director.minRerollSpawnInterval /= rate;
+            director.maxRerollSpawnInterval /= rate;
         }
     }
 }
