@@ -233,7 +233,7 @@ namespace Tweaks.Interactables {
       if (slots == null) return result;
       // Special survivors are detected by substrings of the body's name token.
       bool toolbot = body.baseNameToken != null && body.baseNameToken.IndexOf("TOOLBOT", StringComparison.OrdinalIgnoreCase) >= 0;
-      bool agent = body.baseNameToken != null && body.baseNameToken.IndexOf("ACOLYTE", StringComparison.OrdinalIgnoreCase) >= 0;
+      bool acolyte = body.baseNameToken != null && body.baseNameToken.IndexOf("ACOLYTE", StringComparison.OrdinalIgnoreCase) >= 0;
       bool captain = body.baseNameToken != null && body.baseNameToken.IndexOf("CAPTAIN", StringComparison.OrdinalIgnoreCase) >= 0;
       switch (type) {
         // A passive is any slot outside the four main ones that mentions "Passive".
@@ -250,7 +250,7 @@ namespace Tweaks.Interactables {
           break;
         case Kind.Utility: Add(locator.utility, result); break;
         case Kind.Special:
-          if (agent) {
+          if (acolyte) {
             string choice = ConfigManager.Get(acolyteSpecial);
             if (!choice.Equals("Special", StringComparison.OrdinalIgnoreCase)) foreach (GenericSkill skill in slots) if (Has(skill, "Litany")) Add(skill, result);
             if (!choice.Equals("Litany", StringComparison.OrdinalIgnoreCase)) Add(locator.special, result);
