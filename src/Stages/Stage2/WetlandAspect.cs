@@ -224,12 +224,12 @@ namespace Tweaks.Stages.Stage2
                     continue;
 
                 found++;
-                bool was = !death.gameObject.activeInHierarchy;
+                bool wasInactive = !death.gameObject.activeInHierarchy;
                 // activeInHierarchy needs every ancestor active, so each inactive parent up the
                 // chain is switched on.
                 for (var t = death.transform; t; t = t.parent)
                     if (!t.gameObject.activeSelf) t.gameObject.SetActive(true);
-                if (was && death.gameObject.activeInHierarchy) activated++;
+                if (wasInactive && death.gameObject.activeInHierarchy) activated++;
             }
 
             Log.Info($"Wetland altar: found {found} skeleton(s), restored {activated}.");
