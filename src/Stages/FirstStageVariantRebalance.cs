@@ -101,8 +101,8 @@ namespace Tweaks.Stages
                     // Requirements are also keyed by scene and spawn card, so copies of these
                     // DirectorCards with other instances still match. The villagenight card is
                     // keyed to its own scene and the rest to lakesnight.
-                    bool immortal = villageMonsters.categories[0].cards[1] == rule.Key;
-                    copiedCardRequirements[(immortal ? "villagenight" : "lakesnight", rule.Key.GetSpawnCard())] = rule.Value;
+                    bool villageCard = villageMonsters.categories[0].cards[1] == rule.Key;
+                    copiedCardRequirements[(villageCard ? "villagenight" : "lakesnight", rule.Key.GetSpawnCard())] = rule.Value;
                 }
             }
             catch (Exception error)
