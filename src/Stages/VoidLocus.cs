@@ -255,11 +255,11 @@ namespace Tweaks.Stages
             Run run = Run.instance;
             // Maps cleared stages onto tiers 1 to 5. For example, 7 clears give 7 % 5 + 1 = 3.
             int tier = run.stageClearCount % 5 + 1;
-            bool normalPath = run.ruleBook.stageOrder != StageOrder.Normal;
+            bool randomStageOrder = run.ruleBook.stageOrder != StageOrder.Normal;
             SceneDef destination = ReferenceEquals(cachedRun, run) ? cachedNormalDestination : null;
             // The cached pick is used only if it is a normal, pickable stage. When the rule book
             // stage order is Normal, it must also match the tier.
-            if (!NormalScene(destination) || !normalPath && destination.stageOrder != tier || !run.CanPickStage(destination))
+            if (!NormalScene(destination) || !randomStageOrder && destination.stageOrder != tier || !run.CanPickStage(destination))
             {
                 WeightedSelection<SceneDef> destinations = new WeightedSelection<SceneDef>();
                 // Tier 1 draws from the starting scene group. Other tiers use the destinations of
@@ -295,10 +295,10 @@ namespace Tweaks.Stages
                 }
                 finally { run.nextStageScene = old; }
             }
-            MethodInfo basicLoop = ReflectionTools.Method(typeof(SceneExitController), "GetLoopedStageOrDefault");
+            MethodInfo loopedStage = ReflectionTools.Method(typeof(SceneExitController), "GetLoopedStageOrDefault");
             // A looped variant replaces the destination only if it is itself a pickable normal
             // stage.
-            if (basicLoop != null && basicLoop.Invoke(exit, new object[] { destination }) is SceneDef basic && NormalScene(basic) && run.CanPickStage(basic)) destination = basic;
+            if (loopedStage != null && loopedStage.Invoke(exit, new object[] { destination }) is SceneDef looped && NormalScene(looped) && run.CanPickStage(looped)) destination = looped;
             if (!NormalScene(destination)) throw new InvalidOperationException("The return portal has no valid destination.");
             exit.useRunNextStageScene = false;
             exit.isAlternatePath = false;
