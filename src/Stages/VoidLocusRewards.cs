@@ -111,10 +111,9 @@ namespace Tweaks.Stages
         internal static void Drop(Vector3 origin)
         {
             if (!UnityEngine.Networking.NetworkServer.active || !Run.instance) return;
-            var opportunity = Run.instance.treasureRng;
             // Seeding a fresh generator takes exactly one value from the run's treasure stream,
             // however many draws Options makes.
-            var rng = new Xoroshiro128Plus(opportunity.nextUlong);
+            var rng = new Xoroshiro128Plus(Run.instance.treasureRng.nextUlong);
             var options = Options(rng);
             if (options.Length == 0) return;
             var prefab = StageInteractableAssets.Prefab("OptionPickup");
