@@ -38,7 +38,7 @@ namespace Tweaks.ModCompatibility.Stages.Winslow {
         static void SpawnChests(Xoroshiro128Plus rng) {
             Scene scene = SceneManager.GetSceneByName(SceneName);
             GameObject prefab = StageFeatureSpawnHelper.LoadPrefab(
-                "RoR2/Base/TimedChest/TimedChest.prefab");
+                RallypointDelta.TimedChestAddress);
             // The chest count comes from Rallypoint Delta's extra chest chances, given how many
             // poses exist here.
             int count = RallypointDelta.ChestCount(ChestLocations.Length, rng);
