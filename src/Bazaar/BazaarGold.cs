@@ -21,8 +21,8 @@ namespace Tweaks.Bazaar {
             // Every public instance GiveMoney overload is patched.
             foreach (MethodInfo method in typeof(CharacterMaster).GetMethods(BindingFlags.Instance | BindingFlags.Public))
                 if (method.Name == "GiveMoney") harmony.Patch(method, prefix: prefix);
-            MethodInfo postLoad = RaldaLio.ReflectionTools.Method(typeof(CharacterMaster), "GiveMoneyWithOnLevelUpFreeUnlock");
-            if (postLoad != null) harmony.Patch(postLoad, prefix: prefix);
+            MethodInfo giveMoneyWithUnlock = RaldaLio.ReflectionTools.Method(typeof(CharacterMaster), "GiveMoneyWithOnLevelUpFreeUnlock");
+            if (giveMoneyWithUnlock != null) harmony.Patch(giveMoneyWithUnlock, prefix: prefix);
             harmony.Patch(RaldaLio.ReflectionTools.Property(typeof(CharacterMaster), "money").GetSetMethod(true),
                 prefix: new HarmonyMethod(typeof(BazaarGold), nameof(BeforeBalance)) { priority = Priority.VeryHigh });
         }
