@@ -192,8 +192,8 @@ namespace Tweaks.Bazaar
             // This overload may be absent. Running first ensures later prefixes see the replaced
             // pickup.
             var earlyDroplet = new HarmonyMethod(typeof(HallowedPool), nameof(FilterEarlyDroplet)) { priority = Priority.First };
-            var earlyTower = ReflectionTools.Method(typeof(PickupDropletController), nameof(PickupDropletController.CreatePickupDroplet), new[] { typeof(UniquePickup), typeof(Vector3), typeof(Vector3) });
-            if (earlyTower != null) harmony.Patch(earlyTower, earlyDroplet);
+            var uniquePickupDroplet = ReflectionTools.Method(typeof(PickupDropletController), nameof(PickupDropletController.CreatePickupDroplet), new[] { typeof(UniquePickup), typeof(Vector3), typeof(Vector3) });
+            if (uniquePickupDroplet != null) harmony.Patch(uniquePickupDroplet, earlyDroplet);
             Patch(harmony, typeof(PickupDropletController), nameof(PickupDropletController.CreatePickupDroplet), nameof(FilterDroplet), args: new[] { typeof(GenericPickupController.CreatePickupInfo), typeof(Vector3), typeof(Vector3) });
             Patch(harmony, typeof(PickupDropletController), nameof(PickupDropletController.OnEnable), null, nameof(MarkFixedDroplet));
             Patch(harmony, typeof(PickupDropletController), nameof(PickupDropletController.InitializePickup), nameof(BeforeFixedDroplet), null, nameof(EndFixedSpawner));
