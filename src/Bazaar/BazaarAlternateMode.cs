@@ -107,22 +107,22 @@ namespace Tweaks.Bazaar {
             private static float Range(System.Random random, float min, float max) => Mathf.Lerp(min, max, (float)random.NextDouble());
             private void AddShard(Vector3 origin, Quaternion orientation, float height, float width) {
                 var shard = crystalMesh ? new GameObject("IceMesh") : GameObject.CreatePrimitive(PrimitiveType.Cube);
-                var textform = shard.transform; textform.SetParent(model.transform, false);
+                var shardTransform = shard.transform; shardTransform.SetParent(model.transform, false);
                 // The shard is raised by half its height along its own axis and sunk by 14% of its
                 // width, so tilted shards still meet the ground.
-                textform.localPosition = origin + orientation * Vector3.up * (height * .5f) - Vector3.up * (width * .14f); textform.localRotation = orientation;
+                shardTransform.localPosition = origin + orientation * Vector3.up * (height * .5f) - Vector3.up * (width * .14f); shardTransform.localRotation = orientation;
                 if (crystalMesh) {
                     var bounds = crystalMesh.bounds; var scale = new Vector3(width / bounds.size.x, width / bounds.size.y, height / bounds.size.z);
                     // The mesh's local z axis is turned to point up, and the scale maps its bounds
                     // to width by width by height.
-                    textform.localRotation *= Quaternion.Euler(-90f, 0f, 0f); textform.localScale = scale;
+                    shardTransform.localRotation *= Quaternion.Euler(-90f, 0f, 0f); shardTransform.localScale = scale;
                     // Subtracting the scaled bounds center puts the mesh center where a cube's
                     // center would be.
-                    textform.localPosition -= textform.localRotation * Vector3.Scale(bounds.center, scale);
+                    shardTransform.localPosition -= shardTransform.localRotation * Vector3.Scale(bounds.center, scale);
                     shard.AddComponent<MeshFilter>().sharedMesh = crystalMesh; shard.AddComponent<MeshRenderer>().sharedMaterials = crystalMaterials;
                     var meshCollider = shard.AddComponent<MeshCollider>(); meshCollider.convex = true; meshCollider.sharedMesh = crystalMesh;
                 } else {
-                    textform.localScale = new Vector3(width, height, width);
+                    shardTransform.localScale = new Vector3(width, height, width);
                     var block = new MaterialPropertyBlock(); block.SetColor("_Color", new Color(.48f, .72f, 1f));
                     shard.GetComponent<Renderer>().SetPropertyBlock(block);
                 }
