@@ -360,8 +360,7 @@ internal static class InteractablePlacementEditor
                     visible.Add(placement);
             // Nearest first. Squared distances order the same way as real ones.
             visible.Sort((a, b) => {
-                var deltaA = a.Target.transform.position - origin; float distA = deltaA.sqrMagnitude;
-                return distA.CompareTo((b.Target.transform.position - origin).sqrMagnitude);
+                return (a.Target.transform.position - origin).sqrMagnitude.CompareTo((b.Target.transform.position - origin).sqrMagnitude);
             });
         }
 
