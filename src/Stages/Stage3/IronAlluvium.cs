@@ -80,7 +80,7 @@ namespace Tweaks.Stages.Stage3
                 var table = CreateDropTable(weights, title);
                 // A null table means there is no run, or no rarity has both a weight and items, so
                 // no chest spawns.
-                if (!(bool)table) return;
+                if (!table) return;
                 var spawned = StageFeatureSpawnHelper.Spawn(spawn, actual, g =>
                 {
                     var cost = g.GetComponent<PurchaseInteraction>();
@@ -154,7 +154,7 @@ namespace Tweaks.Stages.Stage3
         static void CleanupDropTables(Run run)
         {
             foreach (var table in dropTables)
-                if ((bool)table) UnityEngine.Object.Destroy(table);
+                if (table) UnityEngine.Object.Destroy(table);
             dropTables.Clear();
         }
 
