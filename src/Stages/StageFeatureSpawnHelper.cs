@@ -142,8 +142,7 @@ namespace Tweaks.Stages
             if (!NetworkServer.active || !Run.instance || !director) return;
             Scene scene = director.gameObject.scene;
             if (!scene.IsValid() || !scene.isLoaded || CompletedScenes.Contains(scene.handle)) return;
-            bool any = Features.Exists(delegate (Feature feature) { return feature.Settings.SceneName == scene.name; });
-            if (!any) return;
+            if (!Features.Exists(delegate (Feature feature) { return feature.Settings.SceneName == scene.name; })) return;
 
             if (!SpawnRequirements.SceneAllowed(SceneCatalog.FindSceneDef(scene.name))) return;
 
