@@ -73,15 +73,15 @@ internal static class ModdedStageFeatures
     internal static GameObject SpawnInScene(Scene scene, GameObject prefab, Vector3 position,
         Quaternion rotation, Action<GameObject> configure = null)
     {
-        var instance = UnityEngine.Object.Instantiate(prefab, position, rotation); GameObject result;
+        var instance = UnityEngine.Object.Instantiate(prefab, position, rotation);
         try
         {
             SceneManager.MoveGameObjectToScene(instance, scene);
             configure?.Invoke(instance);
             NetworkServer.Spawn(instance);
-            result = instance;
+            return instance;
         }
-        catch { UnityEngine.Object.Destroy(instance); throw; } return result;
+        catch { UnityEngine.Object.Destroy(instance); throw; }
     }
 
     internal static bool HasAddressableSpawner(GameObject obj, string address)
