@@ -141,16 +141,16 @@ namespace Tweaks.Bazaar
 			// Case-insensitive match. False when no scene has been recorded.
 			return def != null && string.Equals(def.baseSceneName, "bazaar", StringComparison.OrdinalIgnoreCase);
 		}
-		internal static bool Roll(Settings s)
+		internal static bool Roll(Settings settings)
 		{
-			var u = s.ActiveUnlock;
+			var unlock = settings.ActiveUnlock;
 			// An active alternate-mode slot decides on its own, ignoring Enabled and Spawn Chance.
-			if (u != null) return ConfigManager.Get(u.Spawns);
-			if (!ConfigManager.Get(s.Enabled)) return false;
-			float c = ConfigManager.Get(s.Chance);
+			if (unlock != null) return ConfigManager.Get(unlock.Spawns);
+			if (!ConfigManager.Get(settings.Enabled)) return false;
+			float chance = ConfigManager.Get(settings.Chance);
 			// At 100 the roll is skipped, because Random.value can return exactly 1 and 100 < 100
 			// would fail. At 0 or below it never spawns.
-			return c >= 100f || (c > 0f && UnityEngine.Random.value * 100f < c);
+			return chance >= 100f || (chance > 0f && UnityEngine.Random.value * 100f < chance);
 		}
 		internal static void Register(Type moduleType, string moduleName, string methodName)
 		{
