@@ -685,12 +685,12 @@ namespace Config
         /// </summary>
         private static string PrepareClientKey(ConfigFile file, string section, string key, bool clientSide)
         {
-            var description = ClientLabelBase(key);
-            if (!clientSide && description == key) return key;
-            var newDefinition = new ConfigDefinition(section, "(Client) " + description);
+            var baseKey = ClientLabelBase(key);
+            if (!clientSide && baseKey == key) return key;
+            var newDefinition = new ConfigDefinition(section, "(Client) " + baseKey);
             var orphans = OrphanedSettings(file);
             var newReserved = file.ContainsKey(newDefinition) || orphans.ContainsKey(newDefinition);
-            foreach (var oldKey in new[] { key, description, description + " (Client)" }.Distinct())
+            foreach (var oldKey in new[] { key, baseKey, baseKey + " (Client)" }.Distinct())
             {
                 var oldDefinition = new ConfigDefinition(section, oldKey);
                 if (oldDefinition.Equals(newDefinition)) continue;
