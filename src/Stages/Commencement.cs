@@ -501,8 +501,7 @@ namespace Tweaks.Stages {
                     if (kind >= 0) types |= 1 << kind;
                 }
                 int stillRequired = Enumerable.Range(0, 4).Count(i => (RequiredTypes & (1 << i)) != 0 && (types & (1 << i)) == 0);
-                int completed = Owner.numChargedBatteries;
-                Write(Owner, "_numRequiredBatteries", System.Math.Max(Needed, completed + stillRequired));
+                Write(Owner, "_numRequiredBatteries", System.Math.Max(Needed, Owner.numChargedBatteries + stillRequired));
             }
         }
 
