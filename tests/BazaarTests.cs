@@ -8,7 +8,7 @@ using UnityEngine.Networking;
 using Xunit;
 using Phase = Tweaks.Interactables.Teleporter.Settings.Phase;
 
-// Jobs 7, 8 and 12: the Bazaar, the interactables and the artifacts.
+// The Bazaar, the interactables and the artifacts.
 public class BazaarTests
 {
     static object Call(object target, string method, params object[] args) =>

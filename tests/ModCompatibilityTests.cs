@@ -12,7 +12,7 @@ using Tweaks.ModCompatibility;
 using UnityEngine;
 using Xunit;
 
-// Job 13 (mod compatibility: LookingGlass) and job 14 (debug tools).
+// Mod compatibility (LookingGlass) and debug tools.
 public class ModCompatibilityTests
 {
     [Fact]

@@ -7,7 +7,7 @@ using UnityEngine;
 using UnityEngine.Networking;
 using Xunit;
 
-// Jobs 10 and 11: the Others changes and the Remote Operation drones.
+// The Others changes and the Remote Operation drones.
 public class OthersTests
 {
     static object CallPrivate(object target, string method, params object[] args) =>

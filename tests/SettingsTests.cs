@@ -6,7 +6,7 @@ using Config;
 using UnityEngine;
 using Xunit;
 
-// Jobs 1 and 2: the start, the settings files, module switches, regeneration and migrations.
+// The start, the settings files, module switches, regeneration and migrations.
 public class SettingsTests
 {
     static string Guid => RaldaLio.VanillaTweaksPlugin.PluginGUID;

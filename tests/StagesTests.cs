@@ -6,7 +6,7 @@ using UnityEngine.Networking;
 using UnityEngine.SceneManagement;
 using Xunit;
 
-// Jobs 6 and 9: stage, director and enemy changes, driven through the stand-in game's stages,
+// Stage, director and enemy changes, driven through the stand-in game's stages,
 // directors and hooked members.
 public class StagesTests : System.IDisposable
 {

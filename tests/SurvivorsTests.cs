@@ -10,7 +10,7 @@ using UnityEngine;
 using UnityEngine.AddressableAssets;
 using Xunit;
 
-// Job 5: the survivor changes, their settings files, descriptions and hooks.
+// The survivor changes, their settings files, descriptions and hooks.
 public class SurvivorsTests
 {
     const string DoubleTap = "Survivors - 01 Commando - 01 Primary - Double Tap";

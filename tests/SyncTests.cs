@@ -9,7 +9,7 @@ using Config;
 using UnityEngine.Networking;
 using Xunit;
 
-// Job 3: a host (the start in its own process) sends its settings to this process's client.
+// A host (the start in its own process) sends its settings to this process's client.
 public class SyncTests
 {
     static readonly string Guid = RaldaLio.VanillaTweaksPlugin.PluginGUID;
