@@ -75,8 +75,7 @@ public class OthersTests
         Game.Start();
         var picker = new GameObject().AddComponent<RemoteOperationDronePickerPanel>();
         DroneDef Drone(string body) { var d = ScriptableObject.CreateInstance<DroneDef>(); d.remoteOpBody = new GameObject(body); d.remoteOpCost = 77; return d; }
-        var run = new GameObject().AddComponent<Run>();
-        Run.instance = run;
+        Run.instance = new GameObject().AddComponent<Run>();
         try
         {
             Assert.Equal(200, CallPrivate(picker, "GetDroneCost", Drone("MissileDroneBody")));
