@@ -89,6 +89,15 @@ internal static class CommonItemSupport {
     /// </summary>
     internal static float Linear(int n, float first, float extra) => n > 0 ? first + (n - 1) * extra : 0;
     /// <summary>
+    /// Gives a key already taken in this prefab scan a number: the second "Speed" becomes "Speed 2".
+    /// </summary>
+    internal static string UniqueKey(HashSet<string> keys, string key)
+    {
+        string unique = key;
+        for (int n = 2; !keys.Add(unique); n++) unique = key + " " + n;
+        return unique;
+    }
+    /// <summary>
     /// Returns 0 when the body, inventory or item is missing.
     /// </summary>
     internal static int Count(CharacterBody body, ItemDef item) => body && body.inventory && item ? body.inventory.GetItemCountEffective(item) : 0;

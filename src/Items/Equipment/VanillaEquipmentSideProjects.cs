@@ -134,7 +134,7 @@ namespace Tweaks.Items.Equipment
                     // The key is "Prefab - Component - Field", with " (%)" added when the unit is
                     // 100.
                     string key = Words(prefab.name) + " - " + Words(component.GetType().Name) + " - " + Words(name) + (unit == 100 ? " (%)" : "");
-                    string baseKey = key; for (int n = 2; !keys.Add(key); n++) key = baseKey + " " + n;
+                    key = CommonItemSupport.UniqueKey(keys, key);
                     Number(key, native, "Native " + prefab.name + "." + name + ".", unit);
                     // When disabled, the setting is still registered, but the field is left at its
                     // vanilla value.

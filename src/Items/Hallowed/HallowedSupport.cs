@@ -253,7 +253,7 @@ namespace Tweaks.Items.Hallowed
                         float unit = Unit(name);
                         // Key is "Prefab - Component - field", plus " (%)" for percent units.
                         string key = Words(prefab.name) + " - " + Words(component.GetType().Name) + " - " + Words(name) + (unit == 100f ? " (%)" : "");
-                        string baseKey = key; for (int n = 2; !keys.Add(key); n++) key = baseKey + " " + n;
+                        key = Common.CommonItemSupport.UniqueKey(keys, key);
                         Number(key, native, "Native " + prefab.name + "." + name + ".", unit);
                         if (!Values.Enabled.Value) continue;
                         // Writes the setting divided by unit, or the recorded native value when

@@ -314,7 +314,7 @@ namespace Tweaks.Items.Legendary
                     string name = Words(prefab.name) + " - " + Words(
                         component.GetType().Name) + " - " + Words(key) +
                         (unit == 100 ? " (%)" : "");
-                    string baseName = name; for (int n = 2; !names.Add(name); n++) name = baseName + " " + n;
+                    name = CommonItemSupport.UniqueKey(names, name);
                     Number(name, native, "Native " + prefab.name + "." + key + ".", unit);
                     if (!Values.Enabled.Value) continue;
                     // Writes the setting scaled back to native units, or the native value while

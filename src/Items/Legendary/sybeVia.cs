@@ -356,7 +356,7 @@ namespace Tweaks.Items.Hex
                         // and field "lifetime" give "Missile Projectile - Projectile Simple -
                         // lifetime".
                         string key = Words(prefab.name) + " - " + Words(component.GetType().Name) + " - " + Words(name) + (unit == 100 ? " (%)" : "");
-                        string baseKey = key; for (int n = 2; !keys.Add(key); n++) key = baseKey + " " + n;
+                        key = Common.CommonItemSupport.UniqueKey(keys, key);
                         Number(key, native, "Native " + prefab.name + "." + name + ".", unit);
                         if (!Values.Enabled.Value) continue;
                         // When inactive, the native value is written back. For int fields,

@@ -329,7 +329,7 @@ namespace Tweaks.Items.Lunar
 						// Example: "Projectile Impact Explosion - blast Radius" is prefixed by the
 						// prefab's words.
 						string key = Words(prefab.name) + " - " + Words(component.GetType().Name) + " - " + Words(name) + (unit == 100f ? " (%)" : "");
-						string baseKey = key; for (int n = 2; !keys.Add(key); n++) key = baseKey + " " + n;
+						key = CommonItemSupport.UniqueKey(keys, key);
 						Number(key, native, "Native " + prefab.name + "." + name + ".", unit);
 						if (!Values.Enabled.Value) continue;
 						// Mutates the prefab itself. When inactive it writes the native value

@@ -82,7 +82,7 @@ if(Regex.IsMatch(name,@"(?i)(stopwatch|stopWatch|timer$|netId|hash$|networkInter
 float native=Convert.ToSingle(field.GetValue(component),CultureInfo.InvariantCulture);if(native<0||float.IsNaN(native)||float.IsInfinity(native)||native>100000)continue;
 // e.g. prefab "MissileProjectile", component "ProjectileSimple", field "lifetime" gives "Missile
 // Projectile - Projectile Simple - lifetime".
-float unit=Unit(name);string key=Words(prefab.name)+" - "+Words(component.GetType().Name)+" - "+Words(name)+(unit==100?" (%)":"");string baseKey=key;for(int n=2;!keys.Add(key);n++)key=baseKey+" "+n;
+float unit=Unit(name);string key=Words(prefab.name)+" - "+Words(component.GetType().Name)+" - "+Words(name)+(unit==100?" (%)":"");key=CommonItemSupport.UniqueKey(keys,key);
 Number(key,native,"Native "+prefab.name+"."+name+".",unit);
 // Applied now and again on every settings change. Inactive settings restore the native value; int
 // conversion rounds to nearest, ties to even.
