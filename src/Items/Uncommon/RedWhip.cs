@@ -15,7 +15,7 @@ internal static class RedWhip {
   c=new UncommonConfig("Red Whip","SprintOutOfCombat",true);
   c.Pair("Movement Speed (%)",10,0,"Unconditional movement speed. Vanilla: 0%.");c.Pair("Out Of Combat Speed (%)",30,30,"Additional movement speed out of combat. Vanilla: 30% per stack.");
   c.N("Out Of Combat Delay",5,"Seconds without using a combat skill. Vanilla: 5.");
-  c.NativeCount("RoR2.CharacterBody","RecalculateStats",.3f,"Out Of Combat Speed (%)");
+  c.NativeCount("RoR2.CharacterBody","RecalculateStats",.3f,"Out Of Combat Speed (%)",100);
   // Only bodies carrying the item get the configured delay; all others keep the game's 5 seconds.
   c.Literal("RoR2.CharacterBody","UpdateOutOfCombatAndDanger",5,()=>c.Count(UncommonNative.Body)>0?c.F("Out Of Combat Delay"):5,null);
   // This unconditional speed is applied on every stats recalculation and does not depend on combat
