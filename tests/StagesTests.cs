@@ -179,6 +179,25 @@ public class StagesTests : System.IDisposable
         Assert.Equal((1, 2), (groups[0].minEnabled, groups[0].maxEnabled));
     }
 
+    // The Newt Altar monitor finds the loaded stage by its scene name and ensures its preferred
+    // letter (B on "nest") once the server is up.
+    [Fact]
+    public void NewtAltarMonitorEnsuresThePreferredLetterOnTheLoadedStage()
+    {
+        Server("nest");
+        SceneManager.LoadScene("nest");
+        GameObject Altar(float x)
+        {
+            var altar = new GameObject("NewtAltar");
+            altar.transform.position = new Vector3(x, 0f, 0f);
+            altar.SetActive(false);
+            return altar;
+        }
+        GameObject a = Altar(0f), b = Altar(1f);
+        for (int frame = 0; frame < 120; frame++) GameHost.NextFrame();
+        Assert.Equal((false, true), (a.activeSelf, b.activeSelf));
+    }
+
     // Commencement's mission reads the controller's pillar lists on Awake and sets the required count.
     [Fact]
     public void MoonMissionAwakeTakesThePillarsAndTheRequiredCount()
