@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using BepInEx.Configuration;
 using Config;
 using EntityStates.Commando.CommandoWeapon;
@@ -53,6 +54,19 @@ public class SurvivorsTests
             })));
         Assert.Equal((1, 1, 1), (def.baseMaxStock, def.stockToConsume, def.requiredStock));
         Assert.DoesNotContain("KEYWORD_AGILE", def.keywordTokens);
+
+        // Drifter's Cleanup (skill 1) cancels sprinting, so its text leaves Agile out even with Agile on. Its
+        // settings stay in a file of their own: entries bound through ConfigManager would change the synced key set.
+        var cleanup = ScriptableObject.CreateInstance<SkillDef>();
+        cleanup.activationState = new EntityStates.SerializableEntityStateType(typeof(EntityStates.Drifter.AimMagicBag));
+        var skill = new SurvivorSettings.Skill("Survivors - 18 Drifter - Cleanup", cleanup, cleanup.activationState.stateType, null);
+        var file = new ConfigFile(Path.Combine(Game.NewFolder(), "drifter.cfg"), false);
+        typeof(SurvivorSettings.Skill).GetField("agile", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(skill, file.Bind(skill.Section, "Agile", true, ""));
+        var profile = Activator.CreateInstance(typeof(Drifter).GetNestedType("Profile", BindingFlags.NonPublic));
+        profile.GetType().GetField("Index").SetValue(profile, 1);
+        profile.GetType().GetField("Skill").SetValue(profile, skill);
+        ((System.Collections.Generic.Dictionary<string, ConfigEntry<int>>)profile.GetType().GetField("Ints").GetValue(profile))["Number Of Debris"] = file.Bind(skill.Section, "Number Of Debris", 4, "");
+        Assert.DoesNotContain("Agile.", (string)typeof(Drifter).GetMethod("Description", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new[] { profile }));
     }
 
     [Fact]

@@ -748,7 +748,7 @@ namespace Tweaks.Survivors
             if (p.Index == 6) text = "Spin forward, dealing " + SurvivorSettings.DamageText(ConfigManager.Get(s.Damage), ConfigManager.Get(s.Interval), true) + ". Finish with a slam for " + SurvivorSettings.Damage(SurvivorSettings.Number(F(p, "Slam Damage (%)")) + "% damage") + ".";
             if (p.Index == 7) text = "Turn " + SurvivorSettings.Utility(string.Equals(ConfigManager.Get(p.JunkUsed)?.Trim(), "All", StringComparison.OrdinalIgnoreCase) ? "all your junk" : ConfigManager.Get(p.JunkUsed) + " junk") + " into " + SurvivorSettings.Utility("temporary items") + ".";
             if (p.Index == 8) text = "Tinker with interactables to " + SurvivorSettings.Utility("reroll their contents") + ", or break down items into " + SurvivorSettings.Utility("scrap and temporary items") + "." + (B(p, "Can Downgrade Scrap") ? " Downgrade scrap into " + SurvivorSettings.Utility("two lower-tier scrap") + "." : "");
-            return (p.Index == 3 || p.Index == 5 ? "" : s.AgileText) + text;
+            return (p.Index == 1 || p.Index == 3 || p.Index == 5 ? "" : s.AgileText) + text;
         }
         private static string Extra(Profile p)
         {
