@@ -9,7 +9,7 @@ using Config;
 namespace Tweaks.Items.Common
 {
     /// <summary>
-    /// Retunes the regeneration granted per copy and the delay shown in the item text.
+    /// Retunes the regeneration granted per copy and the delay before it starts.
     /// </summary>
     internal static class CautiousSlug
     {
