@@ -72,7 +72,7 @@ internal static class AurelioniteFragmentSpawnHelper
             var info = new RoR2.GenericPickupController.CreatePickupInfo
             {
                 pickup = new RoR2.UniquePickup(RoR2.PickupCatalog.FindPickupIndex(PrefabField<RoR2.ItemTier>(shrine, "rewardDisplayTier"))),
-                pickerOptions = RoR2.PickupPickerController.GenerateOptionsFromDropTablePlusForcedStorm(level + 2, PrefabField<RoR2.PickupDropTable>(shrine, "halcyoniteDropTableTier3"), PrefabField<RoR2.PickupDropTable>(shrine, "halcyoniteDropTableTier2"), rng),
+                pickerOptions = RoR2.PickupPickerController.GenerateOptionsFromDropTablePlusForcedStorm(level + 2, PrefabField<RoR2.PickupDropTable>(shrine, $"halcyoniteDropTableTier{level}"), PrefabField<RoR2.PickupDropTable>(shrine, "halcyoniteDropTableTier2"), rng),
                 prefabOverride = reward,
                 position = position,
                 rotation = rotation
