@@ -397,6 +397,7 @@ namespace Tweaks.Others.RemoteOperation
                 new HarmonyLib.Harmony("quameTia.sybeVia.EmergencyDrone.Defence")
                     .Patch(HarmonyLib.AccessTools.Method(typeof(RoR2.HealthComponent), nameof(RoR2.HealthComponent.TakeDamage)),
                         prefix: new HarmonyLib.HarmonyMethod(typeof(RemoteEmergencyDrone), nameof(BeforeDamage)));
+                RoR2.RoR2Application.onUpdate += RegisterClient;
             }
             // Loads the orb effect on the first call only.
             LoadEffects();
@@ -1198,9 +1199,46 @@ namespace Tweaks.Others.RemoteOperation
             private void OnDisable() { if (applied) SetEnhanced(false); }
         }
 
+        private const short NovaMessageId = 185;
+
+        private sealed class NovaMessage : MessageBase
+        {
+            internal NetworkInstanceId BodyId;
+            internal float Charge;
+            public override void Serialize(NetworkWriter writer) { writer.Write(BodyId); writer.Write(Charge); }
+            public override void Deserialize(NetworkReader reader) { BodyId = reader.ReadNetworkId(); Charge = reader.ReadSingle(); }
+        }
+
+        private static NetworkClient registeredClient;
+
         /// <summary>
-        /// Per-body nova bonuses, added to any ally on its first nova. Timers count down only on
-        /// the server.
+        /// Polled every frame. The handler is registered once per client instance.
+        /// </summary>
+        private static void RegisterClient()
+        {
+            if (NetworkServer.active || !NetworkClient.active) { registeredClient = null; return; }
+            var client = NetworkManager.singleton ? NetworkManager.singleton.client : null;
+            if (client == null || client == registeredClient) return;
+            client.RegisterHandler(NovaMessageId, ReceiveNova);
+            registeredClient = client;
+        }
+
+        /// <summary>
+        /// A client computes its own body's stats, so it needs the nova's charge for the movement
+        /// bonus. A host already has it.
+        /// </summary>
+        private static void ReceiveNova(NetworkMessage message)
+        {
+            if (NetworkServer.active) return;
+            var nova = message.ReadMessage<NovaMessage>();
+            var found = ClientScene.FindLocalObject(nova.BodyId);
+            if (found) (found.GetComponent<EmergencyStatus>() ?? found.AddComponent<EmergencyStatus>()).GiveNova(nova.Charge);
+        }
+
+        /// <summary>
+        /// Per-body nova bonuses, added to any ally on its first nova. The server sends each nova
+        /// to the clients; the bonus timer counts down on every peer, regeneration only on the
+        /// server.
         /// </summary>
         private sealed class EmergencyStatus : MonoBehaviour
         {
@@ -1220,13 +1258,14 @@ namespace Tweaks.Others.RemoteOperation
                 MoveBonus = Mathf.Lerp(ConfigManager.Get<float>(novaMoveMin), ConfigManager.Get<float>(novaMoveMax), charge);
                 ArmourBonus = Mathf.Lerp(ConfigManager.Get<float>(novaArmourMin), ConfigManager.Get<float>(novaArmourMax), charge);
                 if (charge >= 1f) RegenerationRemaining = Mathf.Max(0f, ConfigManager.Get<float>(novaRegenerationDuration));
+                var network = GetComponent<NetworkIdentity>();
+                if (NetworkServer.active && network) NetworkServer.SendToAll(NovaMessageId, new NovaMessage { BodyId = network.netId, Charge = charge });
                 // Stats are recalculated at once so AfterStats applies the new bonuses without
                 // waiting for another stat change.
                 GetComponent<RoR2.CharacterBody>()?.RecalculateStats();
             }
             private void FixedUpdate()
             {
-                if (!NetworkServer.active) return;
                 float dt = Time.fixedDeltaTime;
                 if (BuffTime > 0f)
                 {
@@ -1235,6 +1274,7 @@ namespace Tweaks.Others.RemoteOperation
                     // now false.
                     if (BuffTime <= 0f) GetComponent<RoR2.CharacterBody>()?.RecalculateStats();
                 }
+                if (!NetworkServer.active) return;
                 if (RegenerationRemaining > 0f)
                 {
                     RegenerationRemaining -= dt;
